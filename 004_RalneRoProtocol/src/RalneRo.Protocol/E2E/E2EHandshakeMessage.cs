@@ -1,0 +1,5 @@
+using System.Buffers.Binary;
+
+namespace RalneRo.Protocol.E2E;
+
+public enum E2EHandshakeMessageType { Offer, Ack, Confirm }

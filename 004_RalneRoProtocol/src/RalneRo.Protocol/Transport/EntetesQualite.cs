@@ -1,0 +1,1 @@
+namespace RalneRo.Protocol.Transport;

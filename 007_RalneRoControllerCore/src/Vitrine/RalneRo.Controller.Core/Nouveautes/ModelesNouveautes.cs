@@ -1,0 +1,4 @@
+namespace RalneRo.Controller.Core.Nouveautes
+{
+    public enum GenreNouveaute { Nouveaute, Amelioration, Correctif, Securite, Technique }
+}

@@ -1,0 +1,5 @@
+namespace RalneRo.Host.Session.Telemetrie;
+
+/// <summary>L'état de l'hôte pour la télémétrie : le nombre de contrôleurs
+/// connectés et la connexion au relais.</summary>
+internal readonly record struct EtatPourTelemetrie(int Controleurs, bool RelaisConnecte);
