@@ -48,7 +48,7 @@ public sealed class ServeurFichiers : IDisposable
         {
             case RequeteFichiersMessage requete:
                 envoyer(ReponseFichiersMessage.Echec(
-                    requete.Requete, StatutFichiers.Desactive,
+                    requete.Requete, StatutFichiers.Refuse,
                     "Le transfert de fichiers est désactivé sur la machine distante (Paramètres → Sécurité)."));
                 break;
             case AnnonceTransfertMessage annonce:
@@ -75,7 +75,7 @@ public sealed class ServeurFichiers : IDisposable
                         _envoyer(page);
                     break;
                 }
-                case OperationFichiers.Creer:
+                case OperationFichiers.CreerDossier:
                 {
                     var cree = OperationsFichiers.CreerDossier(_fs, requete.Chemins[0]);
                     _logger.LogInformation("Fichiers : dossier créé par le contrôleur : « {Chemin} ».", cree);
@@ -107,7 +107,7 @@ public sealed class ServeurFichiers : IDisposable
                     var dossier = (requete.Options & 1) != 0;
                     var bilan = await _moteur.EnvoyerAsync(
                         requete.Requete, requete.Chemins, "",
-                        ConflitFichier.Demander, dossier,
+                        ConflitFichier.GarderLesDeux, dossier,
                         null, _arret.Token).ConfigureAwait(false);
                     _logger.LogInformation("Fichiers : téléchargement {Id:x8} {Etat}{Motif}.",
                         requete.Requete, bilan.Etat, bilan.Message is null ? "" : " (" + bilan.Message + ")");

@@ -24,7 +24,7 @@ public class SystemeFichiersLocal : ISystemeFichiers
         {
             var chemin = dossier.Chemin;
             if (string.IsNullOrEmpty(chemin) || !Directory.Exists(chemin)) continue;
-            racines.Add(new EntreeFichier(chemin, GenreEntreeFichier.DossierUtilisateur, DrapeauxEntreeFichier.Aucun, -1, 0, dossier.Nom));
+            racines.Add(new EntreeFichier(chemin, GenreEntreeFichier.Raccourci, DrapeauxEntreeFichier.Aucun, -1, 0, dossier.Nom));
         }
 
         racines.AddRange(Lecteurs());
@@ -141,10 +141,10 @@ public class SystemeFichiersLocal : ISystemeFichiers
             var drapeaux = DrapeauxEntreeFichier.Aucun;
             if ((attributs & FileAttributes.Hidden) != 0
                 || (!OperatingSystem.IsWindows() && nom.StartsWith('.')))
-                drapeaux |= DrapeauxEntreeFichier.Cachee;
+                drapeaux |= DrapeauxEntreeFichier.Cache;
             if ((attributs & FileAttributes.System) != 0) drapeaux |= DrapeauxEntreeFichier.Systeme;
             if ((attributs & FileAttributes.ReadOnly) != 0) drapeaux |= DrapeauxEntreeFichier.LectureSeule;
-            if ((attributs & FileAttributes.ReparsePoint) != 0) drapeaux |= DrapeauxEntreeFichier.LienSymbolique;
+            if ((attributs & FileAttributes.ReparsePoint) != 0) drapeaux |= DrapeauxEntreeFichier.Lien;
             long modifie;
             try
             {

@@ -418,15 +418,17 @@ public sealed partial class ControllerSession : IAsyncDisposable
 
     private void AnnoncerDecodeurs()
     {
-        var hello = new DecodeursMessage { Decodeurs = DecodeursAnnonces };
-        hello.CadenceEcran = PlafondCadence > 0 ? PlafondCadence : null;
-        hello.LargeurEcran = DefinitionEcran?.Largeur;
-        hello.HauteurEcran = DefinitionEcran?.Hauteur;
-        if (RalneRo.Controller.Client.PressePapiers.SurveillantPressePapiers.Systeme is { ImagesDisponibles: true })
-            hello.PressePapiersImages = true;
-        if (RalneRo.Controller.Client.PressePapiers.SurveillantPressePapiers.Systeme is { DiffereDisponible: true }
-            && LicencePermet("fichiers"))
-            hello.CollageDiffere = true;
+        var hello = new DecodeursMessage
+        {
+            Decodeurs = DecodeursAnnonces,
+            CadenceEcran = PlafondCadence > 0 ? PlafondCadence : null,
+            LargeurEcran = DefinitionEcran?.Largeur,
+            HauteurEcran = DefinitionEcran?.Hauteur,
+            PressePapiersImages = RalneRo.Controller.Client.PressePapiers.SurveillantPressePapiers.Systeme is { ImagesDisponibles: true }
+                ? true : null,
+            CollageDiffere = RalneRo.Controller.Client.PressePapiers.SurveillantPressePapiers.Systeme is { DiffereDisponible: true }
+                && LicencePermet("fichiers") ? true : null,
+        };
         EnvoyerControle(hello);
     }
 
@@ -448,9 +450,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
     {
         if (PlafondCadence <= 0 || (preset.Fps != 255 && preset.Fps <= PlafondCadence))
             return preset;
-        var bride = preset;
-        bride.Fps = PlafondCadence;
-        return bride;
+        return preset with { Fps = PlafondCadence };
     }
 
     /// <summary>Repli kbit/s réglé depuis l'écran, appliqué à chaud si l'agent l'accepte.</summary>
@@ -649,6 +649,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         lock (_verrouVideo)
             _video.Dispose();
         _audio.Dispose();
+        _envoiMicro?.Dispose();
         FermerPressePapiers();
         _fichiers?.Dispose();
         _lanceur?.Dispose();
@@ -768,7 +769,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 _api, _cts.Token).ConfigureAwait(false);
             if (resultat is not
                 {
-                    Statut: StatutRelaisSession.Ok,
+                    Statut: StatutRelaisSession.Accorde,
                     Relais: { } relais,
                     Allocation: { } allocation,
                     JetonControleur: { } jetonControleur,
@@ -1156,7 +1157,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         var tentatives = 0;
         while (!ct.IsCancellationRequested && !_arretDefinitif)
         {
-            DefinitEtat(EtatSession.Connecting);
+            DefinitEtat(EtatSession.Connexion);
             Notify($"Connexion à {MachineId}…", 0);
             if (_relaisAResoudre)
             {
@@ -1215,7 +1216,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             InterrompreCanal();
             if (_arretDefinitif || ct.IsCancellationRequested)
                 break;
-            DefinitEtat(EtatSession.Reconnecting);
+            DefinitEtat(EtatSession.Reconnexion);
             if (Interlocked.Exchange(ref _demenagementDemande, 0) == 1)
             {
                 tentatives = 0;
@@ -1223,7 +1224,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             }
 
             var fermeture = FermeturesRelais.Classer((int?)ws.CloseStatus, ws.CloseStatusDescription);
-            if (fermeture == TypeFermetureRelais.LimiteDuree)
+            if (fermeture == TypeFermetureRelais.LimiteDureeLicence)
             {
                 _minutesLimiteRelais = _premierCanalUtc is { } debut
                     ? (int)Math.Round((DateTimeOffset.UtcNow - debut).TotalMinutes)
@@ -1231,7 +1232,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 await TerminerLimiteDureeAsync().ConfigureAwait(false);
                 break;
             }
-            if (fermeture == TypeFermetureRelais.Vidage && PoolRelais)
+            if (fermeture == TypeFermetureRelais.ChangementRelais && PoolRelais)
             {
                 await DemenagerApresVidageAsync(ct).ConfigureAwait(false);
                 tentatives = 0;
@@ -1281,7 +1282,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         {
             OrigineRelais.Annuaire => "annuaire de la gestion",
             OrigineRelais.Repli => "repli : premier relais qui voit le poste",
-            OrigineRelais.Introuvable => "aucun relais ne voit le poste",
+            OrigineRelais.ParDefaut => "aucun relais ne voit le poste",
             _ => "serveur personnalisé",
         };
         PlateformeControleur.Journal.LogInformation(
@@ -1413,7 +1414,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                     Notify(resultat.MessageLimite.Length > 0
                         ? resultat.MessageLimite
                         : "Votre licence ne permet pas de contrôler un poste de plus.", 2);
-                    DefinitEtat(EtatSession.Revoked);
+                    DefinitEtat(EtatSession.Echec);
                     _arretDefinitif = true;
                     return null;
                 }
@@ -1464,7 +1465,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 Notify(ex.MessageServeur.Length > 0
                     ? ex.MessageServeur
                     : "Votre licence ne permet pas de contrôler un poste de plus.", 2);
-                DefinitEtat(EtatSession.Revoked);
+                DefinitEtat(EtatSession.Echec);
                 _arretDefinitif = true;
                 return null;
             }
@@ -1482,7 +1483,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 if (ListeRelais.Cle(RelaisUrl) == ListeRelais.Cle(avant))
                 {
                     Notify($"Machine {MachineId} inconnue des relais RalneRo — vérifiez l'ID.", 2);
-                    DefinitEtat(EtatSession.Revoked);
+                    DefinitEtat(EtatSession.Echec);
                     _arretDefinitif = true;
                     return null;
                 }
@@ -1491,7 +1492,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             catch (ApiServeurException ex) when (ex.EstMachineInconnue)
             {
                 Notify($"Machine {MachineId} inconnue du serveur — vérifiez l'ID.", 2);
-                DefinitEtat(EtatSession.Revoked);
+                DefinitEtat(EtatSession.Echec);
                 _arretDefinitif = true;
                 return null;
             }
@@ -1503,7 +1504,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             catch (ApiServeurException ex)
             {
                 Notify(ex.Message, 2);
-                DefinitEtat(EtatSession.Revoked);
+                DefinitEtat(EtatSession.Echec);
                 _arretDefinitif = true;
                 return null;
             }
@@ -1539,7 +1540,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                     continue;
                 }
                 ControlMessage? message = null;
-                if (ControlJson.TryParse(Encoding.UTF8.GetString(donnees), ref message))
+                if (ControlJson.TryParse(Encoding.UTF8.GetString(donnees), out message))
                     SurControle(message!);
             }
         }
@@ -1626,9 +1627,9 @@ public sealed partial class ControllerSession : IAsyncDisposable
             return;
         }
 
-        if (flux == FluxE2E.Video)
+        if (flux == FluxE2E.Principal)
             perdues = Math.Max(perdues, trousTransport);
-        if (perdues > 0 && flux == FluxE2E.Video)
+        if (perdues > 0 && flux == FluxE2E.Principal)
         {
             Interlocked.Add(ref _imagesPerduesRapport, perdues);
             EnfilerVideo(null, perdues, null);
@@ -1648,7 +1649,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 MoniteursArrivent?.Invoke(moniteurs.Monitors);
                 break;
             case DesktopMessage bureau:
-                BureauChange?.Invoke(bureau.Desktop == DesktopKind.Secure);
+                BureauChange?.Invoke(bureau.Desktop == DesktopKind.Winlogon);
                 break;
             case AudioMessage audio when flux == FluxE2E.Audio:
                 _audio.SurPaquet(audio);
@@ -1665,10 +1666,10 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 _lanceur?.Recevoir(message);
                 break;
             case TunnelEcouteMessage or TunnelOuvertureMessage or TunnelDonneesMessage or TunnelEtatMessage
-                when flux is FluxE2E.Tunnel or FluxE2E.TunnelDatagramme:
-                if (perdues > 0 && flux == FluxE2E.Tunnel)
+                when flux is FluxE2E.Tunnels or FluxE2E.TunnelsDatagrammes:
+                if (perdues > 0 && flux == FluxE2E.Tunnels)
                     Tunnels.SignalerPerte(perdues);
-                Tunnels.Recevoir(message, flux == FluxE2E.TunnelDatagramme);
+                Tunnels.Recevoir(message, flux == FluxE2E.TunnelsDatagrammes);
                 break;
             case VibrationManetteMessage vibration when flux == FluxE2E.Manette:
                 VibrationRecue?.Invoke(vibration);
@@ -1751,7 +1752,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         if (FrameFormats.EstVideo(frame.Format))
         {
             DimensionsFrame = (frame.Width, frame.Height);
-            DefinitEtat(EtatSession.Streaming);
+            DefinitEtat(EtatSession.Direct);
             EnfilerVideo(frame, 0, null);
             return;
         }
@@ -1777,7 +1778,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         }
 
         DimensionsFrame = (frame.Width, frame.Height);
-        DefinitEtat(EtatSession.Streaming);
+        DefinitEtat(EtatSession.Direct);
         FramePrete?.Invoke(new FrameDistante(bitmap, frame.Width, frame.Height, frame.Format, false));
     }
 
@@ -1789,7 +1790,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         if (image.RenduDirect)
         {
             DimensionsFrame = (image.Largeur, image.Hauteur);
-            DefinitEtat(EtatSession.Streaming);
+            DefinitEtat(EtatSession.Direct);
             FrameDirectePrete?.Invoke(new FrameDirecte(
                 image.Largeur, image.Hauteur, image.Materiel,
                 FrameFormats.PourCodec(_video.Codec ?? "h264"), image.ImageDirecte));
@@ -1843,7 +1844,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 SurE2eAck(ack);
                 break;
             case DesktopChangedMessage bureau:
-                BureauChange?.Invoke(bureau.DesktopId == DesktopKind.Secure);
+                BureauChange?.Invoke(bureau.DesktopId == DesktopKind.Winlogon);
                 break;
             case RdpReduitMessage rdp:
                 CaptureRdpBloquee?.Invoke(rdp.Reduit);
@@ -1878,7 +1879,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 break;
             case AgentLeftMessage:
                 InterrompreCanal();
-                DefinitEtat(EtatSession.AgentLeft);
+                DefinitEtat(EtatSession.AgentDeconnecte);
                 Notify("L'agent s'est déconnecté — le flux reprendra à son retour.", 1);
                 VeillerDemenagement();
                 break;
@@ -1930,6 +1931,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             MicroDisponible = micro;
             MicroDisponibleChange?.Invoke();
         }
+        AppliquerMicro(micro);
         TexteDisponible = reglage.Texte == true;
         _pressePapiers?.DefinirCollageDiffere(reglage.CollageDiffere == true);
         _pressePapiers?.DefinirTexteDiffere(reglage.TexteDiffere == true);
@@ -1967,7 +1969,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
                 return;
             case "no-agent":
                 Notify("Aucun agent connecté sur cette machine.", 1);
-                DefinitEtat(EtatSession.AgentOffline);
+                DefinitEtat(EtatSession.AgentHorsLigne);
                 return;
             case "rate-limited":
                 Notify("Trop de tentatives de handshake — le serveur limite, on attend avant de retenter.", 1);
@@ -1983,12 +1985,12 @@ public sealed partial class ControllerSession : IAsyncDisposable
         _viewerId = helloOk.ViewerId;
         _portUdpServeur = helloOk.Udp?.Port;
         NomMachine = string.IsNullOrWhiteSpace(helloOk.Name) ? MachineId : helloOk.Name;
-        BureauChange?.Invoke(helloOk.DesktopId == DesktopKind.Secure);
+        BureauChange?.Invoke(helloOk.DesktopId == DesktopKind.Winlogon);
         if (helloOk.Monitors.Count > 0)
             MoniteursArrivent?.Invoke(helloOk.Monitors);
         if (!helloOk.Online)
         {
-            DefinitEtat(EtatSession.AgentOffline);
+            DefinitEtat(EtatSession.AgentHorsLigne);
             Notify("Agent hors ligne — le flux démarrera tout seul à son arrivée.", 1);
             _sessionsAttendues.TrySetResult(null);
             VeillerDemenagement();
@@ -2011,7 +2013,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         _handshakes = handshakes;
         foreach (var handshake in handshakes.Values)
             EnvoyerControle(E2EOfferMessage.From(handshake.CreateOfferMessage()));
-        DefinitEtat(EtatSession.Handshaking);
+        DefinitEtat(EtatSession.Handshake);
     }
 
     private void SurE2eAck(E2EAckMessage ackMessage)
@@ -2031,7 +2033,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         }
 
         string? candidat = null;
-        while (candidats.ProchainCandidat(ref candidat) == ActionSurAck.Essayer)
+        while (candidats.ProchainCandidat(ref candidat) == ActionSurAck.EssaiSuivant)
         {
             var handshake = handshakes[candidat!];
             HandshakeConfirmMessage confirmation;
@@ -2051,7 +2053,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             _canal = handshake.OpenChannel();
             _secretTransport = handshake.ExportTransportSecret();
             LibererHandshakes();
-            DefinitEtat(EtatSession.Encrypted);
+            DefinitEtat(EtatSession.ChiffreAttenteImage);
             Notify("Session chiffrée établie — en attente de la première image…", 0);
             _premierCanalUtc ??= DateTimeOffset.UtcNow;
             ArmerLimiteDuree();
@@ -2129,7 +2131,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
             MachineId, MinutesLimite);
         DureeEcoulee = true;
         Notify("Limite de session atteinte — veuillez vous reconnecter.", 2);
-        DefinitEtat(EtatSession.Revoked);
+        DefinitEtat(EtatSession.Echec);
         LimiteDureeAtteinte?.Invoke();
         await DisposeAsync().ConfigureAwait(false);
     }
@@ -2138,7 +2140,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
     {
         Interlocked.Increment(ref _generationRefus);
         Notify(message, 2);
-        DefinitEtat(EtatSession.Revoked);
+        DefinitEtat(EtatSession.Echec);
         _arretDefinitif = true;
         _ws?.Abort();
         if (Interlocked.Exchange(ref _refusSignale, 1) == 0)
@@ -2163,7 +2165,7 @@ public sealed partial class ControllerSession : IAsyncDisposable
         if (Etat == etat)
             return;
         Etat = etat;
-        if (etat == EtatSession.Revoked)
+        if (etat == EtatSession.Echec)
             _sessionsAttendues.TrySetResult(null);
         EtatChange?.Invoke(etat);
     }

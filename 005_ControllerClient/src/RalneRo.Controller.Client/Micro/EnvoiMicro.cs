@@ -126,7 +126,7 @@ public sealed class EnvoiMicro : IDisposable
                     {
                         // Trame vide ou au-delà de 4000 octets : jamais transmise.
                         if (opus.Length < 1 || opus.Length > 4000) continue;
-                        _envoyer(MicroMessage.Create(AudioCodec.OpusLibre, _sequence++, opus));
+                        _envoyer(MicroMessage.Create(AudioCodec.Opus48kStereo20ms, _sequence++, opus));
                         TramesEmises++;
                     }
                 }

@@ -263,7 +263,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         }
         if (envoi is not null)
         {
-            Envoyer(new EtatTransfertMessage(envoi.Id, EtatTransfert.Annule));
+            Envoyer(new EtatTransfertMessage(envoi.Id, EtatTransfert.Annule, 0));
             Clore(envoi);
             Publier(envoi, EtatCopie.Annule, "Copie annulée.");
             return;
@@ -456,7 +456,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         }
         if (offre != 0)
         {
-            Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Offert, 0));
+            Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Disponible, 0));
         }
     }
 
@@ -552,7 +552,7 @@ public sealed partial class SessionPressePapiers : IDisposable
             offre = (uint)RandomNumberGenerator.GetInt32(1, int.MaxValue);
             _offreEmise = offre;
         }
-        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Offert, elements));
+        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Disponible, elements));
     }
 
     private void OublierFichiersEnAttente()
@@ -571,7 +571,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         if (offre != 0)
         {
             // Une offre vide retire l'offre exposée chez l'autre poste.
-            Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Offert, 0));
+            Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Disponible, 0));
         }
     }
 
@@ -698,7 +698,7 @@ public sealed partial class SessionPressePapiers : IDisposable
             // Un nouvel envoi remplace celui en cours : le précédent est abandonné net.
             precedent.Annuler();
             precedent.Fin.TrySetResult(false);
-            Envoyer(new EtatTransfertMessage(precedent.Id, EtatTransfert.Annule));
+            Envoyer(new EtatTransfertMessage(precedent.Id, EtatTransfert.Annule, 0));
             Publier(precedent, EtatCopie.Annule, "Remplacée par une nouvelle copie.");
         }
         envoi.NoterActivite();
@@ -934,7 +934,7 @@ public sealed partial class SessionPressePapiers : IDisposable
             enAttente.TrySetResult(entrees);
             Notifier($"{Libelle(reception.Annonce.Entrees)} reçus : collage en cours.", 0);
             Publier(reception, EtatCopie.Termine, "Collés.");
-            Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Enregistre, reception.Recus));
+            Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Termine, reception.Recus));
             return;
         }
         // Sinon les fichiers reçus sont déposés dans le presse-papiers local ; en cas d'échec ils
@@ -951,17 +951,17 @@ public sealed partial class SessionPressePapiers : IDisposable
             Notifier($"Fichiers reçus dans « {reception.Racine} » (presse-papiers indisponible).", 1);
             Publier(reception, EtatCopie.Termine, $"Reçus dans « {reception.Racine} ».");
         }
-        Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Enregistre, reception.Recus));
+        Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Termine, reception.Recus));
     }
 
     private void RecevoirEtat(EtatTransfertMessage etat)
     {
         switch (etat.Etat)
         {
-            case EtatTransfert.Offert:
+            case EtatTransfert.Disponible:
                 RecevoirOffre(etat.Transfert, etat.Valeur);
                 return;
-            case EtatTransfert.Accorde:
+            case EtatTransfert.Demande:
                 RecevoirDemande(etat.Transfert);
                 return;
             default:
@@ -991,10 +991,10 @@ public sealed partial class SessionPressePapiers : IDisposable
                 {
                     switch (etat.Etat)
                     {
-                        case EtatTransfert.Accuse:
+                        case EtatTransfert.Recu:
                             envoi.NoterAccuse(etat.Valeur);
                             break;
-                        case EtatTransfert.Enregistre:
+                        case EtatTransfert.Termine:
                             Notifier(envoi.ParCollage
                                 ? "Fichiers copiés sur l'autre poste (" + Taille(envoi.Total) + ") : collage en cours."
                                 : "Fichiers copiés sur l'autre poste (" + Taille(envoi.Total) + ") : prêts à coller.", 0);
@@ -1047,7 +1047,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         Effacer(reception.Racine);
         if (signaler)
         {
-            Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Annule));
+            Envoyer(new EtatTransfertMessage(reception.Annonce.Transfert, EtatTransfert.Annule, 0));
         }
         Publier(reception, etat ?? EtatCopie.Annule, message ?? "Copie interrompue.");
     }
@@ -1149,7 +1149,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         }
         precedente?.TrySetResult(null);
         _logger.LogInformation("Collage différé : texte de l'offre {Offre:x8} réclamé au pair.", offre);
-        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Accorde));
+        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Demande, 0));
         TimeSpan attente = DelaiRenduMax < DelaiSilenceCollage ? DelaiRenduMax : DelaiSilenceCollage;
         // Le texte arrive vite : l'attente est bornée par le plus court des deux délais.
         if (!enAttente.Task.Wait(attente))
@@ -1198,7 +1198,7 @@ public sealed partial class SessionPressePapiers : IDisposable
         Volatile.Write(ref _derniereActiviteReception, Environment.TickCount64);
         _logger.LogInformation("Collage différé : fichiers de l'offre {Offre:x8} réclamés au pair.", offre);
         Notifier("Collage : réception des fichiers de l'autre poste…", 0);
-        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Accorde));
+        Envoyer(new EtatTransfertMessage(offre, EtatTransfert.Demande, 0));
         long depart = Environment.TickCount64;
         while (!enAttente.Task.IsCompleted)
         {

@@ -57,7 +57,7 @@ public static class PlateformeControleur
     public static FamilleVideo FamillePour(string codec) => codec switch
     {
         "av1" => FamilleVideo.Av1,
-        "h265" => FamilleVideo.H265Hevc,
+        "h265" => FamilleVideo.H265,
         _ => FamilleVideo.H264,
     };
 }

@@ -67,7 +67,7 @@ public sealed class ReceptionAudio : IDisposable
         string? impossible = null;
         lock (_verrou)
         {
-            if (_dispose || !_actif || _horsService || message.Codec != AudioCodec.Opus)
+            if (_dispose || !_actif || _horsService || message.Codec != AudioCodec.Opus48kStereo20ms)
             {
                 return;
             }

@@ -140,6 +140,57 @@ public sealed class ReceptionVideo : IDisposable
         ExigerImageCle();
     }
 
+    /// <summary>
+    /// Décode une trame vidéo. Tant qu'aucune image clé n'est arrivée, les paquets sont jetés et la
+    /// demande de clé relancée ; après <see cref="EchecsAvantRefus"/> échecs de suite, le décodeur
+    /// est déclaré impossible.
+    /// </summary>
+    public void SurTrameVideo(FrameMessage frame)
+    {
+        if (!ModeVideo || _decodeur is not { } decodeur || _codec is not { } codec)
+        {
+            return;
+        }
+        if (_attendImageCle)
+        {
+            if (!H265.EstImageCle(Famille(codec), frame.Image))
+            {
+                PaquetsJetesAvantCle++;
+                RelancerDemandeCle();
+                return;
+            }
+            _attendImageCle = false;
+        }
+        int images;
+        try
+        {
+            images = decodeur.Nourrir(frame.Image);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            if (++_echecsDecodage >= EchecsAvantRefus)
+            {
+                _echecOuverture = true;
+                ModeVideo = false;
+                RelacherDecodeur();
+                DecodeurImpossible?.Invoke(exception);
+                return;
+            }
+            ExigerImageCle();
+            return;
+        }
+        _echecsDecodage = 0;
+        if (images == 0)
+        {
+            return;
+        }
+        if (MaterielExige(codec) && !decodeur.Materiel)
+        {
+            SignalerLogiciel(codec);
+        }
+        ImagePrete?.Invoke(new ImageDecodee(decodeur));
+    }
+
     /// <summary>Remet la réception vidéo à zéro.</summary>
     public void Reset()
     {
@@ -226,7 +277,7 @@ public sealed class ReceptionVideo : IDisposable
     private static FamilleVideo Famille(string codec) => codec switch
     {
         "av1" => FamilleVideo.Av1,
-        "h265" => FamilleVideo.H265Hevc,
+        "h265" => FamilleVideo.H265,
         _ => FamilleVideo.H264,
     };
 

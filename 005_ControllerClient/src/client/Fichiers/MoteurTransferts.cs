@@ -114,7 +114,7 @@ public sealed class MoteurTransferts : IDisposable
             // Compté d'emblée : l'attente de l'acceptation ne doit pas tomber en délai
             // avant que le récepteur ait eu le temps de répondre.
             envoi.NoterActivite();
-            Envoyer(new AnnonceTransfertMessage(id, compression, destination, conflit, collecte.Entrees));
+            Envoyer(new AnnonceTransfertMessage(id, conflit, compression ? (byte)1 : (byte)0, destination, collecte.Entrees));
             _logger.LogInformation(
                 "Fichiers : envoi {Id:x8} annoncé, {N} élément(s) pour {Taille}, compression {compression}.",
                 id, collecte.Entrees.Count, FormatTaille.Octets(collecte.Total),
@@ -488,10 +488,10 @@ public sealed class MoteurTransferts : IDisposable
             _receptions.TryGetValue(etat.Transfert, out reception);
         }
 
-        if (reception is not null && etat.Etat is EtatTransfertFichiers.Erreur or EtatTransfertFichiers.Saute)
+        if (reception is not null && etat.Etat is EtatTransfertFichiers.Annule or EtatTransfertFichiers.ElementIgnore)
             reception.File.Writer.TryWrite(etat);
 
-        if (etat.Etat == EtatTransfertFichiers.Erreur && envoi is null && reception is null)
+        if (etat.Etat == EtatTransfertFichiers.Annule && envoi is null && reception is null)
             AbandonnerAttente(etat.Transfert, string.IsNullOrWhiteSpace(etat.Message)
                 ? "Transfert refusé par l'autre poste."
                 : etat.Message);
@@ -514,7 +514,7 @@ public sealed class MoteurTransferts : IDisposable
             case EtatTransfertFichiers.Termine:
                 envoi.Fin.TrySetResult(new BilanTransfert(EtatFinTransfert.Termine, null, []));
                 break;
-            case EtatTransfertFichiers.Erreur:
+            case EtatTransfertFichiers.Annule:
                 var motif = string.IsNullOrWhiteSpace(etat.Message) ? "Transfert interrompu par l'autre poste." : etat.Message;
                 envoi.Fin.TrySetResult(new BilanTransfert(EtatFinTransfert.Erreur, motif, []));
                 envoi.Acceptation.TrySetCanceled();
@@ -632,10 +632,10 @@ public sealed class MoteurTransferts : IDisposable
                     reception.Publier();
                     break;
                 }
-                case EtatTransfertFichiersMessage { Etat: EtatTransfertFichiers.Erreur } erreur:
+                case EtatTransfertFichiersMessage { Etat: EtatTransfertFichiers.Annule } erreur:
                     return new BilanTransfert(EtatFinTransfert.Erreur,
                         string.IsNullOrWhiteSpace(erreur.Message) ? "Transfert interrompu par l'autre poste." : erreur.Message, []);
-                case EtatTransfertFichiersMessage { Etat: EtatTransfertFichiers.Saute } saute:
+                case EtatTransfertFichiersMessage { Etat: EtatTransfertFichiers.ElementIgnore } saute:
                     if (saute.Valeur != reception.Index || reception.Position != 0)
                         throw new InvalidDataException($"Élément sauté hors séquence ({saute.Valeur}, attendu {reception.Index}).");
                     reception.Sauter($"{reception.Annonce.Entrees[reception.Index].Chemin} : {saute.Message} (illisible sur l'autre poste)");
@@ -703,7 +703,7 @@ public sealed class MoteurTransferts : IDisposable
             }
 
             var existe = _fs.Info(cible);
-            if (existe is not null && reception.Conflit == ConflitFichier.Conserver)
+            if (existe is not null && reception.Conflit == ConflitFichier.Ignorer)
             {
                 ignores.Add((ushort)index);
                 reception.Avertissements.Add($"{entree.Chemin} : déjà présent, conservé.");
@@ -736,16 +736,16 @@ public sealed class MoteurTransferts : IDisposable
             return nom;
 
         var memeNature = existe.EstConteneur == estDossier;
-        if (reception.Conflit == ConflitFichier.Conserver && !(estDossier && memeNature))
+        if (reception.Conflit == ConflitFichier.Ignorer && !(estDossier && memeNature))
         {
             reception.Avertissements.Add($"{nom} : déjà présent, conservé.");
             return null;
         }
-        if (reception.Conflit != ConflitFichier.Renommer && memeNature)
+        if (reception.Conflit != ConflitFichier.GarderLesDeux && memeNature)
             return nom;
 
         var libre = NomLibre(dossier, nom);
-        if (reception.Conflit != ConflitFichier.Renommer)
+        if (reception.Conflit != ConflitFichier.GarderLesDeux)
             reception.Avertissements.Add($"{nom} : un élément d'une autre nature porte ce nom, reçu sous « {libre} ».");
         return libre;
     }

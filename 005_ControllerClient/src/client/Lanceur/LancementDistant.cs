@@ -261,11 +261,11 @@ public sealed class ClientLanceur(Action<DataMessage> envoyer, ILogger logger) :
 
     /// <summary>
     /// Garde la dernière situation du poste : les refus (<see cref="EtatJeuSalon.Refuse"/>,
-    /// <see cref="EtatJeuSalon.NonDisponible"/>) ne décrivent pas son état et ne sont pas retenus.
+    /// <see cref="EtatJeuSalon.Echec"/>) ne décrivent pas son état et ne sont pas retenus.
     /// </summary>
     private void NoterEtat(EtatSalonMessage etat)
     {
-        if (etat.Etat is EtatJeuSalon.Refuse or EtatJeuSalon.NonDisponible)
+        if (etat.Etat is EtatJeuSalon.Refuse or EtatJeuSalon.Echec)
         {
             return;
         }
@@ -298,7 +298,7 @@ public sealed class ClientLanceur(Action<DataMessage> envoyer, ILogger logger) :
             }
             // Refus codé au lieu du message attendu : le motif lisible remonte tel quel.
             // Les requêtes d'état font exception : le refus est alors la réponse rendue à l'appelant.
-            if (message is EtatSalonMessage { Etat: EtatJeuSalon.Refuse or EtatJeuSalon.NonDisponible } refus && this is not AttenteEtat)
+            if (message is EtatSalonMessage { Etat: EtatJeuSalon.Refuse or EtatJeuSalon.Echec } refus && this is not AttenteEtat)
             {
                 Echouer(string.IsNullOrWhiteSpace(refus.Motif) ? "La machine distante a refusé la demande." : refus.Motif);
                 return;

@@ -45,7 +45,7 @@ public sealed class CompressionMorceaux
     {
         if (!_actif || brut.Length < 512)
         {
-            return (CodageMorceau.Aucun, brut);
+            return (CodageMorceau.Brut, brut);
         }
         _sortie.SetLength(0);
         using (var deflate = new DeflateStream(_sortie, CompressionLevel.Fastest, leaveOpen: true))
@@ -63,7 +63,7 @@ public sealed class CompressionMorceaux
         {
             _actif = false;
         }
-        return (CodageMorceau.Aucun, brut);
+        return (CodageMorceau.Brut, brut);
     }
 
     /// <summary>
@@ -72,7 +72,7 @@ public sealed class CompressionMorceaux
     /// </summary>
     public static int Decoder(MorceauTransfertMessage morceau, byte[] destination)
     {
-        if (morceau.Codage == CodageMorceau.Aucun)
+        if (morceau.Codage == CodageMorceau.Brut)
         {
             morceau.Donnees.Span.CopyTo(destination);
             return morceau.Donnees.Length;

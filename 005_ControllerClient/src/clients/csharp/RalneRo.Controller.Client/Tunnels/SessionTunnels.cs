@@ -116,7 +116,7 @@ public sealed partial class SessionTunnels : IDisposable
         }
         // Une session perdue n'est pas un arrêt local : le contrôleur
         // garde ses écoutes pour la reconnexion.
-        FermerTout(MotifTunnel.SessionFermee, signaler: false,
+        FermerTout(MotifTunnel.Normal, signaler: false,
             garderEcoutesLocales: _role == RoleTunnels.Controleur);
         Change?.Invoke();
     }
@@ -146,7 +146,7 @@ public sealed partial class SessionTunnels : IDisposable
             _envoyer = null;
         }
         _balayage.Dispose();
-        FermerTout(MotifTunnel.SessionFermee, signaler: false);
+        FermerTout(MotifTunnel.Normal, signaler: false);
         lock (_verrou) _tunnels.Clear();
     }
 
@@ -169,9 +169,9 @@ public sealed partial class SessionTunnels : IDisposable
         if (tunnel is null) return;
         ecoute?.Dispose();
         foreach (var f in aFermer)
-            Reinitialiser(f, MotifTunnel.SessionFermee, signaler: true);
+            Reinitialiser(f, MotifTunnel.Normal, signaler: true);
         if (tunnel.Definition.Sens == SensTunnel.DistantVersLocal)
-            Envoyer(new TunnelEtatMessage(id, EtatTunnel.EcouteFermee, (long)MotifTunnel.SessionFermee));
+            Envoyer(new TunnelEtatMessage(id, EtatTunnel.EcouteFermee, (long)MotifTunnel.Normal));
         Change?.Invoke();
     }
 
@@ -249,7 +249,7 @@ public sealed partial class SessionTunnels : IDisposable
                 refus = MotifTunnel.ErreurLocale;
             // 256 flux par sens : la mémoire des deux bouts est bornée.
             else if (_flux.Values.Count(f => !f.Initiateur) >= 256)
-                refus = MotifTunnel.TropDeTunnels;
+                refus = MotifTunnel.Limite;
             if (_role == RoleTunnels.Hote)
             {
                 hote = ouverture.Hote;
@@ -297,7 +297,7 @@ public sealed partial class SessionTunnels : IDisposable
         // Une ouverture en double ne reçoit pas de refus : il fermerait
         // le flux déjà en place.
         if (!dejaVu)
-            Envoyer(new TunnelEtatMessage(ouverture.Flux, EtatTunnel.Ferme, (long)refus!.Value));
+            Envoyer(new TunnelEtatMessage(ouverture.Flux, EtatTunnel.Reinitialise, (long)refus!.Value));
     }
 
     private async Task ConnecterAsync(Flux flux, string hote, ushort port)
@@ -337,7 +337,7 @@ public sealed partial class SessionTunnels : IDisposable
             return;
         }
         _logger.LogInformation("Tunnels : flux {Flux} ouvert ({Description}).", flux.Id, flux.Description);
-        Envoyer(new TunnelEtatMessage(flux.Id, EtatTunnel.Ouvert));
+        Envoyer(new TunnelEtatMessage(flux.Id, EtatTunnel.Ouvert, 0));
         flux.Demarrer();
     }
 
@@ -394,17 +394,17 @@ public sealed partial class SessionTunnels : IDisposable
             case EtatTunnel.Accuse when flux is FluxTcp tcp:
                 tcp.NoterAccuse(etat.Valeur);
                 break;
-            case EtatTunnel.Moitie when flux is FluxTcp tcp:
+            case EtatTunnel.Fin when flux is FluxTcp tcp:
                 tcp.FinDistante();
                 break;
-            case EtatTunnel.Ferme:
+            case EtatTunnel.Reinitialise:
                 if (flux.Initiateur && !flux.Demarre)
                 {
                     var raison = etat.Motif switch
                     {
                         MotifTunnel.Interdit => "l'hôte n'autorise pas les tunnels",
                         MotifTunnel.Injoignable => "destination injoignable",
-                        MotifTunnel.TropDeTunnels => "trop de connexions",
+                        MotifTunnel.Limite => "trop de connexions",
                         _ => $"refus ({etat.Motif})",
                     };
                     Notifier("Connexion du tunnel refusée : " + raison + ".", 1);
@@ -441,7 +441,7 @@ public sealed partial class SessionTunnels : IDisposable
                     etat.Identifiant);
             }
             foreach (var f in aFermer)
-                Reinitialiser(f, MotifTunnel.SessionFermee, signaler: true);
+                Reinitialiser(f, MotifTunnel.Normal, signaler: true);
             return;
         }
         string? notification = null;
@@ -463,8 +463,8 @@ public sealed partial class SessionTunnels : IDisposable
                 {
                     MotifTunnel.Interdit => "Refusé : l'hôte n'autorise pas les tunnels",
                     MotifTunnel.EcouteImpossible => "Refusé : écoute impossible sur l'hôte (port pris ?)",
-                    MotifTunnel.TropDeTunnels => "Refusé : trop de tunnels",
-                    MotifTunnel.SessionFermee => "Fermé par l'hôte",
+                    MotifTunnel.Limite => "Refusé : trop de tunnels",
+                    MotifTunnel.Normal => "Fermé par l'hôte",
                     _ => $"Refusé ({etat.Motif})",
                 };
                 notification = $"Tunnel {tunnel.Definition.Libelle} : {tunnel.Etat.ToLowerInvariant()}.";
@@ -565,7 +565,7 @@ public sealed partial class SessionTunnels : IDisposable
         if (source.IsIPv4MappedToIPv6) source = source.MapToIPv4();
         var texte = source.ToString();
         // L'adresse d'origine passe le filtre avant de partir.
-        return (RalneRo.Protocol.AdresseTunnel.EstValide(texte, permettreWildcard: false) ? texte : "inconnue",
+        return (RalneRo.Protocol.AdresseTunnel.EstValide(texte, videAutorisee: false) ? texte : "inconnue",
             (ushort)(origine?.Port ?? 0));
     }
 
@@ -647,8 +647,8 @@ public sealed partial class SessionTunnels : IDisposable
         if (!Retirer(flux)) return;
         flux.Liberer();
         if (signaler)
-            Envoyer(new TunnelEtatMessage(flux.Id, EtatTunnel.Ferme, (long)motif));
-        Journaliser(flux, motif == MotifTunnel.SessionFermee ? "fermé" : $"réinitialisé ({motif})");
+            Envoyer(new TunnelEtatMessage(flux.Id, EtatTunnel.Reinitialise, (long)motif));
+        Journaliser(flux, motif == MotifTunnel.Normal ? "fermé" : $"réinitialisé ({motif})");
     }
 
     private void Terminer(Flux flux)
@@ -866,7 +866,7 @@ public sealed partial class SessionTunnels : IDisposable
                         // L'application a fermé son envoi : le message
                         // part après les données.
                         Interlocked.Exchange(ref _finLocale, 1);
-                        Session.Envoyer(new TunnelEtatMessage(Id, EtatTunnel.Moitie));
+                        Session.Envoyer(new TunnelEtatMessage(Id, EtatTunnel.Fin, 0));
                         VerifierFin();
                         return;
                     }
@@ -883,7 +883,7 @@ public sealed partial class SessionTunnels : IDisposable
                 if (!Ferme)
                 {
                     Session._logger.LogDebug(ex, "Tunnels : lecture du flux {Flux} interrompue.", Id);
-                    Session.Reinitialiser(this, MotifTunnel.ErreurSocket, signaler: true);
+                    Session.Reinitialiser(this, MotifTunnel.ErreurLocale, signaler: true);
                 }
             }
         }
@@ -926,7 +926,7 @@ public sealed partial class SessionTunnels : IDisposable
                 if (!Ferme)
                 {
                     Session._logger.LogDebug(ex, "Tunnels : écriture du flux {Flux} interrompue.", Id);
-                    Session.Reinitialiser(this, MotifTunnel.ErreurSocket, signaler: true);
+                    Session.Reinitialiser(this, MotifTunnel.ErreurLocale, signaler: true);
                 }
             }
         }
@@ -1086,7 +1086,7 @@ public sealed partial class SessionTunnels : IDisposable
             catch (SocketException)
             {
                 // Les autres erreurs du socket ferment le flux.
-                if (!Ferme) Session.Reinitialiser(this, MotifTunnel.ErreurSocket, signaler: true);
+                if (!Ferme) Session.Reinitialiser(this, MotifTunnel.ErreurLocale, signaler: true);
             }
         }
 
