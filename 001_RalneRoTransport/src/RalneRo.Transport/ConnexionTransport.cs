@@ -81,7 +81,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     /// </summary>
     long _plusHautDebutIntervalle = -1;
 
-    readonly byte[] _tamponCorps = new byte[CorpsTransport.CapaciteFragment + CorpsTransport.EnTeteFragment];
+    readonly byte[] _tamponCorps = new byte[CorpsTransport.MaxDonneesFragment + CorpsTransport.EnTeteFragmentBytes];
     readonly CancellationTokenSource _arret = new();
     long _prochainBattement;
     uint _numeroBattement;
@@ -106,7 +106,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         _recepteurFiable = new RecepteurFiable(_options.FenetreFiable, 12582950);
         _fenetreAnnoncee = (ushort)_options.FenetreFiable;
         _emetteurEntrees = new EmetteurFiable(FenetreEntrees, MaxOctetsFileEntrees,
-            _options.MaxRetransmissions, isolee: true);
+            _options.MaxRetransmissions, interactif: true);
         _recepteurEntrees = new RecepteurFiable(FenetreEntrees, 12582950);
         _fenetreAnnonceeEntrees = FenetreEntrees;
 
@@ -322,7 +322,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         // Trafic en voie claire : le numéro vit dans l'en-tête, sans ouvreur.
         if (!datagramme.IsEmpty && DatagrammeTransport.EstVideoClaire(datagramme[0]))
         {
-            type = TypeDatagramme.VideoFragmentClaire;
+            type = TypeDatagramme.VideoClaire;
             return _chiffreur.TryLireClair(datagramme, corps, out longueurCorps, out numero);
         }
         return _chiffreur.TryDechiffrer(ouvreur, datagramme, corps, out type, out longueurCorps, out numero);
@@ -343,7 +343,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         lock (_verrou)
         {
             if (_arretee || _fermeeParPair) return false;
-            if (type == TypeDatagramme.VideoFragmentClaire)
+            if (type == TypeDatagramme.VideoClaire)
             {
                 if (!RecevoirClairSousVerrou(corps, numero, longueurDatagramme, origine, ref ev))
                 { _rejetes++; return false; }
@@ -405,7 +405,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     {
         switch (type)
         {
-            case TypeDatagramme.VideoFragment:
+            case TypeDatagramme.Video:
                 if (CorpsTransport.TryLireFragment(corps, out var image, out var premier, out var compte,
                         out var charge))
                 {
@@ -413,7 +413,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                     DrainerVideo(ref ev);
                 }
                 return false;
-            case TypeDatagramme.VideoParite:
+            case TypeDatagramme.PariteVideo:
                 if (CorpsTransport.TryLireParite(corps, out var pImage, out var debutGroupe,
                         out var taille, out var dernier, out var xor))
                 {
@@ -421,7 +421,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                     DrainerVideo(ref ev);
                 }
                 return false;
-            case TypeDatagramme.NonFiableFragment:
+            case TypeDatagramme.NonFiable:
                 if (CorpsTransport.TryLireFragment(corps, out var message, out var premierN, out var compteN,
                         out var chargeN))
                 {
@@ -438,7 +438,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                 // Accusé amorti : un segment reçu dans l'ordre n'est pas acquitté tout de suite,
                 // l'accusé part au bout de DelaiAccuse ou au deuxième segment. Tout autre résultat
                 // est acquitté aussitôt.
-                if (r == RecepteurFiable.Resultat.Normal && ++_segmentsNonAccuses < 2)
+                if (r == RecepteurFiable.Resultat.DansLOrdre && ++_segmentsNonAccuses < 2)
                 {
                     if (_accuseDu < 0) _accuseDu = maintenant + _delaiAccuse;
                     return false;
@@ -446,14 +446,14 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                 EnfilerAccuse();
                 return true;
             }
-            case TypeDatagramme.Acquittement:
+            case TypeDatagramme.Accuse:
                 if (CorpsTransport.TryLireAccuse(corps, out var cum, out var rwnd, out var bitmap))
                 {
                     _emetteurFiable.Accuse(cum, rwnd, bitmap, maintenant, _rtt);
                     return _emetteurFiable.APret;
                 }
                 return false;
-            case TypeDatagramme.FiableIsole:
+            case TypeDatagramme.FiableEntrees:
             {
                 if (!CorpsTransport.TryLireFiable(corps, out var seq, out var drapeaux, out var donnees))
                     return false;
@@ -464,7 +464,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                 EnfilerAccuseEntrees();
                 return true;
             }
-            case TypeDatagramme.AcquittementIsole:
+            case TypeDatagramme.AccuseEntrees:
                 if (CorpsTransport.TryLireAccuse(corps, out var cumE, out var rwndE, out var bitmapE))
                 {
                     _emetteurEntrees.Accuse(cumE, rwndE, bitmapE, maintenant, _rtt);
@@ -489,7 +489,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                         _rtt.Echantillon(maintenant - emisR);
                 }
                 return false;
-            case TypeDatagramme.Fin:
+            case TypeDatagramme.Fermeture:
                 _fermeeParPair = true;
                 _vivante = false;
                 ev.Vivante = false;
@@ -564,7 +564,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         var n = _recepteurEntrees.EcrireAccuse(accuse);
         _fenetreAnnonceeEntrees = _recepteurEntrees.FenetreDisponible;
         var corps = accuse.AsSpan(0, n).ToArray();
-        EnfilerControle(TypeDatagramme.AcquittementIsole, corps);
+        EnfilerControle(TypeDatagramme.AccuseEntrees, corps);
     }
 
     void EnfilerAccuse()
@@ -575,7 +575,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         _segmentsNonAccuses = 0;
         _accuseDu = -1;
         var corps = accuse.AsSpan(0, n).ToArray();
-        EnfilerControle(TypeDatagramme.Acquittement, corps);
+        EnfilerControle(TypeDatagramme.Accuse, corps);
     }
 
     /// <summary>Bornée : sous pression on préfère abandonner que donner à la mémoire.</summary>
@@ -618,7 +618,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         }
         if (_emetteurEntrees.TryProchain(maintenant, out var segE, out var rafaleE))
         {
-            type = TypeDatagramme.FiableIsole;
+            type = TypeDatagramme.FiableEntrees;
             longueur = CorpsTransport.EcrireFiable(corps, segE.Seq, segE.Drapeaux, segE.Donnees);
             _seau.Consommer(longueur + 29, maintenant);
             return true;
@@ -633,7 +633,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             return false;
         if (_pariteEnAttente is { } attendue)
         {
-            type = TypeDatagramme.VideoParite;
+            type = TypeDatagramme.PariteVideo;
             attendue.AsSpan().CopyTo(corps);
             longueur = attendue.Length;
             _pariteEnAttente = null;
@@ -646,16 +646,16 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         }
         else if (_fileNonFiable.Count > 0)
         {
-            type = TypeDatagramme.NonFiableFragment;
+            type = TypeDatagramme.NonFiable;
             longueur = EcrireFragmentSuivant(_fileNonFiable, corps, ref _octetsFileNonFiable);
         }
         else if (_fileVideo.Count > 0)
         {
-            type = _fileVideo.Peek().EnClair ? TypeDatagramme.VideoFragmentClaire : TypeDatagramme.VideoFragment;
+            type = _fileVideo.Peek().EnClair ? TypeDatagramme.VideoClaire : TypeDatagramme.Video;
             longueur = EcrireFragmentVideoSuivant(corps);
         }
         else return false;
-        _seau.Consommer(longueur + (type == TypeDatagramme.VideoFragmentClaire ? 13 : 29), maintenant);
+        _seau.Consommer(longueur + (type == TypeDatagramme.VideoClaire ? 13 : 29), maintenant);
         return true;
     }
 
@@ -664,14 +664,14 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     {
         var tete = _fileVideo.Peek();
         int index = tete.Index;
-        int debut = index * CorpsTransport.CapaciteFragment;
-        int longueur = Math.Min(CorpsTransport.CapaciteFragment, tete.Donnees.Length - debut);
+        int debut = index * CorpsTransport.MaxDonneesFragment;
+        int longueur = Math.Min(CorpsTransport.MaxDonneesFragment, tete.Donnees.Length - debut);
         if (tete.GroupeParite > 0)
         {
             // Xor du groupe : chaque fragment y entre à sa longueur, le plus long fixe celle de
             // la parité ; un nouveau groupe repart d'un tampon vidé.
             if (tete.Xor is null || index == tete.DebutGroupe + tete.GroupeParite)
-            { (tete.Xor ??= new byte[CorpsTransport.CapaciteFragment]).AsSpan().Clear(); tete.XorLongueur = 0; tete.DebutGroupe = index; }
+            { (tete.Xor ??= new byte[CorpsTransport.MaxDonneesFragment]).AsSpan().Clear(); tete.XorLongueur = 0; tete.DebutGroupe = index; }
             var donnees = tete.Donnees.AsSpan(debut, longueur);
             for (int i = 0; i < longueur; i++) tete.Xor[i] ^= donnees[i];
             tete.XorLongueur = Math.Max(tete.XorLongueur, longueur);
@@ -694,7 +694,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     /// </summary>
     int GroupeParite(int longueur)
     {
-        if ((longueur + CorpsTransport.CapaciteFragment - 1) / CorpsTransport.CapaciteFragment > 4096)
+        if ((longueur + CorpsTransport.MaxDonneesFragment - 1) / CorpsTransport.MaxDonneesFragment > 4096)
             return 0;
         return _options.GroupeParite is { } forcee ? Math.Clamp(forcee, 0, 16)
             : _perteSortante >= 0.05 ? 4
@@ -706,8 +706,8 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     static int EcrireFragmentSuivant(Queue<MessageSortant> file, Span<byte> corps, ref long octetsFile)
     {
         var tete = file.Peek();
-        int debut = tete.Index * CorpsTransport.CapaciteFragment;
-        int longueur = Math.Min(CorpsTransport.CapaciteFragment, tete.Donnees.Length - debut);
+        int debut = tete.Index * CorpsTransport.MaxDonneesFragment;
+        int longueur = Math.Min(CorpsTransport.MaxDonneesFragment, tete.Donnees.Length - debut);
         int r = CorpsTransport.EcrireFragment(corps, tete.Numero, tete.Index, tete.Compte,
             tete.Donnees.AsSpan(debut, longueur));
         tete.Index++;
@@ -722,7 +722,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     async Task BoucleEnvoiAsync(CancellationToken annulation)
     {
         // Un tampon de corps et un de datagramme, réutilisés d'un paquet à l'autre.
-        byte[] corps = new byte[CorpsTransport.CapaciteFragment + CorpsTransport.EnTeteFragment];
+        byte[] corps = new byte[CorpsTransport.MaxDonneesFragment + CorpsTransport.EnTeteFragmentBytes];
         byte[] datagramme = new byte[1200];
         using var attentePrecise = new AttentePrecise();
         try
@@ -746,7 +746,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                     }
                     continue;
                 }
-                bool enClair = type == TypeDatagramme.VideoFragmentClaire;
+                bool enClair = type == TypeDatagramme.VideoClaire;
                 var n = enClair
                     ? _chiffreur.EcrireClair(corps.AsSpan(0, longueur), datagramme)
                     : _chiffreur.Sceller(type, corps.AsSpan(0, longueur), datagramme);
@@ -872,7 +872,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             {
                 try
                 {
-                    var datagramme = _chiffreur.Sceller(TypeDatagramme.Fin, new byte[] { 0 });
+                    var datagramme = _chiffreur.Sceller(TypeDatagramme.Fermeture, new byte[] { 0 });
                     Volatile.Read(in _chemin).Envoyer(datagramme);
                 }
                 catch (Exception) { }
@@ -892,8 +892,8 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
         public byte[] Donnees { get; } = donnees;
         public bool EnClair { get; } = enClair;
         public uint Numero { get; } = numero;
-        public ushort Compte { get; } = (ushort)((donnees.Length + CorpsTransport.CapaciteFragment - 1)
-            / CorpsTransport.CapaciteFragment);
+        public ushort Compte { get; } = (ushort)((donnees.Length + CorpsTransport.MaxDonneesFragment - 1)
+            / CorpsTransport.MaxDonneesFragment);
         public ushort Index { get; set; }
         public int GroupeParite { get; } = groupeParite;
         public byte[] Xor { get; set; }

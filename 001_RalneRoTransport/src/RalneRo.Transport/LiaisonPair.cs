@@ -121,7 +121,7 @@ public sealed class LiaisonPair : IAsyncDisposable
     /// </summary>
     public static VoieTransport VoiePour(
         ReadOnlySpan<byte> enveloppe,
-        SecureChannelRole emetteur = SecureChannelRole.Hote,
+        SecureChannelRole emetteur = SecureChannelRole.Agent,
         bool voieEntrees = false)
     {
         if (enveloppe.Length < 3)
@@ -131,8 +131,8 @@ public sealed class LiaisonPair : IAsyncDisposable
 
         return (FluxE2E)enveloppe[2] switch
         {
-            FluxE2E.Video => emetteur == SecureChannelRole.Hote ? VoieTransport.Video : voieEntrees ? VoieTransport.Entrees : VoieTransport.Fiable,
-            FluxE2E.Curseur or FluxE2E.Information => VoieTransport.NonFiable,
+            FluxE2E.Principal => emetteur == SecureChannelRole.Agent ? VoieTransport.Video : voieEntrees ? VoieTransport.Entrees : VoieTransport.Fiable,
+            FluxE2E.Mesure => VoieTransport.NonFiable,
             _ => VoieTransport.Fiable,
         };
     }
@@ -312,7 +312,7 @@ public sealed class LiaisonPair : IAsyncDisposable
             var cx = new ConnexionTransport(cles, _role, connexion, new CheminSondes(_prise, candidats), _options.Transport);
             // Côté client seulement : une image en clair n'est acceptée que du point
             // direct local que la voie a retenu.
-            if (_role == SecureChannelRole.Client && _options.AccepterVideoClaire)
+            if (_role == SecureChannelRole.Controller && _options.AccepterVideoClaire)
             {
                 cx.AccepteurVideoClaire = origine => origine is not null
                     && cx.Chemin is CheminDirect direct
@@ -917,7 +917,7 @@ public sealed class LiaisonPair : IAsyncDisposable
             return;
         }
 
-        if (DatagrammesServeur.TryLireAccuseInscription(datagramme, out EtatInscription etat) && etat == EtatInscription.Inconnue)
+        if (DatagrammesServeur.TryLireAccuseInscription(datagramme, out EtatInscription etat) && etat == EtatInscription.Refuse)
         {
             Voie? voie;
             lock (_verrou)
@@ -957,7 +957,7 @@ public sealed class LiaisonPair : IAsyncDisposable
             return;
         }
 
-        if (DatagrammesServeur.TryLireAccuseInscription(datagramme, out EtatInscription etat) && etat == EtatInscription.Inconnue)
+        if (DatagrammesServeur.TryLireAccuseInscription(datagramme, out EtatInscription etat) && etat == EtatInscription.Refuse)
         {
             lock (_verrou)
             {
