@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RalneRo.Protocol.Licence;
 
 namespace RalneRo.Protocol.Comptes;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using RalneRo.Protocol.E2E;
-using RalneRo.Protocol.Framing;
 
 namespace RalneRo.Protocol.Control;
 

@@ -7,18 +7,18 @@ namespace RalneRo.Protocol.Control;
 public enum TypeFermetureRelais
 {
     /// <summary>Redémarrage du relais sans automate : se reconnecter, plafond par fenêtre glissante.</summary>
-    RedemarrageRelais,
+    RedemarrageRelais = 1,
 
     /// <summary>Le compte s'est connecté ailleurs : code explicite, ou ancien message de remplacement.</summary>
-    AgentRemplace,
+    AgentRemplace = 2,
 
     /// <summary>Limite de session de la licence atteinte : ne pas reconnecter, avertir l'utilisateur.</summary>
-    LimiteDureeLicence,
+    LimiteDureeLicence = 3,
 
     /// <summary>Relais en maintenance : se connecter à un autre relais (pas de backoff obligatoire).</summary>
-    ChangementRelais,
+    ChangementRelais = 4,
 
-    Autre
+    Autre = 0
 }
 
 public static class FermeturesRelais

@@ -59,7 +59,7 @@ public sealed record EtatSalonMessage(uint Requete, EtatJeuSalon Etat, string Id
     private static bool IdCoherent(EtatJeuSalon etat, string id) => etat switch
     {
         EtatJeuSalon.Pret => id.Length is 0,
-        EtatJeuSalon.Occupe or EtatJeuSalon.Absent
+        EtatJeuSalon.Refuse or EtatJeuSalon.Echec
             => id.Length is 0 || IdJeuSalon.EstValide(id),
         _ => IdJeuSalon.EstValide(id),
     };
@@ -113,7 +113,7 @@ public sealed record EtatSalonMessage(uint Requete, EtatJeuSalon Etat, string Id
         var etat = (EtatJeuSalon)source[5];
         int corps = 6;
         if (!Enum.IsDefined(etat)
-            || !CodecSalon.LireId(source, ref corps, autoriserVide: true, out string id)
+            || !CodecSalon.LireId(source, ref corps, videPermis: true, out string id)
             || !IdCoherent(etat, id)
             || !CodecFichiers.LireTexte(source, ref corps, 256, out string motif)
             || corps != source.Length)

@@ -26,7 +26,7 @@ public sealed record EtatTransfertFichiersMessage(
         string motif) =>
         new(
             transfert,
-            EtatTransfertFichiers.Annulation,
+            EtatTransfertFichiers.Annule,
             0,
             CodecFichiers.Borner(motif, 1024),
             Array.Empty<ushort>());
@@ -37,7 +37,7 @@ public sealed record EtatTransfertFichiersMessage(
         string motif) =>
         new(
             transfert,
-            EtatTransfertFichiers.Saute,
+            EtatTransfertFichiers.ElementIgnore,
             index,
             CodecFichiers.Borner(motif, 1024),
             Array.Empty<ushort>());

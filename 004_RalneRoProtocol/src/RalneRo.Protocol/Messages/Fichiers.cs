@@ -41,7 +41,7 @@ public sealed record ReponseFichiersMessage(
         }
 
         var position = 7;
-        if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, accepteVide: true, out var chemin))
+        if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, videPermis: true, out var chemin))
         {
             return false;
         }
@@ -83,12 +83,12 @@ public sealed record ReponseFichiersMessage(
                 return false;
             }
 
-            if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, accepteVide: false, out var nom))
+            if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, videPermis: false, out var nom))
             {
                 return false;
             }
 
-            if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteMessage, accepteVide: true, out var libelle))
+            if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteMessage, videPermis: true, out var libelle))
             {
                 return false;
             }

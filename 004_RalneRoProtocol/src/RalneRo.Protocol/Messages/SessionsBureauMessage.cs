@@ -48,7 +48,7 @@ public static class SessionsBureau
             .Where(s => s.Active && !string.IsNullOrEmpty(s.Utilisateur)
                 && s.Id > 0 && s.Id != sessionConsole)
             .DistinctBy(s => s.Id).OrderBy(s => s.Id)
-            .Select(s => (s.Id, GenreSession.Rdp, s.Utilisateur!, false)));
+            .Select(s => (s.Id, GenreSession.BureauADistance, s.Utilisateur!, false)));
         return resultat;
     }
 }
@@ -126,7 +126,7 @@ public sealed record SessionsBureauMessage : DataMessage
             uint id = BinaryPrimitives.ReadUInt32LittleEndian(source[corps..]);
             byte genre = source[corps + 4], drapeaux = source[corps + 5];
             int longueur = source[corps + 6];
-            if (genre > (byte)GenreSession.Rdp || (drapeaux & ~3) is not 0 || longueur > MaxOctetsUtilisateur
+            if (genre > (byte)GenreSession.BureauADistance || (drapeaux & ~3) is not 0 || longueur > MaxOctetsUtilisateur
                 || source.Length - corps - 7 < longueur)
             {
                 return false;

@@ -69,7 +69,7 @@ public sealed record AnnonceTransfertMessage(
         }
 
         var position = 7;
-        if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, accepteVide: true, out var destination))
+        if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, videPermis: true, out var destination))
         {
             return false;
         }
@@ -103,7 +103,7 @@ public sealed record AnnonceTransfertMessage(
             }
 
             var debut = position;
-            if (!CodecFichiers.Lire(source, ref position, 1024, accepteVide: false, out var chemin) ||
+            if (!CodecFichiers.Lire(source, ref position, 1024, videPermis: false, out var chemin) ||
                 !EntreeValide(chemin, position - debut - 2, taille))
             {
                 return false;
@@ -183,7 +183,7 @@ public sealed record MorceauTransfertMessage(
         var codage = (CodageMorceau)source[15];
         var tailleBrute = BinaryPrimitives.ReadInt32LittleEndian(source.Slice(16, 4));
         var reste = source.Length - TailleEnTete;
-        if (position < 0 || !Enum.IsDefined(codage) || tailleBrute is < 1 or > CodecFichiers.LimiteMorceau || reste > tailleBrute || (codage == CodageMorceau.Aucun && reste != tailleBrute))
+        if (position < 0 || !Enum.IsDefined(codage) || tailleBrute is < 1 or > CodecFichiers.LimiteMorceau || reste > tailleBrute || (codage == CodageMorceau.Brut && reste != tailleBrute))
         {
             return false;
         }

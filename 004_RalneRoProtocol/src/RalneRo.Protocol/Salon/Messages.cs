@@ -79,7 +79,7 @@ public sealed record RequeteSalonMessage(uint Requete, OperationSalon Operation,
         var operation = (OperationSalon)source[5];
         var valeur = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source.Slice(6, 4));
         var p = Entete - 1;
-        if (!Enum.IsDefined(operation) || !CodecSalon.LireId(source, ref p, allowEmpty: true, out var id)
+        if (!Enum.IsDefined(operation) || !CodecSalon.LireId(source, ref p, videPermis: true, out var id)
             || p != source.Length || !Coherent(operation, valeur, id))
         {
             return false;
@@ -192,8 +192,8 @@ public sealed record CatalogueSalonMessage(
         var p = Entete;
         for (var i = 0; i < nombre; i++)
         {
-            if (!CodecSalon.LireId(source, ref p, allowEmpty: false, out var id)
-                || !CodecSalon.LireCourt(source, ref p, MaxTitre, allowEmpty: false, out var titre)
+            if (!CodecSalon.LireId(source, ref p, videPermis: false, out var id)
+                || !CodecSalon.LireCourt(source, ref p, MaxTitre, videPermis: false, out var titre)
                 || source.Length - p < 14)
             {
                 return false;

@@ -11,26 +11,26 @@ public sealed record CandidatRelais(string Url, double RttMs, int Charge, double
 
 /// <summary>Motif de la décision d'attache : câblé avant la construction de l'interface pour permettre
 /// d'expliquer le changement ou sa retenue.</summary>
-public enum MotifAttache
+public enum MotifAttache : int
 {
     /// <summary>Pas encore d'attache : premier choix.</summary>
-    PremierChoix,
+    PremierChoix = 1,
     /// <summary>Session en cours : on ne change jamais en cours de session.</summary>
-    EnSession,
+    EnSession = 6,
     /// <summary>Fonction coupée à la racine par le gardien de la liste.</summary>
-    AttacheDynamiqueCoupee,
+    AttacheDynamiqueCoupee = 7,
     /// <summary>L'attache actuelle hors liste : on revient sur l'officiel.</summary>
-    AttacheAbsente,
+    AttacheAbsente = 2,
     /// <summary>L'attache actuelle est injoignable : on bascule.</summary>
-    AttacheInjoignable,
+    AttacheInjoignable = 3,
     /// <summary>L'attache actuelle refuse depuis trop longtemps : on bascule.</summary>
-    AttacheRefuseDepuisLongtemps,
+    AttacheRefuseDepuisLongtemps = 4,
     /// <summary>Aucun candidat accepté disponible : on revient sur l'officiel, qui sait inscrire et orienter.</summary>
-    RepliOfficiel,
+    RepliOfficiel = 8,
     /// <summary>L'attache actuelle reste : pas de meilleur candidat accepté.</summary>
-    Conservee,
+    Conservee = 0,
     /// <summary>Bascule justifiée : gain absolu ≥ 20 ms et relatif ≥ 30 %.</summary>
-    MeilleurScore,
+    MeilleurScore = 5,
 }
 
 /// <summary>Décision d'attache, câblée avant la construction de l'interface pour permettre d'expliquer

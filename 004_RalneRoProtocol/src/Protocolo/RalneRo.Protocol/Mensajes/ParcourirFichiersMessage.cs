@@ -41,7 +41,7 @@ public sealed record RequeteFichiersMessage(uint Requete, OperationFichiers Oper
     private static bool NombreValide(OperationFichiers operation, int n)
         => operation switch
         {
-            OperationFichiers.Supprimer or OperationFichiers.Dossier => n == 1,
+            OperationFichiers.Supprimer or OperationFichiers.CreerDossier => n == 1,
             OperationFichiers.Renommer => n == 2,
             _ => n >= 1 && n <= 10_000,
         };
@@ -125,6 +125,18 @@ public sealed record FichierTransfere(string Chemin, long Taille, long ModifieMs
 /// <summary>Codec des chaînes u16 LE + UTF-8.</summary>
 internal static class CodecFichiers
 {
+    /// <summary>Borne d'un chemin (répertoire listé, destination), en octets UTF-8.</summary>
+    public const int LimiteChemin = ProtocolLimits.MaxCheminAbsoluBytes;
+
+    /// <summary>Borne d'un motif ou d'un libellé, en octets UTF-8.</summary>
+    public const int LimiteMessage = ProtocolLimits.MaxTexteFichiersBytes;
+
+    /// <summary>Taille -1 : dossier, ou taille inconnue.</summary>
+    public const long TailleInconnue = -1;
+
+    /// <summary>Borne d'un morceau de fichier, avant comme après codage.</summary>
+    public const int LimiteMorceau = ProtocolLimits.MaxMorceauFichierBytes;
+
     /// <summary>Taille de la chaîne encodée (prefix inclus).</summary>
     public static int Taille(string texte) => 2 + Encoding.UTF8.GetByteCount(texte);
 

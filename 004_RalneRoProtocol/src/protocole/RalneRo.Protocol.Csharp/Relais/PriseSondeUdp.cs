@@ -31,7 +31,7 @@ public sealed class PriseSondeUdp : IPriseSonde
         }
     }
 
-    public async ValueTask<(int taille, IPEndPoint expediteur)> RecevoirAsync(
+    public async ValueTask<(int Octets, IPEndPoint Expediteur)> RecevoirAsync(
         Memory<byte> tampon, CancellationToken annulation)
     {
         EndPoint support = _socket.AddressFamily == AddressFamily.InterNetworkV6
