@@ -193,7 +193,7 @@ public sealed class SuperviseurAgent : BackgroundService
         var cibles = new List<Cible>(RalneRo.Protocol.SessionsBureau.Proposables(
                 sessionConsole,
                 sessions.Select(s => new RalneRo.Protocol.EtatSessionWindows(s.Id, s.Active, s.Utilisateur)))
-            .Select(p => new Cible(p.Id, p.Genre == RalneRo.Protocol.GenreSession.BureauDistant)));
+            .Select(p => new Cible(p.Id, p.Genre == RalneRo.Protocol.GenreSession.BureauADistance)));
         return new ReadOnlyCollection<Cible>(cibles);
     }
 

@@ -29,7 +29,7 @@ public sealed class SasPipeServer : BackgroundService
 
         while (!st.IsCancellationRequested)
         {
-            using var tuyau = CreerTuyau(ConstantesTuyauSas.NomTuyau, securite);
+            using var tuyau = CreerTuyau(SasIpc.NomTuyau, securite);
             try
             {
                 await tuyau.WaitForConnectionAsync(st);

@@ -9,7 +9,7 @@ public readonly record struct ReglageGpu(uint Valeur, bool Predefini);
 /// Base des profils applicatifs du pilote NVIDIA : profils, applications et
 /// réglages posés sur eux.
 /// </summary>
-public interface IBaseProfilsGpu
+public interface IBaseProfilsGpu : IDisposable
 {
     /// <summary>Profil au NOM exact, s'il existe.</summary>
     nint? TrouverProfil(string nom);
