@@ -34,7 +34,12 @@ public static class FFmpegChargement
             {
                 try
                 {
+                    // Liaisons neuves à chaque racine : FFmpeg.AutoGen garde sinon la première
+                    // liaison manquée, et seule la première racine serait vraiment essayée.
+                    DynamicallyLoadedBindings.FunctionResolver = FunctionResolverFactory.Create();
+                    DynamicallyLoadedBindings.Initialize();
                     ffmpeg.RootPath = candidat ?? string.Empty;
+                    ffmpeg.avcodec_version(); // disponible : avcodec se charge aussi, pas seulement avutil
                     Version = ffmpeg.av_version_info();
                     DernierEchec = null;
                     JournalFFmpeg.Installer();
