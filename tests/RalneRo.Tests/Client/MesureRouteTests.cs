@@ -1,3 +1,4 @@
+using Xunit;
 using RalneRo.Controller.Client.Mesure;
 using RalneRo.Protocol;
 

@@ -1,3 +1,4 @@
+using Xunit;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging.Abstractions;
 using RalneRo.Controller.Client.PressePapiers;

@@ -1,3 +1,4 @@
+using Xunit;
 using RalneRo.Controller.Client;
 using RalneRo.Media;
 using RalneRo.Protocol;

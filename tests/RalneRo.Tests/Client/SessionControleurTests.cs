@@ -1,3 +1,4 @@
+using Xunit;
 using System.Threading.Channels;
 using Avalonia.Media.Imaging;
 using RalneRo.Controller.Client;
@@ -66,7 +67,7 @@ public sealed class SessionControleurTests
         await using var hote = HoteDeTest.Demarrer("cheval-correct");
         await using var session = new ControllerSession(hote.Url, HoteDeTest.Machine, ["cheval-correct"]);
         var images = Channel.CreateUnbounded<FrameDistante>();
-        session.FramePrete += images.Writer.TryWrite;
+        session.FramePrete += f => images.Writer.TryWrite(f);
         var canal = await hote.Canal.Task.WaitAsync(Delai);
 
         using var source = new SKBitmap(40, 24);
@@ -88,7 +89,7 @@ public sealed class SessionControleurTests
         await using var hote = HoteDeTest.Demarrer("cheval-correct");
         await using var session = new ControllerSession(hote.Url, HoteDeTest.Machine, ["cheval-correct"]);
         var images = Channel.CreateUnbounded<FrameDistante>();
-        session.FramePrete += images.Writer.TryWrite;
+        session.FramePrete += f => images.Writer.TryWrite(f);
         var canal = await hote.Canal.Task.WaitAsync(Delai);
         await hote.EnvoyerAsync(new VideoSettingsAckMessage { Codec = "h264" });
 
