@@ -20,7 +20,7 @@ RACINE="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 DEST="$RACINE/.ffmpeg"
 LIB="$DEST/lib"
 # Le miroir Debian est celui que les sources apt du système utilisent déjà.
-MIROIR="$(grep -rhoE '^(URIs:|deb) +[^ ]+/debian/?( |$)' /etc/apt/sources.list /etc/apt/sources.list.d/ 2>/dev/null | awk '{print $2}' | head -1)"
+MIROIR="$(grep -rhoE '^(URIs:|deb) +[^ ]+/debian/?( |$)' /etc/apt/sources.list /etc/apt/sources.list.d/ 2>/dev/null | awk '{print $2}' | head -1 || true)"
 BIBLIOTHEQUES=(libavutil.so.59 libavcodec.so.61 libswscale.so.8 libswresample.so.5)
 
 construite() {
