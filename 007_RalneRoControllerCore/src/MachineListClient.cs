@@ -44,19 +44,26 @@ public sealed class MachineListClient
                 : Array.Empty<ProfilMachine>();
 
         var (accessibles, memoInconnus) = SelectionMachines.Choisir(visibles, memo);
-        return new ListeMachines(accessibles, memoInconnus);
+        return new ListeMachines(accessibles, serveurConfigure ?? serveurComptes ?? "", serveurConfigure is null && serveurComptes is not null);
     }
 
     /// <summary>
-    /// Le <b>poste local</b> (<c>GET /api/machine</c>) tel que le decrit le serveur d'etat.
-    /// Reseau/timeout/HTTP non-2xx → l'exception est propagee a l'appelant.
+    /// Le <b>poste local</b> (<c>GET /api/poste</c>, <see cref="AccesLocal.RoutePoste"/>) tel que le decrit son serveur local.
+    /// Reseau/timeout/HTTP non-2xx/reponse illisible → <c>null</c> : aucun RalneRo ne repond a cette adresse.
     /// </summary>
-    public async Task<PosteLocalInfo> PosteLocalAsync(string urlServeur, CancellationToken ct)
+    public async Task<PosteLocalInfo?> PosteLocalAsync(string urlServeur, CancellationToken ct)
     {
-        using var reponse = await _http.GetAsync(
-            NouveauUri(urlServeur, "/api/machine"), HttpCompletionOption.ResponseContentRead, ct).ConfigureAwait(false);
-        reponse.EnsureSuccessStatusCode();
-        return await reponse.Content.ReadFromJsonAsync<PosteLocalInfo>(JsonOptions, ct).ConfigureAwait(false);
+        try
+        {
+            using var reponse = await _http.GetAsync(
+                NouveauUri(urlServeur, AccesLocal.RoutePoste), HttpCompletionOption.ResponseContentRead, ct).ConfigureAwait(false);
+            reponse.EnsureSuccessStatusCode();
+            return await reponse.Content.ReadFromJsonAsync<PosteLocalInfo>(JsonOptions, ct).ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException or JsonException or UriFormatException)
+        {
+            return null;
+        }
     }
 
     /// <summary>
@@ -125,7 +132,9 @@ public sealed class MachineListClient
         await LeverSiErreurAsync(reponse, ct);
 
         using var doc = JsonDocument.Parse(await reponse.Content.ReadAsStringAsync(ct));
-        if (!doc.RootElement.TryGetProperty("token", out var token) || token.ValueKind != JsonValueKind.String)
+        // Le relais repond « token », le serveur local d'un poste (AccesLocal) « jeton ».
+        if (!doc.RootElement.TryGetProperty("token", out var token) && !doc.RootElement.TryGetProperty("jeton", out token)
+            || token.ValueKind != JsonValueKind.String)
             throw new ApiServeurException(reponse.StatusCode, "Réponse de jeton viewer sans champ « token ».");
 
         return token.GetString()!;

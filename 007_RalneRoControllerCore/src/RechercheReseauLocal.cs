@@ -90,7 +90,7 @@ public static class RechercheReseauLocal
             catch (SocketException) { continue; }
 
             var donnee = DecouverteLocale.LireReponse(tampon.AsSpan(0, r.ReceivedBytes));
-            if (donnee is null || donnee.Value.Nonce != nonce || donnee.Value.Reponse is not { } rep) continue;
+            if (donnee is null || donnee.Value.nonce != nonce || donnee.Value.reponse is not { } rep) continue;
             if (r.RemoteEndPoint is not IPEndPoint source) continue;
             if (!vus.Add(rep.MachineId)) continue;
 

@@ -122,7 +122,7 @@ public sealed class NavigationGrille
     /// Sources présentes dans le catalogue, hors Aucun, dans l'ordre de l'enum
     /// </summary>
     public IReadOnlyList<SourceJeu> SourcesPresentes
-        => _catalogue.Select(static j => j.Source).Where(static s => s != SourceJeu.Aucun)
+        => _catalogue.Select(static j => j.Source).Where(static s => s != SourceJeu.Speciale)
             .Distinct().Order().ToList();
 
     /// <summary>
@@ -259,7 +259,7 @@ public sealed class NavigationGrille
     private void Recomposer(string? idFocus, int repli)
     {
         var filtrees = _filtre is { } filtre
-            ? _catalogue.Where(j => j.Source == SourceJeu.Aucun || j.Source == filtre)
+            ? _catalogue.Where(j => j.Source == SourceJeu.Speciale || j.Source == filtre)
             : (IEnumerable<JeuSalon>)_catalogue;
 
         var consoles = new List<JeuSalon>();
@@ -267,12 +267,12 @@ public sealed class NavigationGrille
 
         foreach (var j in filtrees)
         {
-            (j.Source == SourceJeu.Aucun ? consoles : pc).Add(j);
+            (j.Source == SourceJeu.Speciale ? consoles : pc).Add(j);
         }
 
         pc.Sort(Comparateur(_tri));
 
-        var placePinne = pc.FindIndex(static j => (j.Drapeaux & DrapeauxJeu.Pinne) != 0);
+        var placePinne = pc.FindIndex(static j => (j.Drapeaux & DrapeauxJeu.EnCours) != 0);
         if (placePinne > 0)
         {
             var pinne = pc[placePinne];

@@ -110,7 +110,7 @@ public sealed class CartographieManetteAndroid
         => _Entrees[code] = new(gauche ? Cible.GachetteGauche : Cible.GachetteDroite, 0);
 
     /// <summary>Associe un keyCode au bouton Start.</summary>
-    public void DefinirStart(int code) => _Entrees[code] = new(Cible.Start, BoutonManette.Options);
+    public void DefinirStart(int code) => _Entrees[code] = new(Cible.Start, BoutonManette.Start);
 
     public void DefinirCourse(AxeManette axe, float min, float max)
     {
@@ -144,12 +144,12 @@ public sealed class CartographieManetteAndroid
             case Cible.Start:
                 if (enfonce)
                 {
-                    if (_StartDepuis < 0) { _Bits |= BoutonManette.Options; _StartDepuis = maintenantMs; _EchappatoireSignalee = false; }
+                    if (_StartDepuis < 0) { _Bits |= BoutonManette.Start; _StartDepuis = maintenantMs; _EchappatoireSignalee = false; }
                 }
                 else
                 {
                     // Relâchement : le bit Start ne doit jamais rester collé.
-                    _Bits &= ~BoutonManette.Options;
+                    _Bits &= ~BoutonManette.Start;
                     StartRelacheApresEchappatoire = _EchappatoireSignalee;
                     _StartDepuis = -1;
                     _EchappatoireSignalee = false;
@@ -164,7 +164,7 @@ public sealed class CartographieManetteAndroid
     {
         if (_StartDepuis < 0 || _EchappatoireSignalee || maintenantMs - _StartDepuis < DureeEchappatoireMs) return false;
         _EchappatoireSignalee = true;
-        _Bits &= ~BoutonManette.Options;
+        _Bits &= ~BoutonManette.Start;
         return true;
     }
 
@@ -250,49 +250,49 @@ public sealed class CartographieManetteAndroid
         if (!AuRepos(AxeManette.ChapeauX))
         {
             var x = Normalise(AxeManette.ChapeauX);
-            if (x <= -0.5f) bits |= BoutonManette.FlecheGauche; else if (x >= 0.5f) bits |= BoutonManette.FlecheDroite;
+            if (x <= -0.5f) bits |= BoutonManette.Gauche; else if (x >= 0.5f) bits |= BoutonManette.Droite;
         }
         if (!AuRepos(AxeManette.ChapeauY))
         {
             var y = Normalise(AxeManette.ChapeauY);
-            if (y <= -0.5f) bits |= BoutonManette.FlecheHaut; else if (y >= 0.5f) bits |= BoutonManette.FlecheBas;
+            if (y <= -0.5f) bits |= BoutonManette.Haut; else if (y >= 0.5f) bits |= BoutonManette.Bas;
         }
         return bits;
     }
 
     static Dictionary<int, Entree> TableParDefaut() => new()
     {
-        [CodeDpadHaut] = new(Cible.Bits, BoutonManette.FlecheHaut),
-        [CodeDpadBas] = new(Cible.Bits, BoutonManette.FlecheBas),
-        [CodeDpadGauche] = new(Cible.Bits, BoutonManette.FlecheGauche),
-        [CodeDpadDroite] = new(Cible.Bits, BoutonManette.FlecheDroite),
-        [CodeDpadHautGauche] = new(Cible.Bits, BoutonManette.FlecheHaut | BoutonManette.FlecheGauche),
-        [CodeDpadHautDroit] = new(Cible.Bits, BoutonManette.FlecheHaut | BoutonManette.FlecheDroite),
-        [CodeDpadBasGauche] = new(Cible.Bits, BoutonManette.FlecheBas | BoutonManette.FlecheGauche),
-        [CodeDpadBasDroit] = new(Cible.Bits, BoutonManette.FlecheBas | BoutonManette.FlecheDroite),
+        [CodeDpadHaut] = new(Cible.Bits, BoutonManette.Haut),
+        [CodeDpadBas] = new(Cible.Bits, BoutonManette.Bas),
+        [CodeDpadGauche] = new(Cible.Bits, BoutonManette.Gauche),
+        [CodeDpadDroite] = new(Cible.Bits, BoutonManette.Droite),
+        [CodeDpadHautGauche] = new(Cible.Bits, BoutonManette.Haut | BoutonManette.Gauche),
+        [CodeDpadHautDroit] = new(Cible.Bits, BoutonManette.Haut | BoutonManette.Droite),
+        [CodeDpadBasGauche] = new(Cible.Bits, BoutonManette.Bas | BoutonManette.Gauche),
+        [CodeDpadBasDroit] = new(Cible.Bits, BoutonManette.Bas | BoutonManette.Droite),
 
         // Touches de navigation : mêmes flèches que le D-pad.
-        [CodeNavigationHaut] = new(Cible.Bits, BoutonManette.FlecheHaut),
-        [CodeNavigationBas] = new(Cible.Bits, BoutonManette.FlecheBas),
-        [CodeNavigationGauche] = new(Cible.Bits, BoutonManette.FlecheGauche),
-        [CodeNavigationDroite] = new(Cible.Bits, BoutonManette.FlecheDroite),
+        [CodeNavigationHaut] = new(Cible.Bits, BoutonManette.Haut),
+        [CodeNavigationBas] = new(Cible.Bits, BoutonManette.Bas),
+        [CodeNavigationGauche] = new(Cible.Bits, BoutonManette.Gauche),
+        [CodeNavigationDroite] = new(Cible.Bits, BoutonManette.Droite),
 
         // Centre du D-pad : même bouton que A
-        [CodeDpadCentre] = new(Cible.Bits, BoutonManette.VS_Bas),
+        [CodeDpadCentre] = new(Cible.Bits, BoutonManette.A),
 
-        [CodeButtonA] = new(Cible.Bits, BoutonManette.VS_Bas),
-        [CodeButtonB] = new(Cible.Bits, BoutonManette.VS_Droit),
-        [CodeButtonX] = new(Cible.Bits, BoutonManette.VS_Gauche),
-        [CodeButtonY] = new(Cible.Bits, BoutonManette.VS_Haut),
-        [CodeButtonL1] = new(Cible.Bits, BoutonManette.MenuGauche),
-        [CodeButtonR1] = new(Cible.Bits, BoutonManette.MenuDroite),
+        [CodeButtonA] = new(Cible.Bits, BoutonManette.A),
+        [CodeButtonB] = new(Cible.Bits, BoutonManette.B),
+        [CodeButtonX] = new(Cible.Bits, BoutonManette.X),
+        [CodeButtonY] = new(Cible.Bits, BoutonManette.Y),
+        [CodeButtonL1] = new(Cible.Bits, BoutonManette.EpauleGauche),
+        [CodeButtonR1] = new(Cible.Bits, BoutonManette.EpauleDroite),
         [CodeButtonL2] = new(Cible.GachetteGauche, 0),
         [CodeButtonR2] = new(Cible.GachetteDroite, 0),
         [CodeButtonThumbl] = new(Cible.Bits, BoutonManette.StickGauche),
         [CodeButtonThumbr] = new(Cible.Bits, BoutonManette.StickDroit),
-        [CodeButtonStart] = new(Cible.Start, BoutonManette.Options),
-        [CodeButtonSelect] = new(Cible.Bits, BoutonManette.Share),
-        [CodeButtonMode] = new(Cible.Bits, BoutonManette.Share),
-        [CodeGuide] = new(Cible.Bits, BoutonManette.PS),
+        [CodeButtonStart] = new(Cible.Start, BoutonManette.Start),
+        [CodeButtonSelect] = new(Cible.Bits, BoutonManette.Back),
+        [CodeButtonMode] = new(Cible.Bits, BoutonManette.Back),
+        [CodeGuide] = new(Cible.Bits, BoutonManette.Guide),
     };
 }

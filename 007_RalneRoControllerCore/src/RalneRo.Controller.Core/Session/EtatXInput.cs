@@ -8,6 +8,6 @@ public readonly record struct EtatXInput(ushort Boutons, byte GachetteGauche, by
 {
     /// <summary>L'état en message de manette, pour l'index pad donné.</summary>
     public ManetteMessage VersMessage(byte index)
-        => new(index, Branchee: true, (BoutonManette)(Boutons & 0xF7FF),
+        => new(index, Connectee: true, (BoutonManette)(Boutons & 0xF7FF),
                GachetteGauche, GachetteDroite, StickGaucheX, StickGaucheY, StickDroitX, StickDroitY);
 }

@@ -93,7 +93,7 @@ public sealed class SuiviNouveautes
         string plateforme)
     {
         var derniere = DerniereVue();
-        return NotesVersion.AMontrer(notes, derniere, installationDejaLa: derniere is null && InstallationExistante, plateforme);
+        return NotesVersion.AMontrer(notes, derniere, installationExistante: derniere is null && InstallationExistante, plateforme);
     }
 
     /// <summary>Retient que <paramref name="notes"/> ont été données à lire.</summary>

@@ -134,7 +134,7 @@ public sealed partial class GestionCompte
     /// Revalide les droits en bornant l'attente à <paramref name="delai"/>; un délai échu laisse
     /// les droits tels quels, sans erreur.
     /// </remarks>
-    public async Task AssurerDroitsAsync(TimeSpan delai, CancellationToken ct)
+    public async Task AssurerDroitsAsync(TimeSpan delai, CancellationToken ct = default)
     {
         if (_droitsConfirmes)
             return;

@@ -1,12 +1,5 @@
 namespace RalneRo.Controller.Core.Session
 {
-    public enum EtatSession
-    {
-        /// <summary>Aucune session.</summary>
-        Inactif, Connexion, AgentHorsLigne, Handshake, ChiffreAttenteImage, Direct,
-        AgentDeconnecte, Reconnexion, Echec, Ferme
-    }
-
     public enum AxeManette
     {
         StickGaucheX = 0,      // gauche/droite

@@ -25,7 +25,7 @@ namespace RalneRo.Controller.Core.Carnet
             byte[] clair = Encoding.UTF8.GetBytes(secret);
             try
             {
-                byte[] chiffre = ProtectedData.Protect(clair, entropy: null, DataProtectionScope.CurrentUser);
+                byte[] chiffre = ProtectedData.Protect(clair, optionalEntropy: null, DataProtectionScope.CurrentUser);
                 return Convert.ToBase64String(chiffre);
             }
             catch (CryptographicException)
@@ -48,7 +48,7 @@ namespace RalneRo.Controller.Core.Carnet
             try
             {
                 byte[] chiffre = Convert.FromBase64String(protege!);
-                byte[] clair = ProtectedData.Unprotect(chiffre, entropy: null, DataProtectionScope.CurrentUser);
+                byte[] clair = ProtectedData.Unprotect(chiffre, optionalEntropy: null, DataProtectionScope.CurrentUser);
                 try
                 {
                     return Encoding.UTF8.GetString(clair);

@@ -163,7 +163,7 @@ public sealed class CarnetStore
         {
             var etat = Charger();
             var existante = etat.Entrees.FirstOrDefault(e => e.MachineId == id)
-                ?? new EntreeCarnet(id, nomInitial?.Trim() ?? id);
+                ?? new EntreeCarnet(id, nomInitial?.Trim() ?? id, false, null, null);
             var modifiée = transformation(existante);
             var entrées = etat.Entrees.Where(e => e.MachineId != id).Append(modifiée).ToList();
             Sauvegarder(etat with

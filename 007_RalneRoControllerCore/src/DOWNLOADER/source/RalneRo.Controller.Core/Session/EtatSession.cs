@@ -3,6 +3,7 @@ namespace RalneRo.Controller.Core.Session;
 /// <summary>Machine d'états d'une session côté contrôleur (docs/architecture.md §6.1) — WD-1B.12.</summary>
 public enum EtatSession
 {
+    /// <summary>Aucune session.</summary>
     Inactif,
     Connexion,
     /// <summary>Le serveur a confirmé que l'agent n'est pas en ligne ; attente de sa prochaine connexion sans nouvelle invite opérateur.</summary>

@@ -185,7 +185,7 @@ public sealed class GestesTactiles
         {
             _bouge = true;
             // Mode tactile, doigt reposé juste après un tap : le glisser enfonce le bouton dès le premier mouvement.
-            if (Mode == ModeTactile.Tactile && _peutGlisser)
+            if (Mode == ModeTactile.Trackpad && _peutGlisser)
             {
                 actions.Add(new BoutonSouris(0, true));
                 _gaucheEnfonce = true;

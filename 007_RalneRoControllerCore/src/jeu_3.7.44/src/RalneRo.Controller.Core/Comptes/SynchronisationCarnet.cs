@@ -80,7 +80,7 @@ public static class SynchronisationCarnet
         var carnet = local with
         {
             Entrees = fusionnes,
-            Supprimes = new(local.Supprimes.Where(s => s.Compte != compteId)),
+            Supprimes = local.Supprimes.Where(s => s.Compte != compteId).ToList(),
         };
         return new PlanSynchronisation(carnet, aPousser, supprimes);
     }

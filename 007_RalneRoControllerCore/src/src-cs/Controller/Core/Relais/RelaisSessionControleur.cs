@@ -30,7 +30,7 @@ public sealed record ResultatRelaisSession(
 /// Le pont entre la session streaming et le relais : le verdict de l'annonce contre
 /// l'annuaire et la lecture des refus du serveur.
 /// </summary>
-public static class RelaisSessionControleur
+public static partial class RelaisSessionControleur
 {
     /// <summary>Plafond bout en bout de l'allocation.</summary>
     public static readonly TimeSpan DelaiAllocation = TimeSpan.FromSeconds(4);
