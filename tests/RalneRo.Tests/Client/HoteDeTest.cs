@@ -27,7 +27,7 @@ internal sealed class HoteDeTest : IAsyncDisposable
     public string Url { get; }
 
     /// <summary>Canal chiffré côté agent, une fois la confirmation du contrôleur vérifiée.</summary>
-    public TaskCompletionSource<SecureChannel> Canal { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public TaskCompletionSource<SecureChannel> Canal { get; private set; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>Messages JSON reçus du contrôleur après le handshake.</summary>
     public Channel<ControlMessage> Controles { get; } = Channel.CreateUnbounded<ControlMessage>();
@@ -129,8 +129,22 @@ internal sealed class HoteDeTest : IAsyncDisposable
         if (!Canal.Task.IsCompletedSuccessfully) return;
         var perdues = 0;
         FluxE2E flux = default;
-        var clair = Canal.Task.Result.Decrypt(paquet, ref perdues, ref flux);
-        Donnees.Writer.TryWrite((flux, clair));
+        try
+        {
+            var clair = Canal.Task.Result.Decrypt(paquet, ref perdues, ref flux);
+            Donnees.Writer.TryWrite((flux, clair));
+        }
+        catch (System.Security.Cryptography.CryptographicException)
+        {
+            // Enveloppe d'un canal précédent.
+        }
+    }
+
+    /// <summary>L'agent redémarre : le prochain handshake ouvre un nouveau canal.</summary>
+    public void NouvelAgent()
+    {
+        _agents.Clear();
+        Canal = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     public async Task EnvoyerAsync(ControlMessage message)

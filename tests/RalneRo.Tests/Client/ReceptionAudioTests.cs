@@ -10,6 +10,8 @@ public sealed class ReceptionAudioTests
     [Fact]
     public void L_Opus_recu_est_decode_dans_le_tampon_anti_gigue()
     {
+        if (!FFmpegChargement.TenterChargement())
+            Assert.Skip("FFmpeg 7.1 absent (RALNERO_FFMPEG_DIR, scripts/construire-ffmpeg.sh) : " + FFmpegChargement.DernierEchec);
         using var encodeur = new EncodeurOpus(64_000);
         using var reception = new ReceptionAudio(() => null, () => new DecodeurOpus());
         var trame = new float[1920];

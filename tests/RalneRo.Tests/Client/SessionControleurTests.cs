@@ -2,9 +2,11 @@ using Xunit;
 using System.Threading.Channels;
 using Avalonia.Media.Imaging;
 using RalneRo.Controller.Client;
+using RalneRo.Controller.Client.Micro;
 using RalneRo.Controller.Core.Session;
 using RalneRo.Media;
 using RalneRo.Protocol;
+using RalneRo.Protocol.Comptes;
 using RalneRo.Protocol.Control;
 using RalneRo.Protocol.E2E;
 using SkiaSharp;
@@ -42,6 +44,27 @@ public sealed class SessionControleurTests
         Assert.Equal(EtatSession.Echec, session.Etat);
         Assert.False(session.Chiffre);
         Assert.False(hote.Canal.Task.IsCompleted);
+    }
+
+    [Fact]
+    public async Task Un_agent_qui_repart_puis_revient_rouvre_un_nouveau_canal()
+    {
+        await using var hote = HoteDeTest.Demarrer("cheval-correct");
+        await using var session = new ControllerSession(hote.Url, HoteDeTest.Machine, ["cheval-correct"]);
+        var premier = await hote.Canal.Task.WaitAsync(Delai);
+        var etats = Channel.CreateUnbounded<EtatSession>();
+        session.EtatChange += e => etats.Writer.TryWrite(e);
+
+        await hote.EnvoyerAsync(new AgentLeftMessage());
+        while (await etats.Reader.ReadAsync().AsTask().WaitAsync(Delai) != EtatSession.AgentDeconnecte) { }
+        Assert.False(session.Chiffre);
+        hote.NouvelAgent();
+        await hote.EnvoyerAsync(new AgentJoinedMessage());
+        var second = await hote.Canal.Task.WaitAsync(Delai);
+
+        Assert.NotSame(premier, second);
+        session.EnvoyerSouris(5, 6);
+        Assert.Equal(new MouseMoveMessage(5, 6), await hote.AttendreAsync(FluxE2E.Principal, m => m is MouseMoveMessage));
     }
 
     [Fact]
@@ -106,5 +129,56 @@ public sealed class SessionControleurTests
         var image = await images.Reader.ReadAsync().AsTask().WaitAsync(Delai);
         Assert.IsType<WriteableBitmap>(image.Bitmap);
         Assert.Equal((64, 48, FrameFormat.H264), (image.Largeur, image.Hauteur, image.Format));
+    }
+
+    /// <summary>Micro silencieux : un bloc de 20 ms toutes les 20 ms, comme une vraie capture.</summary>
+    private sealed class MicroMuet : ICaptureMicro
+    {
+        private Timer? _minuteur;
+        public int Demarrages;
+
+        public void Demarrer(Action<ReadOnlySpan<float>> surEchantillons, Action<string> surEchec)
+        {
+            Demarrages++;
+            _minuteur = new Timer(_ => surEchantillons(new float[960]), null, 0, 20);
+        }
+
+        public void Arreter() => _minuteur?.Dispose();
+        public void Dispose() => _minuteur?.Dispose();
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Le_micro_part_quand_l_hote_l_accepte_et_que_la_licence_le_permet(bool licenceMicro)
+    {
+        if (!FFmpegChargement.TenterChargement())
+            Assert.Skip("FFmpeg 7.1 absent (RALNERO_FFMPEG_DIR, scripts/construire-ffmpeg.sh) : " + FFmpegChargement.DernierEchec);
+        var capture = new MicroMuet();
+        var fabrique = PlateformeControleur.FabriqueCaptureMicro;
+        PlateformeControleur.FabriqueCaptureMicro = _ => capture;
+        try
+        {
+            await using var hote = HoteDeTest.Demarrer("cheval-correct");
+            await using var session = new ControllerSession(hote.Url, HoteDeTest.Machine, ["cheval-correct"])
+            {
+                Droits = licenceMicro ? new DroitsLicence { Options = [OptionsLicence.Micro] } : DroitsLicence.GratuitParDefaut,
+            };
+            var applique = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            session.ReglageAgentChange += _ => applique.TrySetResult();
+            await hote.Canal.Task.WaitAsync(Delai);
+
+            await hote.EnvoyerAsync(new VideoSettingsAckMessage { Micro = true });
+            await applique.Task.WaitAsync(Delai);
+
+            Assert.Equal(licenceMicro, session.MicroDisponible);
+            Assert.Equal(licenceMicro ? 1 : 0, capture.Demarrages);
+            if (licenceMicro)
+                Assert.IsType<MicroMessage>(await hote.AttendreAsync(FluxE2E.Micro, m => m is MicroMessage));
+        }
+        finally
+        {
+            PlateformeControleur.FabriqueCaptureMicro = fabrique;
+        }
     }
 }
