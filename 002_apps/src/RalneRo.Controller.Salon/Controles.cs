@@ -91,7 +91,7 @@ public sealed class TuileJeu : Border
             Children = { _repli, _image, _reflet }
         };
 
-        if ((jeu.Drapeaux & JeuSalonDrapeaux.Actif) != 0)
+        if ((jeu.Drapeaux & DrapeauxJeu.EnCours) != 0)
         {
             var badge = ThemeSalon.Puce("En cours", ThemeSalon.Succes, Brushes.White, echelle, "M8 5.5L18.5 12L8 18.5Z");
             badge.Margin = new Thickness(7 * echelle);
@@ -160,7 +160,7 @@ public sealed class TuileJeu : Border
     private static string IconeRepli(JeuSalon jeu)
         => jeu.Id == "special:bureau"
             ? "M3 4.5h18v11.5H3zM8.5 20h7M12 16v4"
-            : jeu.Source == SourceJeu.Dossier
+            : jeu.Source == SourceJeu.Manuelle
                 ? "M4 4h6.5v6.5H4zM13.5 4H20v6.5h-6.5zM4 13.5h6.5V20H4zM13.5 13.5H20V20h-6.5z"
                 : "M7.5 8h9a4.5 4.5 0 0 1 4.4 5.4l-.8 3.6a2 2 0 0 1-3.4.9L14.5 16h-5l-2.2 1.9a2 2 0 0 1-3.4-.9l-.8-3.6A4.5 4.5 0 0 1 7.5 8zM8 11v3M6.5 12.5h3M15.5 11.5h.01M17.5 13.5h.01";
 

@@ -251,7 +251,7 @@ public sealed class VueAccueilSalon : UserControl
             case CommandeSalon.Valider when PosteFocalise is { } poste:
                 PosteChoisi?.Invoke(poste);
                 return true;
-            case CommandeSalon.Menu or CommandeSalon.Retour:
+            case CommandeSalon.Guide or CommandeSalon.Retour:
                 MenuDemande?.Invoke();
                 return true;
             default:

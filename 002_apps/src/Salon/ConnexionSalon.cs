@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using RalneRo.Controller.Client;
-using RalneRo.Controller.Core.Materiel;
 using RalneRo.Controller.Core.Salon;
 
 namespace RalneRo.Controller.Salon;
@@ -63,7 +62,7 @@ public sealed class RacineSalon : Panel
     public bool Router(CommandeSalon commande, System.Action ouvrirMenu)
     {
         var traitee = Menu.Ouvert ? Menu.Commande(commande)
-            : commande == CommandeSalon.Menu ? Ouvrir()
+            : commande == CommandeSalon.Guide ? Ouvrir()
             : Pave.Affiche ? Pave.Commande(commande)
             : Message.Affiche ? Message.Commande(commande)
             : Page switch

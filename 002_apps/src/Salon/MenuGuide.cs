@@ -149,7 +149,7 @@ public sealed class MenuGuide : UserControl
             case CommandeSalon.Valider:
                 Choisir();
                 break;
-            case CommandeSalon.Retour or CommandeSalon.Menu:
+            case CommandeSalon.Retour or CommandeSalon.Guide:
                 Fermer();
                 break;
         }
@@ -192,7 +192,7 @@ public sealed class MenuGuide : UserControl
             ligne.RenderTransform = actif ? ThemeSalon.Grossi(1.02) : ThemeSalon.SansTransformation;
             var colonne = (StackPanel)ligne.Child!;
             colonne.Children.Clear();
-            colonne.Children.Add(ThemeSalon.Icone(IconePour(element.Cle), 20 * _echelle, texte, filled: element.Cle == "reprendre" || element.Cle.Length == 0));
+            colonne.Children.Add(ThemeSalon.Icone(IconePour(element.Cle), 20 * _echelle, texte, plein: element.Cle == "reprendre" || element.Cle.Length == 0));
             colonne.Children.Add(ThemeSalon.Ligne(element.Libelle, 16.5 * _echelle, texte, FontWeight.SemiBold));
         }
         if (_focus >= 0 && _focus < _liste.Children.Count)

@@ -14,10 +14,10 @@ public static class SonsSalon
     public static SonSalon? Pour(CommandeSalon commande) => commande switch
     {
         CommandeSalon.Haut or CommandeSalon.Bas or CommandeSalon.Gauche or CommandeSalon.Droite => SonSalon.Deplacement,
-        CommandeSalon.PageAvant or CommandeSalon.PageArriere or CommandeSalon.Tabulation => SonSalon.Deplacement,
-        CommandeSalon.Valider or CommandeSalon.ValiderPave => SonSalon.Validation,
+        CommandeSalon.PageSuivante or CommandeSalon.PagePrecedente => SonSalon.Deplacement,
+        CommandeSalon.Valider => SonSalon.Validation,
         CommandeSalon.Retour => SonSalon.Retour,
-        CommandeSalon.Menu => SonSalon.Menu,
+        CommandeSalon.Guide => SonSalon.Menu,
         _ => null
     };
 

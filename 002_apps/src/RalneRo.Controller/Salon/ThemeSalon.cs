@@ -162,15 +162,15 @@ public static class ThemeSalon
     /// <summary>Libellé affiché d'une source de jeux.</summary>
     public static string Libelle(SourceJeu source) => source switch
     {
-        SourceJeu.Launcher => "Raccourcis",
+        SourceJeu.Speciale => "Raccourcis",
         SourceJeu.Steam => "Steam",
-        SourceJeu.EpicGames => "Epic Games",
+        SourceJeu.Epic => "Epic Games",
         SourceJeu.Gog => "GOG",
         SourceJeu.Xbox => "Xbox",
         SourceJeu.Ea => "EA",
         SourceJeu.Ubisoft => "Ubisoft",
         SourceJeu.BattleNet => "Battle.net",
-        SourceJeu.Folder => "Ajoutés",
+        SourceJeu.Manuelle => "Ajoutés",
         _ => "Autres",
     };
 
@@ -301,7 +301,7 @@ public static class ThemeSalon
             Height = 24,
             Children =
             {
-                new Path
+                new Avalonia.Controls.Shapes.Path
                 {
                     Data = Geometry.Parse(trace),
                     Stroke = couleur,

@@ -151,8 +151,8 @@ public sealed class PresentateurSalon : IDisposable
         {
             _vue.Message.Afficher("Mode Salon non compris dans votre licence",
                 "Connectez-vous à un compte dont l'offre comprend le Mode Jeu (bouton « Compte » de la fenêtre principale).",
-                retour: ("Retour", () => { }),
-                curseur: false);
+                b: ("Retour", () => { }),
+                attente: false);
             MAJManette();
             return;
         }
@@ -178,8 +178,8 @@ public sealed class PresentateurSalon : IDisposable
         _poste = poste;
         _jeton = new CancellationTokenSource();
         _vue.Message.Afficher("Connexion à « " + poste.Nom + " »…", poste.IdFormate,
-            retour: ("Annuler", RetourAccueil),
-            curseur: true);
+            b: ("Annuler", RetourAccueil),
+            attente: true);
         _logger.LogInformation("Salon : connexion à {Poste}.", poste.MachineId);
         var session = _hote.OuvrirSession(poste, motDePasse);
         _session = session;
@@ -205,9 +205,9 @@ public sealed class PresentateurSalon : IDisposable
             if (!ReferenceEquals(_session, session) || session.Lanceur.Disponible || _bibliothequeOuverte) return;
             _vue.Message.Afficher("Mode Salon indisponible sur « " + poste.Nom + " »",
                 "Il s'active sur ce poste dans Paramètres → Mode Salon. Vous pouvez aussi ouvrir son bureau.",
-                bouton: ("Ouvrir le bureau", AfficherJeu),
-                retour: ("Retour", RetourAccueil),
-                curseur: false);
+                a: ("Ouvrir le bureau", AfficherJeu),
+                b: ("Retour", RetourAccueil),
+                attente: false);
             MAJManette();
         };
         _minuteurDisponibilite.Start();
@@ -221,8 +221,8 @@ public sealed class PresentateurSalon : IDisposable
         if (!ReferenceEquals(_session, session) || etat != EtatSession.Echec || _sessionImposee) return;
         _vue.Message.Afficher("Connexion à « " + _poste?.Nom + " » impossible",
             "Le poste est peut-être hors ligne, ou son identifiant a changé.",
-            retour: ("Retour", RetourAccueil),
-            curseur: false);
+            b: ("Retour", RetourAccueil),
+            attente: false);
         MAJManette();
     }
 
@@ -351,7 +351,7 @@ public sealed class PresentateurSalon : IDisposable
         }
     }
 
-    private JeuSalon? JeuEnCours => _jeux.FirstOrDefault(j => (j.Drapeaux & 1) != 0);
+    private JeuSalon? JeuEnCours => _jeux.FirstOrDefault(j => (j.Drapeaux & DrapeauxJeu.EnCours) != 0);
 
     private void MAJEtatEnCours() => _vue.Bibliotheque.DefinirEtat(
         JeuEnCours is { } j ? "« " + j.Titre + " » est en cours" : null);
@@ -361,7 +361,7 @@ public sealed class PresentateurSalon : IDisposable
         var session = _session;
         if (session is null) return;
         // Le bureau ou le jeu déjà en cours : on revient à l'affichage distant.
-        if (jeu.Id == IdBureau || (jeu.Drapeaux & 1) != 0) { AfficherJeu(); return; }
+        if (jeu.Id == IdBureau || (jeu.Drapeaux & DrapeauxJeu.EnCours) != 0) { AfficherJeu(); return; }
         AbandonnerAttenteLancement();
         _lancementAttendu = jeu;
         AfficherChargement(jeu, "");
@@ -409,8 +409,8 @@ public sealed class PresentateurSalon : IDisposable
             if (!ReferenceEquals(_lancementAttendu, jeu)) return;
             AbandonnerAttenteLancement();
             _vue.Message.Afficher("Impossible de lancer « " + jeu.Titre + " »", ex.Message,
-                retour: ("Retour", () => { }),
-                curseur: false);
+                b: ("Retour", () => { }),
+                attente: false);
             MAJManette();
         }
         catch (OperationCanceledException) { }
@@ -418,14 +418,14 @@ public sealed class PresentateurSalon : IDisposable
 
     private void AfficherChargement(JeuSalon jeu, string detail)
     {
-        var lanceur = (jeu.Drapeaux & 2) != 0
+        var lanceur = (jeu.Drapeaux & DrapeauxJeu.LanceurTiers) != 0
             ? "Le lanceur " + ThemeSalon.Libelle(jeu.Source) + " peut afficher sa propre fenêtre."
             : "";
         var texte = string.Join(" ", new[] { detail, lanceur }.Where(t => t.Length > 0));
         _vue.Message.Afficher("Lancement de « " + jeu.Titre + " »…",
-            texte, bouton: ("Afficher le bureau", AfficherJeu),
-            retour: ("Bibliothèque", () => { AbandonnerAttenteLancement(); Afficher(PageSalon.Bibliotheque); }),
-            curseur: true);
+            texte, a: ("Afficher le bureau", AfficherJeu),
+            b: ("Bibliothèque", () => { AbandonnerAttenteLancement(); Afficher(PageSalon.Bibliotheque); }),
+            attente: true);
     }
 
     private void AbandonnerAttenteLancement()
@@ -445,17 +445,17 @@ public sealed class PresentateurSalon : IDisposable
             AfficherJeu();
             return;
         }
-        if (etat.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Annule) AbandonnerAttenteLancement();
-        if (etat.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Annule && _bibliothequeOuverte
+        if (etat.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Echec) AbandonnerAttenteLancement();
+        if (etat.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Echec && _bibliothequeOuverte
             && (_vue.Page == PageSalon.Jeu || _vue.Message.Affiche))
         {
             _vue.Message.Masquer();
             Afficher(PageSalon.Bibliotheque);
-            if (etat.Etat == EtatJeuSalon.Annule && etat.Motif.Length > 0)
+            if (etat.Etat == EtatJeuSalon.Echec && etat.Motif.Length > 0)
             {
                 _vue.Message.Afficher("Le jeu ne s'est pas ouvert", etat.Motif,
-                    retour: ("Retour", () => { }),
-                    curseur: false);
+                    b: ("Retour", () => { }),
+                    attente: false);
                 MAJManette();
             }
         }
@@ -480,15 +480,15 @@ public sealed class PresentateurSalon : IDisposable
             if (!forcer)
                 _vue.Message.Afficher("Fermeture de « " + (jeu?.Titre ?? "ce jeu") + " » demandée",
                     "Si le jeu ne se ferme pas (sauvegarde à confirmer…), revenez au jeu ou forcez sa fermeture.",
-                    bouton: ("Forcer la fermeture", () => _ = QuitterJeuAsync(true)),
-                    retour: ("Retour au jeu", AfficherJeu),
-                    curseur: false);
+                    a: ("Forcer la fermeture", () => _ = QuitterJeuAsync(true)),
+                    b: ("Retour au jeu", AfficherJeu),
+                    attente: false);
         }
         catch (LanceurException ex)
         {
             _vue.Message.Afficher("Fermeture impossible", ex.Message,
-                retour: ("Retour", () => { }),
-                curseur: false);
+                b: ("Retour", () => { }),
+                attente: false);
         }
         catch (OperationCanceledException) { }
         MAJManette();

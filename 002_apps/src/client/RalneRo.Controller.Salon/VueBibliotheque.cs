@@ -281,10 +281,10 @@ public sealed class VueBibliotheque : UserControl
     {
         switch (commande)
         {
-            case CommandeSalon.Entrer when !_focusMontre:
+            case CommandeSalon.Valider when !_focusMontre:
                 MontrerFocus();
                 return true;
-            case CommandeSalon.Entrer when _grille.JeuFocalise is { } jeu:
+            case CommandeSalon.Valider when _grille.JeuFocalise is { } jeu:
                 JeuChoisi?.Invoke(jeu);
                 return true;
             case CommandeSalon.Haut or CommandeSalon.Bas or CommandeSalon.Gauche or CommandeSalon.Droite when !_focusMontre:
@@ -303,21 +303,21 @@ public sealed class VueBibliotheque : UserControl
             case CommandeSalon.Retour:
                 RetourDemande?.Invoke();
                 return true;
-            case CommandeSalon.OngletPrecedent or CommandeSalon.OngletSuivant:
-                _grille.FiltreSuivant(commande == CommandeSalon.OngletSuivant ? 1 : -1);
+            case CommandeSalon.PagePrecedente or CommandeSalon.PageSuivante:
+                _grille.FiltreSuivant(commande == CommandeSalon.PageSuivante ? 1 : -1);
                 Reconstruire();
                 return true;
-            case CommandeSalon.Tri:
+            case CommandeSalon.Option:
                 _grille.Tri = _grille.Tri switch
                 {
-                    TriBibliotheque.Recents => TriBibliotheque.Nom,
-                    TriBibliotheque.Nom => TriBibliotheque.Source,
+                    TriBibliotheque.Recents => TriBibliotheque.Alphabetique,
+                    TriBibliotheque.Alphabetique => TriBibliotheque.ParSource,
                     _ => TriBibliotheque.Recents,
                 };
                 MAJOrdre();
                 Reconstruire();
                 return true;
-            case CommandeSalon.Actualiser:
+            case CommandeSalon.Action:
                 ActualisationDemandee?.Invoke();
                 return true;
         }
@@ -412,7 +412,7 @@ public sealed class VueBibliotheque : UserControl
     private void MAJOrdre() => _ordre.Text = _grille.Tri switch
     {
         TriBibliotheque.Recents => "Récents d'abord",
-        TriBibliotheque.Nom => "De A à Z",
+        TriBibliotheque.Alphabetique => "De A à Z",
         _ => "Par bibliothèque",
     };
 
@@ -439,10 +439,10 @@ public sealed class VueBibliotheque : UserControl
         _titreJeu.Text = jeu.Titre;
         if ((jeu.Drapeaux & DrapeauxJeu.EnCours) != 0)
             _metaJeu.Children.Add(ThemeSalon.Puce("En cours", ThemeSalon.Succes, Avalonia.Media.Brushes.White, _echelle, "M8 5.5L18.5 12L8 18.5Z"));
-        _metaJeu.Children.Add(ThemeSalon.Puce(jeu.Source == SourceJeu.Aucune ? "Raccourci" : ThemeSalon.Libelle(jeu.Source), ThemeSalon.FondPuce, ThemeSalon.Texte, _echelle));
+        _metaJeu.Children.Add(ThemeSalon.Puce(jeu.Source == SourceJeu.Speciale ? "Raccourci" : ThemeSalon.Libelle(jeu.Source), ThemeSalon.FondPuce, ThemeSalon.Texte, _echelle));
         var vu = jeu.DernierePartieUnix > 0 ? ThemeSalon.Depuis(DateTimeOffset.FromUnixTimeSeconds(jeu.DernierePartieUnix).UtcDateTime, DateTime.UtcNow) : null;
         if (vu is not null) _metaJeu.Children.Add(ThemeSalon.Ligne("Dernière partie " + vu, 13 * _echelle, ThemeSalon.TexteDoux, FontWeight.Normal));
-        else if ((jeu.Drapeaux & DrapeauxJeu.Opaque) != 0) _metaJeu.Children.Add(ThemeSalon.Ligne("S'ouvre dans son lanceur", 13 * _echelle, ThemeSalon.TexteDoux, FontWeight.Normal));
+        else if ((jeu.Drapeaux & DrapeauxJeu.LanceurTiers) != 0) _metaJeu.Children.Add(ThemeSalon.Ligne("S'ouvre dans son lanceur", 13 * _echelle, ThemeSalon.TexteDoux, FontWeight.Normal));
     }
 
     /// <summary>La jaquette réduite du jeu focalisé, étirée en fond ; à défaut, et si le focus est montré, un dégradé sombre tiré de

@@ -88,8 +88,8 @@ public sealed class MessageSalon : UserControl
         _surA = a?.Quand;
         _surB = b?.Quand;
         _aide.Children.Clear();
-        if (a is { } au) _aide.Children.Add(Touchable(ThemeSalon.Aide("A", au.Aide, _echelle), CommandeSalon.ConfirmerA));
-        if (b is { } bu) _aide.Children.Add(Touchable(ThemeSalon.Aide("B", bu.Aide, _echelle), CommandeSalon.ConfirmerB));
+        if (a is { } au) _aide.Children.Add(Touchable(ThemeSalon.Aide("A", au.Aide, _echelle), CommandeSalon.Valider));
+        if (b is { } bu) _aide.Children.Add(Touchable(ThemeSalon.Aide("B", bu.Aide, _echelle), CommandeSalon.Retour));
         _aide.IsVisible = _aide.Children.Count > 0;
         IsVisible = true;
         DefinirAttente(attente);
@@ -115,8 +115,8 @@ public sealed class MessageSalon : UserControl
     {
         var action = commande switch
         {
-            CommandeSalon.ConfirmerA => _surA,
-            CommandeSalon.ConfirmerB => _surB,
+            CommandeSalon.Valider => _surA,
+            CommandeSalon.Retour => _surB,
             _ => null,
         };
         if (action is null) return true;

@@ -28,7 +28,7 @@ public sealed class PaveSaisie : UserControl
 
     public PaveSaisie(FormeSalon forme)
     {
-        _echelle = ThemeSalon.Echelle(forme) * (forme == FormeSalon.Telephone ? 0.9 : 1);
+        _echelle = ThemeSalon.Echelle(forme) * (forme == FormeSalon.Tactile ? 0.9 : 1);
         _titre = ThemeSalon.Etiquette("Mot de passe", 20 * _echelle, ThemeSalon.Texte, FontWeight.Bold);
         _saisie = new TextBlock { FontSize = 24 * _echelle, Foreground = ThemeSalon.Texte, MinHeight = 32 * _echelle, LetterSpacing = 5, VerticalAlignment = VerticalAlignment.Center };
         _touches = new Grid();
@@ -114,10 +114,10 @@ public sealed class PaveSaisie : UserControl
                 break;
             case CommandeSalon.Gauche: if (_colonne > 0) _colonne--; break;
             case CommandeSalon.Droite: if (_colonne < Largeur(_rangee) - 1) _colonne++; break;
-            case CommandeSalon.ConfirmerA: Taper(_rangee, _colonne); break;
-            case CommandeSalon.EffacerY: Effacer(); break;
-            case CommandeSalon.MajusculesX: _majuscules = !_majuscules; break;
-            case CommandeSalon.ConfirmerB: IsVisible = false; Annule?.Invoke(); return true;
+            case CommandeSalon.Valider: Taper(_rangee, _colonne); break;
+            case CommandeSalon.Action: Effacer(); break;
+            case CommandeSalon.Option: _majuscules = !_majuscules; break;
+            case CommandeSalon.Retour: IsVisible = false; Annule?.Invoke(); return true;
         }
         MAJTouches();
         return true;

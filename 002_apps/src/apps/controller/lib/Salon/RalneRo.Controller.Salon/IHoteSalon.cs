@@ -1,4 +1,3 @@
-using RalneRo.Controller.Core.Utilisateur;
 using RalneRo.Controller.Core.Salon;
 
 namespace RalneRo.Controller.Salon;
