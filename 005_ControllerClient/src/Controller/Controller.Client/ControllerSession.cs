@@ -32,7 +32,7 @@ using RalneRo.Transport;
 
 namespace RalneRo.Controller.Client;
 
-public sealed partial class ControllerSession : IAsyncDisposable
+public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Controller.Salon.ISessionSalon
 {
     private readonly MachineListClient _api;
     private readonly GestionCompte _compte;
