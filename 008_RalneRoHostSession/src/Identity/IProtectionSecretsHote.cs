@@ -6,12 +6,12 @@ public interface IProtectionSecretsHote
     /// <summary>Protège une chaîne avant persistance.</summary>
     string Proteger(string clair);
 
-    /// <summary>Reconstitue la chaîne claire après lecture disque.</summary>
-    string Deguiper(string protege);
+    /// <summary>Reconstitue la chaîne claire après lecture disque ; <c>null</c> si absente ou illisible.</summary>
+    string? Deguiper(string? protege);
 
     /// <summary>Protège un bloc d'octets avant persistance.</summary>
     string ProtegerOctets(ReadOnlySpan<byte> donnees);
 
-    /// <summary>Reconstitue un bloc d'octets après lecture disque.</summary>
-    byte[] DeguiperOctets(string protege);
+    /// <summary>Reconstitue un bloc d'octets après lecture disque ; <c>null</c> si absent ou illisible.</summary>
+    byte[]? DeguiperOctets(string? protege);
 }

@@ -5,8 +5,8 @@ using RalneRo.Protocol;
 /// <summary>Port d'accès à la configuration d'affichage d'un poste.</summary>
 public interface IAffichageEcran
 {
-    /// <summary>Nom de périphérique Windows d'un moniteur.</summary>
-    string Peripherique(MonitorInfo moniteur);
+    /// <summary>Nom de périphérique Windows d'un moniteur, null s'il est introuvable.</summary>
+    string? Peripherique(MonitorInfo moniteur);
 
     /// <summary>Mode courant d'un périphérique, null si indisponible.</summary>
     ModeAffichage? ModeActuel(string peripherique);

@@ -6,7 +6,7 @@ namespace RalneRo.Host.Session.Linux;
 /// <summary>Implémentation sous Linux : bureau constant, aucun thread privilégié.</summary>
 internal sealed class BureauUnique : IBureauSuivi
 {
-    public DesktopKind Courant => DesktopKind.Principal;
+    public DesktopKind Courant => DesktopKind.Default;
 
     public long Generation => 0;
 

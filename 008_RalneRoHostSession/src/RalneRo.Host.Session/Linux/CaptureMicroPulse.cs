@@ -22,7 +22,7 @@ internal sealed class CaptureMicroPulse : FilPulse, RalneRo.Controller.Client.Mi
     }
 
     protected override PulseAudio.Flux Ouvrir()
-        => PulseAudio.Ouvrir(PulseAudio.Sens.Enregistrement, null, "Micro", canaux: 1, tamponMs: 20);
+        => PulseAudio.Ouvrir(PulseAudio.Sens.Enregistrement, null, "Micro", canaux: 1, latenceMs: 20);
 
     protected override bool SurEchecOuverture(string motif)
     {

@@ -94,33 +94,33 @@ internal static class CurseurX11
     /// Traduit le nom X du curseur (noms X historiques et noms du thème freedesktop) en
     /// forme du protocole.
     ///
-    /// <para>Un nom inconnu donne <see cref="FormeCurseur.Inconnue"/>, distinct
+    /// <para>Un nom inconnu donne <see cref="FormeCurseur.Autre"/>, distinct
     /// d'Arrow.</para>
     /// </summary>
     internal static FormeCurseur Forme(string nom) => nom switch
     {
-        "left_ptr" or "default" or "arrow" or "top_left_arrow" => FormeCurseur.Arrow,
-        "xterm" or "ibeam" or "text" or "vertical-text" => FormeCurseur.IBeam,
-        "watch" or "wait" => FormeCurseur.Wait,
-        "progress" or "left_ptr_watch" or "half-busy" => FormeCurseur.AppStarting,
-        "cross" or "crosshair" or "tcross" => FormeCurseur.Cross,
-        "up-arrow" or "center_ptr" or "sb_up_arrow" => FormeCurseur.UpArrow,
+        "left_ptr" or "default" or "arrow" or "top_left_arrow" => FormeCurseur.Fleche,
+        "xterm" or "ibeam" or "text" or "vertical-text" => FormeCurseur.Texte,
+        "watch" or "wait" => FormeCurseur.Attente,
+        "progress" or "left_ptr_watch" or "half-busy" => FormeCurseur.Demarrage,
+        "cross" or "crosshair" or "tcross" => FormeCurseur.Croix,
+        "up-arrow" or "center_ptr" or "sb_up_arrow" => FormeCurseur.FlecheHaut,
         "nw-resize" or "se-resize" or "size_fdiag" or "nwse-resize" or
-            "top_left_corner" or "bottom_right_corner" => FormeCurseur.SizeNWSE,
+            "top_left_corner" or "bottom_right_corner" => FormeCurseur.RedimNordOuestSudEst,
         "ne-resize" or "sw-resize" or "size_bdiag" or "nesw-resize" or
-            "top_right_corner" or "bottom_left_corner" => FormeCurseur.SizeNESW,
+            "top_right_corner" or "bottom_left_corner" => FormeCurseur.RedimNordEstSudOuest,
         "e-resize" or "w-resize" or "size_hor" or "h_double_arrow" or "left_side" or
             "ew-resize" or "right_side" or "col-resize" or "sb_h_double_arrow" =>
-            FormeCurseur.SizeWE,
+            FormeCurseur.RedimOuestEst,
         "s-resize" or "size_ver" or "top_side" or "n-resize" or "v_double_arrow" or
             "ns-resize" or "row-resize" or "bottom_side" or "sb_v_double_arrow" =>
-            FormeCurseur.SizeNS,
-        "size_all" or "grabbing" or "fleur" or "move" or "all-scroll" => FormeCurseur.SizeAll,
+            FormeCurseur.RedimNordSud,
+        "size_all" or "grabbing" or "fleur" or "move" or "all-scroll" => FormeCurseur.Deplacer,
         "no-drop" or "crossed_circle" or "forbidden" or "circle" or "not-allowed" =>
-            FormeCurseur.No,
+            FormeCurseur.Interdit,
         "openhand" or "pointer" or "hand1" or "hand2" or "grab" or "pointing_hand" =>
-            FormeCurseur.Hand,
-        "question_arrow" or "help" or "left_ptr_help" or "whats_this" => FormeCurseur.Help,
-        _ => FormeCurseur.Inconnue,
+            FormeCurseur.Main,
+        "question_arrow" or "help" or "left_ptr_help" or "whats_this" => FormeCurseur.Aide,
+        _ => FormeCurseur.Autre,
     };
 }

@@ -77,10 +77,10 @@ internal sealed class EntreesX11 : IInputSimulator, IDisposable
     {
         var bouton_x11 = bouton switch
         {
-            MouseButtonButton.Droit => 3u,
-            MouseButtonButton.Milieu => 2u,
-            MouseButtonButton.X1 => 8u,
-            MouseButtonButton.X2 => 9u,
+            MouseButtonButton.Right => 3u,
+            MouseButtonButton.Middle => 2u,
+            MouseButtonButton.Precedent => 8u,
+            MouseButtonButton.Suivant => 9u,
             _ => 1u,
         };
         lock (_verrou)
@@ -172,10 +172,10 @@ internal sealed class EntreesX11 : IInputSimulator, IDisposable
             {
                 var code = bouton switch
                 {
-                    MouseButtonButton.Droit => 3u,
-                    MouseButtonButton.Milieu => 2u,
-                    MouseButtonButton.X1 => 8u,
-                    MouseButtonButton.X2 => 9u,
+                    MouseButtonButton.Right => 3u,
+                    MouseButtonButton.Middle => 2u,
+                    MouseButtonButton.Precedent => 8u,
+                    MouseButtonButton.Suivant => 9u,
                     _ => 1u,
                 };
                 X11.TestFakeButtonEvent(_dpy, code, 0, 0);

@@ -27,7 +27,7 @@ internal sealed class LecteurPulse : FilPulse, RalneRo.Controller.Client.ILecteu
 
     protected override PulseAudio.Flux Ouvrir()
         // 60 ms, calage court : le tampon anti-gigue s'occupe déjà de compenser le réseau.
-        => PulseAudio.Ouvrir(PulseAudio.Sens.Lecture, this._peripherique, this._nomFlux, canaux: 2, tamponMs: 60);
+        => PulseAudio.Ouvrir(PulseAudio.Sens.Lecture, this._peripherique, this._nomFlux, canaux: 2, latenceMs: 60);
 
     protected override void Tour(PulseAudio.Flux flux)
     {

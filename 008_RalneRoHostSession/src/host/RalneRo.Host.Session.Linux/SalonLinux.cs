@@ -44,7 +44,7 @@ internal static class SalonLinux
             new ReductionJaquetteSkia(),
             new LancementLinux(),
             new ProcessusLinux(),
-            CacheJaquettesEnLigne: new CacheJaquettesEnLigne(
+            JaquettesEnLigne: new CacheJaquettesEnLigne(
                 Path.Combine(dossierEtat, "salon-jaquettes"),
                 new JaquettesEnSerie(
                     new JaquettesSteamEnLigne(http),

@@ -62,7 +62,7 @@ public sealed class SuiviJeu
             {
                 _jeu = null;
                 _etat = EtatJeu.Pret;
-                return new EtatJeu(EtatJeuSalon.EnLancement, jeu.Id);
+                return new EtatJeu(EtatJeuSalon.Lancement, jeu.Id);
             }
             _jeu = jeu;
             _debutLancement = _temps.GetTimestamp();
@@ -70,7 +70,7 @@ public sealed class SuiviJeu
             _premierPlanTente = false;
             _tentativesPremierPlan = 0;
             _pids = [];
-            _etat = new EtatJeu(EtatJeuSalon.EnLancement, jeu.Id);
+            _etat = new EtatJeu(EtatJeuSalon.Lancement, jeu.Id);
             return _etat;
         }
     }
@@ -134,10 +134,10 @@ public sealed class SuiviJeu
             _pids = pids;
             switch (_etat.Etat)
             {
-                case EtatJeuSalon.EnLancement:
+                case EtatJeuSalon.Lancement:
                     if (pids.Count > 0)
                     {
-                        _etat = new EtatJeu(EtatJeuSalon.Lance, jeu.Id);
+                        _etat = new EtatJeu(EtatJeuSalon.EnCours, jeu.Id);
                         produits.Add(_etat);
                         _logger.LogInformation("Mode Salon : « {Titre} » détecté ({Nombre} processus).",
                             jeu.Titre, pids.Count);
@@ -147,13 +147,13 @@ public sealed class SuiviJeu
                         _logger.LogWarning(
                             "Mode Salon : « {Titre} » jamais détecté ({Cible}) en {Delai} : suivi abandonné.",
                             jeu.Titre, jeu.ExecutableSuivi ?? jeu.DossierInstallation, DelaiDetection);
-                        produits.Add(new EtatJeu(EtatJeuSalon.Erreur, jeu.Id,
+                        produits.Add(new EtatJeu(EtatJeuSalon.Echec, jeu.Id,
                             "Le jeu ne s'est pas ouvert (rien détecté en 3 minutes)."));
                         Oublier();
                         produits.Add(_etat);
                     }
                     break;
-                case EtatJeuSalon.Lance:
+                case EtatJeuSalon.EnCours:
                 case EtatJeuSalon.Fermeture:
                     if (pids.Count == 0)
                     {
@@ -162,7 +162,7 @@ public sealed class SuiviJeu
                         if (++_sondesSansProcessus >= SondesAvantFin)
                         {
                             _logger.LogInformation("Mode Salon : « {Titre} » terminé.", jeu.Titre);
-                            produits.Add(new EtatJeu(EtatJeuSalon.Pret, jeu.Id));
+                            produits.Add(new EtatJeu(EtatJeuSalon.Termine, jeu.Id));
                             Oublier();
                             produits.Add(_etat);
                         }
@@ -173,7 +173,7 @@ public sealed class SuiviJeu
                     }
                     break;
             }
-            if (_etat.Etat == EtatJeuSalon.Lance && !_premierPlanTente && pids.Count > 0
+            if (_etat.Etat == EtatJeuSalon.EnCours && !_premierPlanTente && pids.Count > 0
                 && _tentativesPremierPlan < TentativesPremierPlan)
             {
                 _tentativesPremierPlan++;

@@ -12,7 +12,7 @@ public sealed record LancementUri(string Uri) : ActionLancement;
 public sealed record LancementProgramme(
     string Executable,
     string Arguments,
-    string DossierTravail) : ActionLancement;
+    string? DossierTravail = null) : ActionLancement;
 
 /// <summary>L'affichage du bureau, distinct du lancement d'un jeu.</summary>
 public sealed record AffichageBureau() : ActionLancement

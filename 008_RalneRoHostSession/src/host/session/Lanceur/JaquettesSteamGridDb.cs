@@ -33,14 +33,16 @@ public sealed class JaquettesSteamGridDb(HttpClient http, Func<string?> cle) : I
         if (string.IsNullOrWhiteSpace(cleCourante)) return null;
 
         // Par le titre d'abord, par l'appid dérivé si le titre ne donne rien.
+        // La recherche donne un jeu SteamGridDB (grids/game), l'appid un jeu Steam (grids/steam).
         var cherche = await ChercherJeuAsync(jeu.Titre, cleCourante, ct).ConfigureAwait(false);
+        var route = "game";
         if (cherche is null
             && JaquettesSteamEnLigne.AppIdDepuis(jeu.Id, jeu.Titre) is { } id)
-            cherche = id;
+            (cherche, route) = (id, "steam");
         if (cherche is null) return null;
 
         var reponse = await LireApiAsync<List<Grille>>(
-            $"grids/steam/{cherche.Value}{FiltreGrilles}", cleCourante, ct).ConfigureAwait(false);
+            $"grids/{route}/{cherche.Value}{FiltreGrilles}", cleCourante, ct).ConfigureAwait(false);
         // Seules les adresses du site sont suivies ; un contenu rejeté passe à
         // la suivante.
         foreach (var grille in reponse?.Donnees ?? [])

@@ -47,7 +47,7 @@ public sealed class CacheJaquettesEnLigne
     /// </summary>
     public bool AChercher(JeuInventorie jeu)
     {
-        if (jeu.Source == SourceJeu.Special || jeu.Jaquette is not null || EnCache(jeu) is not null)
+        if (jeu.Source == SourceJeu.Speciale || jeu.Jaquette is not null || EnCache(jeu) is not null)
         {
             return false;
         }

@@ -58,7 +58,7 @@ public sealed class BibliothequeHote
     public IReadOnlyList<JeuInventorie> Jeux { get { lock (_verrou) { return _jeux; } } }
 
     /// <summary>
-    /// Jeu qui tourne en Mode Salon, ou null. Son entrée du catalogue porte <see cref="DrapeauxJeu.JeuEnCours"/>.
+    /// Jeu qui tourne en Mode Salon, ou null. Son entrée du catalogue porte <see cref="DrapeauxJeu.EnCours"/>.
     /// </summary>
     public string? EnCours { get { lock (_verrou) { return _enCours; } } }
 
@@ -139,8 +139,8 @@ public sealed class BibliothequeHote
             }
 
             // Les jeux locaux d'abord, dans leur ordre, puis les autres par titre.
-            var ordonnes = jeux.Where(j => j.Source == SourceJeu.Local).ToList();
-            ordonnes.AddRange(jeux.Where(j => j.Source != SourceJeu.Local)
+            var ordonnes = jeux.Where(j => j.Source is SourceJeu.Speciale or SourceJeu.Manuelle).ToList();
+            ordonnes.AddRange(jeux.Where(j => j.Source is not (SourceJeu.Speciale or SourceJeu.Manuelle))
                 .OrderBy(j => j.Titre, StringComparer.Create(CultureInfo.InvariantCulture,
                     CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace))
                 .ThenBy(j => j.Id, StringComparer.Ordinal));
@@ -250,7 +250,7 @@ public sealed class BibliothequeHote
     {
         var drapeaux = DrapeauxJeu.Aucun;
         if (jeu.LanceurTiers) drapeaux |= DrapeauxJeu.LanceurTiers;
-        if (jeu.Id == enCours) drapeaux |= DrapeauxJeu.JeuEnCours;
+        if (jeu.Id == enCours) drapeaux |= DrapeauxJeu.EnCours;
         return new JeuSalon(jeu.Id, jeu.Titre, jeu.Source, drapeaux, jeu.DernierePartieUnix, empreinte);
     }
 

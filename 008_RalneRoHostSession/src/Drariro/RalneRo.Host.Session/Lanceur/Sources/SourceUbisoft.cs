@@ -64,7 +64,7 @@ public sealed class SourceUbisoft : IInventaireJeux
             SourceJeu.Ubisoft,
             new LancementUri("uplay://launch/" + id + "/0"),
             dossier,
-            iconeBrute: null, tailleOctets: 0, taillePresumee: true);
+            Jaquette: null, DernierePartieUnix: 0, LanceurTiers: true);
     }
 
     // `Directory.`, pas `File.` : c’est la présence du dossier du jeu qui compte.

@@ -114,7 +114,7 @@ public sealed class SourceXbox : IInventaireJeux
             SourceJeu.Xbox,
             new LancementUri(adresse),
             Path.TrimEndingDirectorySeparator(paquet.Dossier),
-            iconeBrute: null, tailleOctets: 0, taillePresumee: false);
+            Jaquette: null, DernierePartieUnix: 0, LanceurTiers: false);
     }
 
     /// <summary>L’identifiant d’un jeu Xbox vient de sa famille <paramref name="famille"/>, qui ne

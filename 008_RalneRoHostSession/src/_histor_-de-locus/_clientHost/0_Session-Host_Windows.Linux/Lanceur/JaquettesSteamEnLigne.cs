@@ -115,6 +115,16 @@ public sealed class JaquettesSteamEnLigne : ISourceJaquettesEnLigne
     }
 
     /// <summary>
+    /// L'appid d'un jeu Steam lu dans son identifiant <c>steam:&lt;appid&gt;</c> ;
+    /// <c>null</c> pour tout autre identifiant (le titre ne sert qu'à la recherche).
+    /// </summary>
+    public static long? AppIdDepuis(string id, string titre)
+        => id.StartsWith("steam:", StringComparison.Ordinal)
+           && long.TryParse(id.AsSpan("steam:".Length), NumberStyles.None, CultureInfo.InvariantCulture, out var appId)
+            ? appId
+            : null;
+
+    /// <summary>
     /// L'appid par recherche du titre dans le magasin Steam : le premier
     /// résultat dont le titre normalisé est identique, sinon le premier dont
     /// le titre sans suffixe d'édition correspond. <c>null</c> si aucun.

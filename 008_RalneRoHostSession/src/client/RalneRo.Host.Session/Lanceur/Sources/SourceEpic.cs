@@ -50,7 +50,7 @@ public sealed class SourceEpic : IInventaireJeux
             var nom = Inventaire.Titre(Texte(racine, "DisplayName"));
             if (nom is null || !IdJeuSalon.EstValide(id)) return null;
             var uri = $"com.epicgames.launcher://apps/{Uri.EscapeDataString(namespaceCatalogue)}%3A{Uri.EscapeDataString(itemCatalogue)}%3A{Uri.EscapeDataString(appName)}?action=launch&silent=true";
-            return new JeuInventorie(id, nom, SourceJeu.EpicGames, new LancementUri(uri), Texte(racine, "InstallLocation"));
+            return new JeuInventorie(id, nom, SourceJeu.Epic, new LancementUri(uri), Texte(racine, "InstallLocation"));
         }
         catch (JsonException) { return null; }
     }

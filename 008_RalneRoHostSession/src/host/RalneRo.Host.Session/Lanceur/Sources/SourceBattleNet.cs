@@ -60,12 +60,12 @@ public sealed partial class SourceBattleNet : IInventaireJeux
         return new JeuInventorie(
             Id: id,
             Titre: titre,
-            Source: SourceJeu.NonCatalogue,
+            Source: SourceJeu.BattleNet,
             Action: action,
             DossierInstallation: dossier,
             ExecutableSuivi: null,
-            DateAjout: 0,
-            ParcoursGaranti: true);
+            DernierePartieUnix: 0,
+            LanceurTiers: true);
     }
 
     /// <summary>Le client Battle.net, chez lui (son installation porte une

@@ -97,9 +97,9 @@ internal sealed class ManetteUinput : IManetteVirtuelle, IDisposable
     [
         (BoutonManette.A, 0x130), (BoutonManette.B, 0x131), (BoutonManette.X, 0x133), (BoutonManette.Y, 0x134),
         (BoutonManette.EpauleGauche, 0x136), (BoutonManette.EpauleDroite, 0x137),
-        (BoutonManette.Retour, 0x13a), (BoutonManette.Menu, 0x13b),
+        (BoutonManette.Back, 0x13a), (BoutonManette.Start, 0x13b),
         (BoutonManette.Guide, 0x13c),
-        (BoutonManette.ToucheGauche, 0x13d), (BoutonManette.ToucheDroite, 0x13e),
+        (BoutonManette.StickGauche, 0x13d), (BoutonManette.StickDroit, 0x13e),
     ];
 
     private readonly ILogger _logger;

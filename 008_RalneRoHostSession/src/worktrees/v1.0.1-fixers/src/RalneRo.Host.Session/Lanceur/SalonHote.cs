@@ -270,7 +270,7 @@ internal sealed class SalonHote : IDisposable
                 {
                     _logger.LogWarning(ex, "Mode Salon : requête {Operation} de {Viewer} en échec.",
                         requete.Operation, viewer);
-                    Emettre(viewer, EtatSalonMessage.Create(requete.Requete, EtatJeuSalon.Erreur, "",
+                    Emettre(viewer, EtatSalonMessage.Create(requete.Requete, EtatJeuSalon.Echec, "",
                         "Erreur de l'hôte : " + ex.Message));
                 }
             }
@@ -385,7 +385,7 @@ internal sealed class SalonHote : IDisposable
             if (assorti)
                 _resolution.Rendre("lancement en échec");
             _logger.LogWarning("Mode Salon : lancement de « {Titre} » impossible : {Erreur}", jeu.Titre, erreur);
-            Emettre(viewer, EtatSalonMessage.Create(requete.Requete, EtatJeuSalon.Erreur, jeu.Id,
+            Emettre(viewer, EtatSalonMessage.Create(requete.Requete, EtatJeuSalon.Echec, jeu.Id,
                 "Lancement impossible : " + erreur));
             return;
         }
@@ -469,7 +469,7 @@ internal sealed class SalonHote : IDisposable
 
             // Le jeu ferme (ou plante) : la résolution assortie est rendue
             // avant la diffusion (R11).
-            if (changements.Any(c => c.Etat is EtatJeuSalon.Ferme or EtatJeuSalon.Erreur))
+            if (changements.Any(c => c.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Echec))
                 _resolution.Rendre("fin du jeu");
 
             foreach (var etat in changements)
