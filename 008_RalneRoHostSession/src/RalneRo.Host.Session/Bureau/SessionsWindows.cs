@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using RalneRo.Protocol;
+using RalneRo.Protocol.Control;
 
 namespace RalneRo.Host.Session.Bureau;
 

@@ -1,0 +1,61 @@
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+using RalneRo.Host.Session.Linux;
+
+namespace RalneRo.Tests.Session;
+
+/// <summary>Capture et entrées X11 sur l'écran de <c>$DISPLAY</c> (Xvfb 1920×1080×24 dans <c>.ci/run</c>).</summary>
+public sealed class X11Tests
+{
+    [Fact]
+    public void CaptureUneImageALaTailleDeLEcran()
+    {
+        using var capture = new CaptureX11(NullLogger.Instance);
+        var moniteur = capture.EnumererMoniteurs()[0];
+
+        var image = capture.Capturer(moniteur.Index);
+
+        Assert.NotNull(image);
+        Assert.Equal((moniteur.Width, moniteur.Height), (image.Width, image.Height));
+        Assert.True(image.EstCoherent);
+    }
+
+    [Fact]
+    public void DeplaceLePointeur()
+    {
+        using var entrees = new EntreesX11(NullLogger.Instance);
+
+        entrees.DeplacerSouris(123, 234);
+        Assert.Equal((123, 234), Pointeur((123, 234)));
+        entrees.DeplacerSourisRelative(10, 10);
+        Assert.Equal((133, 244), Pointeur((133, 244)));
+    }
+
+    /// <summary>Position lue sur une autre connexion, le temps que le serveur traite l'injection.</summary>
+    private static (int, int) Pointeur((int, int) attendue)
+    {
+        var dpy = XOpenDisplay(null);
+        try
+        {
+            (int, int) lue = default;
+            for (var essai = 0; essai < 50 && lue != attendue; essai++, Thread.Sleep(20))
+            {
+                XQueryPointer(dpy, XDefaultRootWindow(dpy), out _, out _, out var x, out var y, out _, out _, out _);
+                lue = (x, y);
+            }
+            return lue;
+        }
+        finally
+        {
+            XCloseDisplay(dpy);
+        }
+    }
+
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? nom);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint dpy);
+    [DllImport("libX11.so.6")] private static extern nuint XDefaultRootWindow(nint dpy);
+    [DllImport("libX11.so.6")]
+    private static extern bool XQueryPointer(nint dpy, nuint fenetre, out nuint racine, out nuint enfant,
+        out int xRacine, out int yRacine, out int x, out int y, out uint masque);
+}
