@@ -1,20 +1,16 @@
 using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using RalneRo.Audio;
 using RalneRo.Media;
 using RalneRo.Host.Session.Interface;
 using RalneRo.Host.Session.MiseAJour;
-using RalneRo.Host.Session.Relais;
 using RalneRo.Host.Session.Salon;
 using RalneRo.Host.Session.Telemetrie;
-using RalneRo.Host.Session.Themes;
-using RalneRo.Host.Session.Virtuel;
-using RalneRo.Host.Session.Windows;
 using Microsoft.Win32;
 
 namespace RalneRo.Host.Session;
@@ -66,7 +62,7 @@ public partial class ParametresWindow : Window
     TesterEncodeursButton.Click += async (_, _) => await TesterEncodeursAsync();
     TelechargerViGEmButton.Click += SurTelechargerViGEm;
     ObtenirVbCableButton.Click += SurObtenirVbCable;
-    ReverifierManetteButton.Click += async (_, _) => await ReverifierManetteAsync();
+    ReverifierManetteButton.Click += async (_, _) => await ReverifierPiloteManetteAsync();
     BrancherMiseAJour(hote);
     BrancherMotDePasse();
     BrancherTelemetrie();
@@ -203,6 +199,9 @@ public partial class ParametresWindow : Window
     }
   }
 
+  /// <summary>Proposition de mot de passe permanent, à relire avant de l'enregistrer.</summary>
+  private static string GenererMotDePasse() => Identity.HostIdentity.ProposerMotDePasseFixe();
+
   private void InfoMotDePasseNonEnregistre(string motif)
   {
     InfoMotDePasse("Hôte injoignable : " + motif, erreur: true);
@@ -291,7 +290,7 @@ public partial class ParametresWindow : Window
         ListeEncodeurs.Children.Add(new Border { Classes = { "separateur" }, Margin = new Thickness(10, 0) });
       }
       _lignesEncodeurs[code] = (choix, badge, etat);
-      PoserEtat(code, "Non testé");
+      PoserEtat(code, "Non testé", null);
     }
   }
 

@@ -3,18 +3,13 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System.IO;
 using RalneRo.Host.Session.Identity;
-using RalneRo.Host.Session.Azerty;
 using System.Threading.Tasks;
 using RalneRo.Host.Session.Capture;
-using RalneRo.Host.Session.Media;
 using PixelFormat = Vortice.DXGI.Format;
 using RalneRo.Host.Session.Interface;
-using RalneRo.Host.Session.Mdp;
 using Avalonia.Input;
 using Avalonia.Media;
-using RalneRo.Host.Session.Maj;
 using RalneRo.Host.Session.Lanceur.Sources;
-using RalneRo.Desktop;
 using RalneRo.Transport;
 using Avalonia.Controls.Primitives;
 
@@ -24,7 +19,7 @@ namespace RalneRo.Host.Session;
 public partial class ParametresWindow : Window
 {
     /// <summary>Encodeurs H.264 proposés : identifiant, libellé et description.</summary>
-    internal static readonly (string, string, string)[] ChoixEncodeurs =
+    internal static readonly (string Code, string Libelle, string Detail)[] ChoixEncodeurs =
     {
         ("auto", "Automatique", "Recommandé : carte graphique d'abord, logiciel en secours."),
         ("h264_nvenc", "NVIDIA NVENC", "Cartes GeForce, Quadro et RTX."),

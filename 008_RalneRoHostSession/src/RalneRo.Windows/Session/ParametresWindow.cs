@@ -21,10 +21,10 @@ public partial class ParametresWindow : Window
     private void PoserEtat(string codec, string texte, bool? ok, string? detail = null)
     {
         if (!_lignesEncodeurs.TryGetValue(codec, out var ligne)) return;
-        ligne.etat.Text = texte;
-        ligne.carte.Classes.Set("ok", ok == true);
-        ligne.carte.Classes.Set("erreur", ok == false);
-        ToolTip.SetTip(ligne.carte, detail);
+        ligne.Libelle.Text = texte;
+        ligne.Etat.Classes.Set("ok", ok == true);
+        ligne.Etat.Classes.Set("erreur", ok == false);
+        ToolTip.SetTip(ligne.Etat, detail);
     }
 
     private void BrancherTheme()
@@ -227,7 +227,7 @@ public partial class ParametresWindow : Window
                     PiedText.Text = "Réglages non enregistrés : " + m;
                 }))
             return;
-        await EnregistrerSalonAsync();
+        await CommitAsync();
         EnregistrerReglagesUtilisateur();
         ConfirmerEnregistrement();
     }
