@@ -99,7 +99,7 @@ public partial class NouveautesDialog : Window
                 },
             };
             // Les ajouts ressortent avec la couleur d'accent.
-            if (ligne.Genre == GenreNouveaute.Ajout)
+            if (ligne.Genre == GenreNouveaute.Nouveaute)
             {
                 puce.Bind(Border.BackgroundProperty, puce.GetResourceObservable("AccentDoux"));
             }

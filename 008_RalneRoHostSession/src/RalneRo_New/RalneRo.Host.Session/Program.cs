@@ -507,7 +507,7 @@ internal static class Program
             string[] morceaux = element.Split(':', 2);
             if (RoutesRelais.TryLireSession(morceaux[0], out int id) && id != 1)
             {
-                sessions.Add(new SessionBureau((uint)id, GenreSession.Rdp, morceaux.Length > 1 ? morceaux[1] : "simule", sessionSecondaire == id, false));
+                sessions.Add(new SessionBureau((uint)id, GenreSession.BureauADistance, morceaux.Length > 1 ? morceaux[1] : "simule", sessionSecondaire == id, false));
             }
         }
         return sessions;

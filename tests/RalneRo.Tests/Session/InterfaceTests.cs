@@ -1,0 +1,119 @@
+using System.Diagnostics;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using RalneRo.Host.Session;
+using RalneRo.Host.Session.Identity;
+using RalneRo.Host.Session.Interface;
+using Xunit;
+
+namespace RalneRo.Tests.Session;
+
+/// <summary>
+/// Le programme tel qu'il démarre : la fenêtre principale de <see cref="App"/> (agent dans le
+/// même processus), les Paramètres, l'instance unique et <c>--print-id</c>.
+/// </summary>
+public sealed class InterfaceTests
+{
+    private static App Application => (App)Avalonia.Application.Current!;
+
+    private static T Champ<T>(object objet, string nom) =>
+        (T)objet.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(objet)!;
+
+    private static void Cliquer(Button bouton)
+    {
+        bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void FenetrePrincipaleMontreIdentifiantEtCodeUnique()
+    {
+        var fenetre = Champ<MainWindow>(Application, "_principale");
+        var hote = Champ<IHoteLocal>(Application, "_hote");
+        string id = new HostStateStore(InterfaceApplication.DossierEtat).ChargerSansCreer()!.MachineId;
+
+        Assert.True(fenetre.IsVisible);
+        Assert.Equal(MainWindow.FormaterId(id), fenetre.IdText.Text);
+
+        Cliquer(fenetre.GenererOtpButton);
+        string? code = hote.Instantane.MotDePasseTemporaire;
+        Assert.False(string.IsNullOrEmpty(code));
+        Assert.Equal(code, fenetre.OtpText.Text);
+        Assert.True(fenetre.RevoquerOtpButton.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public void ReglageDesParametresEnregistreDansLEtat()
+    {
+        var fenetre = Champ<MainWindow>(Application, "_principale");
+        Cliquer(fenetre.ParametresButton);
+        var parametres = Champ<ParametresWindow>(fenetre, "_parametres");
+        try
+        {
+            parametres.NomMachineBox.Text = "Poste d'essai";
+            parametres.DecouverteLocaleCheck.IsChecked = false;
+            Cliquer(parametres.EnregistrerButton);
+
+            var etat = new HostStateStore(InterfaceApplication.DossierEtat).ChargerSansCreer()!;
+            Assert.Equal("Poste d'essai", etat.MachineName);
+            Assert.False(etat.DecouverteLocale);
+            Assert.Equal("Réglages enregistrés et appliqués.", parametres.PiedText.Text);
+        }
+        finally
+        {
+            parametres.Close();
+        }
+    }
+
+    [Fact]
+    public async Task InstanceUniqueReveilleLaPremiereEtTransmetLeSalon()
+    {
+        string dossier = Directory.CreateTempSubdirectory("ralnero-instance-").FullName;
+        using var premiere = InstanceUnique.Acquerir(dossier, ".essai");
+        var reveil = new TaskCompletionSource();
+        var salon = new TaskCompletionSource();
+        premiere.SurReveil(() => reveil.TrySetResult());
+        premiere.SurDemandeSalon(() => salon.TrySetResult());
+
+        using var seconde = InstanceUnique.Acquerir(dossier, ".essai");
+        Assert.True(premiere.EstPremiere);
+        Assert.False(seconde.EstPremiere);
+        Assert.True(seconde.ReveillerInstanceEnCours());
+        await reveil.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken);
+        Assert.False(salon.Task.IsCompleted);
+        Assert.True(seconde.ReveillerInstanceEnCours(salon: true));
+        await salon.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken);
+    }
+
+    [Fact]
+    public void AfficherIdentifiantDonneDeuxFoisLeMeme()
+    {
+        string dossier = Directory.CreateTempSubdirectory("ralnero-print-id-").FullName;
+        string premier = Lancer(dossier, "--print-id");
+        string second = Lancer(dossier, "--print-id");
+
+        Assert.Matches("^[0-9]{9}$", premier);
+        Assert.Equal(premier, second);
+        Assert.Equal(premier, new HostStateStore(dossier).ChargerSansCreer()!.MachineId);
+    }
+
+    /// <summary>Le programme, lancé comme en ligne de commande ; sa sortie sans la fin de ligne.</summary>
+    private static string Lancer(string dossierEtat, params string[] arguments)
+    {
+        var demarrage = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        demarrage.ArgumentList.Add(typeof(App).Assembly.Location);
+        foreach (string argument in arguments)
+            demarrage.ArgumentList.Add(argument);
+        demarrage.Environment[HostStateDirectories.VariableEnvironnement] = dossierEtat;
+        using var processus = Process.Start(demarrage)!;
+        string sortie = processus.StandardOutput.ReadToEnd();
+        string erreurs = processus.StandardError.ReadToEnd();
+        Assert.True(processus.WaitForExit(60_000));
+        Assert.True(processus.ExitCode == 0, erreurs);
+        return sortie.Trim();
+    }
+}
