@@ -45,6 +45,35 @@ public partial class PanneauFichiers : UserControl
     private Point _pointAppui;
     private ListBoxItem? _selectionDifferee;
 
+    public PanneauFichiers()
+    {
+        InitializeComponent();
+        MAJTri();
+        BtnReessayer.Click += SurReessayer;
+        BtnPrecedent.Click += SurPrecedent;
+        BtnParent.Click += SurParent;
+        BtnRacines.Click += SurRacines;
+        BtnActualiser.Click += SurActualiser;
+        BtnNouveauDossier.Click += SurNouveauDossier;
+        BtnRenommer.Click += SurRenommer;
+        BtnSupprimer.Click += SurSupprimer;
+        ColNom.Click += SurTriNom;
+        ColTaille.Click += SurTriTaille;
+        ColDate.Click += SurTriDate;
+        Liste.SelectionChanged += SurSelection;
+        GotFocus += SurFocus;
+        CheminBox.KeyDown += SurToucheChemin;
+        Liste.KeyDown += SurToucheListe;
+        // En tunnel et traités compris : la ListBox consomme l'appui pour sa sélection.
+        Liste.AddHandler(PointerPressedEvent, SurAppui, RoutingStrategies.Tunnel, handledEventsToo: true);
+        Liste.PointerMoved += SurMouvement;
+        Liste.PointerReleased += SurRelache;
+        DragDrop.SetAllowDrop(Cadre, true);
+        Cadre.AddHandler(DragDrop.DragOverEvent, SurGlisserAuDessus);
+        Cadre.AddHandler(DragDrop.DragLeaveEvent, SurSortieGlisser);
+        Cadre.AddHandler(DragDrop.DropEvent, SurDeposer);
+    }
+
     /// <summary>La sélection a changé.</summary>
     public event Action? SelectionChange;
 
@@ -239,7 +268,7 @@ public partial class PanneauFichiers : UserControl
         if (!_afficherCaches && !EstRacines)
         {
             visibles = visibles.Where(e => (e.Entree.Drapeaux
-                & (Drapeaux.Cache | Drapeaux.Systeme)) == 0);
+                & (DrapeauxEntreeFichier.Cache | DrapeauxEntreeFichier.Systeme)) == 0);
         }
         var affiches = EstRacines ? visibles.ToList() : Ordonner(visibles).ToList();
         Liste.ItemsSource = affiches;
@@ -416,7 +445,7 @@ public partial class PanneauFichiers : UserControl
         var ou = Distant ? $" sur {TitreText.Text}" : "";
         if (!await _dialogues.ConfirmerAsync("Supprimer définitivement ?",
             $"Supprimer {cible}{ou} ? Les dossiers sont supprimés avec tout leur contenu. Rien ne passe par la corbeille : c'est irréversible.",
-            "Supprimer", dangereux: true))
+            "Supprimer", danger: true))
         {
             return;
         }

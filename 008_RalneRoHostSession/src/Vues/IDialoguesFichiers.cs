@@ -10,5 +10,5 @@ public interface IDialoguesFichiers
     Task<bool> ConfirmerAsync(string titre, string message, string bouton, bool danger);
 
     /// <summary>Signalement d'un échec.</summary>
-    void Signaler(string message, bool erreur);
+    void Signaler(string message, bool alerte = true);
 }

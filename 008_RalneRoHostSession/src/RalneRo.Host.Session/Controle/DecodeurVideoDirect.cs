@@ -5,6 +5,7 @@ using SharpGen.Runtime;
 using Vortice;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using SharedResourceFlags = Vortice.DXGI.SharedResourceFlags;
 
 namespace RalneRo.Host.Session.Controle;
 
@@ -470,7 +471,7 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
             {
                 // Poignée NT : CreateSharedHandle (IDXGIResource1).
                 using var resource1 = _texture.QueryInterface<IDXGIResource1>();
-                Poignee = resource1.CreateSharedHandle(null, (SharedResourceFlags)SharedResourceFlags.Read);
+                Poignee = resource1.CreateSharedHandle(null, (SharedResourceFlags)SharedResourceFlags.Read, null);
             }
             else
             {

@@ -14,6 +14,16 @@ public partial class LimiteSessionDialog : Window
     /// <summary>Durée maximale en minutes.</summary>
     public int Minutes { get; set; }
 
+    public LimiteSessionDialog()
+    {
+        InitializeComponent();
+        OffresButton.Click += OnOffres;
+        FermerButton.Click += OnFermer;
+        ReconnecterButton.Click += OnReconnecter;
+        Opened += Ouvert;
+        KeyDown += OffresPreview;
+    }
+
     private void Ouvert(object? a, EventArgs b)
     {
         CibleText.Text = string.IsNullOrEmpty(MachineId) ? "" : "Machine " + MainWindow.FormaterId(MachineId);

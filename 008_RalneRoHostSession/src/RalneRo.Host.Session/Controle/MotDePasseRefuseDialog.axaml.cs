@@ -15,6 +15,13 @@ public partial class MotDePasseRefuseDialog : Window
     // fenêtre parente avant l'affichage.
     public string? MachineId { get; set; }
 
+    public MotDePasseRefuseDialog()
+    {
+        InitializeComponent();
+        Opened += SurOuverture;
+        KeyDown += SurToucheEnfoncee;
+    }
+
     private void SurRecommencer(object? sender, RoutedEventArgs e)
         => Close(true);    // relancer la connexion → nouvelle saisie du mot de passe.
 

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using RalneRo.Controller.Core.Reglages;
 using RalneRo.Controller.Core.Session;
+using RalneRo.Host.Session.Reglages;
 using RalneRo.Protocol.Comptes;
 
 namespace RalneRo.Host.Session.Controle;
@@ -17,6 +18,49 @@ public partial class ReglagesFluxDialog : Window
     public ReglagesFluxDialog()
     {
         InitializeComponent();
+        DefautsButton.Click += OnReinitialiser;
+        AnnulerButton.Click += OnAnnuler;
+        AppliquerButton.Click += OnAppliquer;
+        OffresButton.Click += OuvrirOffres;
+        KeyDown += OnCleClavier;
+    }
+
+    /// <param name="machineId">Machine de la session, affichée sous le titre.</param>
+    /// <param name="reglages">Réglages actuels de la connexion.</param>
+    /// <param name="droits">Droits de la licence : ce qu'ils n'ouvrent pas reste visible mais verrouillé.</param>
+    /// <param name="sourisRelative">La machine gère la souris relative.</param>
+    /// <param name="ultraAutorise">La machine autorise les modes Ultra.</param>
+    public ReglagesFluxDialog(string machineId, ReglagesConnexion reglages, DroitsLicence droits,
+        bool sourisRelative, bool ultraAutorise) : this()
+    {
+        _droits = droits;
+        CibleText.Text = "Machine " + MainWindow.FormaterId(machineId);
+
+        // Les deux profils proposent les mêmes choix : mode, débit et codec.
+        foreach (var (mode, debit, codec) in new[] { (StandardMode, StandardDebit, StandardCodec), (JeuMode, JeuDebit, JeuCodec) })
+        {
+            foreach (var preset in ControllerPresets.Tous)
+                mode.Items.Add(Choix(preset.Cle, preset.Libelle, !CommandeVerrouilleeFluide(preset)));
+            foreach (var choix in ControllerPresets.Debits)
+                debit.Items.Add(Choix(choix.Valeur, choix.Libelle, _droits.PermetDebit(choix.Valeur)));
+            foreach (var choix in ChoixCodecs.Tous)
+                codec.Items.Add(Choix(choix.Cle, choix.Libelle, true));
+        }
+        JeuSouris.Items.Add(new ChoixSouris(ModesSouris.Absolue, "Absolue (bureau, menus)"));
+        JeuSouris.Items.Add(new ChoixSouris(ModesSouris.Relative, "Relative (jeux en vue à la souris)"));
+
+        // Version gratuite : le cadre dit ce qui reste ouvert ; le Mode jeu est voilé sans l'option.
+        GratuitCadre.IsVisible = _droits.Offre == DroitsLicence.OffreGratuite;
+        GratuitText.Text = $"Version gratuite : mode Fluide, jusqu'à {LibelleDebitMax()}. Les autres modes et débits "
+            + "sont disponibles à partir de la version Pro ou Gamer.";
+        var jeuPermis = _droits.Permet(OptionsLicence.ModeJeu);
+        CarteJeu.IsEnabled = jeuPermis;
+        VoileJeu.IsVisible = !jeuPermis;
+        VerrouJeu.IsVisible = !jeuPermis;
+        SourisText.IsVisible = !sourisRelative;
+        UltraText.IsVisible = !ultraAutorise;
+
+        Afficher(reglages);
     }
 
     private string LibelleDebitMax()
@@ -62,7 +106,7 @@ public partial class ReglagesFluxDialog : Window
         => liste.SelectedItem is ComboBoxItem { Tag: T v } ? v : default;
 
     private static ProfilFlux Lire(ComboBox mode, ComboBox debit, ComboBox codec)
-        => new(Valeur<string>(mode) ?? ControllerPresets.Defaut.Cle,
+        => new ProfilFlux(Valeur<string>(mode) ?? ControllerPresets.Defaut.Cle,
                Valeur<ushort>(debit), Valeur<string>(codec) ?? "auto").Normaliser();
 
     private static ComboBoxItem Choix(object valeur, string libelle, bool permis)

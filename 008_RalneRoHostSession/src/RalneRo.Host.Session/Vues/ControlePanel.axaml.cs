@@ -382,6 +382,72 @@ public partial class ControlePanel : UserControl
     }
 
     /// <summary>
+    /// Relit les machines du serveur (fiches du carnet comprises) et, en parallèle, les postes du
+    /// réseau local. Une relecture en cours cède la place à la nouvelle. <paramref name="periodique"/>
+    /// reporte seulement l'état en ligne sur les cartes affichées ; <paramref name="silencieux"/>
+    /// tait le bilan.
+    /// </summary>
+    private async Task RechargerMachinesAsync(bool silencieux = false, bool periodique = false)
+    {
+        _jetonListe?.Cancel();
+        var jeton = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        _jetonListe = jeton;
+        if (!silencieux)
+        {
+            Info("Recherche des machines…");
+        }
+
+        try
+        {
+            // La relecture périodique ne sonde le réseau local que sur l'onglet Machines.
+            var locaux = RechercherLocauxAsync(!periodique || _onglet == Onglet.Machines, jeton.Token);
+            string? erreur = null;
+            try
+            {
+                _machinesServeur = (await _api.ListerMachinesAsync(
+                    ServeurCourant, _carnet.Tous().Select(e => e.MachineId), jeton.Token)).ToList();
+            }
+            catch (Exception ex) when (ex is HttpRequestException or ApiServeurException or OperationCanceledException
+                                           or System.Text.Json.JsonException or UriFormatException)
+            {
+                erreur = ex.Message;
+            }
+
+            var trouves = PoserLocaux(await locaux);
+            if (!ReferenceEquals(_jetonListe, jeton))
+            {
+                return;
+            }
+
+            _dernierePresenceUtc = DateTime.UtcNow;
+            if (periodique)
+            {
+                AppliquerPresences();
+            }
+            else
+            {
+                Remplir();
+            }
+
+            if (!silencieux)
+            {
+                Info(erreur is null
+                    ? $"{_machinesServeur.Count(m => m.Online)} machine(s) en ligne, {trouves} trouvée(s) sur le réseau local."
+                    : $"Serveur injoignable ({erreur}). {trouves} machine(s) trouvée(s) sur le réseau local.",
+                    erreur: erreur is not null);
+            }
+        }
+        finally
+        {
+            if (ReferenceEquals(_jetonListe, jeton))
+            {
+                _jetonListe = null;
+            }
+            jeton.Dispose();
+        }
+    }
+
+    /// <summary>
     /// Adresse directe d'un poste trouvé récemment sur le réseau local et que le serveur
     /// n'annonce pas en ligne.
     /// </summary>
@@ -584,7 +650,7 @@ public partial class ControlePanel : UserControl
         ControllerSession session, SessionBureau choisie,
         string motDePasse, ControllerState reglages)
     {
-        if (choisie.Genre == GenreSession.Bureau && !session.LicencePermet("sessions-rdp"))
+        if (choisie.Genre == GenreSession.BureauADistance && !session.LicencePermet("sessions-rdp"))
         {
             Info(session.MachineId + " : Les sessions Bureau à distance de ce poste sont disponibles "
                 + "avec les offres Pro et Entreprise.", erreur: true);

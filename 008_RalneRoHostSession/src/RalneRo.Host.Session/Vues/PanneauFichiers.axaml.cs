@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using RalneRo.Controller.Client.Fichiers;
-using RalneRo.Host.Session.Localisation;
 using RalneRo.Protocol;
 
 namespace RalneRo.Host.Session.Vues;

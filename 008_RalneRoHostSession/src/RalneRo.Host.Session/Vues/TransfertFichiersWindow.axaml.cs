@@ -64,12 +64,12 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
         };
         foreach (PanneauFichiers volet in new[] { VoletLocal, VoletDistant })
         {
-            volet.Activation += v =>
+            volet.Active += v =>
             {
                 VoletLocal.MarquerActif(v == VoletLocal);
                 VoletDistant.MarquerActif(v == VoletDistant);
             };
-            volet.FichiersDeposes += async (source, chemins) =>
+            volet.Depot += async (source, chemins) =>
                 await TransfererAsync(volet == VoletDistant ? VoletLocal : VoletDistant, volet, chemins, depuisExplorateur: source is null);
         }
         KeyDown += SurToucheDialogue;
@@ -107,9 +107,9 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
     {
         Dispatcher.UIThread.Post(() =>
         {
-            if (etat == RalneRo.Controller.Core.Session.EtatSession.SessionActive &&
+            if (etat == RalneRo.Controller.Core.Session.EtatSession.Direct &&
                 _session?.FichiersDisponibles == true && !VoletDistant.Disponible)
-                VoletDistant.NaviguerAsync(VoletDistant.Chemin, conserverSelection: false);
+                VoletDistant.NaviguerAsync(VoletDistant.Chemin, memoriser: false);
         });
     }
 
@@ -118,7 +118,7 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
     {
         if (_session is null) return;
         if (_session.FichiersDisponibles)
-            VoletDistant.NaviguerAsync(VoletDistant.Chemin, conserverSelection: false);
+            VoletDistant.NaviguerAsync(VoletDistant.Chemin, memoriser: false);
         else
             VoletDistant.Indisponible(
                 "Transfert de fichiers indisponible",
@@ -180,7 +180,7 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
             {
                 "remplacer" => ConflitFichier.Remplacer,
                 "ignorer" => ConflitFichier.Ignorer,
-                "deux" => ConflitFichier.Renommer,
+                "deux" => ConflitFichier.GarderLesDeux,
                 _ => ConflitFichier.Remplacer
             };
             if (choix is not ("remplacer" or "ignorer" or "deux")) return; // Annuler

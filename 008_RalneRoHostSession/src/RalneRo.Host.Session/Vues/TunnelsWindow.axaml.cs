@@ -96,7 +96,7 @@ public partial class TunnelsWindow : Window
     private void SurSensChange(object? sender, SelectionChangedEventArgs e) => MAJAide();
 
     private SensTunnel SensChoisi =>
-        SensCombo?.SelectedIndex == 1 ? SensTunnel.Distant : SensTunnel.Local;
+        SensCombo?.SelectedIndex == 1 ? SensTunnel.DistantVersLocal : SensTunnel.LocalVersDistant;
 
     /// <summary>
     /// Libellés d'adresses vus depuis cette fenêtre. Quel que soit le sens, « ici » désigne
@@ -110,7 +110,7 @@ public partial class TunnelsWindow : Window
         {
             return;
         }
-        bool local = SensChoisi == SensTunnel.Local;
+        bool local = SensChoisi == SensTunnel.LocalVersDistant;
         string autre = _session?.NomMachine ?? "la machine distante";
         LibelleEcoute.Text = local ? "Adresse ouverte sur ce poste" : "Adresse ouverte sur " + autre;
         LibelleCible.Text = local ? "Service, vu depuis " + autre : "Service, vu depuis ce poste";
@@ -158,7 +158,7 @@ public partial class TunnelsWindow : Window
         {
             // Tunnel local avec port d'écoute auto : on tente d'abord le même numéro que
             // le service, s'il est libre sur ce poste — c'est celui qu'attend l'utilisateur.
-            if (definition.Sens == SensTunnel.Local && pe == 0)
+            if (definition.Sens == SensTunnel.LocalVersDistant && pe == 0)
             {
                 try
                 {
@@ -246,7 +246,7 @@ public partial class TunnelsWindow : Window
             _incident.TextTrimming = Avalonia.Media.TextTrimming.None;
 
             StackPanel haut = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-            haut.Children.Add(Pastille(d.Sens == SensTunnel.Local ? "Ici → " + machineDistante : machineDistante + " → ici"));
+            haut.Children.Add(Pastille(d.Sens == SensTunnel.LocalVersDistant ? "Ici → " + machineDistante : machineDistante + " → ici"));
             haut.Children.Add(Pastille(d.Protocole == ProtocoleTunnel.Tcp ? "TCP" : "UDP"));
             haut.Children.Add(_trajet);
 
@@ -278,7 +278,7 @@ public partial class TunnelsWindow : Window
         public void Mettre(InstantaneTunnel t)
         {
             DefinitionTunnel d = t.Definition;
-            bool local = d.Sens == SensTunnel.Local;
+            bool local = d.Sens == SensTunnel.LocalVersDistant;
             string hote = d.AdresseEcoute.Length == 0 ? "127.0.0.1" : d.AdresseEcoute;
             ushort portAffiche = t.PortEffectif != 0 ? t.PortEffectif : d.PortEcoute;
             string bout = hote + ":" + (portAffiche == 0 ? "auto" : portAffiche.ToString(System.Globalization.CultureInfo.InvariantCulture));

@@ -28,6 +28,24 @@ public partial class CompteDialog : Window
 
     public string? Serveur { get; set; }
 
+    public CompteDialog()
+    {
+        InitializeComponent();
+        _compte = GestionCompte.Courant;
+        Serveur = _compte.Serveur;
+        _compte.Change += SurChangement;
+        OngletConnexion.Click += SurOngletConnexion;
+        OngletInscription.Click += SurOngletInscription;
+        ValiderButton.Click += SurValider;
+        FermerButton.Click += SurFermer;
+        DeconnecterButton.Click += SurDeconnecter;
+        OubliButton.Click += SurOubli;
+        PortailButton.Click += SurPortail;
+        KeyDown += SurTouche;
+        Opened += SurOuverture;
+        Closed += SurFermeture;
+    }
+
     private void SurChangement() =>
         Avalonia.Threading.Dispatcher.UIThread.Post(Afficher);
 

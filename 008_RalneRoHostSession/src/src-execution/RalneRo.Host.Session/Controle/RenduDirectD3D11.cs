@@ -47,6 +47,9 @@ public static class RenduDirectD3D11
     /// <summary>Type de poignée réellement retenu.</summary>
     internal static string TypePoignee => _typePoignee;
 
+    /// <summary>Poignée NT (CreateSharedHandle), l'autre type de partage accepté.</summary>
+    internal const string TypePoigneeNt = "D3D11TextureNtHandle";
+
     /// <summary><c>RALNERO_RENDU=bitmap</c> : recours immédiat à l'affichage bitmap.</summary>
     public static bool DesactiveParEnvironnement =>
         string.Equals(Environment.GetEnvironmentVariable("RALNERO_RENDU"), "bitmap",

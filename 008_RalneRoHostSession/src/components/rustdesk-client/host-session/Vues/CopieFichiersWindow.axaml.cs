@@ -65,7 +65,7 @@ public partial class CopieFichiersWindow : Window
 
         _fini = true;
         DetailText.Text = p.Message ?? "";
-        DetailText.Classes.Set("avert", p.Etat is EtatCopie.Abandonne or EtatCopie.Annule);
+        DetailText.Classes.Set("avert", p.Etat is EtatCopie.Erreur or EtatCopie.Annule);
         ActionBouton.Content = "Fermer";
         _fermeture = new DispatcherTimer { Interval = FermetureApresFin };
         _fermeture.Tick += (_, _) => Close();

@@ -31,7 +31,7 @@ public partial class SessionChoixDialog : Window
             CibleText.Text = string.IsNullOrEmpty(MachineId) ? "" : $"Machine {MainWindow.FormaterId(MachineId)}";
             SessionsListe.ItemsSource = Sessions.Select(s => s.Courante ? ChoixSessionBureau.Libelle(s) + " (affichée)" : ChoixSessionBureau.Libelle(s)).ToList();
             var courante = Sessions.FirstOrDefault(s => s.Courante);
-            BtnRester.Content = courante == null || courante.Genre == GenreSession.Inconnue ? "Rester sur la console" : "Rester sur cette session";
+            BtnRester.Content = courante == null || courante.Genre == GenreSession.Console ? "Rester sur la console" : "Rester sur cette session";
             if (Sessions.Count > 0)
             {
                 var idxCourante = courante == null ? -1 : Sessions.ToList().IndexOf(courante);

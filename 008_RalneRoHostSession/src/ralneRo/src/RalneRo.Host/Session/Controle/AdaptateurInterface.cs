@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using RalneRo.Host.Session.Media;
 using Avalonia;
 using Avalonia.Platform;
 using Microsoft.Extensions.Logging;
