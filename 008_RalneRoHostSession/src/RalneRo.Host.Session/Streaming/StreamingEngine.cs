@@ -381,7 +381,7 @@ public sealed class StreamingEngine : IDisposable
         if (!_bureauBranche)
         {
             _bureauBranche = true;
-            _bureau.Changement += _ =>
+            _bureau.Changement += nouveau =>
             {
                 _capturer.ChangementBureau();
                 ExigerProchaineFrame();
@@ -602,7 +602,7 @@ public sealed class StreamingEngine : IDisposable
             try
             {
                 // Effacée avant la connexion : seule la fermeture de cette connexion compte.
-                Volatile.Write(ref _derniereFermeture, (int)TypeFermetureRelais.Inconnu);
+                Volatile.Write(ref _derniereFermeture, (int)TypeFermetureRelais.Autre);
                 relais = await ResoudreRelaisAsync(motif, ct);
                 _sessionSansRelais = false;
                 await ConnexionAsync(relais, ct);
@@ -618,7 +618,7 @@ public sealed class StreamingEngine : IDisposable
 
                 // Connexion saine : la prochaine coupure repart du délai court,
                 // sauf si un autre agent utilise le même identifiant.
-                delai = Volatile.Read(ref _derniereFermeture) == (int)TypeFermetureRelais.IdentiteDupliquee
+                delai = Volatile.Read(ref _derniereFermeture) == (int)TypeFermetureRelais.AgentRemplace
                     ? _options.DelaiReconnexionMax
                     : _options.DelaiReconnexionInitial;
             }
@@ -633,9 +633,9 @@ public sealed class StreamingEngine : IDisposable
 
             var fermeture = (TypeFermetureRelais)Volatile.Read(ref _derniereFermeture);
             if (relais is not null && !ct.IsCancellationRequested
-                && fermeture == TypeFermetureRelais.Vidage)
+                && fermeture == TypeFermetureRelais.ChangementRelais)
             {
-                Interlocked.Exchange(ref _derniereFermeture, (int)TypeFermetureRelais.Inconnu);
+                Interlocked.Exchange(ref _derniereFermeture, (int)TypeFermetureRelais.Autre);
                 _options.ResolutionRelais?.SignalerVidage(relais);
                 var attenteVidage = TimeSpan.FromMilliseconds(Random.Shared.NextDouble()
                     * Math.Max(0, _options.AleaChangementRelais.TotalMilliseconds));
@@ -666,7 +666,7 @@ public sealed class StreamingEngine : IDisposable
             }
 
             var immediat = _politiqueReconnexion.SurFermeture(
-                (TypeFermetureRelais)Interlocked.Exchange(ref _derniereFermeture, (int)TypeFermetureRelais.Inconnu),
+                (TypeFermetureRelais)Interlocked.Exchange(ref _derniereFermeture, (int)TypeFermetureRelais.Autre),
                 DateTimeOffset.UtcNow);
             if (immediat is { } attente)
             {
@@ -697,7 +697,7 @@ public sealed class StreamingEngine : IDisposable
     /// <see cref="StreamingOptions.DureeConnexionSaine"/>.</summary>
     private bool ConnexionSaine(TypeFermetureRelais fermeture) =>
         _helloOkRecu
-        && (fermeture != TypeFermetureRelais.Inconnu
+        && (fermeture != TypeFermetureRelais.Autre
             || _changementAttache
             || (Interlocked.Read(ref _helloOkLe) is var depuis
                 && depuis != 0
@@ -1201,7 +1201,7 @@ public sealed class StreamingEngine : IDisposable
             _options.DelaiLiberationGpu.TotalSeconds);
     }
 
-    internal static long DebitVideoBits(int qualite) => DebitVideoBits(ModeVideo.Equilibre, qualite);
+    internal static long DebitVideoBits(int qualite) => DebitVideoBits(ModeVideo.Fluide, qualite);
 
     internal static long DebitVideoBits(ModeVideo mode, int qualite) =>
         VideoRegulation.DebitPourQualite(mode, qualite, null);
@@ -1401,10 +1401,10 @@ public sealed class StreamingEngine : IDisposable
                 case WebSocketMessageType.Close:
                     var fermeture = FermeturesRelais.Classer((int?)ws.CloseStatus, ws.CloseStatusDescription);
                     Volatile.Write(ref _derniereFermeture, (int)fermeture);
-                    if (fermeture == TypeFermetureRelais.IdentiteDupliquee)
+                    if (fermeture == TypeFermetureRelais.AgentRemplace)
                         _logger.LogWarning("Le relay a fermé le canal agent : un autre agent utilise le même ID ({Description}). "
                             + "Nouvel essai dans {Delai} s.", ws.CloseStatusDescription, _options.DelaiReconnexionMax.TotalSeconds);
-                    else if (fermeture == TypeFermetureRelais.Vidage)
+                    else if (fermeture == TypeFermetureRelais.ChangementRelais)
                         _logger.LogWarning("Le relay a fermé le canal agent : relais vidé par son administrateur ({Description}).",
                             ws.CloseStatusDescription);
                     else
@@ -1832,7 +1832,7 @@ public sealed class StreamingEngine : IDisposable
     {
         TexteCopie texte => $"texte, {texte.Valeur.Length} caractère(s)",
         FichiersCopies fichiers => $"{fichiers.Chemins.Count} élément(s) de fichiers",
-        ImageCopiee image => "image, " + SessionPressePapiers.Taille(image.Png.Length),
+        ImageCopiee image => "image, " + RalneRo.Controller.Client.Fichiers.FormatTaille.Octets(image.Png.Length),
         _ => "inconnu",
     };
 

@@ -55,7 +55,7 @@ public sealed class VideoRegulation
         return mode switch
         {
             ModeVideo.Gris => 200_000 + q * 6_000,
-            ModeVideo.Netteté => 1_000_000 + q * 100_000,
+            ModeVideo.Ultra => 1_000_000 + q * 100_000,
             _ => 1_000_000 + q * 120_000,
         };
     }
@@ -70,7 +70,7 @@ public sealed class VideoRegulation
 
     public int QualiteConfig { get; private set; } = DefautQualite;
     public int FpsConfig { get; private set; } = DefautFps;
-    public ModeVideo Mode { get; private set; } = ModeVideo.Performant;
+    public ModeVideo Mode { get; private set; } = ModeVideo.Fluide;
     public int Qualite { get; private set; } = DefautQualite;
     public int Fps { get; private set; } = DefautFps;
     public int Scale { get; private set; } = 100;
@@ -87,13 +87,13 @@ public sealed class VideoRegulation
     public bool EstVideo => CodecsVideo.EstVideo(Codec);
 
     /// <summary>Mode 35 en codec vidéo : cadence constante.</summary>
-    public bool CadenceConstante => Mode == ModeVideo.Netteté && EstVideo;
+    public bool CadenceConstante => Mode == ModeVideo.Ultra && EstVideo;
 
     /// <summary>Mode 34 : niveaux de gris.</summary>
     public bool NiveauxDeGris => Mode == ModeVideo.Gris;
 
     /// <summary>Mode 35 : priorité à la netteté.</summary>
-    public bool PrioriteNettete => Mode == ModeVideo.Netteté;
+    public bool PrioriteNettete => Mode == ModeVideo.Ultra;
 
     /// <summary>Codec courant : jpeg (défaut et repli).</summary>
     public string Codec { get; private set; } = "jpeg";
@@ -121,7 +121,7 @@ public sealed class VideoRegulation
 
     /// <summary>Voie vidéo sans débit explicite, en mode 32 ou 34 : l'adaptation s'applique au débit.</summary>
     private bool AdaptationApplicableSansVerrou =>
-        EstVideo && DebitExpliciteBits == 0 && Mode is ModeVideo.Performant or ModeVideo.Gris;
+        EstVideo && DebitExpliciteBits == 0 && Mode is ModeVideo.Fluide or ModeVideo.Gris;
     /// <summary>
     /// Adaptation appliquée au débit effectif, exposée dans l'accusé (AdaptationPct).
     /// </summary>
@@ -172,7 +172,7 @@ public sealed class VideoRegulation
     }
 
     /// <summary>Plafond dur d'un réglage manuel : mode 35 peut monter à 120 ; tout autre mode retombe à FpsConfig.</summary>
-    private int PlafondCadenceExplicite => Mode == ModeVideo.Netteté ? PlafondFps : FpsConfig;
+    private int PlafondCadenceExplicite => Mode == ModeVideo.Ultra ? PlafondFps : FpsConfig;
 
     /// <summary>
     /// Fps du départ auto borné au plafond écran.
@@ -214,7 +214,7 @@ public sealed class VideoRegulation
             else
             {
                 QualiteAuto = false;
-                Qualite = Math.Max(1, reglage.Quality);
+                Qualite = Math.Max(1, (int)reglage.Quality);
             }
 
             if (reglage.Fps == 255)

@@ -145,7 +145,7 @@ public sealed class TunnelsHote : IDisposable
     /// tunnel e2e, il est dans <paramref name="message"/>.</summary>
     public void Recevoir(string? viewerId, DataMessage message, FluxE2E flux, int trous)
     {
-        if (flux is not (FluxE2E.TunnelFiable or FluxE2E.TunnelRegardable))
+        if (flux is not (FluxE2E.Tunnels or FluxE2E.TunnelsDatagrammes))
         {
             _logger.LogWarning("Tunnels : message 0x{Type:X2} hors des flux tunnels, ignoré.", (byte)message.Type);
             return;
@@ -165,12 +165,12 @@ public sealed class TunnelsHote : IDisposable
             return;
         }
 
-        if (trous > 0 && flux == FluxE2E.TunnelFiable)
+        if (trous > 0 && flux == FluxE2E.Tunnels)
         {
             session.SignalerPerte(trous);
         }
 
-        session.Recevoir(message, regardable: flux == FluxE2E.TunnelRegardable);
+        session.Recevoir(message, datagramme: flux == FluxE2E.TunnelsDatagrammes);
     }
 
     /// <summary>Boucle d'émission des tunnels de l'hôte vers le contrôleur :
@@ -207,7 +207,7 @@ public sealed class TunnelsHote : IDisposable
     private void Emettre(string viewerId, DataMessage message, VoieTunnel voie)
     {
         var utile = message.ToByteArray();
-        var datagramme = voie == VoieTunnel.Regardable;
+        var datagramme = voie == VoieTunnel.Datagramme;
         lock (_verrouEmission)
         {
             _canaux.EnvoyerTunnel(viewerId, utile, datagramme, paquet =>

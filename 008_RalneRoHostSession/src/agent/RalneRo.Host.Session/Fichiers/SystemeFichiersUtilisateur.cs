@@ -76,7 +76,7 @@ internal sealed class SystemeFichiersUtilisateur : SystemeFichiersLocal {
     /// </summary>
     public override IReadOnlyList<EntreeFichier> Racines() => Sous(base.Racines);
 
-    protected override IEnumerable<(string etiquette, string? chemin)> DossiersUtilisateur() {
+    protected override IEnumerable<(string Nom, string? Chemin)> DossiersUtilisateur() {
         var jeton = Jeton();
         return [
             ("Bureau", DossierConnu(Desktop, jeton)),

@@ -7,8 +7,6 @@ using RalneRo.Protocol;
 using RalneRo.Protocol.Control;
 using RalneRo.Protocol.E2E;
 
-using static Microsoft.Extensions.Logging.LoggerExtensions;
-
 namespace RalneRo.Host.Session.Streaming;
 
 /// <summary>
@@ -85,7 +83,7 @@ public sealed partial class ViewerChannels : IDisposable
         ackProduits = [];
 
         if (!offre.TryUnpack(out HandshakeOfferMessage offresViewer)) {
-            LogWarning(_logger, "Offre E2E avec charge invalide, ignorée.", []);
+            _logger.LogWarning("Offre E2E avec charge invalide, ignorée.", []);
             return false;
         }
         IReadOnlyList<string> candidats = _identite.CandidatsMotDePasse();
@@ -94,7 +92,7 @@ public sealed partial class ViewerChannels : IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             NettoyerHandshakesExpireSansVerrou();
             if (_canaux.Count + _enAttente.Count >= CanauxMax) {
-                LogWarning(_logger, "Refus d'offre E2E : déjà {N} canaux ouverts ou en cours.", [CanauxMax]);
+                _logger.LogWarning("Refus d'offre E2E : déjà {N} canaux ouverts ou en cours.", [CanauxMax]);
                 return false;
             }
 
@@ -114,18 +112,18 @@ public sealed partial class ViewerChannels : IDisposable
                     handshake.Dispose();
                     foreach (var c in crees) { c.Dispose(); }
                     if (ex is not CryptographicException) { throw; }
-                    LogWarning(_logger, "Offre E2E de {Viewer} refusée : {Raison}", [viewerId ?? "(anonyme)", ex.Message]);
+                    _logger.LogWarning("Offre E2E de {Viewer} refusée : {Raison}", [viewerId ?? "(anonyme)", ex.Message]);
                     return false;
                 }
             }
             _enAttente.AddRange(crees);
 
             if (ackCrees.Count == 0) {
-                LogWarning(_logger, "Offre E2E refusée : aucun mot de passe posé sur le host.", []);
+                _logger.LogWarning("Offre E2E refusée : aucun mot de passe posé sur le host.", []);
                 return false;
             }
             ackProduits = ackCrees;
-            LogInformation(_logger, "Offre E2E de {Viewer} : {N} acquittement(s) émis, en attente de confirmation.", [viewerId ?? "(anonyme)", ackCrees.Count]);
+            _logger.LogInformation("Offre E2E de {Viewer} : {N} acquittement(s) émis, en attente de confirmation.", [viewerId ?? "(anonyme)", ackCrees.Count]);
             return true;
         }
     }
@@ -139,7 +137,7 @@ public sealed partial class ViewerChannels : IDisposable
     {
         ArgumentNullException.ThrowIfNull(confirm);
         if (!confirm.TryUnpack(out HandshakeConfirmMessage confirmation)) {
-            LogWarning(_logger, "Confirmation E2E avec charge invalide, ignorée.", []);
+            _logger.LogWarning("Confirmation E2E avec charge invalide, ignorée.", []);
             return false;
         }
         lock (_verrou) {
@@ -169,15 +167,15 @@ public sealed partial class ViewerChannels : IDisposable
                         obsolete.Dispose();
                     }
                     _canaux[cleCanal] = new EntreeCanal(canal, viewerId, secretTransport);
-                    LogInformation(_logger, "Canal E2E établi avec {Viewer} ({N} au total).", [cleCanal, _canaux.Count]);
+                    _logger.LogInformation("Canal E2E établi avec {Viewer} ({N} au total).", [cleCanal, _canaux.Count]);
                     return true;
                 } catch (E2EAuthenticationException) {
                     // Preuve d'un autre mot de passe : le candidat suivant est essayé.
                 } catch (CryptographicException ex) {
-                    LogWarning(_logger, ex, "Confirmation E2E rejetée en cours de validation.", []);
+                    _logger.LogWarning(ex, "Confirmation E2E rejetée en cours de validation.", []);
                 }
             }
-            LogWarning(_logger, "Confirmation E2E sans handshake correspondant (viewer {Viewer}) : mauvais mot de passe ? Reste {N} en attente.", [viewerId ?? "(anonyme)", _enAttente.Count]);
+            _logger.LogWarning("Confirmation E2E sans handshake correspondant (viewer {Viewer}) : mauvais mot de passe ? Reste {N} en attente.", [viewerId ?? "(anonyme)", _enAttente.Count]);
             return false;
         }
     }
@@ -202,7 +200,7 @@ public sealed partial class ViewerChannels : IDisposable
                 return true;
             }) > 0;
             if (retire) {
-                LogInformation(_logger, "Viewer {Viewer} déconnecté : canal/handshakes libérés ({N} établis restants).", [viewerId, _canaux.Count]);
+                _logger.LogInformation("Viewer {Viewer} déconnecté : canal/handshakes libérés ({N} établis restants).", [viewerId, _canaux.Count]);
             }
             return retire;
         }
@@ -263,7 +261,7 @@ public sealed partial class ViewerChannels : IDisposable
             } catch (ObjectDisposedException) {
                 // Canal retiré entre le balayage et le chiffrement : le viewer l'était.
             } catch (CryptographicException ex) {
-                LogWarning(_logger, ex, "Chiffrement de frame impossible sur un canal, ignoré.", []);
+                _logger.LogWarning(ex, "Chiffrement de frame impossible sur un canal, ignoré.", []);
             }
         }
         return chiffres;
@@ -294,7 +292,7 @@ public sealed partial class ViewerChannels : IDisposable
         } catch (ObjectDisposedException) {
             return null;
         } catch (CryptographicException ex) {
-            LogWarning(_logger, ex, "Chiffrement de frame impossible sur un canal, ignoré.", []);
+            _logger.LogWarning(ex, "Chiffrement de frame impossible sur un canal, ignoré.", []);
             return null;
         }
     }
@@ -482,7 +480,7 @@ public sealed partial class ViewerChannels : IDisposable
             } catch (ObjectDisposedException) {
                 // Canal retiré entre le balayage et le chiffrement : le viewer l'était.
             } catch (CryptographicException ex) {
-                LogWarning(_logger, ex, "Chiffrement audio impossible sur un canal, ignoré.", []);
+                _logger.LogWarning(ex, "Chiffrement audio impossible sur un canal, ignoré.", []);
             }
         }
         return chiffres;

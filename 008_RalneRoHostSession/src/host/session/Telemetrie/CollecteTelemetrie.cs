@@ -61,7 +61,7 @@ internal sealed class CollecteTelemetrie
             RelaisConnecte = etat.RelaisConnecte,
             Disques = SondesMachine.Disques(),
             Reseaux = SondesMachine.Reseaux(),
-            Journal = joindreJournal ? LireFinJournal(Path.Combine(_dossierEtat, "agent.log"), 32 * 1024) : null,
+            Journal = joindreJournal ? LireFinJournal(Path.Combine(_dossierEtat, RoleAgent.NomJournal(RoleAgent.SessionSecondaire)), 32 * 1024) : null,
         };
     }
 

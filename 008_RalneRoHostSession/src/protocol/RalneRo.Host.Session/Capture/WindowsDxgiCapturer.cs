@@ -405,7 +405,7 @@ public sealed class WindowsDxgiCapturer : IDisposable
         var data = dup.Reserve is { Length: var taille } reserve && taille == tailleTrame
             ? reserve
             : new byte[tailleTrame];
-        var mapped = _context!.Map(dup.Staging!, 0, MapMode.Read, MapFlags.None);
+        var mapped = _context!.Map(dup.Staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             if (dup.Rotation == RotationEcran.Aucune)
