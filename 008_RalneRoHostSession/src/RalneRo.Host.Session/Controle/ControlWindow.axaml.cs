@@ -139,6 +139,9 @@ public partial class ControlWindow : Window
     /// <summary>Vrai si cette session a un onglet dans cette fenêtre.</summary>
     public bool ContientSession(ControllerSession? session) => _onglets.Exists(o => o.Vue.Session == session);
 
+    /// <summary>La vue de l'onglet de cette session, si elle est dans cette fenêtre.</summary>
+    public SessionView? VueDeSession(ControllerSession session) => _onglets.Find(o => o.Vue.Session == session)?.Vue;
+
     /// <summary>Coupe l'onglet attaché à cette session, s'il est dans cette fenêtre.</summary>
     public void FermerSession(ControllerSession session)
     {

@@ -37,6 +37,11 @@ public partial class SessionView : UserControl
     private readonly CarnetStore _carnet = new();
     private readonly FileEnvoiTouches _touches;
     private readonly AiguillageClavierJeu _aiguillage = new();
+
+    // Clavier système (Windows) : le hook bas niveau prend les touches que Windows garderait
+    // pour lui (Win, Alt+Tab, Alt+F4, Ctrl/Alt+Échap) tant que l'écran distant a le clavier.
+    private readonly CaptureClavierSysteme? _captureClavier;
+    private readonly AiguillageToucheWindows _aiguillageWindows = new();
     private readonly ISourceManettes? _sourceManettes;
     private readonly RedirectionManette? _manettes;
     private readonly DispatcherTimer _minuterieNotification;
@@ -89,7 +94,10 @@ public partial class SessionView : UserControl
 
         _touches = new FileEnvoiTouches(session.EnvoyerTouche);
         if (OperatingSystem.IsWindows())
+        {
             session.Composeur = new ComposeurTouchesMortes(new DispositionClavierWindows());
+            _captureClavier = new CaptureClavierSysteme(SurToucheSysteme);
+        }
 
         // Manettes de ce poste : XInput sous Windows, evdev sous Linux.
         _sourceManettes = OperatingSystem.IsWindows() ? new SourceXInput()
@@ -153,9 +161,14 @@ public partial class SessionView : UserControl
         Ecran.PointerWheelChanged += SurMolette;
         Ecran.KeyDown += SurTouche;
         Ecran.KeyUp += SurTouche;
-        Ecran.GotFocus += (_, _) => MAJSourisRelative();
+        Ecran.GotFocus += (_, _) =>
+        {
+            MAJSourisRelative();
+            MAJCaptureClavier();
+        };
         Ecran.LostFocus += (_, _) =>
         {
+            MAJCaptureClavier();
             // Les touches tenues au moment où l'écran perd le clavier ne doivent pas rester
             // enfoncées sur la machine.
             _session.RelacherTout();
@@ -163,7 +176,7 @@ public partial class SessionView : UserControl
             MAJSourisRelative();
         };
         AttachedToVisualTree += SurAttache;
-        DetachedFromVisualTree += (_, _) => OublierSourisRelative();
+        DetachedFromVisualTree += SurDetache;
 
         AfficherEtat(session.Etat);
         MAJDisponibilites();
@@ -206,6 +219,7 @@ public partial class SessionView : UserControl
             evdev.Dispose();
         _minuterieNotification.Stop();
         OublierSourisRelative();
+        _captureClavier?.Dispose();
         _touches.Dispose();
         _fichiers?.Close();
         _tunnels?.Close();
@@ -361,6 +375,12 @@ public partial class SessionView : UserControl
         ToolTip.SetShowOnDisabled(bouton, true);
     }
 
+    /// <summary>
+    /// La manette passe au jeu (Salon) : les manettes de ce poste sont recopiées sur la machine ;
+    /// revenue au Salon, la recopie s'arrête.
+    /// </summary>
+    public void DefinirManetteAuJeu(bool jeu) => ManetteButton.IsChecked = jeu && _session.ManetteDisponible;
+
     // ---------- flux ----------
 
     // Profil du flux selon le Mode jeu : preset, débit et codec.
@@ -461,8 +481,50 @@ public partial class SessionView : UserControl
             case ActionToucheJeu.DejaEnvoyee:
                 break;
             default:
-                _touches.Enfiler(vk, enfonce);
+                // Sous Windows, une touche déjà transmise par le hook ne repart pas.
+                if (_captureClavier is not { Active: true } || !enfonce || _aiguillageWindows.FenetrePeutEnvoyer(vk))
+                    _touches.Enfiler(vk, enfonce);
                 break;
+        }
+    }
+
+    // Fenêtre qui porte l'onglet : son activation pose ou retire le hook clavier.
+    private Window? _fenetre;
+
+    private void MAJCaptureClavier()
+    {
+        if (_captureClavier is null) return;
+        if (!_ferme && Ecran.IsFocused && _fenetre is { IsActive: true })
+            _captureClavier.Activer();
+        else
+        {
+            _captureClavier.Desactiver();
+            _aiguillageWindows.Reinitialiser();
+        }
+    }
+
+    private void SurActivationFenetre(object? sender, EventArgs e) => MAJCaptureClavier();
+
+    // Rappel du hook (sur son propre fil) : vrai si la touche est prise à Windows.
+    private bool SurToucheSysteme(int vk, bool enfonce)
+    {
+        // Les modificateurs tenus sont déjà partis par la fenêtre.
+        var action = _aiguillageWindows.Traiter(vk, enfonce, prise: true, modsDejaTransmis: true, out var avant);
+        switch (action)
+        {
+            case ActionToucheWindows.Laisser:
+                return false;
+            case ActionToucheWindows.BasculerPleinEcran:
+                Dispatcher.UIThread.Post(() => DefinirImmersif(!_immersif));
+                return true;
+            case ActionToucheWindows.MenuSalon:
+            case ActionToucheWindows.DejaEnvoyee:
+                return true;
+            default:
+                foreach (var modificateur in avant)
+                    _touches.Enfiler(modificateur, true);
+                _touches.Enfiler(vk, enfonce);
+                return action != ActionToucheWindows.TransmettreEtLaisser;
         }
     }
 
@@ -601,9 +663,27 @@ public partial class SessionView : UserControl
 
     // ---------- rendu GPU direct (Windows) ----------
 
+    private void SurDetache(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        OublierSourisRelative();
+        if (_fenetre is not null)
+        {
+            _fenetre.Activated -= SurActivationFenetre;
+            _fenetre.Deactivated -= SurActivationFenetre;
+            _fenetre = null;
+        }
+        MAJCaptureClavier();
+    }
+
     private async void SurAttache(object? sender, VisualTreeAttachmentEventArgs e)
     {
         Dispatcher.UIThread.Post(() => Ecran.Focus(), DispatcherPriority.Loaded);
+        _fenetre = TopLevel.GetTopLevel(this) as Window;
+        if (_fenetre is not null)
+        {
+            _fenetre.Activated += SurActivationFenetre;
+            _fenetre.Deactivated += SurActivationFenetre;
+        }
         if (!OperatingSystem.IsWindows() || _interop is not null) return;
         _compositeur = ElementComposition.GetElementVisual(this)?.Compositor;
         if (_compositeur is null) return;
