@@ -53,6 +53,12 @@ public partial class App : Application
         {
             _principale.Show();
         }
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime cycle)
+        {
+            // Propriétaire des dialogues du panneau de contrôle ; posée une fois le cycle de vie
+            // démarré, pour qu'il ne la montre pas d'office au démarrage réduit.
+            Dispatcher.UIThread.Post(() => cycle.MainWindow = _principale);
+        }
 
         // Un second lancement réveille celui-ci ; `--salon` y demande le Salon.
         Program.Instance?.SurReveil(() => Dispatcher.UIThread.Post(Reveiller));
