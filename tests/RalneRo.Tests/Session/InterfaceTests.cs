@@ -69,24 +69,24 @@ public sealed class InterfaceTests
         }
     }
 
-    [Fact]
-    public async Task InstanceUniqueReveilleLaPremiereEtTransmetLeSalon()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task InstanceUniqueReveilleLaPremiereOuLuiDemandeLeSalon(bool salon)
     {
         string dossier = Directory.CreateTempSubdirectory("ralnero-instance-").FullName;
         using var premiere = InstanceUnique.Acquerir(dossier, ".essai");
         var reveil = new TaskCompletionSource();
-        var salon = new TaskCompletionSource();
+        var demandeSalon = new TaskCompletionSource();
         premiere.SurReveil(() => reveil.TrySetResult());
-        premiere.SurDemandeSalon(() => salon.TrySetResult());
+        premiere.SurDemandeSalon(() => demandeSalon.TrySetResult());
 
         using var seconde = InstanceUnique.Acquerir(dossier, ".essai");
         Assert.True(premiere.EstPremiere);
         Assert.False(seconde.EstPremiere);
-        Assert.True(seconde.ReveillerInstanceEnCours());
-        await reveil.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken);
-        Assert.False(salon.Task.IsCompleted);
-        Assert.True(seconde.ReveillerInstanceEnCours(salon: true));
-        await salon.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken);
+        Assert.True(seconde.ReveillerInstanceEnCours(salon));
+        await (salon ? demandeSalon : reveil).Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken);
+        Assert.False((salon ? reveil : demandeSalon).Task.IsCompleted);
     }
 
     [Fact]
