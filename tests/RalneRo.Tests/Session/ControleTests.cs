@@ -1,0 +1,145 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using RalneRo.Controller.Core.Carnet;
+using RalneRo.Controller.Core.Reglages;
+using RalneRo.Controller.Core.Session;
+using RalneRo.Host.Session;
+using RalneRo.Host.Session.Controle;
+using RalneRo.Host.Session.Vues;
+using Xunit;
+
+namespace RalneRo.Tests.Session;
+
+/// <summary>
+/// Le contrôleur du programme : le panneau de connexion de la fenêtre principale ouvre, par
+/// l'identifiant et à travers le remplaçant du relais, une session vers un hôte à écran
+/// synthétique ; son onglet, le refus du mot de passe et le transfert de fichiers.
+/// </summary>
+public sealed class ControleTests
+{
+    private static readonly TimeSpan Delai = TimeSpan.FromSeconds(40);
+    private const string MotDePasse = "cheval-correct";
+
+    private static App Application => (App)Avalonia.Application.Current!;
+
+    [AvaloniaFact]
+    public async Task ConnexionParIdentifiantMontreLaPremiereImage()
+    {
+        using var hote = new HoteSimule(MotDePasse);
+        try
+        {
+            var vue = await ConnecterAsync(hote.MachineId, MotDePasse);
+
+            await AttendreAsync(() => vue.Image.Source is not null && !vue.AttentePanel.IsVisible);
+            Assert.Equal(EtatSession.Direct, vue.Session!.Etat);
+            // Le nom annoncé par la machine devient le titre de l'onglet.
+            var onglet = Onglets().Single(t => t.Content == vue);
+            await AttendreAsync(() => ((StackPanel)onglet.Header!).Children.OfType<TextBlock>().First().Text == "MachineSimulee");
+        }
+        finally
+        {
+            FermerFenetresControle();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task MauvaisMotDePasseOuvreLeRefusPuisFermeLOnglet()
+    {
+        using var hote = new HoteSimule(MotDePasse);
+        try
+        {
+            var vue = await ConnecterAsync(hote.MachineId, "mauvais");
+            var fenetre = Application.FenetreDeSession(vue.Session!)!;
+
+            var refus = await AttendreAsync(() => fenetre.OwnedWindows.OfType<MotDePasseRefuseDialog>().FirstOrDefault());
+            Assert.Equal("Machine " + MainWindow.FormaterId(hote.MachineId), refus.CibleText.Text);
+            Assert.Equal(EtatSession.Echec, vue.Session!.Etat);
+
+            // « Fermer » arrête la connexion : l'onglet s'en va.
+            refus.Close(false);
+            await AttendreAsync(() => !Onglets().Any(t => t.Content == vue));
+        }
+        finally
+        {
+            FermerFenetresControle();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TransfertDeFichiersListeLesDeuxPostes()
+    {
+        using var hote = new HoteSimule(MotDePasse);
+        try
+        {
+            var vue = await ConnecterAsync(hote.MachineId, MotDePasse);
+            await AttendreAsync(() => vue.Session!.FichiersDisponibles && vue.FichiersButton.IsEnabled);
+
+            Cliquer(vue.FichiersButton);
+            var fenetre = Application.FenetreDeSession(vue.Session!)!;
+            var fichiers = await AttendreAsync(() => fenetre.OwnedWindows.OfType<TransfertFichiersWindow>().FirstOrDefault());
+
+            await AttendreAsync(() => fichiers.VoletLocal.Liste.ItemCount > 0 && fichiers.VoletDistant.Liste.ItemCount > 0);
+            Assert.True(fichiers.VoletDistant.Disponible);
+            Assert.Equal("MachineSimulee", fichiers.VoletDistant.TitreText.Text);
+        }
+        finally
+        {
+            FermerFenetresControle();
+        }
+    }
+
+    /// <summary>
+    /// Saisit l'identifiant dans le panneau de la fenêtre principale (le mot de passe est celui
+    /// du carnet, le serveur celui du remplaçant du relais) et rend l'onglet de la session.
+    /// </summary>
+    private static async Task<SessionView> ConnecterAsync(string machineId, string motDePasse)
+    {
+        // Comme PlateformeLinux.Installer au lancement : les mots de passe du carnet sont
+        // protégés par la clé du dossier d'état.
+        ProtectionSecrets.Courante = new ProtectionSecretsCleFichier(new ProtectionCleFichier(ControllerStateDirectories.Resoudre()));
+        new CarnetStore().Enregistrer(machineId, "Machine d'essai", motDePasse, memoriserMotDePasse: true);
+        var panneau = Champ<MainWindow>(Application, "_principale").PanneauControle;
+        panneau.ServeurPersonnaliseCheck.IsChecked = true;
+        panneau.ServeurBox.Text = ControleRelais.Url;
+        panneau.IdBox.Text = machineId;
+        Cliquer(panneau.ConnecterButton);
+        return await AttendreAsync(() => Onglets().Select(t => t.Content).OfType<SessionView>()
+            .FirstOrDefault(v => v.Session?.MachineId == machineId));
+    }
+
+    private static IEnumerable<TabItem> Onglets() =>
+        Application.FenetresControle.SelectMany(f => f.Onglets.Items.OfType<TabItem>()).ToList();
+
+    private static void FermerFenetresControle()
+    {
+        foreach (var fenetre in Application.FenetresControle.ToArray())
+            fenetre.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Cliquer(Button bouton)
+    {
+        bouton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static async Task AttendreAsync(Func<bool> condition) =>
+        await AttendreAsync(() => condition() ? condition : null);
+
+    private static async Task<T> AttendreAsync<T>(Func<T?> valeur) where T : class
+    {
+        for (var debut = DateTime.UtcNow; DateTime.UtcNow - debut < Delai; await Task.Delay(50))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (valeur() is { } trouve)
+                return trouve;
+        }
+        throw new TimeoutException("Condition jamais remplie.");
+    }
+
+    private static T Champ<T>(object objet, string nom) =>
+        (T)objet.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(objet)!;
+}
