@@ -59,9 +59,6 @@ internal sealed class FenetreSalon : Window
     /// <summary>L'hôte du Salon de cette fenêtre.</summary>
     internal HoteSalon Hote => _hote;
 
-    /// <summary>Les commandes de navigation de cette fenêtre.</summary>
-    internal EntreeNavigationSalon Navigation => _navigation;
-
     /// <summary>
     /// Ramène le Salon : en jeu, son menu (le Guide) ; sinon la fenêtre, au premier plan.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using RalneRo.Controller.Client;
 using RalneRo.Controller.Core.Carnet;
 using RalneRo.Controller.Core.Comptes;
@@ -93,7 +94,14 @@ internal sealed class HoteSalon : IHoteSalon
         };
         session.RelaisRetenu += relais => _carnet.DefinirDernierRelais(session.MachineId, relais);
         _session = session;
-        ((App)Application.Current!).CreerFenetreControle().OuvrirSession(session);
+        // L'onglet vient après : le Salon s'abonne d'abord à la session, qui se connecte déjà.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (ReferenceEquals(_session, session))
+            {
+                ((App)Application.Current!).CreerFenetreControle().OuvrirSession(session);
+            }
+        });
         _carnet.Toucher(poste.MachineId, poste.Nom);
         return new SessionSalon(session);
     }
