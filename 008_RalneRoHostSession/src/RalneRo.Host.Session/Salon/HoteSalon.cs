@@ -103,7 +103,7 @@ internal sealed class HoteSalon : IHoteSalon
             }
         });
         _carnet.Toucher(poste.MachineId, poste.Nom);
-        return new SessionSalon(session);
+        return session;
     }
 
     /// <summary>Ferme l'onglet de la session (et sa fenêtre de contrôle, restée sans onglet).</summary>
