@@ -6,9 +6,11 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 using RalneRo.Controller.Client;
+using RalneRo.Controller.Core.Reglages;
 using RalneRo.Host.Session.Controle;
 using RalneRo.Host.Session.Diagnostic;
 using RalneRo.Host.Session.Interface;
+using RalneRo.Host.Session.Salon;
 using RalneRo.Host.Session.Streaming;
 using RalneRo.Host.Session.Vues;
 
@@ -30,6 +32,7 @@ public partial class App : Application
     private HostRuntime? _runtime;
     private ServeurInterface? _serveur;
     private MainWindow? _principale;
+    private FenetreSalon? _salon;
     private bool _quitte;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
@@ -63,6 +66,12 @@ public partial class App : Application
         // Un second lancement réveille celui-ci ; `--salon` y demande le Salon.
         Program.Instance?.SurReveil(() => Dispatcher.UIThread.Post(Reveiller));
         Program.Instance?.SurDemandeSalon(() => Dispatcher.UIThread.Post(OuvrirSalon));
+        // Lancé avec `--salon`, ou « Démarrer en Salon » coché : le Salon s'ouvre d'emblée.
+        if (Program.DemandeSalon((ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Args ?? [])
+            || new ReglagesStore().Charger().DemarrerEnSalon)
+        {
+            OuvrirSalon();
+        }
 
         base.OnFrameworkInitializationCompleted();
     }
@@ -186,15 +195,20 @@ public partial class App : Application
     /// <summary>Le mode Salon est activé sur ce poste (Paramètres → Salon).</summary>
     public bool ModeSalonActif => _hote?.Etat.ModeSalon == true;
 
-    /// <summary>
-    /// Le Salon (lanceur plein écran de RalneRo.Controller.Salon) n'est pas encore joint à ce
-    /// programme : la demande ramène la fenêtre principale et le dit dans le journal.
-    /// </summary>
+    /// <summary>Le Salon (lanceur plein écran de RalneRo.Controller.Salon) ; déjà ouvert, il revient devant.</summary>
     public void OuvrirSalon()
     {
-        Reveiller();
-        JournalAgent.Courant.LogInformation("Mode Salon demandé : le Salon n'est pas encore joint à ce programme.");
+        if (_salon is null)
+        {
+            _salon = new FenetreSalon(_hote);
+            _salon.Closed += (_, _) => _salon = null;
+        }
+        _salon.Show();
+        _salon.Activate();
     }
+
+    /// <summary>Ctrl + Alt + M dans une session : le menu du Salon, s'il est ouvert.</summary>
+    public void MenuSalon() => _salon?.Ramener();
 
     /// <summary>Ferme les fenêtres, arrête l'agent de ce processus et quitte.</summary>
     public void Quitter()

@@ -478,6 +478,8 @@ public partial class SessionView : UserControl
                 LibererSouris();
                 break;
             case ActionToucheJeu.MenuSalon:
+                (Application.Current as App)?.MenuSalon();
+                break;
             case ActionToucheJeu.DejaEnvoyee:
                 break;
             default:
