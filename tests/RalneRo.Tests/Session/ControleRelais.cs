@@ -1,11 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Extensions.Logging.Abstractions;
-using RalneRo.Host.Session.Capture;
-using RalneRo.Host.Session.Diagnostic;
-using RalneRo.Host.Session.Identity;
-using RalneRo.Host.Session.Streaming;
 
 namespace RalneRo.Tests.Session;
 
@@ -62,37 +57,5 @@ internal static class ControleRelais
             if (File.Exists(Path.Combine(dossier.FullName, "RalneRo.slnx")))
                 return dossier.FullName;
         throw new DirectoryNotFoundException("Racine du dépôt introuvable.");
-    }
-}
-
-/// <summary>
-/// Un hôte comme celui de <c>--simulate</c> : un <see cref="StreamingEngine"/> à écran synthétique,
-/// attaché au remplaçant du relais, avec un mot de passe fixe.
-/// </summary>
-internal sealed class HoteSimule : IDisposable
-{
-    private readonly HostIdentity _identite;
-    private readonly StreamingEngine _moteur;
-
-    public HoteSimule(string motDePasse)
-    {
-        _identite = new HostIdentity(new HostStateStore(Directory.CreateTempSubdirectory("ralnero-hote-").FullName));
-        _identite.AppliquerEtEnregistrer(_identite.Etat with { ServeurUrl = ControleRelais.Url, MachineName = "MachineSimulee" });
-        _identite.DefinirMotDePasseFixe(motDePasse);
-        _moteur = new StreamingEngine(_identite, new StreamingOptions
-        {
-            Capturer = new SyntheticScreenCapturer(640, 360),
-            Entree = new EntreeSimulateurJournalisee(NullLogger.Instance),
-            Logger = NullLogger.Instance,
-        });
-        _moteur.Start();
-    }
-
-    public string MachineId => _identite.MachineId;
-
-    public void Dispose()
-    {
-        _moteur.Dispose();
-        _identite.Dispose();
     }
 }

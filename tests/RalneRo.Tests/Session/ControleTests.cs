@@ -1,6 +1,9 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RalneRo.Controller.Core.Carnet;
@@ -21,23 +24,51 @@ namespace RalneRo.Tests.Session;
 public sealed class ControleTests
 {
     private static readonly TimeSpan Delai = TimeSpan.FromSeconds(40);
-    private const string MotDePasse = "cheval-correct";
 
     private static App Application => (App)Avalonia.Application.Current!;
 
     [AvaloniaFact]
     public async Task ConnexionParIdentifiantMontreLaPremiereImage()
     {
-        using var hote = new HoteSimule(MotDePasse);
+        using var hote = new AgentDeTest(ControleRelais.Url);
         try
         {
-            var vue = await ConnecterAsync(hote.MachineId, MotDePasse);
+            var vue = await ConnecterAsync(hote.MachineId, AgentDeTest.MotDePasse);
 
             await AttendreAsync(() => vue.Image.Source is not null && !vue.AttentePanel.IsVisible);
             Assert.Equal(EtatSession.Direct, vue.Session!.Etat);
             // Le nom annoncé par la machine devient le titre de l'onglet.
             var onglet = Onglets().Single(t => t.Content == vue);
-            await AttendreAsync(() => ((StackPanel)onglet.Header!).Children.OfType<TextBlock>().First().Text == "MachineSimulee");
+            await AttendreAsync(() => ((StackPanel)onglet.Header!).Children.OfType<TextBlock>().First().Text == "AgentDeTest");
+        }
+        finally
+        {
+            FermerFenetresControle();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SourisMoletteEtClavierDeLOngletAtteignentLHote()
+    {
+        using var hote = new AgentDeTest(ControleRelais.Url);
+        try
+        {
+            var vue = await ConnecterAsync(hote.MachineId, AgentDeTest.MotDePasse);
+            await AttendreAsync(() => vue.Image.Source is not null);
+            var fenetre = (Window)TopLevel.GetTopLevel(vue)!;
+
+            // Le centre de l'écran de l'onglet est le centre de l'image 640×360 de l'hôte.
+            var centre = vue.Ecran.TranslatePoint(new Point(vue.Ecran.Bounds.Width / 2, vue.Ecran.Bounds.Height / 2), fenetre)!.Value;
+            fenetre.MouseDown(centre, MouseButton.Right);
+            var souris = await hote.Entrees.AttendreAsync("Entrée (simulée) : souris (");
+            Assert.Equal("Entrée (simulée) : bouton Right pressé", await hote.Entrees.AttendreAsync("Entrée (simulée) : bouton"));
+            Assert.Matches(@"souris \((319|320),(179|180)\)$", souris);
+            fenetre.MouseUp(centre, MouseButton.Right);
+
+            fenetre.MouseWheel(centre, new Vector(0, -1));
+            Assert.Equal("Entrée (simulée) : molette -120", await hote.Entrees.AttendreAsync("Entrée (simulée) : molette"));
+            fenetre.KeyPress(Key.A, RawInputModifiers.None, PhysicalKey.A, "a");
+            Assert.Equal("Entrée (simulée) : touche 0x41 pressée", await hote.Entrees.AttendreAsync("Entrée (simulée) : touche"));
         }
         finally
         {
@@ -48,7 +79,7 @@ public sealed class ControleTests
     [AvaloniaFact]
     public async Task MauvaisMotDePasseOuvreLeRefusPuisFermeLOnglet()
     {
-        using var hote = new HoteSimule(MotDePasse);
+        using var hote = new AgentDeTest(ControleRelais.Url);
         try
         {
             var vue = await ConnecterAsync(hote.MachineId, "mauvais");
@@ -71,10 +102,10 @@ public sealed class ControleTests
     [AvaloniaFact]
     public async Task TransfertDeFichiersListeLesDeuxPostes()
     {
-        using var hote = new HoteSimule(MotDePasse);
+        using var hote = new AgentDeTest(ControleRelais.Url);
         try
         {
-            var vue = await ConnecterAsync(hote.MachineId, MotDePasse);
+            var vue = await ConnecterAsync(hote.MachineId, AgentDeTest.MotDePasse);
             await AttendreAsync(() => vue.Session!.FichiersDisponibles && vue.FichiersButton.IsEnabled);
 
             Cliquer(vue.FichiersButton);
@@ -83,7 +114,7 @@ public sealed class ControleTests
 
             await AttendreAsync(() => fichiers.VoletLocal.Liste.ItemCount > 0 && fichiers.VoletDistant.Liste.ItemCount > 0);
             Assert.True(fichiers.VoletDistant.Disponible);
-            Assert.Equal("MachineSimulee", fichiers.VoletDistant.TitreText.Text);
+            Assert.Equal("AgentDeTest", fichiers.VoletDistant.TitreText.Text);
         }
         finally
         {
