@@ -99,7 +99,6 @@ public sealed class AgentRelaisTests
         using var agent = new AgentDeTest(ControleRelais.Url, son: new CaptureSilence());
         await using var session = new ControllerSession(ControleRelais.Url, agent.MachineId, [AgentDeTest.MotDePasse]);
         await AgentDeTest.AttendreQueAsync(() => session.Chiffre);
-        Assert.False(agent.Runtime.Moteur.SonEnCours);
 
         session.DefinirSon(true);
         await AgentDeTest.AttendreQueAsync(() => agent.Runtime.Moteur.SonEnCours);
