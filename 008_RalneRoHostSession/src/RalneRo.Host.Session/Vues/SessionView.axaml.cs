@@ -520,6 +520,8 @@ public partial class SessionView : UserControl
                 Dispatcher.UIThread.Post(() => DefinirImmersif(!_immersif));
                 return true;
             case ActionToucheWindows.MenuSalon:
+                Dispatcher.UIThread.Post(() => (Application.Current as App)?.MenuSalon());
+                return true;
             case ActionToucheWindows.DejaEnvoyee:
                 return true;
             default:
