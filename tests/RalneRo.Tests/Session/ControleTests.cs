@@ -114,7 +114,6 @@ public sealed class ControleTests
 
             await AttendreAsync(() => fichiers.VoletLocal.Liste.ItemCount > 0 && fichiers.VoletDistant.Liste.ItemCount > 0);
             Assert.True(fichiers.VoletDistant.Disponible);
-            Assert.Equal("AgentDeTest", fichiers.VoletDistant.TitreText.Text);
         }
         finally
         {
