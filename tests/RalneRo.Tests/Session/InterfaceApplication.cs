@@ -24,8 +24,11 @@ public static class InterfaceApplication
     public static AppBuilder BuildAvaloniaApp()
     {
         _ = DossierEtat;
+        // Rendu Skia, comme le programme et comme la plateforme des essais du client dans le même processus.
         return AppBuilder.Configure<App>()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+            .UseSkia()
+            .WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
     private static string Preparer()
