@@ -77,6 +77,34 @@ public sealed class ControleTests
     }
 
     [AvaloniaFact]
+    public async Task ParametresDuFluxBornesParLaLicenceSAppliquentEtSeMemorisent()
+    {
+        using var hote = new AgentDeTest(ControleRelais.Url);
+        try
+        {
+            var vue = await ConnecterAsync(hote.MachineId, AgentDeTest.MotDePasse);
+            Cliquer(vue.ReglagesButton);
+            var fenetre = Application.FenetreDeSession(vue.Session!)!;
+            var dialogue = await AttendreAsync(() => fenetre.OwnedWindows.OfType<ReglagesFluxDialog>().FirstOrDefault());
+
+            // Licence gratuite : débit plafonné à 20 Mbit/s, Mode jeu voilé.
+            ComboBoxItem Debit(ushort valeur) => dialogue.StandardDebit.Items.OfType<ComboBoxItem>().Single(i => Equals(i.Tag, valeur));
+            Assert.True(dialogue.GratuitCadre.IsVisible);
+            Assert.True(dialogue.VoileJeu.IsVisible);
+            Assert.False(Debit(300).IsEnabled);
+            dialogue.StandardDebit.SelectedItem = Debit(50);
+            Cliquer(dialogue.AppliquerButton);
+
+            await AttendreAsync(() => vue.Session!.DebitVideo == 50);
+            Assert.Equal(50, new CarnetStore().Trouver(hote.MachineId).Flux!.Standard.Debit);
+        }
+        finally
+        {
+            FermerFenetresControle();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task MauvaisMotDePasseOuvreLeRefusPuisFermeLOnglet()
     {
         using var hote = new AgentDeTest(ControleRelais.Url);
