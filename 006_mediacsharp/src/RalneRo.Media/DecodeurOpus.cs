@@ -31,7 +31,7 @@ public sealed class DecodeurOpus : IDecodeurOpus
         if (rc < 0)
         {
             ffmpeg.avcodec_free_context(&ctx);
-            throw new InvalidOperationException("Ouverture du décodeur Opus : " + Erreur(rc));
+            throw new InvalidOperationException("Ouverture du décodeur Opus : " + DecodeurH264.Erreur(rc));
         }
         _ctx = (nint)ctx;
         _paquet = (nint)ffmpeg.av_packet_alloc();
@@ -46,7 +46,7 @@ public sealed class DecodeurOpus : IDecodeurOpus
         var ctx = (AVCodecContext*)_ctx;
         var p = (AVPacket*)_paquet;
         var rc = ffmpeg.av_new_packet(p, paquet.Length);
-        if (rc < 0) throw new InvalidOperationException("av_new_packet : " + Erreur(rc));
+        if (rc < 0) throw new InvalidOperationException("av_new_packet : " + DecodeurH264.Erreur(rc));
         paquet.CopyTo(new Span<byte>(p->data, p->size));
         try
         {
@@ -57,14 +57,14 @@ public sealed class DecodeurOpus : IDecodeurOpus
             ffmpeg.av_packet_unref(p);
         }
         if (rc < 0 && rc != ffmpeg.AVERROR(ffmpeg.EAGAIN))
-            throw new InvalidOperationException("avcodec_send_packet : " + Erreur(rc));
+            throw new InvalidOperationException("avcodec_send_packet : " + DecodeurH264.Erreur(rc));
 
         var frame = (AVFrame*)_frame;
         while (true)
         {
             rc = ffmpeg.avcodec_receive_frame(ctx, frame);
             if (rc == ffmpeg.AVERROR(ffmpeg.EAGAIN) || rc == ffmpeg.AVERROR_EOF) break;
-            if (rc < 0) throw new InvalidOperationException("avcodec_receive_frame : " + Erreur(rc));
+            if (rc < 0) throw new InvalidOperationException("avcodec_receive_frame : " + DecodeurH264.Erreur(rc));
             float[] echantillons;
             try
             {
@@ -106,13 +106,6 @@ public sealed class DecodeurOpus : IDecodeurOpus
         return sortie;
     }
 
-    private static unsafe string Erreur(int rc)
-    {
-        Span<byte> tampon = stackalloc byte[256];
-        fixed (byte* p = tampon)
-            ffmpeg.av_strerror(rc, p, (ulong)tampon.Length);
-        return $"{rc} {System.Text.Encoding.UTF8.GetString(tampon).TrimEnd('\0')}";
-    }
 
     /// <summary>Libère les ressources natives du décodeur.</summary>
     public unsafe void Dispose()

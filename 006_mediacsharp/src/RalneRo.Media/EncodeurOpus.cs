@@ -52,7 +52,7 @@ public sealed class EncodeurOpus : IEncodeurOpus
         if (rc < 0)
         {
             Liberer();
-            throw new InvalidOperationException("Ouverture de l'encodeur Opus : " + Erreur(rc));
+            throw new InvalidOperationException("Ouverture de l'encodeur Opus : " + DecodeurH264.Erreur(rc));
         }
 
         var frame = ffmpeg.av_frame_alloc();
@@ -66,7 +66,7 @@ public sealed class EncodeurOpus : IEncodeurOpus
         if (rc < 0)
         {
             Liberer();
-            throw new InvalidOperationException("Allocation de la trame Opus : " + Erreur(rc));
+            throw new InvalidOperationException("Allocation de la trame Opus : " + DecodeurH264.Erreur(rc));
         }
     }
 
@@ -82,33 +82,26 @@ public sealed class EncodeurOpus : IEncodeurOpus
         var paquet = (AVPacket*)_paquet;
 
         var rc = ffmpeg.av_frame_make_writable(frame);
-        if (rc < 0) throw new InvalidOperationException("av_frame_make_writable : " + Erreur(rc));
+        if (rc < 0) throw new InvalidOperationException("av_frame_make_writable : " + DecodeurH264.Erreur(rc));
         trameEntrelacee.CopyTo(new Span<float>(frame->data[0], FormatAudio.FloatsParTrame));
         frame->pts = _pts;
         _pts += FormatAudio.EchantillonsParTrame;
 
         rc = ffmpeg.avcodec_send_frame(ctx, frame);
-        if (rc < 0) throw new InvalidOperationException("avcodec_send_frame : " + Erreur(rc));
+        if (rc < 0) throw new InvalidOperationException("avcodec_send_frame : " + DecodeurH264.Erreur(rc));
 
         var paquets = new List<byte[]>();
         while (true)
         {
             rc = ffmpeg.avcodec_receive_packet(ctx, paquet);
             if (rc == ffmpeg.AVERROR(ffmpeg.EAGAIN)) break;
-            if (rc < 0) throw new InvalidOperationException("avcodec_receive_packet : " + Erreur(rc));
+            if (rc < 0) throw new InvalidOperationException("avcodec_receive_packet : " + DecodeurH264.Erreur(rc));
             paquets.Add(new ReadOnlySpan<byte>(paquet->data, paquet->size).ToArray());
             ffmpeg.av_packet_unref(paquet);
         }
         return paquets;
     }
 
-    private static unsafe string Erreur(int rc)
-    {
-        Span<byte> buf = stackalloc byte[256];
-        fixed (byte* p = &buf.GetPinnableReference())
-            ffmpeg.av_strerror(rc, p, (ulong)buf.Length);
-        return rc + " " + System.Text.Encoding.UTF8.GetString(buf).TrimEnd('\0');
-    }
 
     public void Dispose()
     {

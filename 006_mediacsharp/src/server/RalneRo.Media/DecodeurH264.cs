@@ -272,7 +272,7 @@ public sealed unsafe partial class DecodeurH264 : IDecodeurVideo
     }
 
     /// <summary>Décrit un code FFmpeg retourné par une fonction native.</summary>
-    private static string Erreur(int rc)
+    internal static string Erreur(int rc)
     {
         Span<byte> tampon = stackalloc byte[256];
         fixed (byte* p = tampon)
