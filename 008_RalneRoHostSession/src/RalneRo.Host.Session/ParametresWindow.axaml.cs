@@ -137,7 +137,7 @@ public partial class ParametresWindow : Window
       string mdp = MdpBox.Text ?? "";
       try
       {
-        await _hote!.DefinirMotDePasseFixeAsync(mdp);
+        await (string.IsNullOrEmpty(mdp) ? _hote!.SupprimerMotDePasseFixeAsync() : _hote!.DefinirMotDePasseFixeAsync(mdp));
         if (!string.IsNullOrEmpty(mdp))
         {
           InfoMotDePasse("Défini : l'accès non surveillé est actif.", ok: true);
@@ -173,11 +173,10 @@ public partial class ParametresWindow : Window
 
     SupprimerMdpButton.Click += async (_, _) =>
     {
-      // Supprimer, c'est enregistrer un mot de passe vide.
       MdpBox.Text = "";
       try
       {
-        await _hote!.DefinirMotDePasseFixeAsync("");
+        await _hote!.SupprimerMotDePasseFixeAsync();
         InfoMotDePasse("Mot de passe supprimé : l'accès non surveillé est désactivé.", ok: true);
         AfficherMdpButton.IsChecked = false;
       }

@@ -30,13 +30,16 @@ public sealed class ControleTests
     [AvaloniaFact]
     public async Task ConnexionParIdentifiantMontreLaPremiereImage()
     {
-        using var hote = new AgentDeTest(ControleRelais.Url);
+        using var hote = new AgentDeTest(ControleRelais.Url, son: new CaptureSilence());
         try
         {
             var vue = await ConnecterAsync(hote.MachineId, AgentDeTest.MotDePasse);
 
             await AttendreAsync(() => vue.Image.Source is not null && !vue.AttentePanel.IsVisible);
             Assert.Equal(EtatSession.Direct, vue.Session!.Etat);
+            // La licence gratuite n'a pas le son : l'onglet ne l'écoute pas et l'hôte ne le partage pas.
+            Assert.False(vue.Session.SonActif);
+            Assert.False(hote.Runtime.Moteur.SonEnCours);
             // Le nom annoncé par la machine devient le titre de l'onglet.
             var onglet = Onglets().Single(t => t.Content == vue);
             await AttendreAsync(() => ((StackPanel)onglet.Header!).Children.OfType<TextBlock>().First().Text == "AgentDeTest");
@@ -142,6 +145,18 @@ public sealed class ControleTests
 
             await AttendreAsync(() => fichiers.VoletLocal.Liste.ItemCount > 0 && fichiers.VoletDistant.Liste.ItemCount > 0);
             Assert.True(fichiers.VoletDistant.Disponible);
+
+            // Un fichier choisi à gauche, un dossier ouvert à droite : Envoyer le transfère.
+            string source = Directory.CreateTempSubdirectory("ralnero-envoi-").FullName;
+            string destination = Directory.CreateTempSubdirectory("ralnero-reception-").FullName;
+            File.WriteAllText(Path.Combine(source, "note.txt"), "bonjour");
+            await fichiers.VoletLocal.NaviguerAsync(source);
+            await fichiers.VoletDistant.NaviguerAsync(destination);
+            fichiers.VoletLocal.Liste.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(fichiers.BtnEnvoyer.IsEnabled);
+            Cliquer(fichiers.BtnEnvoyer);
+            await AttendreAsync(() => File.Exists(Path.Combine(destination, "note.txt")));
         }
         finally
         {

@@ -29,6 +29,15 @@ public sealed class InterfaceTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    private static async Task AttendreAsync(Func<bool> condition)
+    {
+        for (var debut = Stopwatch.StartNew(); !condition(); await Task.Delay(50))
+        {
+            Assert.True(debut.Elapsed < TimeSpan.FromSeconds(30), "Condition jamais remplie.");
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
     [AvaloniaFact]
     public void FenetrePrincipaleMontreIdentifiantEtCodeUnique()
     {
@@ -62,6 +71,47 @@ public sealed class InterfaceTests
             Assert.Equal("Poste d'essai", etat.MachineName);
             Assert.False(etat.DecouverteLocale);
             Assert.Equal("Réglages enregistrés et appliqués.", parametres.PiedText.Text);
+        }
+        finally
+        {
+            parametres.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SupprimerRetireLeMotDePassePermanent()
+    {
+        var fenetre = Champ<MainWindow>(Application, "_principale");
+        await Champ<IHoteLocal>(Application, "_hote").DefinirMotDePasseFixeAsync("cheval-correct");
+        Cliquer(fenetre.ParametresButton);
+        var parametres = Champ<ParametresWindow>(fenetre, "_parametres");
+        try
+        {
+            Cliquer(parametres.SupprimerMdpButton);
+
+            Assert.Null(new HostStateStore(InterfaceApplication.DossierEtat).ChargerSansCreer()!.MotDePasseDpapi);
+            Assert.Equal("Mot de passe supprimé : l'accès non surveillé est désactivé.", parametres.MdpInfo.Text);
+            await AttendreAsync(() => fenetre.AccesTitre.Text == "Désactivé");
+        }
+        finally
+        {
+            parametres.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SansAgentJoignableLesParametresAffichentLErreur()
+    {
+        // La fenêtre de `--interface` quand aucun agent ne sert le tuyau local.
+        using var hote = new HoteLocalTuyau(new OptionsClientInterface { NomTuyau = "ralnero-test-" + Guid.NewGuid().ToString("N") });
+        var parametres = new ParametresWindow(hote);
+        parametres.Show();
+        try
+        {
+            Cliquer(parametres.EnregistrerButton);
+
+            await AttendreAsync(() => parametres.PiedText.Text == "Réglages non enregistrés : L'agent RalneRo de cette session est injoignable.");
+            Assert.True(parametres.IsVisible);
         }
         finally
         {

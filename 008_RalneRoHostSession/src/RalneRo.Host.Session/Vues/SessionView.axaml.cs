@@ -347,12 +347,14 @@ public partial class SessionView : UserControl
     private void MAJDisponibilites()
     {
         if (_ferme) return;
-        // Le son est écouté d'office dès que la machine le propose.
+        // Le son est écouté d'office dès que la machine le propose, et coupé tant qu'il n'est pas disponible.
         if (_session.SonDisponible && !_sonPropose)
         {
             _sonPropose = true;
             _session.DefinirSon(true);
         }
+        else if (!_session.SonDisponible && _session.SonActif)
+            _session.DefinirSon(false);
         SonButton.IsEnabled = _session.SonDisponible;
         SonButton.IsChecked = _session.SonActif;
         ManetteButton.IsEnabled = _session.ManetteDisponible;
@@ -362,10 +364,10 @@ public partial class SessionView : UserControl
         TunnelsButton.IsEnabled = _session.LicencePermet(OptionsLicence.Tunnels);
 
         Licence(SonButton, OptionsLicence.Son, "Le son", "Écouter le son de la machine");
-        Licence(ManetteButton, OptionsLicence.Manette, "La manette", "Recopie les manettes de ce poste sur la machine");
+        Licence(ManetteButton, OptionsLicence.Manette, "Le partage des manettes", "Recopie les manettes de ce poste sur la machine");
         Licence(ModeJeuButton, OptionsLicence.ModeJeu, "Le Mode jeu", "Applique le profil « Mode jeu » des paramètres du flux");
         Licence(FichiersButton, OptionsLicence.Fichiers, "Le transfert de fichiers", "Transfert de fichiers avec la machine");
-        Licence(TunnelsButton, OptionsLicence.Tunnels, "Les tunnels", "Redirections de ports TCP / UDP");
+        Licence(TunnelsButton, OptionsLicence.Tunnels, "Le tunnel de ports", "Redirections de ports TCP / UDP");
     }
 
     private void Licence(Control bouton, string option, string fonction, string aide)

@@ -69,6 +69,8 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
                 VoletLocal.MarquerActif(v == VoletLocal);
                 VoletDistant.MarquerActif(v == VoletDistant);
             };
+            volet.SelectionChange += MAJBoutons;
+            volet.DossierChange += MAJBoutons;
             volet.Depot += async (source, chemins) =>
                 await TransfererAsync(volet == VoletDistant ? VoletLocal : VoletDistant, volet, chemins, depuisExplorateur: source is null);
         }
