@@ -134,7 +134,7 @@ public sealed class SuperviseurAgent : BackgroundService
         }
         try
         {
-            int pid = _lanceur.DemarrerAgent(session, chemin, secondaire ? $"{ArgumentSession} {session}" : null);
+            int pid = _lanceur.DemarrerAgent(session, chemin, secondaire ? $"--agent {ArgumentSession} {session}" : "--agent");
             _rolesLances[pid] = secondaire;
             Signaler(session, $"lance-{pid}",
                 $"Agent démarré pid {pid} en session {session}" +

@@ -1,3 +1,5 @@
+using System.Runtime.Versioning;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -7,12 +9,16 @@ using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 using RalneRo.Controller.Client;
 using RalneRo.Controller.Core.Reglages;
+using RalneRo.Host.Session.Bureau;
 using RalneRo.Host.Session.Controle;
 using RalneRo.Host.Session.Diagnostic;
+using RalneRo.Host.Session.Identity;
 using RalneRo.Host.Session.Interface;
+using RalneRo.Host.Session.Lanceur;
 using RalneRo.Host.Session.Salon;
 using RalneRo.Host.Session.Streaming;
 using RalneRo.Host.Session.Vues;
+using RalneRo.Protocol.MiseAJour;
 
 namespace RalneRo.Host.Session;
 
@@ -50,6 +56,12 @@ public partial class App : Application
         }
 
         _hote = ConstruireHote(Program.Mode);
+        // L'agent seul n'a ni fenêtre ni icône : `--interface` est sa fenêtre.
+        if (Program.Mode == ModeApplication.Agent)
+        {
+            base.OnFrameworkInitializationCompleted();
+            return;
+        }
         _principale = new MainWindow(_hote);
         ConfigurerTray(_principale);
         if (!Program.DemarrageReduit)
@@ -93,8 +105,39 @@ public partial class App : Application
         if (mode == ModeApplication.Agent)
         {
             _serveur = ServeurInterface.Demarrer(direct);
+            if (OperatingSystem.IsWindows())
+            {
+                RelancerInterface();
+            }
         }
         return direct;
+    }
+
+    /// <summary>
+    /// Avant une mise à jour, le service a noté l'interface de cette session à relancer
+    /// (<see cref="ContratLocalMiseAJour.NomFichierRelanceInterface"/>) : l'agent de la session
+    /// efface la demande et, encore valide, relance `--interface` au nom de l'utilisateur.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static void RelancerInterface()
+    {
+        string chemin = Path.Combine(HostStateDirectories.Resoudre(),
+            ContratLocalMiseAJour.NomFichierRelanceInterface(SessionsWindows.SessionCourante()));
+        RelanceInterface? relance;
+        try
+        {
+            string texte = File.ReadAllText(chemin);
+            File.Delete(chemin);
+            relance = JsonSerializer.Deserialize<RelanceInterface>(texte);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return;
+        }
+        if (relance?.Valide(DateTime.UtcNow) == true && Environment.ProcessPath is { } programme)
+        {
+            LancementUtilisateurWindows.Instance.Lancer(new LancementProgramme(programme, "--interface"), out _);
+        }
     }
 
     /// <summary>Icône de la zone de notification : rouvrir la fenêtre, ou quitter.</summary>

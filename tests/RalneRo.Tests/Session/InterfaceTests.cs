@@ -151,15 +151,47 @@ public sealed class InterfaceTests
         Assert.Equal(premier, new HostStateStore(dossier).ChargerSansCreer()!.MachineId);
     }
 
-    /// <summary>Le programme, lancé comme en ligne de commande ; sa sortie sans la fin de ligne.</summary>
-    private static string Lancer(string dossierEtat, params string[] arguments)
+    [Fact]
+    public async Task AgentSeulEnLigneParLeRelaisSansFenetre()
     {
-        var demarrage = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        string dossier = Directory.CreateTempSubdirectory("ralnero-agent-seul-").FullName;
+        var magasin = new HostStateStore(dossier);
+        var etat = magasin.ChargerOuCreer() with { ServeurUrl = ControleRelais.Url };
+        magasin.Enregistrer(etat);
+        using var agent = Process.Start(Demarrage(dossier, redirige: false, "--agent"))!;
+        try
+        {
+            using var http = new HttpClient();
+            for (var debut = Stopwatch.StartNew();
+                 !(await (await http.GetAsync($"{ControleRelais.Url}/api/machines/{etat.MachineId}")).Content.ReadAsStringAsync()).Contains("\"online\":true");
+                 await Task.Delay(200))
+                Assert.True(debut.Elapsed < TimeSpan.FromSeconds(60) && !agent.HasExited, "Agent jamais en ligne.");
+            await Task.Delay(1000);
+
+            Assert.False(agent.HasExited);
+            Assert.Equal(0, X11Tests.FenetresDuProcessus(agent.Id));
+        }
+        finally
+        {
+            agent.Kill(entireProcessTree: true);
+        }
+    }
+
+    /// <summary>Le programme tel qu'on le lance en ligne de commande, sur le dossier d'état <paramref name="dossierEtat"/>.</summary>
+    private static ProcessStartInfo Demarrage(string dossierEtat, bool redirige, params string[] arguments)
+    {
+        var demarrage = new ProcessStartInfo("dotnet") { RedirectStandardOutput = redirige, RedirectStandardError = redirige };
         demarrage.ArgumentList.Add(typeof(App).Assembly.Location);
         foreach (string argument in arguments)
             demarrage.ArgumentList.Add(argument);
         demarrage.Environment[HostStateDirectories.VariableEnvironnement] = dossierEtat;
-        using var processus = Process.Start(demarrage)!;
+        return demarrage;
+    }
+
+    /// <summary>Le programme, lancé comme en ligne de commande ; sa sortie sans la fin de ligne.</summary>
+    private static string Lancer(string dossierEtat, params string[] arguments)
+    {
+        using var processus = Process.Start(Demarrage(dossierEtat, redirige: true, arguments))!;
         string sortie = processus.StandardOutput.ReadToEnd();
         string erreurs = processus.StandardError.ReadToEnd();
         Assert.True(processus.WaitForExit(60_000));

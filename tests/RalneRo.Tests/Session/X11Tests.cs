@@ -52,7 +52,47 @@ public sealed class X11Tests
         }
     }
 
+    /// <summary>Les fenêtres de l'écran qui portent le <c>_NET_WM_PID</c> de <paramref name="pid"/>, à toute profondeur.</summary>
+    internal static int FenetresDuProcessus(int pid)
+    {
+        var dpy = XOpenDisplay(null);
+        Assert.NotEqual(0, dpy);
+        try
+        {
+            var pidNet = XInternAtom(dpy, "_NET_WM_PID", false);
+            int Compter(nuint fenetre)
+            {
+                int total = 0;
+                if (XGetWindowProperty(dpy, fenetre, pidNet, 0, 1, false, 0, out _, out _, out var elements, out _, out var donnees) == 0
+                    && donnees != 0)
+                {
+                    if (elements > 0 && Marshal.ReadInt64(donnees) == pid) total++;
+                    XFree(donnees);
+                }
+                if (XQueryTree(dpy, fenetre, out _, out _, out var enfants, out var nombre) != 0 && enfants != 0)
+                {
+                    for (var i = 0; i < nombre; i++)
+                        total += Compter((nuint)Marshal.ReadIntPtr(enfants, i * IntPtr.Size));
+                    XFree(enfants);
+                }
+                return total;
+            }
+            return Compter(XDefaultRootWindow(dpy));
+        }
+        finally
+        {
+            XCloseDisplay(dpy);
+        }
+    }
+
     [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? nom);
+    [DllImport("libX11.so.6")] private static extern nuint XInternAtom(nint dpy, string nom, bool existant);
+    [DllImport("libX11.so.6")] private static extern int XFree(nint donnees);
+    [DllImport("libX11.so.6")]
+    private static extern int XQueryTree(nint dpy, nuint fenetre, out nuint racine, out nuint parent, out nint enfants, out uint nombre);
+    [DllImport("libX11.so.6")]
+    private static extern int XGetWindowProperty(nint dpy, nuint fenetre, nuint propriete, nint debut, nint longueur, bool effacer,
+        nuint type, out nuint typeLu, out int format, out nuint elements, out nuint restant, out nint donnees);
     [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint dpy);
     [DllImport("libX11.so.6")] private static extern nuint XDefaultRootWindow(nint dpy);
     [DllImport("libX11.so.6")]

@@ -26,6 +26,7 @@ public sealed class SasPipeServer : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken st)
     {
         var securite = ConstruireSecurite();
+        RegistreSas.ForcerGeneration(_logger);
 
         while (!st.IsCancellationRequested)
         {
