@@ -151,34 +151,8 @@ public sealed class InterfaceTests
         Assert.Equal(premier, new HostStateStore(dossier).ChargerSansCreer()!.MachineId);
     }
 
-    [Fact]
-    public async Task AgentSeulEnLigneParLeRelaisSansFenetre()
-    {
-        string dossier = Directory.CreateTempSubdirectory("ralnero-agent-seul-").FullName;
-        var magasin = new HostStateStore(dossier);
-        var etat = magasin.ChargerOuCreer() with { ServeurUrl = ControleRelais.Url };
-        magasin.Enregistrer(etat);
-        using var agent = Process.Start(Demarrage(dossier, redirige: false, "--agent"))!;
-        try
-        {
-            using var http = new HttpClient();
-            for (var debut = Stopwatch.StartNew();
-                 !(await (await http.GetAsync($"{ControleRelais.Url}/api/machines/{etat.MachineId}")).Content.ReadAsStringAsync()).Contains("\"online\":true");
-                 await Task.Delay(200))
-                Assert.True(debut.Elapsed < TimeSpan.FromSeconds(60) && !agent.HasExited, "Agent jamais en ligne.");
-            await Task.Delay(1000);
-
-            Assert.False(agent.HasExited);
-            Assert.Equal(0, X11Tests.FenetresDuProcessus(agent.Id));
-        }
-        finally
-        {
-            agent.Kill(entireProcessTree: true);
-        }
-    }
-
     /// <summary>Le programme tel qu'on le lance en ligne de commande, sur le dossier d'état <paramref name="dossierEtat"/>.</summary>
-    private static ProcessStartInfo Demarrage(string dossierEtat, bool redirige, params string[] arguments)
+    internal static ProcessStartInfo Demarrage(string dossierEtat, bool redirige, params string[] arguments)
     {
         var demarrage = new ProcessStartInfo("dotnet") { RedirectStandardOutput = redirige, RedirectStandardError = redirige };
         demarrage.ArgumentList.Add(typeof(App).Assembly.Location);
@@ -197,5 +171,39 @@ public sealed class InterfaceTests
         Assert.True(processus.WaitForExit(60_000));
         Assert.True(processus.ExitCode == 0, erreurs);
         return sortie.Trim();
+    }
+}
+
+/// <summary>
+/// <c>--agent</c> : un second programme entier, lancé seul (hors des essais en parallèle, qu'il chargerait).
+/// </summary>
+[CollectionDefinition(nameof(AgentSeulTests), DisableParallelization = true)]
+[Collection(nameof(AgentSeulTests))]
+public sealed class AgentSeulTests
+{
+    [Fact]
+    public async Task AgentSeulEnLigneParLeRelaisSansFenetre()
+    {
+        string dossier = Directory.CreateTempSubdirectory("ralnero-agent-seul-").FullName;
+        var magasin = new HostStateStore(dossier);
+        var etat = magasin.ChargerOuCreer() with { ServeurUrl = ControleRelais.Url };
+        magasin.Enregistrer(etat);
+        using var agent = Process.Start(InterfaceTests.Demarrage(dossier, redirige: false, "--agent"))!;
+        try
+        {
+            using var http = new HttpClient();
+            for (var debut = Stopwatch.StartNew();
+                 !(await (await http.GetAsync($"{ControleRelais.Url}/api/machines/{etat.MachineId}")).Content.ReadAsStringAsync()).Contains("\"online\":true");
+                 await Task.Delay(200))
+                Assert.True(debut.Elapsed < TimeSpan.FromSeconds(60) && !agent.HasExited, "Agent jamais en ligne.");
+            await Task.Delay(1000);
+
+            Assert.False(agent.HasExited);
+            Assert.Equal(0, X11Tests.FenetresDuProcessus(agent.Id));
+        }
+        finally
+        {
+            agent.Kill(entireProcessTree: true);
+        }
     }
 }

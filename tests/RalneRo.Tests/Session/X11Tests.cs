@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -8,6 +9,13 @@ namespace RalneRo.Tests.Session;
 /// <summary>Capture et entrées X11 sur l'écran de <c>$DISPLAY</c> (Xvfb 1920×1080×24 dans <c>.ci/run</c>).</summary>
 public sealed class X11Tests
 {
+    /// <summary>
+    /// Comme <c>PlateformeLinux.Installer</c> au lancement du programme : Xlib sûre entre fils avant
+    /// toute connexion, que les essais ouvrent en parallèle.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void InitialiserX11() => X11.Initialiser();
+
     [Fact]
     public void CaptureUneImageALaTailleDeLEcran()
     {
