@@ -7,8 +7,13 @@ namespace RalneRo.Tests.Client;
 /// sur son propre fil, si bien que son contexte de synchronisation ne capture pas les suites des tests.</summary>
 internal static class AvaloniaDeTest
 {
-    private static readonly Lazy<HeadlessUnitTestSession> Session =
-        new(() => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AvaloniaDeTest).Assembly));
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
+    {
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AvaloniaDeTest).Assembly);
+        // L'application de la session naît au premier passage sur son fil, puis reste pour tout le processus.
+        session.Dispatch(() => { }, CancellationToken.None).GetAwaiter().GetResult();
+        return session;
+    });
 
     public static void Initialiser() => _ = Session.Value;
 }

@@ -35,9 +35,9 @@ public sealed class AgentRelaisTests
 
     private static Channel<FrameDistante> Images(ControllerSession session)
     {
-        AvaloniaDeTest.Initialiser();
         var images = Channel.CreateUnbounded<FrameDistante>();
         session.FramePrete += f => images.Writer.TryWrite(f);
+        AvaloniaDeTest.Initialiser();
         return images;
     }
 

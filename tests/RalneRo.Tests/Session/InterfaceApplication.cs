@@ -5,6 +5,8 @@ using RalneRo.Host.Session;
 using RalneRo.Host.Session.Identity;
 
 [assembly: AvaloniaTestApplication(typeof(RalneRo.Tests.Session.InterfaceApplication))]
+// Une seule application (et un seul agent) pour tout le processus, comme le programme.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace RalneRo.Tests.Session;
 

@@ -174,11 +174,8 @@ public sealed class InterfaceTests
     }
 }
 
-/// <summary>
-/// <c>--agent</c> : un second programme entier, lancé seul (hors des essais en parallèle, qu'il chargerait).
-/// </summary>
-[CollectionDefinition(nameof(AgentSeulTests), DisableParallelization = true)]
-[Collection(nameof(AgentSeulTests))]
+/// <summary><c>--agent</c> : le programme entier, lancé seul, sans fenêtre.</summary>
+[Collection(nameof(EssaisSeuls))]
 public sealed class AgentSeulTests
 {
     [Fact]

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -7,15 +6,9 @@ using RalneRo.Host.Session.Linux;
 namespace RalneRo.Tests.Session;
 
 /// <summary>Capture et entrées X11 sur l'écran de <c>$DISPLAY</c> (Xvfb 1920×1080×24 dans <c>.ci/run</c>).</summary>
+[Collection(nameof(EssaisSeuls))]
 public sealed class X11Tests
 {
-    /// <summary>
-    /// Comme <c>PlateformeLinux.Installer</c> au lancement du programme : Xlib sûre entre fils avant
-    /// toute connexion, que les essais ouvrent en parallèle.
-    /// </summary>
-    [ModuleInitializer]
-    internal static void InitialiserX11() => X11.Initialiser();
-
     [Fact]
     public void CaptureUneImageALaTailleDeLEcran()
     {
@@ -63,6 +56,7 @@ public sealed class X11Tests
     /// <summary>Les fenêtres de l'écran qui portent le <c>_NET_WM_PID</c> de <paramref name="pid"/>, à toute profondeur.</summary>
     internal static int FenetresDuProcessus(int pid)
     {
+        X11.Initialiser();
         var dpy = XOpenDisplay(null);
         Assert.NotEqual(0, dpy);
         try
@@ -107,3 +101,10 @@ public sealed class X11Tests
     private static extern bool XQueryPointer(nint dpy, nuint fenetre, out nuint racine, out nuint enfant,
         out int xRacine, out int yRacine, out int x, out int y, out uint masque);
 }
+
+/// <summary>
+/// Essais lancés seuls, après les autres : les connexions à l'écran X (XOpenDisplay échoue parfois, EAGAIN,
+/// quand beaucoup s'ouvrent à la fois dans le processus) et le programme lancé en entier.
+/// </summary>
+[CollectionDefinition(nameof(EssaisSeuls), DisableParallelization = true)]
+public sealed class EssaisSeuls;
