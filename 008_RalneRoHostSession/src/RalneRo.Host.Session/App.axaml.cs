@@ -12,7 +12,6 @@ using RalneRo.Controller.Core.Reglages;
 using RalneRo.Host.Session.Bureau;
 using RalneRo.Host.Session.Controle;
 using RalneRo.Host.Session.Diagnostic;
-using RalneRo.Host.Session.Identity;
 using RalneRo.Host.Session.Interface;
 using RalneRo.Host.Session.Lanceur;
 using RalneRo.Host.Session.Salon;
@@ -107,7 +106,7 @@ public partial class App : Application
             _serveur = ServeurInterface.Demarrer(direct);
             if (OperatingSystem.IsWindows())
             {
-                RelancerInterface();
+                RelancerInterface(direct.DossierEtat);
             }
         }
         return direct;
@@ -119,9 +118,9 @@ public partial class App : Application
     /// efface la demande et, encore valide, relance `--interface` au nom de l'utilisateur.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private static void RelancerInterface()
+    private static void RelancerInterface(string dossierEtat)
     {
-        string chemin = Path.Combine(HostStateDirectories.Resoudre(),
+        string chemin = Path.Combine(dossierEtat,
             ContratLocalMiseAJour.NomFichierRelanceInterface(SessionsWindows.SessionCourante()));
         RelanceInterface? relance;
         try
