@@ -265,6 +265,7 @@ public sealed class LiaisonPair : IAsyncDisposable
             {
                 continue;
             }
+            adresse = adresse.IsIPv4MappedToIPv6 ? adresse.MapToIPv4() : adresse;
             // Un candidat hostile pourrait viser des adresses sans usage légitime
             // pour une sonde : non spécifiées, broadcast, multicast.
             if (adresse.Equals(IPAddress.Any) || adresse.Equals(IPAddress.IPv6Any) || adresse.Equals(IPAddress.Broadcast)
@@ -281,7 +282,7 @@ public sealed class LiaisonPair : IAsyncDisposable
                 }
             }
 
-            var point = new IPEndPoint(adresse.IsIPv4MappedToIPv6 ? adresse.MapToIPv4() : adresse, c.Port);
+            var point = new IPEndPoint(adresse, c.Port);
             if (!resultat.Contains(point))
             {
                 resultat.Add(point);
