@@ -53,6 +53,11 @@ public sealed record PressePapiersTexteMessage(string Texte) : DataMessage
     /// </summary>
     private byte[]? _octets;
 
+    private readonly string _texte = Texte;
+
+    /// <summary>Texte du presse-papiers ; le changer invalide sa projection UTF-8.</summary>
+    public string Texte { get => _texte; init { _texte = value; _octets = null; } }
+
     private byte[] Octets => _octets ??= Encoding.UTF8.GetBytes(Texte);
 
     /// <summary>
