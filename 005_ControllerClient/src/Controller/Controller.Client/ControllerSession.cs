@@ -51,6 +51,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     private int _enAttenteRendu;
     private WriteableBitmap? _bitmapVideo;
     private volatile bool _arretDefinitif;
+    private int _libere;
     private readonly Thread _filDecodage;
     private int _imagesEnFile;
     private int _generationVideo;
@@ -614,7 +615,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
 
     public async ValueTask DisposeAsync()
     {
-        if (_arretDefinitif)
+        if (Interlocked.Exchange(ref _libere, 1) == 1)
             return;
         _arretDefinitif = true;
 
