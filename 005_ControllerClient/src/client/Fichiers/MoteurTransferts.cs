@@ -138,6 +138,8 @@ public sealed class MoteurTransferts : IDisposable
         }
         catch (OperationCanceledException)
         {
+            if (!ct.IsCancellationRequested && envoi.Fin.Task.IsCompletedSuccessfully)
+                return envoi.Fin.Task.Result;
             var motif = ct.IsCancellationRequested ? "Transfert annulé." : "Transfert interrompu.";
             Envoyer(EtatTransfertFichiersMessage.Annulation(id, "Transfert annulé par l'autre poste."));
             _logger.LogInformation("Fichiers : envoi {Id:x8} interrompu ({Motif}).", id, motif);
