@@ -1156,8 +1156,17 @@ public sealed partial class SessionTunnels : IDisposable
             {
                 while (!Cts.IsCancellationRequested)
                 {
-                    var socket = await _ecouteur.AcceptSocketAsync(Cts.Token).ConfigureAwait(false);
-                    Session.SurConnexionTcp(this, socket);
+                    Socket? socket = null;
+                    try
+                    {
+                        socket = await _ecouteur.AcceptSocketAsync(Cts.Token).ConfigureAwait(false);
+                        Session.SurConnexionTcp(this, socket);
+                    }
+                    catch (SocketException) when (!Cts.IsCancellationRequested)
+                    {
+                        // Une connexion perdue aussitôt n'arrête pas l'écoute.
+                        socket?.Dispose();
+                    }
                 }
             }
             catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException
