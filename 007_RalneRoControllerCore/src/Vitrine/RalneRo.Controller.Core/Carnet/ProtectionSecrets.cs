@@ -45,9 +45,10 @@ namespace RalneRo.Controller.Core.Carnet
         /// </summary>
         public string? DeProteger(string? protege)
         {
+            if (protege is null) return null;
             try
             {
-                byte[] chiffre = Convert.FromBase64String(protege!);
+                byte[] chiffre = Convert.FromBase64String(protege);
                 byte[] clair = ProtectedData.Unprotect(chiffre, optionalEntropy: null, DataProtectionScope.CurrentUser);
                 try
                 {
