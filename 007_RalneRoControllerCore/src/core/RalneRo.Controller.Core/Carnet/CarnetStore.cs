@@ -27,7 +27,9 @@ public sealed class CarnetStore
 
     public string CheminFichier => Path.Combine(_dossier, CarnetState.NomFichier);
 
-    public CarnetState Charger()
+    public CarnetState Charger() => Charger(strict: false);
+
+    private CarnetState Charger(bool strict)
     {
         try
         {
@@ -39,8 +41,8 @@ public sealed class CarnetStore
                 Supprimes = chargé.Supprimes ?? Array.Empty<SuppressionCarnet>(),
             };
         }
-        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException
-            or IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException or JsonException
+            || (!strict && ex is IOException or UnauthorizedAccessException))
         {
             return CarnetState.Vide;
         }
@@ -94,7 +96,7 @@ public sealed class CarnetStore
 
         lock (_verrouEcriture)
         {
-            var etat = Charger();
+            var etat = Charger(strict: true);
             var entree = etat.Entrees.FirstOrDefault(e => e.MachineId == id);
             if (entree is null || string.Equals(entree.DernierRelais, url, StringComparison.OrdinalIgnoreCase))
             {
@@ -116,7 +118,7 @@ public sealed class CarnetStore
         var id = machineId.Trim();
         lock (_verrouEcriture)
         {
-            var etat = Charger();
+            var etat = Charger(strict: true);
             var compte = etat.Entrees.FirstOrDefault(e => e.MachineId == id)?.CompteSynchronise;
             var supprimes = compte is { } valeur
                 ? etat.Supprimes.Where(s => s.MachineId != id || s.Compte != valeur).Append(
@@ -135,7 +137,7 @@ public sealed class CarnetStore
     {
         lock (_verrouEcriture)
         {
-            var resultat = transformation(Charger());
+            var resultat = transformation(Charger(strict: true));
             Sauvegarder(resultat);
             return resultat;
         }
@@ -161,7 +163,7 @@ public sealed class CarnetStore
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         lock (_verrouEcriture)
         {
-            var etat = Charger();
+            var etat = Charger(strict: true);
             var existante = etat.Entrees.FirstOrDefault(e => e.MachineId == id)
                 ?? new EntreeCarnet(id, nomInitial?.Trim() ?? id, false, null, null);
             var modifiée = transformation(existante);
