@@ -94,7 +94,7 @@ public sealed class ProcessusWindows : IProcessusJeux
                 processus.Kill(entireProcessTree: true);
                 nombre++;
             }
-            catch (Exception e) when (e is ArgumentException or InvalidOperationException or Win32Exception)
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException or Win32Exception or AggregateException)
             {
                 // Déjà sorti ou hors d'atteinte.
             }
