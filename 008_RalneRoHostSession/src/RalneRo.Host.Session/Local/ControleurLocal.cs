@@ -74,7 +74,7 @@ internal sealed class ControleurLocal : IAsyncDisposable
             return;
         if (Volatile.Read(ref _images) >= ImagesEnAttenteMax)
         {
-            if (imageCle is not null && Interlocked.Exchange(ref _attenteCle, 1) == 0)
+            if (imageCle is not null && (Interlocked.Exchange(ref _attenteCle, 1) == 0 || imageCle == true))
                 _demanderImageCle(this);
             return;
         }
