@@ -76,8 +76,15 @@ public partial class MainWindow : Window
         CopierOtpButton.Click += async (_, _) => await CopierDansPressePapier(_hote.Instantane.MotDePasseTemporaire ?? "");
         RevoquerOtpButton.Click += async (_, _) =>
         {
-            await _hote.RevoquerMotDePasseTemporaireAsync();
-            AfficherCode(null);
+            try
+            {
+                await _hote.RevoquerMotDePasseTemporaireAsync();
+                AfficherCode(null);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or InvalidOperationException or System.OperationCanceledException)
+            {
+                // Service injoignable : le code reste affiché.
+            }
         };
         ParametresButton.Click += (_, _) => OuvrirParametres();
         var compte = GestionCompte.Courant;
@@ -376,8 +383,15 @@ public partial class MainWindow : Window
 
     private async void SurGenererOtp(object? sender, RoutedEventArgs e)
     {
-        var code = await _hote.GenererMotDePasseTemporaireAsync();
-        AfficherCode(code);
+        try
+        {
+            var code = await _hote.GenererMotDePasseTemporaireAsync();
+            AfficherCode(code);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or InvalidOperationException or System.OperationCanceledException)
+        {
+            // Service injoignable : l'affichage reste inchangé.
+        }
     }
 
     private void SurClosing(object? sender, WindowClosingEventArgs e)
