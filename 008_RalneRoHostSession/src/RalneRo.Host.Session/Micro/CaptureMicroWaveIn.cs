@@ -143,6 +143,7 @@ public sealed class CaptureMicroWaveIn : ICaptureMicro
         var entetes = new nint[Tampons];
         var pcm = new short[EchantillonsParTrame];
         var trame = new float[EchantillonsParTrame];
+        var prochain = 0;
 
         try
         {
@@ -159,9 +160,10 @@ public sealed class CaptureMicroWaveIn : ICaptureMicro
             while (!_arret)
             {
                 evenement.WaitOne(50);
-                foreach (var entete in entetes)
+                while ((Marshal.ReadInt32(entetes[prochain], offsetDrapeaux) & WhdrDone) != 0)
                 {
-                    if ((Marshal.ReadInt32(entete, offsetDrapeaux) & WhdrDone) == 0) continue;
+                    var entete = entetes[prochain];
+                    prochain = (prochain + 1) % Tampons;
 
                     // Le tampon est plein : ses échantillons partent, puis il est rendu aussitôt.
                     var enregistres = Marshal.ReadInt32(entete, offsetEnregistres) / sizeof(short);
