@@ -116,9 +116,9 @@ public partial class ParametresWindow : Window
 
     AfficherMdpButton.IsCheckedChanged += (_, _) =>
     {
-      // La case à cocher est vraie quand le mot de passe est masqué :
-      // dans ce cas le bouton propose de l'« Afficher ».
-      bool affiche = AfficherMdpButton.IsChecked == false;
+      // La case à cocher est vraie quand le mot de passe est affiché :
+      // dans ce cas le bouton propose de le « Masquer ».
+      bool affiche = AfficherMdpButton.IsChecked == true;
       MdpBox.PasswordChar = affiche ? '\0' : '•';
       AfficherMdpButton.Content = affiche ? "Masquer" : "Afficher";
       ToolTip.SetTip(AfficherMdpButton, affiche
