@@ -17,7 +17,12 @@ internal sealed class DebitSortie
     private double _reference;
 
     /// <summary>Horloge monotone en microsecondes.</summary>
-    public static long MaintenantMicro() => Stopwatch.GetTimestamp() * 1_000_000 / Stopwatch.Frequency;
+    public static long MaintenantMicro()
+    {
+        long t = Stopwatch.GetTimestamp();
+        long f = Stopwatch.Frequency;
+        return t / f * 1_000_000 + t % f * 1_000_000 / f;
+    }
 
     /// <summary>Oublie les trames mesurées (encodeur rouvert ou débit changé) ;
     /// le débit nominal <paramref name="debitBits"/> sert de référence tant que
