@@ -77,20 +77,23 @@ public sealed class ServeurInterface : IDisposable
     {
         for (var premiere = true; !ct.IsCancellationRequested;)
         {
-            var tuyau = CreerInstance(premiere);
-            premiere = false;
+            NamedPipeServerStream? tuyau = null;
             try
             {
+                tuyau = CreerInstance(premiere);
+                premiere = false;
                 await tuyau.WaitForConnectionAsync(ct);
             }
             catch (OperationCanceledException)
             {
-                await tuyau.DisposeAsync();
+                if (tuyau is not null)
+                    await tuyau.DisposeAsync();
                 break;
             }
-            catch (IOException e)
+            catch (IOException e) when (!premiere)
             {
-                await tuyau.DisposeAsync();
+                if (tuyau is not null)
+                    await tuyau.DisposeAsync();
                 _journal.LogWarning("Canal de l'interface indisponible : {Message}", e.Message);
                 try
                 {
