@@ -341,7 +341,9 @@ public partial class ParametresWindow : Window
             };
             RetirerCleSteamGridDbButton.Click += async (_, _) =>
             {
-                if (_hote != null) await _hote.DefinirCleSteamGridDbAsync(null, CancellationToken.None);
+                if (_hote != null && !await TenterAsync(() => _hote.DefinirCleSteamGridDbAsync(null, CancellationToken.None),
+                        m => CleSteamGridDbText.Text = "Clé non retirée : " + m))
+                    return;
                 CleSteamGridDbBox.Text = "";
                 MAJCleSteamGridDb();
             };
