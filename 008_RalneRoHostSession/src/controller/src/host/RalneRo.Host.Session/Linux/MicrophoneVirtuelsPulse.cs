@@ -108,8 +108,15 @@ internal static class MicroVirtuelPulse
             }
 
             using System.Diagnostics.Process processus = System.Diagnostics.Process.Start(info)!;
-            string sortie = processus.StandardOutput.ReadToEnd() + processus.StandardError.ReadToEnd();
-            return processus.WaitForExit(5000) ? (processus.ExitCode, sortie) : (-1, "délai dépassé");
+            var lectureSortie = processus.StandardOutput.ReadToEndAsync();
+            var lectureErreur = processus.StandardError.ReadToEndAsync();
+            if (!processus.WaitForExit(5000))
+            {
+                processus.Kill();
+                return (-1, "délai dépassé");
+            }
+
+            return (processus.ExitCode, lectureSortie.Result + lectureErreur.Result);
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
