@@ -44,6 +44,12 @@ public sealed class SessionControleurTests
         Assert.Equal(EtatSession.Echec, session.Etat);
         Assert.False(session.Chiffre);
         Assert.False(hote.Canal.Task.IsCompleted);
+
+        // Refusée, la session libère encore tout : le fil de décodage s'arrête.
+        await session.DisposeAsync();
+        var filDecodage = (Thread)typeof(ControllerSession)
+            .GetField("_filDecodage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(session)!;
+        Assert.False(filDecodage.IsAlive);
     }
 
     [Fact]
