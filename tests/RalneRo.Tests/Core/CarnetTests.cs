@@ -54,6 +54,19 @@ public sealed class CarnetTests
     }
 
     [Fact]
+    public void UnCarnetIlliblePourLInstantNEstPasEcrase()
+    {
+        var carnet = new CarnetStore(Directory.CreateTempSubdirectory("ralnero-carnet-").FullName);
+        carnet.Toucher("111111111", "Bureau");
+
+        // Le fichier tenu par un autre programme : la modification échoue sans vider le carnet.
+        using (File.Open(carnet.CheminFichier, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => carnet.Toucher("222222222", "Atelier"));
+
+        Assert.Equal(["111111111"], carnet.Tous().Select(e => e.MachineId));
+    }
+
+    [Fact]
     public void UneFicheLieeSupprimeeNeRevientPasDuCompte()
     {
         var dossier = Directory.CreateTempSubdirectory("ralnero-carnet-").FullName;
