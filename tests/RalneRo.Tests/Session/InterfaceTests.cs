@@ -100,6 +100,47 @@ public sealed class InterfaceTests
     }
 
     [AvaloniaFact]
+    public async Task GenererMontreLeMotDePasseQuEnregistrerMasque()
+    {
+        var fenetre = Champ<MainWindow>(Application, "_principale");
+        Cliquer(fenetre.ParametresButton);
+        var parametres = Champ<ParametresWindow>(fenetre, "_parametres");
+        try
+        {
+            Cliquer(parametres.GenererMdpButton);
+            Assert.Equal('\0', parametres.MdpBox.PasswordChar);
+
+            Cliquer(parametres.EnregistrerMdpButton);
+            await AttendreAsync(() => parametres.MdpInfo.Text == "Défini : l'accès non surveillé est actif.");
+            Assert.Equal('•', parametres.MdpBox.PasswordChar);
+        }
+        finally
+        {
+            await Champ<IHoteLocal>(Application, "_hote").SupprimerMotDePasseFixeAsync();
+            parametres.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void SansAgentJoignableLeCodeUniqueResteInchange()
+    {
+        using var hote = new HoteLocalTuyau(new OptionsClientInterface { NomTuyau = "ralnero-test-" + Guid.NewGuid().ToString("N") });
+        var fenetre = new MainWindow(hote);
+        fenetre.Show();
+        try
+        {
+            Cliquer(fenetre.GenererOtpButton);
+
+            Assert.True(fenetre.IsVisible);
+            Assert.False(fenetre.RevoquerOtpButton.IsEnabled);
+        }
+        finally
+        {
+            fenetre.Hide(); // fermée, la fenêtre principale arrêterait l'application des essais
+        }
+    }
+
+    [AvaloniaFact]
     public async Task SansAgentJoignableLesParametresAffichentLErreur()
     {
         // La fenêtre de `--interface` quand aucun agent ne sert le tuyau local.
