@@ -58,7 +58,7 @@ public sealed class EntreesTests
             (Key.LWin, VirtualKey.LWin), (Key.D, VirtualKey.D), (Key.E, VirtualKey.E), (Key.I, VirtualKey.I),
             (Key.L, VirtualKey.L), (Key.R, VirtualKey.R),
         };
-        Assert.All(paires, p => Assert.Equal((int)p.Code, TastovK.Traduire(p.Touche)));
+        Assert.All(paires, p => Assert.Equal((int)p.Code, TouchesVirtuelles.Traduire(p.Touche)));
     }
 
     [Fact]

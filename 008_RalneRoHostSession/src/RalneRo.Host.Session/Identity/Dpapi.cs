@@ -39,7 +39,7 @@ public static class Dpapi
     /// Déchiffre. Renvoie <c>null</c> si les octets ne peuvent être lus par
     /// cet utilisateur/machine (changement de compte, copie d'état).
     /// </summary>
-    public static string? Deguiper(string? dpapiBase64)
+    public static string? Deproteger(string? dpapiBase64)
     {
         if (string.IsNullOrEmpty(dpapiBase64))
         {
@@ -70,7 +70,7 @@ public static class Dpapi
     }
 
     /// <summary>Déchiffre des octets bruts ; <c>null</c> si indéchiffrables.</summary>
-    public static byte[]? DeguiperOctets(string? dpapiBase64)
+    public static byte[]? DeprotegerOctets(string? dpapiBase64)
     {
         if (string.IsNullOrEmpty(dpapiBase64))
         {

@@ -38,7 +38,7 @@ public sealed class HostIdentity : IDisposable
     public bool MotDePasseFixeDefini => !string.IsNullOrEmpty(Etat.MotDePasseDpapi);
 
     /// <summary>Mot de passe fixe en clair (déchiffré DPAPI) ; <c>null</c> si absent ou illisible.</summary>
-    public string? MotDePasseFixe => _magasin.Protection.Deguiper(Etat.MotDePasseDpapi);
+    public string? MotDePasseFixe => _magasin.Protection.Deproteger(Etat.MotDePasseDpapi);
 
     /// <summary>Mot de passe temporaire de session, conservé en mémoire uniquement.</summary>
     public string? MotDePasseTemporaire { get; private set; }
@@ -73,7 +73,7 @@ public sealed class HostIdentity : IDisposable
     public bool CleSteamGridDbDefinie => !string.IsNullOrEmpty(Etat.CleSteamGridDbDpapi);
 
     /// <summary>Clé SteamGridDB en clair (DPAPI) ; <c>null</c> si absente ou illisible.</summary>
-    public string? CleSteamGridDb => _magasin.Protection.Deguiper(Etat.CleSteamGridDbDpapi);
+    public string? CleSteamGridDb => _magasin.Protection.Deproteger(Etat.CleSteamGridDbDpapi);
 
     /// <summary>Chiffre et persiste la clé SteamGridDB personnelle (CDC §9).</summary>
     public void DefinirCleSteamGridDb(string cle)
@@ -197,7 +197,7 @@ public sealed class HostIdentity : IDisposable
             return _cleMachine;
         }
 
-        byte[]? privee = _magasin.Protection.DeguiperOctets(Etat.MachineKeyPriveDpapi);
+        byte[]? privee = _magasin.Protection.DeprotegerOctets(Etat.MachineKeyPriveDpapi);
         if (privee is null)
         {
             throw new CryptographicException(

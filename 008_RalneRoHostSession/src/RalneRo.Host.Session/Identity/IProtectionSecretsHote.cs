@@ -7,11 +7,11 @@ public interface IProtectionSecretsHote
     string Proteger(string clair);
 
     /// <summary>Reconstitue la chaîne claire après lecture disque ; <c>null</c> si absente ou illisible.</summary>
-    string? Deguiper(string? protege);
+    string? Deproteger(string? protege);
 
     /// <summary>Protège un bloc d'octets avant persistance.</summary>
     string ProtegerOctets(ReadOnlySpan<byte> donnees);
 
     /// <summary>Reconstitue un bloc d'octets après lecture disque ; <c>null</c> si absent ou illisible.</summary>
-    byte[]? DeguiperOctets(string? protege);
+    byte[]? DeprotegerOctets(string? protege);
 }

@@ -18,9 +18,9 @@ public sealed class ProtectionSecretsHoteCleFichier : IProtectionSecretsHote
 
     public string Proteger(string clair) => _cle.Proteger(clair)!;
 
-    public string? Deguiper(string? protege) => _cle.Deproteger(protege);
+    public string? Deproteger(string? protege) => _cle.Deproteger(protege);
 
     public string ProtegerOctets(ReadOnlySpan<byte> donnees) => _cle.ProtegerOctets(donnees);
 
-    public byte[]? DeguiperOctets(string? protege) => _cle.DeprotegerOctets(protege);
+    public byte[]? DeprotegerOctets(string? protege) => _cle.DeprotegerOctets(protege);
 }

@@ -10,9 +10,9 @@ public sealed class ProtectionSecretsHoteDpapi : IProtectionSecretsHote
 
     public string Proteger(string clair) => Dpapi.Proteger(clair);
 
-    public string? Deguiper(string? protege) => Dpapi.Deguiper(protege);
+    public string? Deproteger(string? protege) => Dpapi.Deproteger(protege);
 
     public string ProtegerOctets(ReadOnlySpan<byte> donnees) => Dpapi.ProtegerOctets(donnees);
 
-    public byte[]? DeguiperOctets(string? protege) => Dpapi.DeguiperOctets(protege);
+    public byte[]? DeprotegerOctets(string? protege) => Dpapi.DeprotegerOctets(protege);
 }

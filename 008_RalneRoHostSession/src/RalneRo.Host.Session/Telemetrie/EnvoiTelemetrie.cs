@@ -88,7 +88,7 @@ internal sealed class EnvoiTelemetrie : IDisposable
             return AttenteInactive;
         }
 
-        string? jeton = _identite.Magasin.Protection.Deguiper(etat.JetonTelemetrieDpapi);
+        string? jeton = _identite.Magasin.Protection.Deproteger(etat.JetonTelemetrieDpapi);
         if (jeton is null)
         {
             jeton = await InscrireAsync(etat, arret);
@@ -161,7 +161,7 @@ internal sealed class EnvoiTelemetrie : IDisposable
     /// puis oubli local du jeton.</summary>
     public static async Task OublierAsync(HostIdentity identite, CancellationToken ct)
     {
-        string? jeton = identite.Magasin.Protection.Deguiper(identite.Etat.JetonTelemetrieDpapi);
+        string? jeton = identite.Magasin.Protection.Deproteger(identite.Etat.JetonTelemetrieDpapi);
         if (jeton is not null)
             await ClientTelemetrie.DetacherAsync(jeton, ct);
         identite.Modifier(e => e with { JetonTelemetrieDpapi = null });

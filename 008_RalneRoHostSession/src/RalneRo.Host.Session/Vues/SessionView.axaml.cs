@@ -467,7 +467,7 @@ public partial class SessionView : UserControl
 
     private void SurTouche(object? sender, KeyEventArgs e)
     {
-        if (TastovK.Traduire(e.Key) is not { } vk) return;
+        if (TouchesVirtuelles.Traduire(e.Key) is not { } vk) return;
         var enfonce = e.RoutedEvent == KeyDownEvent;
         // Traitée ici : ni la navigation au clavier ni les onglets ne doivent la prendre.
         e.Handled = true;

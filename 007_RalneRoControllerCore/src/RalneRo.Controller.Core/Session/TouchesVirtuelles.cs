@@ -3,7 +3,7 @@ using Avalonia.Input;
 namespace RalneRo.Controller.Core.Session;
 
 /// <summary>La traduction des touches Avalonia en codes de touches virtuelles Windows.</summary>
-public static class TastovK
+public static class TouchesVirtuelles
 {
     private static readonly Dictionary<Key, int> Table = Construire();
 
