@@ -68,11 +68,11 @@ public static class FFmpegChargement
     }
 
     /// <summary>
-    /// Nom de la bibliothèque principale (avcodec, major 63) selon la plateforme.
+    /// Nom de la bibliothèque principale (avcodec, major 61) selon la plateforme.
     /// </summary>
     public static string? NomBibliothequePrincipale => RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-        ? "avcodec-63.dll"
+        ? "avcodec-61.dll"
         : RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
-            ? "libavcodec.63.dylib"
-            : "libavcodec.so.63";
+            ? "libavcodec.61.dylib"
+            : "libavcodec.so.61";
 }

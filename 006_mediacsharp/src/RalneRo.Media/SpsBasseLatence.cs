@@ -47,9 +47,9 @@ public static class SpsBasseLatence
         foreach (var (debut, fin) in nals)
         {
             var nal = paquetAnnexB[debut..fin];
-            var original = nal.Length > 1 && (nal[0] & 0x1F) == TypeSps ? CorrigerNal(nal) : null;
-            modifie |= original is not null;
-            sortie.Add(original ?? nal.ToArray());
+            var corrige = nal.Length > 1 && (nal[0] & 0x1F) == TypeSps ? CorrigerNal(nal) : null;
+            modifie |= corrige is not null;
+            sortie.Add(corrige ?? nal.ToArray());
         }
 
         if (!modifie) return null;
