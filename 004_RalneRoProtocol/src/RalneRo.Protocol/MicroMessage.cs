@@ -24,9 +24,9 @@ public sealed record MicroMessage(
             throw new ArgumentException($"Codec audio inconnu : 0x{(byte)codec:X2}.", nameof(codec));
         }
 
-        if (paquet.Length is < 1 or > 4000)
+        if (paquet.Length is < 1 or > ProtocolLimits.MaxAudioPayloadBytes)
         {
-            throw new ArgumentException($"Paquet micro de {paquet.Length} o hors bornes (1..{4000}).", nameof(paquet));
+            throw new ArgumentException($"Paquet micro de {paquet.Length} o hors bornes (1..{ProtocolLimits.MaxAudioPayloadBytes}).", nameof(paquet));
         }
 
         return new MicroMessage(codec, sequence, paquet);

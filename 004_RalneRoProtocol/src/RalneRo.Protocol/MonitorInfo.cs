@@ -142,7 +142,7 @@ public sealed record MonitorsMessage : DataMessage
 
     internal static bool AreValid(MonitorInfo[] monitors)
     {
-        if (monitors.Length > 32)
+        if (monitors.Length > ProtocolLimits.MaxMonitors)
         {
             return false;
         }
@@ -195,8 +195,8 @@ public sealed record MonitorsMessage : DataMessage
             // Flags : seul bit0 (primaire) admis par moniteur — bit2/bit3 (v1.0.15/v1.0.16)
             // vivent désormais dans le bloc flags GLOBAL du message v3, pas par moniteur :
             // les autres bits par-moniteur sont réservés (extension future additive).
-            var mdata = data[17];
-            if (mdata > 1)
+            var drapeaux = data[17];
+            if (drapeaux > 1)
             {
                 return false;
             }
@@ -221,7 +221,7 @@ public sealed record MonitorsMessage : DataMessage
                 BinaryPrimitives.ReadInt32LittleEndian(data[5..9]),
                 width,
                 height,
-                (mdata & 0x01) != 0,
+                (drapeaux & 0x01) != 0,
                 Numero: 0);
             data = data[MonitorInfo.WireSize..];
         }

@@ -93,13 +93,13 @@ public static class CoffrePostes
                 return null;
             }
 
-            var longeur = jeton.Length - TailleNonce - TailleEtiquette;
-            var clair = new byte[longeur];
+            var longueur = jeton.Length - TailleNonce - TailleEtiquette;
+            var clair = new byte[longueur];
             using var gcm = new AesGcm(cle, TailleEtiquette);
             gcm.Decrypt(
                 jeton.AsSpan(0, TailleNonce),
-                jeton.AsSpan(TailleNonce, longeur),
-                jeton.AsSpan(TailleNonce + longeur),
+                jeton.AsSpan(TailleNonce, longueur),
+                jeton.AsSpan(TailleNonce + longueur),
                 clair,
                 Encoding.UTF8.GetBytes(associe));
             return Encoding.UTF8.GetString(clair);

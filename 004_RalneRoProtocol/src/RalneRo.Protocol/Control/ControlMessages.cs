@@ -29,7 +29,7 @@ public sealed record StatsMessage : ControlMessage
     public double? Fps { get; init; }
 }
 
-// --- Accostage de bout en bout (S031). Sur les stubs E2E, comme le handshake. ---
+// --- Accostage de bout en bout. Sur les stubs E2E, comme le handshake. ---
 
 /// <summary>
 /// L'offre du viewer, portée par la machine de son choix jusqu'à l'agent. Le serveur

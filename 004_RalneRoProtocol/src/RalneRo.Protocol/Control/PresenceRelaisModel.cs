@@ -27,8 +27,7 @@ public static class EmpreinteCleMachine
     public static string? Calculer(string? machineKeyPub)
     {
         if (string.IsNullOrEmpty(machineKeyPub)) return null;
-        var blake = SHA256.HashData(Encoding.UTF8.GetBytes(machineKeyPub));
-        return System.Buffers.Text.Base64Url.EncodeToString(blake);
+        return System.Buffers.Text.Base64Url.EncodeToString(SHA256.HashData(Encoding.UTF8.GetBytes(machineKeyPub)));
     }
 
     public static bool EstValide(string? empreinte) =>

@@ -26,7 +26,7 @@ public static class ReseauPublic
     public const int LongueurEmpreinte = 22;
 
     /// <summary>
-    /// S023-M1 — forme égalitaire de l'adresse pour une comparaison insensible à
+    /// Forme égalitaire de l'adresse pour une comparaison insensible à
     /// la forme : nulle pour anonyme, non publique ou non-IP, <see cref="CleBoucle"/> pour
     /// loopback, puis un préfixe de version fixe plus l'adresse (le /64 seul en IPv6). Le
     /// préfixe est nécessaire car l'adresse seule ne suffit pas à savoir si elle provient
@@ -70,7 +70,7 @@ public static class ReseauPublic
     }
 
     /// <summary>
-    /// S023-M1 — vrai si les deux adresses ont la même clé non nulle ; deux loopback
+    /// Vrai si les deux adresses ont la même clé non nulle ; deux loopback
     /// sont donc égales.
     /// </summary>
     public static bool Comparer(IPAddress? a, IPAddress? b)
@@ -99,12 +99,12 @@ public static class ReseauPublic
             return null;
         }
 
-        Span<byte> fin = stackalloc byte[32];
+        Span<byte> mac = stackalloc byte[32];
         HMACSHA256.HashData(
             Encoding.UTF8.GetBytes(secret),
             Encoding.UTF8.GetBytes(cle),
-            fin);
-        return Base64Url.EncodeToString(fin[..16]);
+            mac);
+        return Base64Url.EncodeToString(mac[..16]);
     }
 
     /// <summary>

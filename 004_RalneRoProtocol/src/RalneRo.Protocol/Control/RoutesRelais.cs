@@ -3,8 +3,8 @@ using System.Globalization;
 namespace RalneRo.Protocol.Control;
 
 /// <summary>
-/// Chemins d'accostage annoncés par le relais (spécification dns-public-domain-0.9.x.md,
-/// Phase 1). Source canonique des chaînes de route que chaque client réplique, connexion
+/// Chemins d'accostage annoncés par le relais (spécification dns-public-domain-0.9.x.md).
+/// Source canonique des chaînes de route que chaque client réplique, connexion
 /// WebSocket comprise, pour l'agent de la machine et pour les viewers. La session est un
 /// numéro positif dans du texte ASCII : <c>/ws/machines/{id}/agent/38</c>.
 /// </summary>

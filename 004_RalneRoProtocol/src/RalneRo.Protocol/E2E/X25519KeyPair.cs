@@ -50,7 +50,7 @@ public sealed class X25519KeyPair : IDisposable
     {
         if (pkcs8.Length != Pkcs8Size || !pkcs8[..Pkcs8Header.Length].SequenceEqual(Pkcs8Header))
         {
-            throw new CryptographicException($"PKCS#8 X25512 attendu ({Pkcs8Size} octets, en-tête 1.3.101.110).");
+            throw new CryptographicException($"PKCS#8 X25519 attendu ({Pkcs8Size} octets, en-tête 1.3.101.110).");
         }
 
         return new X25519KeyPair(pkcs8[Pkcs8Header.Length..].ToArray());

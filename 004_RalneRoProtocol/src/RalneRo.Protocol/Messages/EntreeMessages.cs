@@ -68,7 +68,7 @@ public sealed record ManetteMessage(
     internal static bool TryReadCore(ReadOnlySpan<byte> source, [NotNullWhen(true)] out DataMessage? message)
     {
         message = null;
-        if (source.Length != Taille || source[1] >= 4 || source[2] > 1) return false;
+        if (source.Length != Taille || source[1] >= ProtocolLimits.MaxManettes || source[2] > 1) return false;
         var boutons = BinaryPrimitives.ReadUInt16LittleEndian(source.Slice(3));
         if ((boutons & ~MasqueBoutons) != 0) return false;
         // Manette debranchee : le reste de l'etat doit etre nul
@@ -107,7 +107,7 @@ public sealed record VibrationManetteMessage(byte Index, byte GrosMoteur, byte P
     internal static bool TryReadCore(ReadOnlySpan<byte> source, [NotNullWhen(true)] out DataMessage? message)
     {
         message = null;
-        if (source.Length != Taille || source[1] >= 4) return false;
+        if (source.Length != Taille || source[1] >= ProtocolLimits.MaxManettes) return false;
         message = new VibrationManetteMessage(source[1], source[2], source[3]);
         return true;
     }

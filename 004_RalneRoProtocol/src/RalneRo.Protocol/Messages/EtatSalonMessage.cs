@@ -7,14 +7,14 @@ namespace RalneRo.Protocol;
 /// <summary>Annonce de l'état d'un Salon pour son identifiant.</summary>
 /// <remarks>
 /// Le message porte la requête corrélée, l'état annoncé, l'identifiant concerné et un motif libre.
-/// L'état <c>Pret</c> ne porte jamais d'identifiant ; les états <c>Occupe</c> et <c>Absent</c> en
+/// L'état <c>Pret</c> ne porte jamais d'identifiant ; les états <c>Refuse</c> et <c>Echec</c> en
 /// portent un ou l'omettent ; les autres états exigent un identifiant valide. La syntaxe interne de
 /// l'identifiant est assurée par <see cref="IdJeuSalon"/>.
 /// </remarks>
 /// <param name="Requete">Corrélation de la requête annoncée ; 0 pour une diffusion spontanée.</param>
 /// <param name="Etat">État annoncé.</param>
 /// <param name="Id">
-/// Identifiant partagé : vide pour <c>Pret</c>, facultatif pour <c>Occupe</c> et <c>Absent</c>,
+/// Identifiant partagé : vide pour <c>Pret</c>, facultatif pour <c>Refuse</c> et <c>Echec</c>,
 /// obligatoire dans les autres états.
 /// </param>
 /// <param name="Motif">
@@ -49,11 +49,11 @@ public sealed record EtatSalonMessage(uint Requete, EtatJeuSalon Etat, string Id
             throw new ArgumentException(
                 $"État Salon {etat} incohérent avec l'identifiant « {id} ».", nameof(id));
         }
-        return new EtatSalonMessage(requete, etat, id, CodecFichiers.Borner(motif, 256));
+        return new EtatSalonMessage(requete, etat, id, CodecFichiers.Borner(motif, ProtocolLimits.MaxMotifSalonBytes));
     }
 
     /// <summary>
-    /// Pret : jamais d'identifiant ; Occupe et Absent : identifiant facultatif ; autres états :
+    /// Pret : jamais d'identifiant ; Refuse et Echec : identifiant facultatif ; autres états :
     /// identifiant valide obligatoire.
     /// </summary>
     private static bool IdCoherent(EtatJeuSalon etat, string id) => etat switch
@@ -115,7 +115,7 @@ public sealed record EtatSalonMessage(uint Requete, EtatJeuSalon Etat, string Id
         if (!Enum.IsDefined(etat)
             || !CodecSalon.LireId(source, ref corps, videPermis: true, out string id)
             || !IdCoherent(etat, id)
-            || !CodecFichiers.LireTexte(source, ref corps, 256, out string motif)
+            || !CodecFichiers.LireTexte(source, ref corps, ProtocolLimits.MaxMotifSalonBytes, out string motif)
             || corps != source.Length)
         {
             return false;

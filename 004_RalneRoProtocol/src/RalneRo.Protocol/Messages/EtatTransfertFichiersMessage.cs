@@ -28,7 +28,7 @@ public sealed record EtatTransfertFichiersMessage(
             transfert,
             EtatTransfertFichiers.Annule,
             0,
-            CodecFichiers.Borner(motif, 1024),
+            CodecFichiers.Borner(motif, CodecFichiers.LimiteMessage),
             Array.Empty<ushort>());
 
     public static EtatTransfertFichiersMessage Saute(
@@ -39,7 +39,7 @@ public sealed record EtatTransfertFichiersMessage(
             transfert,
             EtatTransfertFichiers.ElementIgnore,
             index,
-            CodecFichiers.Borner(motif, 1024),
+            CodecFichiers.Borner(motif, CodecFichiers.LimiteMessage),
             Array.Empty<ushort>());
 
     public override MessageType Type => MessageType.FichiersEtat;
@@ -113,7 +113,7 @@ public sealed record EtatTransfertFichiersMessage(
         if(!CodecFichiers.LireTexte(
             source,
             ref cursor,
-            1024,
+            CodecFichiers.LimiteMessage,
             out string motif))
         {
             return false;
@@ -129,7 +129,7 @@ public sealed record EtatTransfertFichiersMessage(
                 .ReadUInt16LittleEndian(
                     source.Slice(cursor));
         cursor += 2;
-        if(count > 10000 ||
+        if(count > ProtocolLimits.MaxFichiersParTransfert ||
             source.Length - cursor != 2 * count)
         {
             return false;

@@ -5,7 +5,7 @@ using System.Text;
 namespace RalneRo.Protocol;
 
 /// <summary>
-/// Réponse à <see cref="DemandeFichiersMessage"/> : un état, une page d'entrées ou une progression.
+/// Réponse à <see cref="RequeteFichiersMessage"/> : un état, une page d'entrées ou une progression.
 /// <para>
 /// Une liste de plus de 2 000 entrées est paginée (<see cref="DrapeauDernier"/>).
 /// </para>
@@ -59,7 +59,7 @@ public sealed record ReponseFichiersMessage(
         var compte = BinaryPrimitives.ReadUInt16LittleEndian(source.Slice(position));
         position += 2;
 
-        if (compte > 2000)
+        if (compte > ProtocolLimits.MaxEntreesParPage)
         {
             return false;
         }
@@ -128,7 +128,7 @@ public sealed record ReponseFichiersMessage(
         var debut = 0;
         do
         {
-            var taille = Math.Min(2000, entrees.Count - debut);
+            var taille = Math.Min(ProtocolLimits.MaxEntreesParPage, entrees.Count - debut);
             var derniere = debut + taille >= entrees.Count;
             var drapeaux = (byte)((derniere ? DrapeauDernier : 0) | (derniere && tronque ? DrapeauTronque : 0));
             pages.Add(new ReponseFichiersMessage(requete, StatutFichiers.Ok, drapeaux, chemin, "", entrees.Skip(debut).Take(taille).ToArray()));

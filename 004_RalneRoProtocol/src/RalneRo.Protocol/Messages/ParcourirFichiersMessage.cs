@@ -29,7 +29,7 @@ public sealed record RequeteFichiersMessage(uint Requete, OperationFichiers Oper
         {
             var octets = Encoding.UTF8.GetByteCount(Chemins[i]);
             var lister = Operation == OperationFichiers.Lister;
-            if (octets > 4_096 || (octets == 0 && !lister) || CodecFichiers.ContientControle(Chemins[i]))
+            if (octets > CodecFichiers.LimiteChemin || (octets == 0 && !lister) || CodecFichiers.ContientControle(Chemins[i]))
             {
                 return false;
             }
@@ -60,7 +60,7 @@ public sealed record RequeteFichiersMessage(uint Requete, OperationFichiers Oper
         {
             throw new ArgumentException("Tampon trop petit.", nameof(destination));
         }
-        destination[0] = 0x21;
+        destination[0] = (byte)Type;
         BinaryPrimitives.WriteUInt32LittleEndian(destination.Slice(1, 4), Requete);
         destination[5] = (byte)Operation;
         destination[6] = Options;
@@ -92,7 +92,7 @@ public sealed record RequeteFichiersMessage(uint Requete, OperationFichiers Oper
         var position = 9;
         for (var i = 0; i < n; i++)
         {
-            if (!CodecFichiers.Lire(source, ref position, 4_096, videPermis: operation == OperationFichiers.Lister, out var chemin))
+            if (!CodecFichiers.Lire(source, ref position, CodecFichiers.LimiteChemin, videPermis: operation == OperationFichiers.Lister, out var chemin))
             {
                 return false;
             }

@@ -131,11 +131,11 @@ public static class RoutingHeader
         estFiable = false;
         estAudio = false;
         viewerId = ""; enveloppe = Array.Empty<byte>(); imageCle = null;
-        var v2 = trame.Length >= 2 && trame[0] == Marqueur;
-        var v3 = trame.Length >= 3 && trame[0] == MarqueurV2;
-        if (!v2 && !v3) return false;
+        var v1 = trame.Length >= 2 && trame[0] == Marqueur;
+        var v2 = trame.Length >= 3 && trame[0] == MarqueurV2;
+        if (!v1 && !v2) return false;
         var longueur = trame[1];
-        var surcout = v3 ? SurcoutV2 : 0;
+        var surcout = v2 ? SurcoutV2 : 0;
         if (longueur < 1 || longueur > ViewerIdMax || trame.Length < 2 + longueur + surcout + EnveloppeMinimale) return false;
 
         var octets = trame.Slice(2, longueur);
@@ -143,7 +143,7 @@ public static class RoutingHeader
             if (octet is < 0x21 or > 0x7E) return false; // ASCII imprimable, espace exclu
 
         viewerId = Encoding.ASCII.GetString(octets);
-        if (v3)
+        if (v2)
         {
             var attributs = trame[2 + longueur];
             estFiable = (attributs & AttributFiable) != 0;

@@ -37,7 +37,7 @@ public sealed record SourisRelativeMessage(short Dx, short Dy) : DataMessage
         {
             throw new ArgumentException("Tampon trop petit.", nameof(destination));
         }
-        destination[0] = 0x20;
+        destination[0] = (byte)Type;
         BinaryPrimitives.WriteInt16LittleEndian(destination.Slice(1, 2), Dx);
         BinaryPrimitives.WriteInt16LittleEndian(destination.Slice(3, 2), Dy);
     }

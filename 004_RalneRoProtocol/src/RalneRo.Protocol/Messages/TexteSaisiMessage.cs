@@ -81,7 +81,7 @@ public sealed record TexteSaisiMessage(string Texte) : DataMessage
         {
             throw new ArgumentException("Tampon trop petit.", nameof(destination));
         }
-        destination[0] = 0x1B;
+        destination[0] = (byte)Type;
         Utf8Strict.GetBytes(Texte.AsSpan(), destination.Slice(1));
     }
 

@@ -32,7 +32,7 @@ public sealed record AnnonceTransfertMessage(
     {
         ArgumentNullException.ThrowIfNull(entrees);
         ArgumentNullException.ThrowIfNull(destination);
-        if (entrees.Count is < 1 or > 10_000 || !Enum.IsDefined(conflit) || Encoding.UTF8.GetByteCount(destination) > CodecFichiers.LimiteChemin || CodecFichiers.ContientControle(destination))
+        if (entrees.Count is < 1 or > ProtocolLimits.MaxFichiersParTransfert || !Enum.IsDefined(conflit) || Encoding.UTF8.GetByteCount(destination) > CodecFichiers.LimiteChemin || CodecFichiers.ContientControle(destination))
         {
             throw new ArgumentException("Annonce de transfert hors bornes.", nameof(entrees));
         }
@@ -50,7 +50,7 @@ public sealed record AnnonceTransfertMessage(
 
     /// <summary>Invariants communs à l'émission et à la lecture.</summary>
     private static bool EntreeValide(string chemin, int octets, long taille) =>
-        octets is >= 1 and <= 1024 && taille >= CodecFichiers.TailleInconnue && FichierAnnonce.EstCheminSur(chemin);
+        octets is >= 1 and <= ProtocolLimits.MaxCheminFichierBytes && taille >= CodecFichiers.TailleInconnue && FichierAnnonce.EstCheminSur(chemin);
 
     internal static bool TryReadCore(ReadOnlySpan<byte> source, [NotNullWhen(true)] out DataMessage? message)
     {
@@ -81,7 +81,7 @@ public sealed record AnnonceTransfertMessage(
 
         var compteur = BinaryPrimitives.ReadUInt16LittleEndian(source.Slice(position));
         position += 2;
-        if (compteur is < 1 or > 10_000)
+        if (compteur is < 1 or > ProtocolLimits.MaxFichiersParTransfert)
         {
             return false;
         }
@@ -103,7 +103,7 @@ public sealed record AnnonceTransfertMessage(
             }
 
             var debut = position;
-            if (!CodecFichiers.Lire(source, ref position, 1024, videPermis: false, out var chemin) ||
+            if (!CodecFichiers.Lire(source, ref position, ProtocolLimits.MaxCheminFichierBytes, videPermis: false, out var chemin) ||
                 !EntreeValide(chemin, position - debut - 2, taille))
             {
                 return false;

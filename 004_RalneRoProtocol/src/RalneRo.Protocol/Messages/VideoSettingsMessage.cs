@@ -22,7 +22,7 @@ public sealed record VideoSettingsMessage(
     /// <summary>
     /// Configuration tout-auto, sans plafond de débit.
     /// </summary>
-    public static readonly VideoSettingsMessage FullAuto = new(255, 255, 255, 255);
+    public static readonly VideoSettingsMessage FullAuto = new(ProtocolLimits.Auto, ProtocolLimits.Auto, ProtocolLimits.Auto, ProtocolLimits.Auto);
 
     /// <summary>
     /// Type du message.
@@ -37,19 +37,19 @@ public sealed record VideoSettingsMessage(
     /// <summary>
     /// Mode demandé si le Contrôleur n'a pas choisi l'automatique.
     /// </summary>
-    public ModeVideo? ModeDemande => Mode == 255 ? null : (ModeVideo)Mode;
+    public ModeVideo? ModeDemande => Mode == ProtocolLimits.Auto ? null : (ModeVideo)Mode;
 
     /// <summary>
     /// Indique si le mode vidéo est choisi par l'Agent.
     /// </summary>
-    public bool IsModeAuto => Mode == 255;
+    public bool IsModeAuto => Mode == ProtocolLimits.Auto;
 
     /// <summary>
     /// Indique si la qualité est choisie par l'Agent.
     /// </summary>
     public bool IsQualityAuto
     {
-        get { return Quality == 255; }
+        get { return Quality == ProtocolLimits.Auto; }
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ public sealed record VideoSettingsMessage(
     /// </summary>
     public bool IsFpsAuto
     {
-        get { return Fps == 255; }
+        get { return Fps == ProtocolLimits.Auto; }
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed record VideoSettingsMessage(
     /// </summary>
     public bool IsScaleAuto
     {
-        get { return Scale == 255; }
+        get { return Scale == ProtocolLimits.Auto; }
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed record VideoSettingsMessage(
     /// </summary>
     public static bool EstDebitValide(ushort debit)
     {
-        return debit == 0 || (debit >= 5 && debit <= 1000);
+        return debit == 0 || (debit >= ProtocolLimits.DebitVideoMin && debit <= ProtocolLimits.DebitVideoMax);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed record VideoSettingsMessage(
         message = null;
         if (source.Length is not (5 or 7)) return false;
         byte mode = source[1];
-        if (mode != 255 && !FrameFormats.EstModeValide(mode)) return false;
+        if (mode != ProtocolLimits.Auto && !FrameFormats.EstModeValide(mode)) return false;
         ushort debit = source.Length == 7 ? BinaryPrimitives.ReadUInt16LittleEndian(source[5..]) : (ushort)0;
         if (!EstDebitValide(debit)) return false;
         message = new VideoSettingsMessage(

@@ -61,7 +61,7 @@ public static class ContratLocalMiseAJour
 
         return etat with
         {
-            Etat = "a-jour",
+            Etat = PhasesMiseAJour.AJour,
             VersionCourante = versionInstallee,
             VersionDisponible = null,
             Message = null,

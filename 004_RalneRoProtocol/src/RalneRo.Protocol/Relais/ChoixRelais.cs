@@ -42,7 +42,7 @@ public enum MotifAttache : int
 public sealed record DecisionAttache(string Url, bool Change, MotifAttache Motif, CandidatRelais? Tire);
 
 /// <summary>
-/// Sélection du relais de signalisation, règle M7. Tout le choix du client est pur :
+/// Sélection du relais de signalisation. Tout le choix du client est pur :
 /// il reçoit des relevés, rend une décision, et le temps ressort comme paramètre, de sorte que
 /// l'ensemble se teste sans réseau ni horloge.
 /// <para>
@@ -164,7 +164,7 @@ public static class ChoixRelais
     }
 
     /// <summary>
-    /// Décision d'attache, M7 : où se connecter maintenant. Ne vaut que hors session : en session, le
+    /// Décision d'attache : où se connecter maintenant. Ne vaut que hors session : en session, le
     /// poste reste où il est.
     /// </summary>
     /// <param name="rtts">Latences mesurées par le poste vers les relais atteignables, par URL canonique.</param>
@@ -249,7 +249,7 @@ public static class ChoixRelais
         return nouveau <= actuel * (1 - GainRelatifMin) && actuel - nouveau >= GainAbsoluMinMs;
     }
 
-    /// <summary>Relais de session : même règle M7 sur le chemin hôte + contrôleur entre candidats
+    /// <summary>Relais de session : même règle sur le chemin hôte + contrôleur entre candidats
     /// communs. Un relais n'est commun que s'il est mesuré des deux côtés et qu'il accepte. Le relais
     /// d'attache n'est gardé que si le choix n'est pas nettement meilleur hors de lui.</summary>
     public static CandidatRelais? ChoisirSession(

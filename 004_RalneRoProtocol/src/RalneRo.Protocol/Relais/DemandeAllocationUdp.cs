@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RalneRo.Protocol.Relais;
 
 /// <summary>
-/// Demande d'allocation UDP envoyée par un client au relais attaché, en JSON (NAT traversal phase 1). Le relais répond en
+/// Demande d'allocation UDP envoyée par un client au relais attaché, en JSON (NAT traversal). Le relais répond en
 /// <see cref="AllocationUdpReponse"/> ; ce message passe par la signalisation TLS existante.
 /// <para>
 /// <paramref name="Session"/>, lorsqu'il est présent, identifie la session hôte/contrôleur à l'égard de laquelle le demandeur se

@@ -149,13 +149,13 @@ public sealed class SondeRelais
 
         for (var i = 0; i < n; i++)
         {
-            nonces[i] = RandomNumberGenerator.GetBytes(8);
+            nonces[i] = RandomNumberGenerator.GetBytes(DatagrammesServeur.TailleNonce);
             departs[i] = _horloge.GetTimestamp();
             prise.Envoyer(DatagrammesServeur.EncoderDemandeEcho(nonces[i]), destination);
         }
 
         var recus = new bool[n];
-        var tampon = new byte[1400];
+        var tampon = new byte[DatagrammesServeur.TailleMax];
         using var delai = new CancellationTokenSource(_options.DelaiUdp, _horloge);
         using var lie = CancellationTokenSource.CreateLinkedTokenSource(annulation, delai.Token);
         try

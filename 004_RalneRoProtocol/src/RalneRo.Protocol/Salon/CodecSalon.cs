@@ -29,7 +29,7 @@ internal static class CodecSalon
         id = null;
         if (source.Length - position < 1) return false;
         var longueur = source[position++];
-        if (longueur > 64 || source.Length - position < longueur) return false;
+        if (longueur > ProtocolLimits.MaxIdJeuSalonBytes || source.Length - position < longueur) return false;
         if (longueur == 0) { id = ""; return videPermis; }
         id = Encoding.ASCII.GetString(source.Slice(position, longueur));
         position += longueur;

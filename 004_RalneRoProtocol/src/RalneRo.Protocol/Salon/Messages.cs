@@ -198,13 +198,13 @@ public sealed record CatalogueSalonMessage(
             {
                 return false;
             }
-            var source_ = (SourceJeu)source[p++];
+            var sourceJeu = (SourceJeu)source[p++];
             var drapeaux = (DrapeauxJeu)source[p++];
             var recente = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(source[p..]);
             p += 8;
             var empreinte = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source[p..]);
             p += 4;
-            jeux[i] = new JeuSalon(id, titre, source_, drapeaux, recente, empreinte);
+            jeux[i] = new JeuSalon(id, titre, sourceJeu, drapeaux, recente, empreinte);
         }
         if (p != source.Length)
         {

@@ -21,7 +21,7 @@ public sealed partial class ChiffreurTransport
         // Nonce dérivé du sens d'envoi et du numéro, comme à l'ouverture.
         Span<byte> nonce = stackalloc byte[12];
         DatagrammeTransport.EcrireNonce(nonce, _sensEnvoi, numero);
-        _envoi.Encrypt(nonce, corps, destination.Slice(13, corps.Length), destination.Slice(13 + corps.Length, 16), destination[..13]);
-        return 29 + corps.Length;
+        _envoi.Encrypt(nonce, corps, destination.Slice(DatagrammeTransport.EnTeteBytes, corps.Length), destination.Slice(DatagrammeTransport.EnTeteBytes + corps.Length, DatagrammeTransport.TagBytes), destination[..DatagrammeTransport.EnTeteBytes]);
+        return DatagrammeTransport.SurcoutBytes + corps.Length;
     }
 }

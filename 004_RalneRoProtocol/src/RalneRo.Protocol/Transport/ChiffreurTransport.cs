@@ -22,11 +22,11 @@ public sealed partial class ChiffreurTransport : IDisposable
         if (cles.ControleurVersAgent.Length != 32 || cles.AgentVersControleur.Length != 32)
             throw new ArgumentException("Les clés de transport font 32 octets.", nameof(cles));
         bool controleur = role == SecureChannelRole.Controller;
-        _envoi = new AesGcm(controleur ? cles.ControleurVersAgent : cles.AgentVersControleur, 16);
+        _envoi = new AesGcm(controleur ? cles.ControleurVersAgent : cles.AgentVersControleur, DatagrammeTransport.TagBytes);
         _cleReception = (byte[])(controleur ? cles.AgentVersControleur : cles.ControleurVersAgent).Clone();
-        _reception = new AesGcm(_cleReception, 16);
-        _sensEnvoi = controleur ? (byte)1 : (byte)2;
-        _sensReception = controleur ? (byte)2 : (byte)1;
+        _reception = new AesGcm(_cleReception, DatagrammeTransport.TagBytes);
+        _sensEnvoi = controleur ? DatagrammeTransport.NonceSensControleurVersAgent : DatagrammeTransport.NonceSensAgentVersControleur;
+        _sensReception = controleur ? DatagrammeTransport.NonceSensAgentVersControleur : DatagrammeTransport.NonceSensControleurVersAgent;
         _fenetre = new FenetreAntiRejeu(tailleFenetreAntiRejeu);
         _fenetreClaire = new FenetreAntiRejeu(tailleFenetreAntiRejeu);
         Connexion = connexion;
@@ -50,19 +50,19 @@ public sealed partial class ChiffreurTransport : IDisposable
         if (_numeroSuivant == ulong.MaxValue) throw new CryptographicException("Numéros de paquet de transport épuisés : renouveler la connexion.");
         ulong numero = _numeroSuivant++;
         DatagrammeTransport.EcrireEnTete(destination, TypeDatagramme.VideoClaire, Connexion, numero);
-        corps.CopyTo(destination[13..]);
-        return 13 + corps.Length;
+        corps.CopyTo(destination[DatagrammeTransport.EnTeteBytes..]);
+        return DatagrammeTransport.EnTeteBytes + corps.Length;
     }
 
     /// <summary>Décode un <see cref="TypeDatagramme.VideoClaire"/> reçu, ou <see langword="false"/> s'il n'en est pas un valide.</summary>
     public bool TryLireClair(ReadOnlySpan<byte> datagramme, Span<byte> corps, out int longueurCorps, out ulong numero)
     {
         longueurCorps = 0; numero = 0;
-        if (_dispose || datagramme.Length < 13 + CorpsTransport.EnTeteFragmentBytes + 1 || datagramme.Length > 13 + 1171 || !DatagrammeTransport.EstVideoClaire(datagramme[0]) || BinaryPrimitives.ReadUInt32LittleEndian(datagramme[1..]) != Connexion) return false;
-        int longueur = datagramme.Length - 13;
+        if (_dispose || datagramme.Length < DatagrammeTransport.MinVideoClaireBytes || datagramme.Length > DatagrammeTransport.MaxVideoClaireBytes || !DatagrammeTransport.EstVideoClaire(datagramme[0]) || BinaryPrimitives.ReadUInt32LittleEndian(datagramme[1..]) != Connexion) return false;
+        int longueur = datagramme.Length - DatagrammeTransport.EnTeteBytes;
         if (corps.Length < longueur) return false;
         numero = BinaryPrimitives.ReadUInt64LittleEndian(datagramme[5..]);
-        datagramme[13..].CopyTo(corps);
+        datagramme[DatagrammeTransport.EnTeteBytes..].CopyTo(corps);
         longueurCorps = longueur;
         return true;
     }
@@ -70,14 +70,14 @@ public sealed partial class ChiffreurTransport : IDisposable
     /// <summary>Marque <paramref name="numero"/> comme déjà traité sur le canal <see cref="TypeDatagramme.VideoClaire"/>, s'il est encore recevable.</summary>
     public bool AccepterClair(ulong numero)
     {
-        if (_dispose || numero > _fenetre.PlusHaut + 1048576UL || !_fenetreClaire.EstAcceptable(numero)) return false;
+        if (_dispose || numero > _fenetre.PlusHaut + VideoEnClair.EcartMaxNumeroClair || !_fenetreClaire.EstAcceptable(numero)) return false;
         _fenetreClaire.Marquer(numero);
         return true;
     }
 
     public byte[] Sceller(TypeDatagramme type, ReadOnlySpan<byte> corps)
     {
-        var destination = new byte[29 + corps.Length];
+        var destination = new byte[DatagrammeTransport.SurcoutBytes + corps.Length];
         Sceller(type, corps, destination);
         return destination;
     }
@@ -110,7 +110,7 @@ public sealed partial class ChiffreurTransport : IDisposable
 
         try
         {
-            AesGcm aes = _receptionsParalleles[ouvreur] ??= new AesGcm(_cleReception, 16);
+            AesGcm aes = _receptionsParalleles[ouvreur] ??= new AesGcm(_cleReception, DatagrammeTransport.TagBytes);
             if (!_dispose && Dechiffrer(aes, datagramme, corps, longueurCorps, numero))
             {
                 return true;
@@ -135,14 +135,14 @@ public sealed partial class ChiffreurTransport : IDisposable
     private bool TryLireEnTete(ReadOnlySpan<byte> datagramme, Span<byte> corps, out TypeDatagramme type, out int longueurCorps, out ulong numero)
     {
         type = 0; longueurCorps = 0; numero = 0;
-        if (_dispose || datagramme.Length <= 29 || datagramme.Length > 1200
+        if (_dispose || datagramme.Length <= DatagrammeTransport.SurcoutBytes || datagramme.Length > DatagrammeTransport.MaxDatagramBytes
             || !DatagrammeTransport.EstTypeConnu(datagramme[0])
             || BinaryPrimitives.ReadUInt32LittleEndian(datagramme[1..]) != Connexion)
         {
             return false;
         }
 
-        int longueur = datagramme.Length - 29;
+        int longueur = datagramme.Length - DatagrammeTransport.SurcoutBytes;
         if (corps.Length < longueur)
         {
             return false;
@@ -162,7 +162,7 @@ public sealed partial class ChiffreurTransport : IDisposable
         DatagrammeTransport.EcrireNonce(nonce, _sensReception, numero);
         try
         {
-            aes.Decrypt(nonce, datagramme.Slice(13, longueur), datagramme[^16..], corps[..longueur], datagramme[..13]);
+            aes.Decrypt(nonce, datagramme.Slice(DatagrammeTransport.EnTeteBytes, longueur), datagramme[^DatagrammeTransport.TagBytes..], corps[..longueur], datagramme[..DatagrammeTransport.EnTeteBytes]);
             return true;
         }
         catch (CryptographicException)

@@ -31,10 +31,10 @@ public static class CorpsTransport
     /// <summary>Réponse de l'autre poste : l'identifiant reçu, puis son horodatage propre.</summary>
     public const int ReponseBattementBytes = 4 + 8;
 
-    /// <summary>Taille de l'en-tête d'un <see cref="TypeDatagramme.VideoParite"/> : image, premier fragment et nombre de fragments du groupe, longueur du dernier de ces fragments.</summary>
+    /// <summary>Taille de l'en-tête d'un <see cref="TypeDatagramme.PariteVideo"/> : image, premier fragment et nombre de fragments du groupe, longueur du dernier de ces fragments.</summary>
     public const int EnTetePariteBytes = 4 + 2 + 2;
 
-    /// <summary>Nombre maximal de fragments XOR-és dans un groupe de parité (voir <see cref="TypeDatagramme.VideoParite"/>) ; le nombre est codé sur 4 bits.</summary>
+    /// <summary>Nombre maximal de fragments XOR-és dans un groupe de parité (voir <see cref="TypeDatagramme.PariteVideo"/>) ; le nombre est codé sur 4 bits.</summary>
     public const int MaxGroupeParite = 16;
 
     /// <summary>Plus grand index de premier fragment d'un groupe de parité, codé sur 12 bits.</summary>
@@ -56,23 +56,23 @@ public static class CorpsTransport
         BinaryPrimitives.WriteUInt32LittleEndian(destination, numero);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[4..], index);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[6..], compte);
-        donnees.CopyTo(destination[8..]);
-        return 8 + donnees.Length;
+        donnees.CopyTo(destination[EnTeteFragmentBytes..]);
+        return EnTeteFragmentBytes + donnees.Length;
     }
     public static bool TryLireFragment(ReadOnlySpan<byte> corps, out uint numero, out ushort index, out ushort compte, out ReadOnlySpan<byte> donnees)
     {
         numero = 0; index = compte = 0; donnees = default;
-        if (corps.Length <= 8 || corps.Length > 1171) return false;
+        if (corps.Length <= EnTeteFragmentBytes || corps.Length > DatagrammeTransport.MaxCorpsBytes) return false;
         numero = BinaryPrimitives.ReadUInt32LittleEndian(corps);
         index = BinaryPrimitives.ReadUInt16LittleEndian(corps[4..]);
         compte = BinaryPrimitives.ReadUInt16LittleEndian(corps[6..]);
-        donnees = corps[8..];
+        donnees = corps[EnTeteFragmentBytes..];
         if (compte == 0 || index >= compte) return false;
         return index == compte - 1 || donnees.Length == MaxDonneesFragment;
     }
 
     /// <summary>
-    /// Écrit un <see cref="TypeDatagramme.VideoParite"/> : XOR de <paramref name="nombre"/> fragments consécutifs, à partir de l'index <paramref name="premier"/>.
+    /// Écrit un <see cref="TypeDatagramme.PariteVideo"/> : XOR de <paramref name="nombre"/> fragments consécutifs, à partir de l'index <paramref name="premier"/>.
     /// </summary>
     public static int EcrireParite(Span<byte> destination, uint image, int premier, int nombre, ushort longueurDernier, ReadOnlySpan<byte> xor)
     {
@@ -84,26 +84,26 @@ public static class CorpsTransport
         BinaryPrimitives.WriteUInt32LittleEndian(destination, image);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[4..], (ushort)((premier << 4) | (nombre - 1)));
         BinaryPrimitives.WriteUInt16LittleEndian(destination[6..], longueurDernier);
-        xor.CopyTo(destination[8..]);
-        return 8 + xor.Length;
+        xor.CopyTo(destination[EnTetePariteBytes..]);
+        return EnTetePariteBytes + xor.Length;
     }
 
-    /// <summary>Décode un <see cref="TypeDatagramme.VideoParite"/>.</summary>
+    /// <summary>Décode un <see cref="TypeDatagramme.PariteVideo"/>.</summary>
     public static bool TryLireParite(ReadOnlySpan<byte> corps, out uint image, out int premier, out int nombre, out ushort longueurDernier, out ReadOnlySpan<byte> xor)
     {
         image = 0;
         premier = nombre = 0;
         longueurDernier = 0;
         xor = default;
-        if (corps.Length <= EnTetePariteBytes || corps.Length > 1171)
+        if (corps.Length <= EnTetePariteBytes || corps.Length > DatagrammeTransport.MaxCorpsBytes)
         {
             return false;
         }
 
         image = BinaryPrimitives.ReadUInt32LittleEndian(corps);
-        uint ratio = BinaryPrimitives.ReadUInt16LittleEndian(corps[4..]);
-        premier = (int)(ratio >>> 4);
-        nombre = (int)(ratio & 0x0F) + 1;
+        uint groupe = BinaryPrimitives.ReadUInt16LittleEndian(corps[4..]);
+        premier = (int)(groupe >>> 4);
+        nombre = (int)(groupe & 0x0F) + 1;
         longueurDernier = BinaryPrimitives.ReadUInt16LittleEndian(corps[6..]);
         xor = corps[EnTetePariteBytes..];
         return longueurDernier <= MaxDonneesFragment;
@@ -114,16 +114,16 @@ public static class CorpsTransport
         if (donnees.IsEmpty || donnees.Length > MaxDonneesFiable) throw new ArgumentException("Segment fiable invalide.", nameof(donnees));
         BinaryPrimitives.WriteUInt32LittleEndian(destination, seq);
         destination[4] = drapeaux;
-        donnees.CopyTo(destination[5..]);
-        return 5 + donnees.Length;
+        donnees.CopyTo(destination[EnTeteFiableBytes..]);
+        return EnTeteFiableBytes + donnees.Length;
     }
     public static bool TryLireFiable(ReadOnlySpan<byte> corps, out uint seq, out byte drapeaux, out ReadOnlySpan<byte> donnees)
     {
         seq = 0; drapeaux = 0; donnees = default;
-        if (corps.Length <= 5 || corps.Length > 1171) return false;
+        if (corps.Length <= EnTeteFiableBytes || corps.Length > DatagrammeTransport.MaxCorpsBytes) return false;
         seq = BinaryPrimitives.ReadUInt32LittleEndian(corps);
         drapeaux = corps[4];
-        donnees = corps[5..];
+        donnees = corps[EnTeteFiableBytes..];
         return (drapeaux & unchecked((byte)~DrapeauFinMessage)) == 0;
     }
     public static int EcrireAccuse(Span<byte> destination, uint prochain, ushort fenetre, ReadOnlySpan<byte> bitmap)
@@ -132,8 +132,8 @@ public static class CorpsTransport
         BinaryPrimitives.WriteUInt32LittleEndian(destination, prochain);
         BinaryPrimitives.WriteUInt16LittleEndian(destination[4..], fenetre);
         destination[6] = (byte)bitmap.Length;
-        bitmap.CopyTo(destination[7..]);
-        return 7 + bitmap.Length;
+        bitmap.CopyTo(destination[EnTeteAccuseBytes..]);
+        return EnTeteAccuseBytes + bitmap.Length;
     }
     public static bool TryLireAccuse(ReadOnlySpan<byte> corps, out uint prochain, out ushort fenetre, out ReadOnlySpan<byte> bitmap)
     {

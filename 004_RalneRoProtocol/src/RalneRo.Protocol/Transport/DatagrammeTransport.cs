@@ -55,7 +55,7 @@ public static class DatagrammeTransport
 		=> type is >= 32 and (<= 39 or 41 or 42);
 
 	/// <summary>True pour le type vidéo claire.</summary>
-	public static bool EstVideoClaire(byte type) => type == 40;
+	public static bool EstVideoClaire(byte type) => type == (byte)TypeDatagramme.VideoClaire;
 
 	/// <summary>Lit le champ connexion (offset 1) du datagramme, ou faux si la trame n'est pas un datagramme pair à pair complet.</summary>
 	public static bool TryLireConnexion(ReadOnlySpan<byte> datagramme, out uint connexion)

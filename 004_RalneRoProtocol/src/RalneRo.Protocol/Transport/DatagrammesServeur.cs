@@ -36,7 +36,7 @@ public static class DatagrammesServeur
 	{
 		ExigerTaille(nonce, TailleNonce, nameof(nonce));
 		var resultat = new byte[TailleDemandeEcho];
-		resultat[0] = 1;
+		resultat[0] = (byte)TypeDatagrammeServeur.DemandeEcho;
 		nonce.CopyTo(resultat.AsSpan(1));
 		return resultat;
 	}
@@ -44,7 +44,7 @@ public static class DatagrammesServeur
 	public static bool TryLireDemandeEcho(ReadOnlySpan<byte> datagramme, out ReadOnlySpan<byte> nonce)
 	{
 		nonce = default;
-		if (datagramme.Length != TailleDemandeEcho || datagramme[0] != 1)
+		if (datagramme.Length != TailleDemandeEcho || datagramme[0] != (byte)TypeDatagrammeServeur.DemandeEcho)
 			return false;
 		nonce = datagramme.Slice(1, TailleNonce);
 		return true;
@@ -61,7 +61,7 @@ public static class DatagrammesServeur
 		if (destination.Length < taille)
 			throw new ArgumentException("Destination trop petite.", nameof(destination));
 
-		destination[0] = 2;
+		destination[0] = (byte)TypeDatagrammeServeur.ReponseEcho;
 		nonce.CopyTo(destination[1..]);
 		destination[9] = ipv4 ? (byte)4 : (byte)6;
 		var tailleIp = ipv4 ? 4 : 16;
@@ -85,7 +85,7 @@ public static class DatagrammesServeur
 	{
 		nonce = default;
 		adresse = null;
-		if (datagramme.Length < TailleReponseEchoIPv4 || datagramme[0] != 2)
+		if (datagramme.Length < TailleReponseEchoIPv4 || datagramme[0] != (byte)TypeDatagrammeServeur.ReponseEcho)
 			return false;
 		var tailleIp = datagramme[9] switch
 		{
@@ -107,7 +107,7 @@ public static class DatagrammesServeur
 	{
 		ExigerTaille(jeton, TailleJeton, nameof(jeton));
 		var resultat = new byte[TailleInscription];
-		resultat[0] = 3;
+		resultat[0] = (byte)TypeDatagrammeServeur.Inscription;
 		jeton.CopyTo(resultat.AsSpan(1));
 		return resultat;
 	}
@@ -115,7 +115,7 @@ public static class DatagrammesServeur
 	public static bool TryLireInscription(ReadOnlySpan<byte> datagramme, out ReadOnlySpan<byte> jeton)
 	{
 		jeton = default;
-		if (datagramme.Length != TailleInscription || datagramme[0] != 3)
+		if (datagramme.Length != TailleInscription || datagramme[0] != (byte)TypeDatagrammeServeur.Inscription)
 			return false;
 		jeton = datagramme.Slice(1, TailleJeton);
 		return true;
@@ -125,14 +125,14 @@ public static class DatagrammesServeur
 	{
 		if ((byte)etat > 2)
 			throw new ArgumentOutOfRangeException(nameof(etat));
-		return [4, (byte)etat];
+		return [(byte)TypeDatagrammeServeur.AccuseInscription, (byte)etat];
 	}
 
 	public static bool TryLireAccuseInscription(ReadOnlySpan<byte> datagramme, out EtatInscription etat)
 	{
 		etat = EtatInscription.EnAttente;
 		if (datagramme.Length != TailleAccuseInscription
-			|| datagramme[0] != 4
+			|| datagramme[0] != (byte)TypeDatagrammeServeur.AccuseInscription
 			|| datagramme[1] > 2)
 			return false;
 
@@ -145,7 +145,7 @@ public static class DatagrammesServeur
 		if (charge.IsEmpty || charge.Length > ChargeDonneesMax)
 			throw new ArgumentOutOfRangeException(nameof(charge), $"Charge de 1 à {ChargeDonneesMax} octets.");
 		var resultat = new byte[1 + charge.Length];
-		resultat[0] = 5;
+		resultat[0] = (byte)TypeDatagrammeServeur.Donnees;
 		charge.CopyTo(resultat.AsSpan(1));
 		return resultat;
 	}
@@ -154,7 +154,7 @@ public static class DatagrammesServeur
 	{
 		charge = default;
 		if (datagramme.Length < 2 || datagramme.Length > TailleMax
-			|| datagramme[0] != 5)
+			|| datagramme[0] != (byte)TypeDatagrammeServeur.Donnees)
 			return false;
 		charge = datagramme[1..];
 		return true;

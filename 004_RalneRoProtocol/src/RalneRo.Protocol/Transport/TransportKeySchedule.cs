@@ -69,7 +69,7 @@ public static partial class VideoEnClair
 
 	/// <summary>True pour une image claire.</summary>
 	public static bool EstImageClaire(ReadOnlySpan<byte> message)
-		=> message.Length > 0 && message[0] == 1;
+		=> message.Length > 0 && message[0] == (byte)MessageType.Frame;
 
 	/// <summary>True si le point est une adresse IP locale.</summary>
 	public static bool EstPointLocal(System.Net.EndPoint point)

@@ -5,7 +5,7 @@ public static class IdJeuSalon
 {
     public static bool EstValide(string id)
     {
-        if (string.IsNullOrEmpty(id) || id.Length > 64) return false;
+        if (string.IsNullOrEmpty(id) || id.Length > ProtocolLimits.MaxIdJeuSalonBytes) return false;
         foreach (var caractere in id)
             if (caractere is < '!' or > '~') return false;
         return true;

@@ -21,5 +21,5 @@ public sealed record JeuSalon(
     // Longueur + id, longueur + titre, source, drapeaux, dernière partie, empreinte de jaquette.
     internal int Taille => 1 + Encoding.ASCII.GetByteCount(Id) + 1 + Encoding.UTF8.GetByteCount(Titre) + 2 + 8 + 4;
 
-    internal bool Valide() => IdJeuSalon.EstValide(Id) && CodecSalon.TexteCourtValide(Titre, 128, false);
+    internal bool Valide() => IdJeuSalon.EstValide(Id) && CodecSalon.TexteCourtValide(Titre, ProtocolLimits.MaxTitreJeuSalonBytes, false);
 }

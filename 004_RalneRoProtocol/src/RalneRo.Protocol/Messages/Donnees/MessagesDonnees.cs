@@ -9,7 +9,7 @@ using System.Text;
 
 /// <summary>
 /// Défilement de la molette <c>0x12</c> : un <c>Int32</c> little-endian (5 octets),
-/// signé car la molette défile dans les deux sens – vocabulaire D3DMC (delta en
+/// signé car la molette défile dans les deux sens – vocabulaire Win32 (delta en
 /// crans multiples de 120).
 /// </summary>
 public sealed record MouseWheelMessage(int Delta) : DataMessage
@@ -131,8 +131,7 @@ public sealed record PressePapiersImageMessage(byte Format, byte[] Donnees) : Da
     /// </summary>
     public static bool EstPngValide(ReadOnlySpan<byte> png)
     {
-        var taille = png.Length;
-        return taille is >= 8 and <= MaxOctetsImage && png.StartsWith(SignaturePng);
+        return png.Length is >= 8 and <= MaxOctetsImage && png.StartsWith(SignaturePng);
     }
 
     /// <summary>
