@@ -103,11 +103,11 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
 
         _emetteurFiable = new EmetteurFiable(_options.FenetreFiable, _options.MaxOctetsFileFiable,
             _options.MaxRetransmissions);
-        _recepteurFiable = new RecepteurFiable(_options.FenetreFiable, 12582950);
+        _recepteurFiable = new RecepteurFiable(_options.FenetreFiable, DatagrammeTransport.MaxMessageBytes);
         _fenetreAnnoncee = (ushort)_options.FenetreFiable;
         _emetteurEntrees = new EmetteurFiable(FenetreEntrees, MaxOctetsFileEntrees,
             _options.MaxRetransmissions, interactif: true);
-        _recepteurEntrees = new RecepteurFiable(FenetreEntrees, 12582950);
+        _recepteurEntrees = new RecepteurFiable(FenetreEntrees, DatagrammeTransport.MaxMessageBytes);
         _fenetreAnnonceeEntrees = FenetreEntrees;
 
         _reassVideo = new ReassembleurVideo(
@@ -243,12 +243,12 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                     if (!EnfilerVideoSousVerrou(charge, enClair: false)) return false;
                     break;
                 case VoieTransport.NonFiable:
-                    if (charge.Length > 131072 ||
+                    if (charge.Length > DatagrammeTransport.MaxMessageNonFiableBytes ||
                         _octetsFileNonFiable + charge.Length > _options.MaxOctetsFileNonFiable)
                         return false;
                     _fileNonFiable.Enqueue(new MessageSortant(charge.ToArray(), _messageNonFiableSuivant++));
                     _octetsFileNonFiable += charge.Length;
-                    _echeanceFile = Horloge.MaintenantMicro() + 8000; // échéance à 8 ms
+                    _echeanceFile = Horloge.MaintenantMicro() + SeauAJetons.DelaiFileMicro; // échéance à 8 ms
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(voie));
@@ -272,13 +272,13 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
 
     bool EnfilerVideoSousVerrou(ReadOnlySpan<byte> charge, bool enClair)
     {
-        if (charge.Length > 12582950) return false;
+        if (charge.Length > DatagrammeTransport.MaxMessageBytes) return false;
         var numero = _imageSuivante++;  // consommé même hors file : l'image jetée compte comme perdue
         if (_octetsFileVideo + charge.Length > _options.MaxOctetsFileVideo)
         { _imagesJeteesEnvoi++; return false; }
         _fileVideo.Enqueue(new MessageSortant(charge.ToArray(), numero, GroupeParite(charge.Length), enClair));
         _octetsFileVideo += charge.Length;
-        _echeanceFile = Horloge.MaintenantMicro() + 8000;
+        _echeanceFile = Horloge.MaintenantMicro() + SeauAJetons.DelaiFileMicro;
         return true;
     }
 
@@ -476,7 +476,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
                 {
                     // Perte vue du descendant = notre émission.
                     _perteSortante = perte / 1000.0;
-                    var rep = new byte[12];
+                    var rep = new byte[CorpsTransport.ReponseBattementBytes];
                     CorpsTransport.EcrireReponseBattement(rep, num, emis);
                     return EnfilerControle(TypeDatagramme.ReponseBattement, rep);
                 }
@@ -613,14 +613,14 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             type = c.type;
             c.corps.AsSpan().CopyTo(corps);
             longueur = c.corps.Length;
-            _seau.Consommer(longueur + 29, maintenant);
+            _seau.Consommer(longueur + DatagrammeTransport.SurcoutBytes, maintenant);
             return true;
         }
-        if (_emetteurEntrees.TryProchain(maintenant, out var segE, out var rafaleE))
+        if (_emetteurEntrees.TryProchain(maintenant, out var segE, out var retransmissionE))
         {
             type = TypeDatagramme.FiableEntrees;
             longueur = CorpsTransport.EcrireFiable(corps, segE.Seq, segE.Drapeaux, segE.Donnees);
-            _seau.Consommer(longueur + 29, maintenant);
+            _seau.Consommer(longueur + DatagrammeTransport.SurcoutBytes, maintenant);
             return true;
         }
         type = default;
@@ -639,7 +639,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             _pariteEnAttente = null;
             _paritesEnvoyees++;
         }
-        else if (_emetteurFiable.TryProchain(maintenant, out var fiable, out var rafaleFiable))
+        else if (_emetteurFiable.TryProchain(maintenant, out var fiable, out var retransmissionFiable))
         {
             type = TypeDatagramme.Fiable;
             longueur = CorpsTransport.EcrireFiable(corps, fiable.Seq, fiable.Drapeaux, fiable.Donnees);
@@ -655,7 +655,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             longueur = EcrireFragmentVideoSuivant(corps);
         }
         else return false;
-        _seau.Consommer(longueur + (type == TypeDatagramme.VideoClaire ? 13 : 29), maintenant);
+        _seau.Consommer(longueur + (type == TypeDatagramme.VideoClaire ? DatagrammeTransport.EnTeteBytes : DatagrammeTransport.SurcoutBytes), maintenant);
         return true;
     }
 
@@ -679,7 +679,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             bool dernierImage = index == tete.Compte - 1;
             if (taille == tete.GroupeParite || dernierImage)
             {
-                var p = new byte[8 + tete.XorLongueur];
+                var p = new byte[CorpsTransport.EnTetePariteBytes + tete.XorLongueur];
                 CorpsTransport.EcrireParite(p, tete.Numero, tete.DebutGroupe, taille,
                     dernierImage ? (ushort)longueur : (ushort)0, tete.Xor.AsSpan(0, tete.XorLongueur));
                 _pariteEnAttente = p;
@@ -696,7 +696,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     {
         if ((longueur + CorpsTransport.MaxDonneesFragment - 1) / CorpsTransport.MaxDonneesFragment > 4096)
             return 0;
-        return _options.GroupeParite is { } forcee ? Math.Clamp(forcee, 0, 16)
+        return _options.GroupeParite is { } forcee ? Math.Clamp(forcee, 0, CorpsTransport.MaxGroupeParite)
             : _perteSortante >= 0.05 ? 4
             : _perteSortante >= 0.01 ? 8
             : _perteSortante >= 0.002 ? 16
@@ -723,7 +723,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
     {
         // Un tampon de corps et un de datagramme, réutilisés d'un paquet à l'autre.
         byte[] corps = new byte[CorpsTransport.MaxDonneesFragment + CorpsTransport.EnTeteFragmentBytes];
-        byte[] datagramme = new byte[1200];
+        byte[] datagramme = new byte[DatagrammeTransport.MaxDatagramBytes];
         using var attentePrecise = new AttentePrecise();
         try
         {
@@ -822,7 +822,7 @@ public sealed class ConnexionTransport : ITransportPair, IAsyncDisposable
             {
                 _prochainBattement = maintenant + _intervalleBattement;
                 MesurerPerteEntrante();
-                var corps = new byte[14];
+                var corps = new byte[CorpsTransport.BattementBytes];
                 // Perte entrante en pour mille, arrondie.
                 CorpsTransport.EcrireBattement(corps, _numeroBattement++, maintenant,
                     (ushort)Math.Round(_perteEntrante * 1000));

@@ -154,12 +154,12 @@ public sealed class LiaisonPair : IAsyncDisposable
         }
 
         IPEndPoint? publique = await DemanderAdressePubliqueAsync(annulation).ConfigureAwait(false);
-        if (publique is not null && !resultat.Any(c => c.Adresse == publique.Address.ToString() && c.Port == (int)publique.Port))
+        if (publique is not null && !resultat.Any(c => c.Adresse == publique.Address.ToString() && c.Port == publique.Port))
         {
             resultat.Insert(0, new CandidatInfo { Type = "public", Adresse = publique.Address.ToString(), Port = publique.Port });
         }
 
-        return [.. resultat.Take(16)];
+        return [.. resultat.Take(CandidatsMessage.MaxCandidats)];
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public sealed class LiaisonPair : IAsyncDisposable
             return null;
         }
 
-        byte[] jeton = RandomNumberGenerator.GetBytes(8);
+        byte[] jeton = RandomNumberGenerator.GetBytes(DatagrammesServeur.TailleNonce);
         ulong cle = BitConverter.ToUInt64(jeton);
         var attente = new TaskCompletionSource<IPEndPoint>(TaskCreationOptions.RunContinuationsAsynchronously);
         _echos[cle] = attente;
@@ -254,7 +254,7 @@ public sealed class LiaisonPair : IAsyncDisposable
     public static IReadOnlyList<EndPoint> PointsDe(IEnumerable<CandidatInfo> candidats)
     {
         var resultat = new List<EndPoint>();
-        foreach (CandidatInfo c in (candidats ?? []).Take(16))
+        foreach (CandidatInfo c in (candidats ?? []).Take(CandidatsMessage.MaxCandidats))
         {
             if (c.Port is < 1 or > 65535)
             {
@@ -335,7 +335,7 @@ public sealed class LiaisonPair : IAsyncDisposable
     public bool DemarrerRelais(uint connexion, byte[] jeton)
     {
         EndPoint? serveur = ServeurUdp;
-        if (serveur is null || jeton is not { Length: 32 })
+        if (serveur is null || jeton is not { Length: DatagrammesServeur.TailleJeton })
         {
             return false;
         }
@@ -364,7 +364,7 @@ public sealed class LiaisonPair : IAsyncDisposable
     public bool DemarrerRelaisSession(uint connexion, EndPoint serveur, byte[] jeton)
     {
         ArgumentNullException.ThrowIfNull(serveur);
-        if (jeton is not { Length: 32 } || connexion == 0 || (ServeurUdp is not null && MemePoint(serveur, ServeurUdp)))
+        if (jeton is not { Length: DatagrammesServeur.TailleJeton } || connexion == 0 || (ServeurUdp is not null && MemePoint(serveur, ServeurUdp)))
         {
             return false;
         }
@@ -678,18 +678,18 @@ public sealed class LiaisonPair : IAsyncDisposable
     {
         try
         {
-            await foreach (MessageVideo fragment in cx.ReceptionVideo.ReadAllAsync(ct).ConfigureAwait(false))
+            await foreach (MessageVideo image in cx.ReceptionVideo.ReadAllAsync(ct).ConfigureAwait(false))
             {
                 Action<MessageVideo>? affichage = _livrerVideo;
                 if (affichage is not null)
                 {
                     // Un excepté d'un fil d'affichage ne doit pas tuer la pompe.
-                    try { affichage(fragment); } catch (Exception) { }
+                    try { affichage(image); } catch (Exception) { }
                 }
                 else
                 {
                     // Sans le canal d'affichage direct : la charge suit la livraison ordinaire.
-                    Livrer(fragment.Charge);
+                    Livrer(image.Charge);
                 }
             }
         }
@@ -836,7 +836,7 @@ public sealed class LiaisonPair : IAsyncDisposable
     /// </summary>
     private bool TraiterEntree(Voie voie, byte[] message, bool forcer)
     {
-        if (message.Length == 1)
+        if (message.Length == DatagrammeTransport.LongueurFinVoieEntrees)
         {
             // Marque de fin de flux : état remis à zéro pour le flux suivant,
             // rien a livrer.

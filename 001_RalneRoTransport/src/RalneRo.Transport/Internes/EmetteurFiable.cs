@@ -1,5 +1,7 @@
 namespace RalneRo.Transport.Internes;
 
+using RalneRo.Protocol.Transport;
+
 /// <summary>Émetteur fiable de fenêtre coulissante segmentée (domaine pur, sans E/S).</summary>
 /// <remarks>
 /// Les messages sont découpés en segments d'au plus <see cref="MaxCharge"/> octets, numérotés
@@ -13,7 +15,7 @@ internal sealed class EmetteurFiable(
     public const long RtoMinInteractif = 10000;
 
     /// <summary>Charge maximale d'un segment, en octets.</summary>
-    private const int MaxCharge = 1166;
+    private const int MaxCharge = CorpsTransport.MaxDonneesFiable;
 
     private readonly int _fenetreMax = fenetreMax;
     private readonly long _maxOctetsAttente = maxOctetsAttente;
@@ -56,7 +58,7 @@ internal sealed class EmetteurFiable(
     /// <summary>Ajoute un message à la file d'émission. Retourne faux si le message est vide, trop grand ou si la file est saturée.</summary>
     public bool Ajouter(ReadOnlySpan<byte> message)
     {
-        if (message.IsEmpty || message.Length > 12582950
+        if (message.IsEmpty || message.Length > DatagrammeTransport.MaxMessageBytes
             || _octetsAttente + message.Length > _maxOctetsAttente)
         {
             return false;
@@ -75,7 +77,7 @@ internal sealed class EmetteurFiable(
             _attente.Enqueue(new Segment
             {
                 Seq = _seqAttribue++,
-                Drapeaux = i == segments - 1 ? (byte)1 : (byte)0,
+                Drapeaux = i == segments - 1 ? CorpsTransport.DrapeauFinMessage : (byte)0,
                 Donnees = message.Slice(debut, longueur).ToArray(),
             });
         }

@@ -20,7 +20,7 @@ internal sealed class ReassembleurNonFiable
         _delai = delaiMicro;
         _maxMessages = maxMessages;
         _maxOctets = maxOctets;
-        _maxFragments = CorpsTransport.MaxFragments(131_072);
+        _maxFragments = CorpsTransport.MaxFragments(DatagrammeTransport.MaxMessageNonFiableBytes);
     }
 
     public long Perdus { get; private set; }
@@ -38,7 +38,7 @@ internal sealed class ReassembleurNonFiable
         }
         if (!_messages.TryGetValue(numero, out var message))
         {
-            var reserve = compte * 1163L;
+            var reserve = compte * (long)CorpsTransport.MaxDonneesFragment;
             while (_messages.Count > 0 && (_messages.Count >= _maxMessages || _octets + reserve > _maxOctets))
             {
                 var ancien = _messages.MinBy(p => p.Value.PremierVu).Key;

@@ -69,7 +69,7 @@ internal sealed class MessageEnCours
                         _parites.RemoveAt(i); // plus utile
                         break;
                     case 1:
-                        var longueur = manque == Compte - 1 ? longueurDernier : 1163;
+                        var longueur = manque == Compte - 1 ? longueurDernier : CorpsTransport.MaxDonneesFragment;
                         if (longueur <= 0 || longueur > xor.Length)
                         {
                             _parites.RemoveAt(i);
@@ -165,7 +165,7 @@ internal sealed class ReassembleurVideo
         _delai = delaiMicro;
         _maxImages = maxImages;
         _maxOctets = maxOctets;
-        _maxFragments = CorpsTransport.MaxFragments(12_582_950);
+        _maxFragments = CorpsTransport.MaxFragments(DatagrammeTransport.MaxMessageBytes);
     }
 
     public long ImagesPerdues { get; private set; }
@@ -214,7 +214,7 @@ internal sealed class ReassembleurVideo
         }
         if (!_images.TryGetValue(numero, out var image))
         {
-            var reserve = compte * 1163L;
+            var reserve = compte * (long)CorpsTransport.MaxDonneesFragment;
             if (reserve > _maxOctets)
             {
                 return;

@@ -24,7 +24,7 @@ internal sealed class RecepteurFiable
     /// <summary>Message assemblé refusé à la livraison : à reprendre avant tout le reste.</summary>
     private byte[]? _pret;
 
-    public RecepteurFiable(int fenetre, int maxMessage = 12_582_950)
+    public RecepteurFiable(int fenetre, int maxMessage = DatagrammeTransport.MaxMessageBytes)
     {
         _fenetre = fenetre;
         _donnees = new byte[fenetre][];
@@ -89,7 +89,7 @@ internal sealed class RecepteurFiable
                 return livres;
             }
             _assemblage.Add(d);
-            if ((f & 1) != 0)
+            if ((f & CorpsTransport.DrapeauFinMessage) != 0)
             {
                 var message = Concatener();
                 if (!ecrire(message))
@@ -129,8 +129,8 @@ internal sealed class RecepteurFiable
     /// segments déjà reçus au-delà.</summary>
     public int EcrireAccuse(Span<byte> corps)
     {
-        const int tp = 512;
-        Span<byte> masque = stackalloc byte[tp / 8];
+        const int maxBits = 512;
+        Span<byte> masque = stackalloc byte[maxBits / 8];
         masque.Clear();
         var topMasque = -1;
         var limite = _prochainLivre + (uint)_fenetre;
@@ -139,7 +139,7 @@ internal sealed class RecepteurFiable
             if (_donnees[Index(seq)] is not null)
             {
                 var bit = (int)(seq - _prochainRecu) - 1;
-                if (bit >= tp)
+                if (bit >= maxBits)
                 {
                     break;
                 }
