@@ -66,8 +66,7 @@ public sealed unsafe partial class BaseProfilsNvidia : IBaseProfilsGpu, IDisposa
 
     private static nint Tampon(int taille)
     {
-        var pointeur = (nint)NativeMemory.AllocZeroed((nuint)taille);
-        return pointeur;
+        return (nint)NativeMemory.AllocZeroed((nuint)taille);
     }
 
     private static nint Chaine(string texte)

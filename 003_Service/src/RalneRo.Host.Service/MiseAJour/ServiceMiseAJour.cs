@@ -149,8 +149,8 @@ public sealed class ServiceMiseAJour : BackgroundService
             await VerifierAsync(serveur, st);
         }
 
-        var actions = LireActivites();
-        var occupe = DecisionMiseAJour.Occupe(actions, DateTime.UtcNow);
+        var activites = LireActivites();
+        var occupe = DecisionMiseAJour.Occupe(activites, DateTime.UtcNow);
         var action = DecisionMiseAJour.Decider(
             _versionCourante, _manifeste, majAuto, demande, occupe, _versionEnEchec);
 

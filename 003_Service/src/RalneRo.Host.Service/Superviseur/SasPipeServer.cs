@@ -48,15 +48,15 @@ public sealed class SasPipeServer : BackgroundService
     {
         var requete = new byte[1];
         var lu = await tuyau.ReadAsync(requete, st);
-        if (lu != 1 || requete[0] != (byte)'S')
+        if (lu != 1 || requete[0] != SasIpc.Requete)
         {
-            await tuyau.WriteAsync(new[] { (byte)'E' }, st);
+            await tuyau.WriteAsync(new[] { SasIpc.Refus }, st);
             _logger.LogWarning("Requête SAS invalide (octet 0x{Octet:X2}) refusée.", requete[0]);
             return;
         }
 
         var (ok, erreur) = SasNatif.Envoyer();
-        await tuyau.WriteAsync(new[] { ok ? (byte)'A' : (byte)'E' }, st);
+        await tuyau.WriteAsync(new[] { ok ? SasIpc.Accord : SasIpc.Refus }, st);
         if (ok)
         {
             _logger.LogInformation("SAS injecté (Ctrl+Alt+Suppr demandé par l'agent).");
