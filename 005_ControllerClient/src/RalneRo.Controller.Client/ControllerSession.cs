@@ -86,7 +86,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     private volatile bool _imagesHote;
 
     // ---------- Événements ----------
-    /// <summary>Changement d'état (Idle/Connecting/Handshaking/Streaming/Revoked).</summary>
+    /// <summary>Changement d'état (Inactif/Connexion/Handshake/Direct/Reconnexion/Echec…).</summary>
     public event Action<EtatSession>? EtatChange;
 
     /// <summary>Frame reçue, DÉJÀ décodée en bitmap — livrée hors thread d'UI.</summary>
@@ -329,7 +329,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     public bool CurseurDistantVisible { get; private set; } = true;
 
     /// <summary>Route actuelle du flux.</summary>
-    public string Route { get; private set; } = "Relais TCP";
+    public string Route { get; private set; } = RoutesSession.RelaisTcp;
 
     private readonly MesureRoute _mesure = new();
     private readonly object _verrouReception = new();
@@ -397,7 +397,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     public void SelectionnerMoniteur(int index)
     {
         MoniteurChoisi = index;
-        EnvoyerDonnees(21, EnInt32LE(index));
+        EnvoyerDonnees((byte)MessageType.SelectDisplay, EnInt32LE(index));
     }
 
     public void DefinirCodec(string choix)
@@ -440,7 +440,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     public void AppliquerPreset(PresetVideo preset)
     {
         Preset = preset;
-        EnvoyerDonnees(20, PlafonnerCadence(Preset).VersOctetsReglage(
+        EnvoyerDonnees((byte)MessageType.VideoSettings, PlafonnerCadence(Preset).VersOctetsReglage(
             ControllerPresets.LimiterDebit(DebitVideo, Droits), DebitReglable));
     }
 
@@ -466,7 +466,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     }
 
     public void EnvoyerSouris(int x, int y) =>
-        EnvoyerDonnees(16, EnInt32LE(x, y));
+        EnvoyerDonnees((byte)MessageType.MouseMove, EnInt32LE(x, y));
 
     public void EnvoyerSourisRelative(int dx, int dy)
     {
@@ -477,7 +477,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
         {
             BinaryPrimitives.WriteInt16LittleEndian(octets[..2], delta.Dx);
             BinaryPrimitives.WriteInt16LittleEndian(octets[2..], delta.Dy);
-            EnvoyerDonnees(32, octets);
+            EnvoyerDonnees((byte)MessageType.SourisRelative, octets);
         }
     }
 
@@ -485,11 +485,11 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     {
         if (enfonce)
             _collage.AutreEntree();
-        EnvoyerDonnees(17, [(byte)bouton, enfonce ? (byte)1 : (byte)0]);
+        EnvoyerDonnees((byte)MessageType.MouseButton, [(byte)bouton, enfonce ? (byte)1 : (byte)0]);
     }
 
     public void EnvoyerMolette(int delta) =>
-        EnvoyerDonnees(18, EnInt32LE(delta));
+        EnvoyerDonnees((byte)MessageType.MouseWheel, EnInt32LE(delta));
 
     /// <summary>Touche physique émise ; passe par le compositeur de touches mortes
     /// quand l'agent accepte la saisie de texte.</summary>
@@ -522,7 +522,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
                 _ = CollerFichiersAuDistantAsync();
                 return;
             default:
-                EnvoyerDonnees(19, CorpsEntrees.Touche(vk, enfonce));
+                EnvoyerDonnees((byte)MessageType.Key, CorpsEntrees.Touche(vk, enfonce));
                 return;
         }
     }
@@ -542,14 +542,14 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
             Notify("Collage des fichiers impossible : " + exception.Message, 2);
         }
 
-        var aRejouer = _collage.Terminer(reussi, out var fichierPret);
+        var aRejouer = _collage.Terminer(reussi, out var rejoue);
         foreach (var (vk, enfonce) in aRejouer)
         {
             _collage.Noter(vk, enfonce);
-            EnvoyerDonnees(19, CorpsEntrees.Touche(vk, enfonce));
+            EnvoyerDonnees((byte)MessageType.Key, CorpsEntrees.Touche(vk, enfonce));
         }
 
-        if (reussi && !fichierPret)
+        if (reussi && !rejoue)
             Notify($"Fichiers prêts sur {NomMachine} : collez-les (Ctrl+V) où vous voulez.", 0);
     }
 
@@ -561,12 +561,12 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     }
 
     /// <summary>SAS Ctrl+Alt+Suppr.</summary>
-    public void EnvoyerSas() => EnvoyerDonnees(22, default);
+    public void EnvoyerSas() => EnvoyerDonnees((byte)MessageType.Sas, default);
 
     public void DefinirSon(bool actif)
     {
         _audio.Activer(actif);
-        EnvoyerDonnees(24, [actif ? (byte)1 : (byte)0]);
+        EnvoyerDonnees((byte)MessageType.AudioEnable, [actif ? (byte)1 : (byte)0]);
         SonChange?.Invoke();
     }
 
@@ -610,7 +610,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
     {
         _collage.Vider();
         Composeur?.Reinitialiser();
-        EnvoyerDonnees(23, default);
+        EnvoyerDonnees((byte)MessageType.ReleaseAll, default);
     }
 
     public async ValueTask DisposeAsync()
@@ -881,7 +881,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
         if (liaison is not null)
         {
             _ = liaison.DisposeAsync().AsTask();
-            DefinirRoute("Relais TCP");
+            DefinirRoute(RoutesSession.RelaisTcp);
         }
     }
 
@@ -2065,7 +2065,7 @@ public sealed partial class ControllerSession : IAsyncDisposable, RalneRo.Contro
             Tunnels.Attacher(EnvoyerTunnel);
             _audio.Reinitialiser();
             if (_audio.Actif)
-                EnvoyerDonnees(24, [1]);
+                EnvoyerDonnees((byte)MessageType.AudioEnable, [1]);
             return;
         }
 

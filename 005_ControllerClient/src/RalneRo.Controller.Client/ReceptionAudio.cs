@@ -45,11 +45,11 @@ public sealed class ReceptionAudio : IDisposable
 
     /// <summary>Tampon de lecture relié à la sortie audio.</summary>
     public TamponAntiGigue Tampon { get; } = new(
-        1920,
+        FormatAudio.FloatsParTrame,
         PlateformeControleur.TamponAudio.Debut,
         PlateformeControleur.TamponAudio.Min,
         PlateformeControleur.TamponAudio.Max,
-        2);
+        FormatAudio.Canaux);
 
     /// <summary>Vrai si un flux doit encore être décodé.</summary>
     public bool Actif { get { lock (_verrou) return _actif; } }

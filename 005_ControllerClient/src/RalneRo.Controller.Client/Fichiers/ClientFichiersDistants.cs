@@ -90,7 +90,7 @@ public sealed class ClientFichiers(Action<DataMessage> envoyer, ISystemeFichiers
         try
         {
             _envoyer(RequeteFichiersMessage.Create(requete, OperationFichiers.Telecharger, distants,
-                compression ? (byte)1 : (byte)0));
+                compression ? RequeteFichiersMessage.OptionCompression : (byte)0));
         }
         catch (Exception e) when (e is InvalidOperationException or ArgumentException)
         {
@@ -133,7 +133,7 @@ public sealed class ClientFichiers(Action<DataMessage> envoyer, ISystemeFichiers
         // Les chemins canoniques du contrôlé remplacent ceux demandés ; la troncature est un ou.
         demande.Chemin = reponse.Chemin;
         demande.Entrees.AddRange(reponse.Entrees);
-        demande.Tronquee |= (reponse.Drapeaux & 2) != 0;
+        demande.Tronquee |= (reponse.Drapeaux & ReponseFichiersMessage.DrapeauTronque) != 0;
         if (reponse.Derniere)
         {
             demande.Fin.TrySetResult(demande);

@@ -96,7 +96,7 @@ public sealed class CompressionMorceaux
         return lu;
     }
 
-    private readonly MemoryStream _sortie = new(262144);
+    private readonly MemoryStream _sortie = new(ProtocolLimits.MaxMorceauFichierBytes);
 
     private static readonly HashSet<string> DejaCompresses = new(StringComparer.OrdinalIgnoreCase)
     {

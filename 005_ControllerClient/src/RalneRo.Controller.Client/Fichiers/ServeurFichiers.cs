@@ -104,10 +104,10 @@ public sealed class ServeurFichiers : IDisposable
                     // à la fin du transfert.
                     _logger.LogInformation("Fichiers : téléchargement demandé par le contrôleur : {Chemins}.",
                         string.Join(" ; ", requete.Chemins.Take(20)));
-                    var dossier = (requete.Options & 1) != 0;
+                    var compression = (requete.Options & RequeteFichiersMessage.OptionCompression) != 0;
                     var bilan = await _moteur.EnvoyerAsync(
                         requete.Requete, requete.Chemins, "",
-                        ConflitFichier.GarderLesDeux, dossier,
+                        ConflitFichier.GarderLesDeux, compression,
                         null, _arret.Token).ConfigureAwait(false);
                     _logger.LogInformation("Fichiers : téléchargement {Id:x8} {Etat}{Motif}.",
                         requete.Requete, bilan.Etat, bilan.Message is null ? "" : " (" + bilan.Message + ")");

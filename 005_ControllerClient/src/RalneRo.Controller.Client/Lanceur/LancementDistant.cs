@@ -6,7 +6,7 @@ namespace RalneRo.Controller.Client.Lanceur;
 /// <summary>
 /// Client du Mode Salon : il dialogue avec le connecteur du contrôlé pour lister les
 /// jeux qu'il propose, envoyer leur jaquette, lancer l'un d'eux et en rappeler l'avancement.
-/// Il est branché sur la session contrôleur (<see cref="Session.SessionControleur"/>) et ses
+/// Il est branché sur la session contrôleur (<see cref="ControllerSession"/>) et ses
 /// méthodes y sont appelées depuis le thread UI, qui est aussi celui où l'on consomme les
 /// messages reçus : les messages du connecteur passent donc forcément par
 /// <see cref="Recevoir"/> d'abord.
@@ -330,7 +330,7 @@ public sealed class ClientLanceur(Action<DataMessage> envoyer, ILogger logger) :
             if (message is not CatalogueSalonMessage page
                 || page.Page != _pageAttendue
                 || (_pages >= 0 && (page.Pages != _pages || page.Version != _version))
-                || _jeux.Count + page.Jeux.Count > 1000)
+                || _jeux.Count + page.Jeux.Count > ProtocolLimits.MaxJeuxSalon)
             {
                 return false;
             }
@@ -376,7 +376,7 @@ public sealed class ClientLanceur(Action<DataMessage> envoyer, ILogger logger) :
                 return true;
             }
             _morceaux = morceau.Morceaux;
-            _image ??= new MemoryStream(Math.Min(_morceaux, 16) * 65536);
+            _image ??= new MemoryStream(Math.Min(_morceaux, ProtocolLimits.MaxMorceauxJaquette) * ProtocolLimits.MaxMorceauJaquetteBytes);
             _image.Write(morceau.Donnees);
             _morceauAttendu++;
             if (morceau.Dernier)

@@ -20,8 +20,8 @@ public sealed class EnvoiMicro : IDisposable
     private readonly Action<MicroMessage> _envoyer;
     private readonly ILogger _logger;
     private readonly object _verrou = new();
-    private readonly float[] _trameMono = new float[960];
-    private readonly float[] _trameStereo = new float[1920];
+    private readonly float[] _trameMono = new float[FormatAudio.EchantillonsParTrame];
+    private readonly float[] _trameStereo = new float[FormatAudio.FloatsParTrame];
     private int _remplissage;
     private ICaptureMicro? _capture;
     private IEncodeurOpus? _encodeur;
@@ -125,7 +125,7 @@ public sealed class EnvoiMicro : IDisposable
                     foreach (var opus in _encodeur!.Encoder(_trameStereo))
                     {
                         // Trame vide ou au-delà de 4000 octets : jamais transmise.
-                        if (opus.Length < 1 || opus.Length > 4000) continue;
+                        if (opus.Length < 1 || opus.Length > ProtocolLimits.MaxAudioPayloadBytes) continue;
                         _envoyer(MicroMessage.Create(AudioCodec.Opus48kStereo20ms, _sequence++, opus));
                         TramesEmises++;
                     }

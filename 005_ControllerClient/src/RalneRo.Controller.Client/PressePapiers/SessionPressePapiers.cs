@@ -349,7 +349,7 @@ public sealed partial class SessionPressePapiers : IDisposable
     {
         if (!PressePapiersImageMessage.EstPngValide(png))
         {
-            if (png.Length > 8 * 1024 * 1024)
+            if (png.Length > ProtocolLimits.MaxPressePapiersImageBytes)
             {
                 Notifier("Image copiée trop volumineuse pour le presse-papiers partagé ("
                     + Taille(png.Length) + ").", 1);
@@ -377,7 +377,7 @@ public sealed partial class SessionPressePapiers : IDisposable
     private void PartagerTexte(string texte)
     {
         int octets = Encoding.UTF8.GetByteCount(texte);
-        if (octets < 1 || octets > 4 * 1024 * 1024)
+        if (octets < 1 || octets > ProtocolLimits.MaxPressePapiersTexteBytes)
         {
             return;
         }
@@ -675,10 +675,10 @@ public sealed partial class SessionPressePapiers : IDisposable
             return null;
         }
         long total = entrees.Where(static e => !e.EstDossier).Sum(static e => e.Taille);
-        if (entrees.Count > 10000 || total > TailleMaxTransfert)
+        if (entrees.Count > ProtocolLimits.MaxFichiersParTransfert || total > TailleMaxTransfert)
         {
             Notifier($"Copie de fichiers non partagée : {entrees.Count} éléments, {Taille(total)} " +
-                $"(limite {10000} éléments, {Taille(TailleMaxTransfert)}).", 1);
+                $"(limite {ProtocolLimits.MaxFichiersParTransfert} éléments, {Taille(TailleMaxTransfert)}).", 1);
             return null;
         }
         uint id = (uint)RandomNumberGenerator.GetInt32(1, int.MaxValue);
@@ -724,7 +724,7 @@ public sealed partial class SessionPressePapiers : IDisposable
                 foreach (string enfant in Directory.EnumerateFileSystemEntries(source).Order(StringComparer.OrdinalIgnoreCase))
                 {
                     Collecter(enfant, relatif + "/" + Path.GetFileName(enfant), entrees, sources);
-                    if (entrees.Count > 10000)
+                    if (entrees.Count > ProtocolLimits.MaxFichiersParTransfert)
                     {
                         // Assez pour refuser l'envoi : pas besoin de parcourir davantage.
                         return;
@@ -747,7 +747,7 @@ public sealed partial class SessionPressePapiers : IDisposable
     {
         try
         {
-            var tampon = new byte[256 * 1024];
+            var tampon = new byte[ProtocolLimits.MaxMorceauFichierBytes];
             for (int index = 0; index < envoi.Entrees.Count; index++)
             {
                 FichierAnnonce entree = envoi.Entrees[index];

@@ -248,7 +248,7 @@ public sealed partial class SessionTunnels : IDisposable
             if (!sensInitial || dejaVu)
                 refus = MotifTunnel.ErreurLocale;
             // 256 flux par sens : la mémoire des deux bouts est bornée.
-            else if (_flux.Values.Count(f => !f.Initiateur) >= 256)
+            else if (_flux.Values.Count(f => !f.Initiateur) >= ProtocolLimits.MaxFluxTunnelParCanal)
                 refus = MotifTunnel.Limite;
             if (_role == RoleTunnels.Hote)
             {
@@ -322,10 +322,10 @@ public sealed partial class SessionTunnels : IDisposable
                 : ex.Message;
             if (_role == RoleTunnels.Controleur)
             {
-                var n = NoterIncident(flux.Tunnel,
+                var incident = NoterIncident(flux.Tunnel,
                     $"connexion reçue par l'écoute distante, mais {hote}:{port} est injoignable depuis ce poste ({motif})");
-                if (n is not null)
-                    Notifier("Tunnel : " + n + ".", 1);
+                if (incident is not null)
+                    Notifier("Tunnel : " + incident + ".", 1);
             }
             return;
         }
@@ -512,7 +512,7 @@ public sealed partial class SessionTunnels : IDisposable
         TunnelOuvertureMessage? ouverture = null;
         lock (_verrou)
         {
-            if (_envoyer is not null && _flux.Values.Count(f => f.Initiateur) < 256)
+            if (_envoyer is not null && _flux.Values.Count(f => f.Initiateur) < ProtocolLimits.MaxFluxTunnelParCanal)
             {
                 var id = AllouerFlux();
                 flux = new FluxTcp(this, id, ecoute.Tunnel, initiateur: true,
@@ -541,7 +541,7 @@ public sealed partial class SessionTunnels : IDisposable
         TunnelOuvertureMessage? ouverture = null;
         lock (_verrou)
         {
-            if (_envoyer is not null && _flux.Values.Count(f => f.Initiateur) < 256)
+            if (_envoyer is not null && _flux.Values.Count(f => f.Initiateur) < ProtocolLimits.MaxFluxTunnelParCanal)
             {
                 var id = AllouerFlux();
                 flux = new FluxUdp(this, id, ecoute.Tunnel, initiateur: true,
@@ -825,7 +825,7 @@ public sealed partial class SessionTunnels : IDisposable
         {
             if (Volatile.Read(ref _finDistanteRecue) != 0)
                 return false;
-            if (Interlocked.Add(ref _recusFlux, donnees.Length) - Interlocked.Read(ref _consommes) > 1048576)
+            if (Interlocked.Add(ref _recusFlux, donnees.Length) - Interlocked.Read(ref _consommes) > ProtocolLimits.FenetreTunnelOctets)
                 return false;
             return _ecriture.Writer.TryWrite(donnees) || Ferme;
         }
@@ -850,7 +850,7 @@ public sealed partial class SessionTunnels : IDisposable
 
         private async Task PompeLectureAsync()
         {
-            var tampon = new byte[65507];
+            var tampon = new byte[ProtocolLimits.MaxTunnelDonneesBytes];
             try
             {
                 while (true)
@@ -858,7 +858,7 @@ public sealed partial class SessionTunnels : IDisposable
                     // Fenêtre pleine : on attend un accusé avant de
                     // relire ; le socket local retient l'émetteur.
                     while (Interlocked.Read(ref _envoyesFlux) - Interlocked.Read(ref _acquittes) >
-                           983069)
+                           ProtocolLimits.FenetreTunnelOctets - ProtocolLimits.MaxTunnelDonneesBytes)
                         await _accuse.WaitAsync(Jeton).ConfigureAwait(false);
                     var lus = await _socket!.ReceiveAsync(tampon, SocketFlags.None, Jeton).ConfigureAwait(false);
                     if (lus == 0)
@@ -910,7 +910,7 @@ public sealed partial class SessionTunnels : IDisposable
                     CompterRecu(donnees.Length);
                     // Un quart de fenêtre consommé, ou la file vide :
                     // on accuse réception.
-                    if (consomme - _dernierAccuse >= 262144 ||
+                    if (consomme - _dernierAccuse >= ProtocolLimits.FenetreTunnelOctets / 4 ||
                         _ecriture.Reader.Count == 0)
                     {
                         _dernierAccuse = consomme;
@@ -1063,7 +1063,7 @@ public sealed partial class SessionTunnels : IDisposable
 
         private async Task PompeReceptionAsync()
         {
-            var tampon = new byte[65507];
+            var tampon = new byte[ProtocolLimits.MaxTunnelDonneesBytes];
             try
             {
                 while (true)
@@ -1225,7 +1225,7 @@ public sealed partial class SessionTunnels : IDisposable
 
         private async Task BoucleAsync()
         {
-            var tampon = new byte[65507];
+            var tampon = new byte[ProtocolLimits.MaxTunnelDonneesBytes];
             EndPoint quelconque = new IPEndPoint(
                 _socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any,
                 0);
