@@ -142,7 +142,7 @@ public sealed class TuileJeu : Border
             _focalise = value;
             BorderBrush = value ? ThemeSalon.Focus : Brushes.Transparent;
             BoxShadow = value ? ThemeSalon.OmbreFocus : ThemeSalon.OmbreCarte;
-            RenderTransform = value ? ThemeSalon.Grossi(1.12) : ThemeSalon.SansTransformation;
+            RenderTransform = value ? ThemeSalon.Grossi(ThemeSalon.GrossissementJaquette) : ThemeSalon.SansTransformation;
             ZIndex = value ? 1 : 0;
         }
     }
@@ -153,7 +153,7 @@ public sealed class TuileJeu : Border
         set
         {
             _estompee = value;
-            Opacity = value ? 0.5 : 1;
+            Opacity = value ? ThemeSalon.OpaciteEstompee : 1;
         }
     }
 

@@ -380,17 +380,17 @@ public sealed class PresentateurSalon : IDisposable
             }
             // Lancement accepté : l'état de l'hôte dit si le jeu est déjà
             // affiché ou s'il faut l'attendre.
-            var etat2 = await session.Lanceur.EtatAsync(ct);
+            var etatHote = await session.Lanceur.EtatAsync(ct);
             if (!ReferenceEquals(_session, session) || !ReferenceEquals(_lancementAttendu, jeu)) return;
-            if (etat2.Etat == EtatJeuSalon.EnCours && etat2.Id == jeu.Id)
+            if (etatHote.Etat == EtatJeuSalon.EnCours && etatHote.Id == jeu.Id)
             {
                 _logger.LogInformation("Salon : « {Titre} » détecté en cours.", jeu.Titre);
                 AfficherJeu();
                 return;
             }
-            if (etat2.Etat != EtatJeuSalon.Lancement || etat2.Id != jeu.Id)
+            if (etatHote.Etat != EtatJeuSalon.Lancement || etatHote.Id != jeu.Id)
             {
-                _logger.LogInformation("Salon : « {Titre} » non suivi par l'hôte ({Etat}) : bureau montré sans attendre.", jeu.Titre, etat2.Etat);
+                _logger.LogInformation("Salon : « {Titre} » non suivi par l'hôte ({Etat}) : bureau montré sans attendre.", jeu.Titre, etatHote.Etat);
                 AfficherJeu();
                 return;
             }

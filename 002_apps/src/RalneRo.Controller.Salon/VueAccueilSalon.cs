@@ -128,7 +128,7 @@ public sealed class VueAccueilSalon : UserControl
             Margin = ThemeSalon.Marge(forme),
             Children = { entete, piedSalon, liste },
         } } };
-        _racine = (DockPanel)((Panel)contenu).Children[1];
+        _racine = (DockPanel)contenu.Children[1];
         Content = contenu;
 
         SizeChanged += (_, e) => AjusterColonnes(e.NewSize.Width);

@@ -36,7 +36,7 @@ public sealed class VueBibliotheque : UserControl
     /// <summary>Facteur d'échelle de la forme : toutes les dimensions de la mise en page en sont dérivées.</summary>
     private readonly double _echelle;
 
-    private readonly NavigationGrille _grille = new NavigationGrille(6, TriBibliotheque.Recents);
+    private readonly NavigationGrille _grille = new NavigationGrille(NavigationGrille.ColonnesParDefaut, TriBibliotheque.Recents);
     private readonly Dictionary<uint, Bitmap> _jaquettes = new();
 
     /// <summary>Les versions réduites des jaquettes, qu'étire le fond.</summary>
@@ -167,10 +167,10 @@ public sealed class VueBibliotheque : UserControl
         indications.IsVisible = !tactile;
         indications.Margin = new(16 * _echelle, 0, 0, 0);
 
-        var pied1 = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new(0, 10 * _echelle, 0, 0), MinHeight = tactile ? 0 : 52 * _echelle };
-        pied1.Children.Add(_zoneJeu);
+        var basDePage = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new(0, 10 * _echelle, 0, 0), MinHeight = tactile ? 0 : 52 * _echelle };
+        basDePage.Children.Add(_zoneJeu);
         Grid.SetColumn(indications, 1);
-        pied1.Children.Add(indications);
+        basDePage.Children.Add(indications);
 
         _vide = ThemeSalon.Etiquette("Chargement de la bibliothèque…", 17 * _echelle, ThemeSalon.TexteDoux, FontWeight.Normal);
         _vide.HorizontalAlignment = HorizontalAlignment.Center;
@@ -191,9 +191,9 @@ public sealed class VueBibliotheque : UserControl
 
         var racine = new DockPanel { Margin = ThemeSalon.Marge(forme) };
         DockPanel.SetDock(haut, Dock.Top);
-        DockPanel.SetDock(pied1, Dock.Bottom);
+        DockPanel.SetDock(basDePage, Dock.Bottom);
         racine.Children.Add(haut);
-        racine.Children.Add(pied1);
+        racine.Children.Add(basDePage);
         racine.Children.Add(_defilement);
         _racine = racine;
 

@@ -24,15 +24,15 @@ public static class SiteRalneRo
             pose.Host.Length == 0)
             return Officiel;
 
-        var pied = pose.Host.ToLowerInvariant();
-        var auth = pied.StartsWith("auth.", StringComparison.Ordinal) ? "www." + pied["auth.".Length..]
-            : pied.Contains("-auth.", StringComparison.Ordinal) ? pied.Replace("-auth.", ".", StringComparison.Ordinal)
-            : pied.Contains("auth-desk.", StringComparison.Ordinal) ? pied.Replace("auth-desk.", "desk.", StringComparison.Ordinal)
+        var hote = pose.Host.ToLowerInvariant();
+        var hoteSite = hote.StartsWith("auth.", StringComparison.Ordinal) ? "www." + hote["auth.".Length..]
+            : hote.Contains("-auth.", StringComparison.Ordinal) ? hote.Replace("-auth.", ".", StringComparison.Ordinal)
+            : hote.Contains("auth-desk.", StringComparison.Ordinal) ? hote.Replace("auth-desk.", "desk.", StringComparison.Ordinal)
             : null;
-        if (auth is null)
+        if (hoteSite is null)
             return Officiel;
 
-        var site = new UriBuilder(pose) { Host = auth, Path = "" }.Uri.GetLeftPart(UriPartial.Authority);
+        var site = new UriBuilder(pose) { Host = hoteSite, Path = "" }.Uri.GetLeftPart(UriPartial.Authority);
         return string.Equals(site, AncienOfficiel, StringComparison.OrdinalIgnoreCase) ? Officiel : site;
     }
 

@@ -30,7 +30,7 @@ public static class RechercheReseauLocal
     /// Destinations par defaut : la diffusion limitee (255.255.255.255) plus l'adresse de
     /// diffusion dirigee de chaque interface UP hors boucle locale, toutes sur <paramref name="port"/>.
     /// </summary>
-    public static IReadOnlyList<IPEndPoint> DestinationsParDefaut(int port = 26996)
+    public static IReadOnlyList<IPEndPoint> DestinationsParDefaut(int port = DecouverteLocale.Port)
     {
         var diffusions = new HashSet<IPAddress> { IPAddress.Broadcast };
         try

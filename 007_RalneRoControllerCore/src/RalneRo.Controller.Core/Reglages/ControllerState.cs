@@ -44,7 +44,7 @@ public sealed record ControllerState
     /// <summary>Requested video codec; "auto" lets the server choose.</summary>
     public string CodecVideo { get; init; }
 
-    /// <summary>Start with the controller window already minimized to the system tray.</summary>
+    /// <summary>Open the Salon directly when the application starts.</summary>
     [JsonPropertyName("demarrerEnSalon")]
     public bool DemarrerEnSalon { get; init; }
 }

@@ -136,7 +136,7 @@ public sealed class CacheBibliotheque
             var fichier = JsonSerializer.Deserialize<FichierCatalogue>(
                 File.ReadAllBytes(info.FullName), JsonOptions);
 
-            if (fichier?.Jeux is not { Count: <= 1000 } jeux)
+            if (fichier?.Jeux is not { Count: <= ProtocolLimits.MaxJeuxSalon } jeux)
             {
                 return null;
             }
@@ -150,7 +150,7 @@ public sealed class CacheBibliotheque
                     !IdJeuSalon.EstValide(jeu.Id) ||
                     string.IsNullOrWhiteSpace(jeu.Titre) ||
                     jeu.Titre.Any(char.IsControl) ||
-                    System.Text.Encoding.UTF8.GetByteCount(jeu.Titre) > 128 ||
+                    System.Text.Encoding.UTF8.GetByteCount(jeu.Titre) > ProtocolLimits.MaxTitreJeuSalonBytes ||
                     !ids.Add(jeu.Id))
                 {
                     return null;

@@ -119,7 +119,7 @@ public sealed class NavigationGrille
     }
 
     /// <summary>
-    /// Sources présentes dans le catalogue, hors Aucun, dans l'ordre de l'enum
+    /// Sources présentes dans le catalogue, hors Speciale, dans l'ordre de l'enum
     /// </summary>
     public IReadOnlyList<SourceJeu> SourcesPresentes
         => _catalogue.Select(static j => j.Source).Where(static s => s != SourceJeu.Speciale)

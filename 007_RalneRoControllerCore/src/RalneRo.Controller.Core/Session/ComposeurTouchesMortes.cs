@@ -153,8 +153,7 @@ public sealed class ComposeurTouchesMortes
 
         if (morte.Length == 1)
         {
-            var m = Diacritique(morte[0]);
-            if (m is { } combine)
+            if (Diacritique(morte[0]) is { } combine)
             {
                 // Normalize(NFC) ne compose vraiment que s'il y a une lettre avant le
                 // combinant ; sinon la longueur change et on garde la forme brute.

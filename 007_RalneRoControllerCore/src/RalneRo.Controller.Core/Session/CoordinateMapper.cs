@@ -2,7 +2,7 @@ using System;
 
 namespace RalneRo.Controller.Core.Session;
 
-/// <summary>Correspondance pointeur -> frame dans WD-1B.15.</summary>
+/// <summary>Correspondance pointeur -> frame.</summary>
 /// <remarks>Mode fidèle par défaut : l'image conserve son ratio et est centrée dans la vue. Le mode étiré remplit toute la vue et permet d'atteindre les bords de l'écran distant.</remarks>
 public static class CoordinateMapper
 {

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 
 namespace RalneRo.Controller.Core.Session;
 
-/// <summary>Corps des messages d'entrée hôte (WD-1B.16, protocole §6.2) : touche = code VK int32 LE puis état.</summary>
+/// <summary>Corps des messages d'entrée hôte (protocole §6.2) : touche = code VK int32 LE puis état.</summary>
 public static class CorpsEntrees
 {
     public static byte[] Touche(int vk, bool enfonce)

@@ -1,6 +1,6 @@
 namespace RalneRo.Controller.Core.Session;
 
-/// <summary>Machine d'états d'une session côté contrôleur (docs/architecture.md §6.1) — WD-1B.12.</summary>
+/// <summary>Machine d'états d'une session côté contrôleur (docs/architecture.md §6.1).</summary>
 public enum EtatSession
 {
     /// <summary>Aucune session.</summary>
@@ -12,7 +12,7 @@ public enum EtatSession
     /// <summary>Invitation acceptée : le serveur est connecté, le canal chiffré est établi, mais aucune image valide n'a encore été reçue.</summary>
     ChiffreAttenteImage,
     Direct,
-    /// <summary>Le serveur signale que l'agent a quitté le relais ; WD-1B.15 le rend visible sans arrêter l'UI.</summary>
+    /// <summary>Le serveur signale que l'agent a quitté le relais ; l'état est rendu visible sans arrêter l'UI.</summary>
     AgentDeconnecte,
     Reconnexion,
     Echec,

@@ -13,10 +13,10 @@ public sealed record BoutonSouris(int Bouton, bool Enfonce) : ActionSouris;
 
 public sealed record MoletteSouris(int Delta) : ActionSouris;
 
-/// <summary>Geste « ouvrir le menu des options » : trois doigts appuyés ensemble. Aucun message n'est envoyé au poste distant : le menu est local à l'opérateur (WD-1D.21, doc/architecture.md §8.3).</summary>
+/// <summary>Geste « ouvrir le menu des options » : trois doigts appuyés ensemble. Aucun message n'est envoyé au poste distant : le menu est local à l'opérateur (doc/architecture.md §8.3).</summary>
 public sealed record GesteOptions : ActionSouris;
 
-/// <summary>Traduit un balayage tactile en actions souris — WD-1B.18, en mode <see cref="ModeTactile.Direct"/> comme en mode <see cref="ModeTactile.Tactile"/>.</summary>
+/// <summary>Traduit un balayage tactile en actions souris, en mode <see cref="ModeTactile.Direct"/> comme en mode <see cref="ModeTactile.Trackpad"/>.</summary>
 /// <remarks>
 /// <para>Logique pure, sans Avalonia ni réseau (testable, architecture.md §12.2). Trois doigts posés ensemble déclenchent le geste d'options.</para>
 /// <para>Mode tactile : un balayage déplace le curseur mais n'enfonce jamais le bouton (un écran tactile ne doit pas dessiner par inadvertance), un tap d'un doigt est un clic gauche, un doigt reposé juste après un tap puis déplacé est du glisser, deux doigts immobiles sont un clic droit, deux doigts qui bougent sont la molette (décision 37).</para>

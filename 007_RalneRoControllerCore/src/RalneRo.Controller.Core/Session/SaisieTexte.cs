@@ -1,6 +1,6 @@
 namespace RalneRo.Controller.Core.Session;
 
-/// <summary>Code VK Windows (décision 33) d'un caractère soumis au champ de saisie présentielle — WD-1B.18.</summary>
+/// <summary>Code VK Windows (décision 33) d'un caractère soumis au champ de saisie présentielle.</summary>
 /// <remarks>`null` quand le caractère n'est pas couvert (ponctuation, caractères accentués notamment). Les chiffres et les opérateurs passent par le pavé numérique.</remarks>
 public static class SaisieTexte
 {

@@ -10,8 +10,8 @@ public sealed class SuiviManettes
     /// <summary>Au repos, on rappelle l'état des manettes de temps en temps.</summary>
     public const long RappelMs = 500;
 
-    private readonly EtatXInput?[] _annonces = new EtatXInput?[4];
-    private readonly long[] _dernierEnvoi = new long[4];
+    private readonly EtatXInput?[] _annonces = new EtatXInput?[ProtocolLimits.MaxManettes];
+    private readonly long[] _dernierEnvoi = new long[ProtocolLimits.MaxManettes];
 
     /// <summary>Le message à envoyer pour <paramref name="index"/>, ou rien si tout va bien.
     ///
@@ -20,7 +20,7 @@ public sealed class SuiviManettes
     public ManetteMessage? Suivre(int index, EtatXInput? etat, long maintenantMs)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(index);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, 4);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, ProtocolLimits.MaxManettes);
         var annonce = _annonces[index];
         if (etat is not { } courant)
         {
