@@ -54,7 +54,7 @@ public sealed class HostRuntime : IDisposable
 	{
 		string dossier = HostStateDirectories.Resoudre();
 		Microsoft.Extensions.Logging.ILogger journal = JournalFichier.OuvrirParDefaut(Microsoft.Extensions.Logging.LogLevel.Information);
-		AttacheRelais sessionSecondaire = new AttacheRelais(new OptionsAttacheRelais
+		AttacheRelais attache = new AttacheRelais(new OptionsAttacheRelais
 		{
 			DossierEtat = dossier,
 			SessionSecondaire = RoleAgent.SessionSecondaire,
@@ -68,9 +68,9 @@ public sealed class HostRuntime : IDisposable
 			LecteurCurseur = ((!OperatingSystem.IsWindows()) ? (OperatingSystem.IsLinux() ? new Func<bool?>(Linux.CurseurX11.EstVisible) : null) : new Func<bool?>(Input.CurseurWindows.EstVisible)),
 			DescriptionCurseur = (OperatingSystem.IsWindows() ? DescriptionCurseurWindows() : (OperatingSystem.IsLinux() ? DescriptionCurseurLinux() : null)),
 			LecteurFormeCurseur = ((!OperatingSystem.IsWindows()) ? (OperatingSystem.IsLinux() ? new Func<RalneRo.Protocol.FormeCurseur?>(Linux.CurseurX11.LireForme) : null) : new Func<RalneRo.Protocol.FormeCurseur?>(Input.CurseurWindows.LireForme)),
-			ResolutionRelais = sessionSecondaire,
-			RelaisSession = sessionSecondaire
-		}, sessionSecondaire);
+			ResolutionRelais = attache,
+			RelaisSession = attache
+		}, attache);
 	}
 
 	[SupportedOSPlatform("windows")]
@@ -113,8 +113,8 @@ public sealed class HostRuntime : IDisposable
 				return;
 			}
 			_derniereEcritureVue = écriture;
-			HostState? onDisque = Identite.Recharger();
-			if (onDisque == null)
+			HostState? ancien = Identite.Recharger();
+			if (ancien == null)
 			{
 				return;
 			}
@@ -123,7 +123,7 @@ public sealed class HostRuntime : IDisposable
 			Moteur.DefinirTunnels(état.Tunnels);
 			Moteur.DefinirModeSalon(état.ModeSalon);
 			Moteur.DefinirResolutionAssortie(état.SalonResolutionAssortie);
-			if (onDisque.CleSteamGridDbDpapi != état.CleSteamGridDbDpapi)
+			if (ancien.CleSteamGridDbDpapi != état.CleSteamGridDbDpapi)
 			{
 				Moteur.SourcesJaquettesChangees();
 			}
@@ -136,11 +136,11 @@ public sealed class HostRuntime : IDisposable
 			Moteur.DefinirMicro(état.Micro);
 			Moteur.DefinirPartageSon(état.PartageSon);
 			Moteur.DefinirSortieMicro(état.SortieMicro);
-			if (onDisque.EncodeurVideo != état.EncodeurVideo)
+			if (ancien.EncodeurVideo != état.EncodeurVideo)
 			{
 				Moteur.ChangerEncodeurVideo();
 			}
-			if (RalneRo.Protocol.ServeurRelais.Resoudre(onDisque.ServeurUrl) != RalneRo.Protocol.ServeurRelais.Resoudre(état.ServeurUrl) || onDisque.MachineName != état.MachineName)
+			if (RalneRo.Protocol.ServeurRelais.Resoudre(ancien.ServeurUrl) != RalneRo.Protocol.ServeurRelais.Resoudre(état.ServeurUrl) || ancien.MachineName != état.MachineName)
 			{
 				Moteur.Redemarrer();
 			}
@@ -169,13 +169,13 @@ public sealed class HostRuntime : IDisposable
 
 	public void AppliquerConfiguration(string? serveurUrl, bool reduireBarreSysteme)
 	{
-		HostState état = Identite.Etat;
-		HostState état2 = Identite.Modifier((HostState e) => e with
+		HostState avant = Identite.Etat;
+		HostState apres = Identite.Modifier((HostState e) => e with
 		{
 			ServeurUrl = RalneRo.Protocol.ServeurRelais.Personnalise(serveurUrl),
 			ReduireBarreSysteme = reduireBarreSysteme
 		});
-		if (RalneRo.Protocol.ServeurRelais.Resoudre(état.ServeurUrl) != RalneRo.Protocol.ServeurRelais.Resoudre(état2.ServeurUrl))
+		if (RalneRo.Protocol.ServeurRelais.Resoudre(avant.ServeurUrl) != RalneRo.Protocol.ServeurRelais.Resoudre(apres.ServeurUrl))
 		{
 			Moteur.Redemarrer();
 		}

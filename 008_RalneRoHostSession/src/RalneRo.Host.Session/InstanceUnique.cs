@@ -119,7 +119,7 @@ public sealed class InstanceUnique : IDisposable
 		{
 			if (OperatingSystem.IsWindows())
 			{
-				AllowSetForegroundWindow(-1);
+				AllowSetForegroundWindow(AsfwAny);
 			}
 		}
 		catch (EntryPointNotFoundException)

@@ -361,10 +361,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        var presseClitout = GetTopLevel(this)?.Clipboard;
-        if (presseClitout != null)
+        var pressePapiers = GetTopLevel(this)?.Clipboard;
+        if (pressePapiers != null)
         {
-            await presseClitout.SetTextAsync(texte);
+            await pressePapiers.SetTextAsync(texte);
         }
     }
 

@@ -108,7 +108,7 @@ internal static class Program
             return Simuler(args);
         }
 
-        // Mode de l'application (MPM-11) : sans argument spécifique, le choix éventuel
+        // Mode de l'application : sans argument spécifique, le choix éventuel
         // enregistré l'emporte ; le CLI (--interface, --agent, --interface-et-agent) le relaie.
         Mode = Interface.ChoixMode.Choisir(args);
 
@@ -598,7 +598,7 @@ internal static class Program
         return null;
     }
 
-    // ------------------------------------------------- Interface graphique (RALNERO-4)
+    // ------------------------------------------------- Interface graphique
 
     /// <summary>
     /// Sous Windows, l'adaptateur d'interface complète la configuration d'Avalonia ;

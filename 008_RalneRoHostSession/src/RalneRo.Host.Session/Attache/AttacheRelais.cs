@@ -154,7 +154,7 @@ public sealed partial class AttacheRelais : IResolutionRelais, IContexteRelaisSe
                 {
                     _logger.LogInformation(
                         "Relais d'attache : {Url} redémarre, reconnexion au même relais (échecs {Echecs}/{Max}).",
-                        courant, cumules, 3);
+                        courant, cumules, ChoixRelais.EchecsAvantNouveauChoix);
                     return courant;
                 }
                 _redemarrage = false;
@@ -181,7 +181,7 @@ public sealed partial class AttacheRelais : IResolutionRelais, IContexteRelaisSe
                 _redemarrage = false;
                 return;
             }
-            if (_echecs.GetValueOrDefault(cle) + 1 is var cumules and < 3)
+            if (_echecs.GetValueOrDefault(cle) + 1 is var cumules and < ChoixRelais.EchecsAvantNouveauChoix)
             {
                 _echecs[cle] = cumules;
                 return;
@@ -192,7 +192,7 @@ public sealed partial class AttacheRelais : IResolutionRelais, IContexteRelaisSe
         }
         _logger.LogWarning(
             "Relais d'attache : {Url} injoignable après {N} essais consécutifs, nouveau choix sans lui pendant {Minutes} min.",
-            relais, 3, (int)DureeExclusion.TotalMinutes);
+            relais, ChoixRelais.EchecsAvantNouveauChoix, (int)DureeExclusion.TotalMinutes);
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ using System.Net.WebSockets;
 public interface IContexteRelaisSession
 {
     /// <summary>Instantané du contexte de session.</summary>
-    /// <returns>Jeton, contrôleur, jeux payloadés et qualité du canal.</returns>
+    /// <returns>Liste signée de l'hôte et ses mesures.</returns>
     ContexteRelaisSession ContexteSession();
 }
 

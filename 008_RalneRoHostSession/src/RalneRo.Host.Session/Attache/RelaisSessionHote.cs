@@ -5,7 +5,7 @@ using RalneRo.Protocol.Relais;
 namespace RalneRo.Host.Session.Attache;
 
 /// <summary>Arbitre du relais d'une session hôte (§5.4) : ses mesures, l'attache soudée et les relevés du contrôleur (§5.5).</summary>
-/// <param name="Liste">Liste signée de l'hôte, ou <c>null</c> s'il n'en a pas (service sans compte jusqu'à la vague 3, affichage : lot 6).</param>
+/// <param name="Liste">Liste signée de l'hôte, ou <c>null</c> s'il n'en a pas (service sans compte).</param>
 /// <param name="RttsHote">Mesures de l'hôte ; vide s'il n'en a pas — le pool dynamique reste coupé.</param>
 public sealed record ContexteRelaisSession(
     ContenuListeRelais? Liste,
@@ -70,7 +70,7 @@ public static class RelaisSessionHote
         return connexion;
     }
 
-    /// <summary>Mesures de l'attache soudée (§5.5.1) : la même référence que le défi du lot F, pour que les deux motifs restent lisibles ligne à ligne.</summary>
+    /// <summary>Mesures de l'attache soudée (§5.5.1) : la même référence que le défi, pour que les deux motifs restent lisibles ligne à ligne.</summary>
     private static string DetailAttache(
         ContexteRelaisSession contexte, IReadOnlyDictionary<string, double> rttsControleur, string attache)
     {

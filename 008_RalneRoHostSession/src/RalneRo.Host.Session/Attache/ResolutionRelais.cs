@@ -10,15 +10,15 @@ namespace RalneRo.Host.Session.Attache;
 /// l'autre (§5.6), partage — la priorité du serveur personnalisé, la liste signée et
 /// la boucle de surveillance sont ses règles. L'attache est une source de candidats
 /// comme la mesure des deux côtés : le service ne sait rien du disque et maintient son
-/// propre défi du lot F via <see cref="SignalerResultat"/>.
+/// propre défi via <see cref="SignalerResultat"/>.
 /// </summary>
 public interface IResolutionRelais
 {
     /// <summary>
     /// Choisit l'URL de relais pour une session ; relais direct (chaîne vide) si la
     /// liste est injoignable sans FORCEPROXY. <paramref name="motif"/> porte la
-    /// signature (carnet du lot F : arbitrage in-session) ; la résolution est un
-    /// contrat complet, boîte à outils comprise (lot H).
+    /// signature (carnet : arbitrage in-session) ; la résolution est un
+    /// contrat complet, boîte à outils comprise.
     /// </summary>
     Task<string> ResoudreAsync(
         string serveurPersonnalise,
@@ -27,9 +27,9 @@ public interface IResolutionRelais
         CancellationToken annulation);
 
     /// <summary>Signale le verdict de la session : relais défaillant → incrément du
-    /// défi du lot F, le contrôleur n'est jamais confronté aux listes qui divergent
+    /// défi, le contrôleur n'est jamais confronté aux listes qui divergent
     /// (prestataire de service, rôle 4). L'engagement persisté avant la 13/14 n'est
-    /// pas remis en cause : le lot F tranche au prochain Resolve(). Durée inconnue à
+    /// pas remis en cause : le choix se tranche au prochain <see cref="ResoudreAsync"/>. Durée inconnue à
     /// la connexion : l'hôte signale d'abord la RTT bruitée du Hello (sa signature de
     /// repli), puis la RTT corrigée du run.</summary>
     void SignalerResultat(string relais, bool connecte);
@@ -44,6 +44,6 @@ public interface IResolutionRelais
         System.Func<int> controleursLocaux,
         CancellationToken annulation);
 
-    /// <summary>Suspend pour un relais connu aveugle (cheville absente de la couronne) : le défi du lot F ne se retourne pas face à un relais qu'il n'atteint pas (§5.6, rôle 4 — suspension, pas increment du défi).</summary>
+    /// <summary>Suspend pour un relais connu aveugle (cheville absente de la couronne) : le défi ne se retourne pas face à un relais qu'il n'atteint pas (§5.6, rôle 4 — suspension, pas increment du défi).</summary>
     void SignalerVidage(string relais) { }
 }

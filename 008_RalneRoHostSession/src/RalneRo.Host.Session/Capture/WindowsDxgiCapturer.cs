@@ -428,11 +428,11 @@ public sealed class WindowsDxgiCapturer : IDisposable
         }
 
         // Trame identique : la précédente est rendue, le tampon neuf retourne en réserve.
-        if (dup.Derniere is { } videe && videe.Width == width && videe.Height == height
-            && videe.Bgra.AsSpan().SequenceEqual(data))
+        if (dup.Derniere is { } precedente && precedente.Width == width && precedente.Height == height
+            && precedente.Bgra.AsSpan().SequenceEqual(data))
         {
             dup.Reserve = data;
-            return videe;
+            return precedente;
         }
         dup.Reserve = dup.Derniere is { Bgra.Length: var libre } && libre == tailleTrame ? dup.Derniere.Bgra : null;
         return dup.Derniere = new CapturedScreen(width, height, data) { Version = VersionsCapture.Suivante() };

@@ -21,7 +21,7 @@ internal sealed class AiguillageClavierJeu
         a.FenetrePeutEnvoyer(0x41);
         a.Traiter(0xA2, true);               // VK_LCONTROL
         a.Traiter(0xA4, true);               // VK_LMENU (Alt)
-        a.Traiter(0x46, true);               // VK_F → BasculerPleinEcran
+        a.Traiter(VkF, true);                // VK_F → BasculerPleinEcran
         a.Traiter(0x41, true);               // VK_A
         a.Traiter(0x41, true);               // répétition automatique
         a.Traiter(0x41, false);

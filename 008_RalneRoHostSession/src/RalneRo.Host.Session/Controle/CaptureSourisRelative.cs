@@ -178,14 +178,14 @@ internal sealed class CaptureSourisRelative : IDisposable
         var taille = (uint)_tampon.Length;
         var octets = GetRawInputData(donnees, RidInput, _tampon, ref taille, (uint)entete);
         if (octets == uint.MaxValue || octets < entete + 20) return null;
-        var texte = _tampon.AsSpan(0, (int)octets);
-        var type = BinaryPrimitives.ReadUInt32LittleEndian(texte);
+        var brut = _tampon.AsSpan(0, (int)octets);
+        var type = BinaryPrimitives.ReadUInt32LittleEndian(brut);
         if (type != TypeSouris) return null;
-        var gauche = texte[entete..];
+        var souris = brut[entete..];
         // RAWMOUSE : indicateurs en tête, puis déplacements X / Y aux décalages 12 et 16.
-        var indicateurs = BinaryPrimitives.ReadUInt16LittleEndian(gauche);
-        var posX = BinaryPrimitives.ReadInt32LittleEndian(gauche[12..]);
-        var posY = BinaryPrimitives.ReadInt32LittleEndian(gauche[16..]);
+        var indicateurs = BinaryPrimitives.ReadUInt16LittleEndian(souris);
+        var posX = BinaryPrimitives.ReadInt32LittleEndian(souris[12..]);
+        var posY = BinaryPrimitives.ReadInt32LittleEndian(souris[16..]);
         if ((indicateurs & DeplacementAbsolu) == 0)
             return (posX, posY);
 

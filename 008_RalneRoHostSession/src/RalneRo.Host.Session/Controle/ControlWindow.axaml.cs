@@ -393,7 +393,7 @@ public partial class ControlWindow : Window
     {
         Debrancher(entree);
         Onglets.Items.Remove(entree.Onglet);
-        ((TabItem)entree.Onglet).Content = null; // la vue ne doit plus être enfant d'onglet
+        entree.Onglet.Content = null; // la vue ne doit plus être enfant d'onglet
 
         cible.Accueillir(entree.Vue, entree.Nom, entree.Precision, index);
 

@@ -10,7 +10,7 @@ using SharedResourceFlags = Vortice.DXGI.SharedResourceFlags;
 namespace RalneRo.Host.Session.Controle;
 
 /// <summary>
-/// Décodeur qui livre directement des textures GPU partagées (doc 45). Le
+/// Décodeur qui livre directement des textures GPU partagées. Le
 /// décodage libavcodec se fait comme d'habitude, puis la surface D3D11 du
 /// décodeur est convertie NV12 → BGRA par le VideoProcessor — chemin direct de
 /// la carte vidéo, sans lecture CPU — dans deux textures partagées que le shell
@@ -259,7 +259,7 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
         {
             return;
         }
-        // La sortie reste en RGB Rec. 709 plage complète (doc 43) ; la source
+        // La sortie reste en RGB Rec. 709 plage complète ; la source
         // suit l'espace annoncé par le décodeur.
         var source = couleurs.Bt709
             ? (couleurs.PlageComplete ? ColorSpaceType.YcbcrFullG22LeftP709 : ColorSpaceType.YcbcrStudioG22LeftP709)
@@ -272,8 +272,8 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
     /// Entrée de la conversion : soit directement la surface du décodeur — aucun
     /// copie — soit une texture intermédiaire du même périphérique si le pilote
     /// refuse cette vue (format NV12 du décodeur). Dans les deux cas la copie
-    /// éventuelle reste GPU vers GPU, aucune lecture CPU — repli plancher de la
-    /// doc 45. Le refus est mis en cache : ensuite, plus de tentative.
+    /// éventuelle reste GPU vers GPU, aucune lecture CPU — repli plancher.
+    /// Le refus est mis en cache : ensuite, plus de tentative.
     /// </summary>
     private ID3D11VideoProcessorInputView VueEntree(nint texture, int tranche)
     {
@@ -311,7 +311,7 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
 
     private void CreerIntermediaire(Texture2DDescription origine)
     {
-        SharpGenException? denierRefus = null;
+        SharpGenException? dernierRefus = null;
         // Plusieurs jeux de liaisons sont essayés dans l'ordre : le premier que
         // le pilote accepte pour la vue d'entrée est retenu.
         foreach (var liaison in new[] { BindFlags.ShaderResource | BindFlags.RenderTarget, BindFlags.ShaderResource, BindFlags.RenderTarget })
@@ -345,9 +345,9 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
                     "Rendu GPU direct : copie intermédiaire {Format} ({Options}).", origine.Format, liaison);
                 return;
             }
-            catch (SharpGenException refus) { creee?.Dispose(); denierRefus = refus; }
+            catch (SharpGenException refus) { creee?.Dispose(); dernierRefus = refus; }
         }
-        throw denierRefus!;
+        throw dernierRefus!;
     }
 
     private ID3D11VideoProcessorInputView VueDirecte(nint texture, int tranche)
@@ -471,7 +471,7 @@ internal sealed class DecodeurVideoDirect : IDecodeurVideo
             {
                 // Poignée NT : CreateSharedHandle (IDXGIResource1).
                 using var resource1 = _texture.QueryInterface<IDXGIResource1>();
-                Poignee = resource1.CreateSharedHandle(null, (SharedResourceFlags)SharedResourceFlags.Read, null);
+                Poignee = resource1.CreateSharedHandle(null, SharedResourceFlags.Read, null);
             }
             else
             {

@@ -138,7 +138,7 @@ public sealed class LecteurWaveOut : ILecteurAudio, IDisposable
             return;
         }
 
-        var taillePentete = Marshal.SizeOf<WaveHdr>();
+        var tailleEntete = Marshal.SizeOf<WaveHdr>();
         var offsetDrapeaux = (int)Marshal.OffsetOf<WaveHdr>("Drapeaux");
 
         var entetes = new nint[Tampons];
@@ -150,11 +150,11 @@ public sealed class LecteurWaveOut : ILecteurAudio, IDisposable
             for (var i = 0; i < Tampons; i++)
             {
                 var donnees = Marshal.AllocHGlobal(OctetsParTrame);
-                entetes[i] = Marshal.AllocHGlobal(taillePentete);
+                entetes[i] = Marshal.AllocHGlobal(tailleEntete);
                 Marshal.StructureToPtr(new WaveHdr { Donnees = donnees, Longueur = OctetsParTrame }, entetes[i], false);
-                waveOutPrepareHeader(sortie, entetes[i], taillePentete);
+                waveOutPrepareHeader(sortie, entetes[i], tailleEntete);
                 Remplir(source, tampon, pcm, donnees);
-                waveOutWrite(sortie, entetes[i], taillePentete);
+                waveOutWrite(sortie, entetes[i], tailleEntete);
             }
 
             while (!_arret)
@@ -167,7 +167,7 @@ public sealed class LecteurWaveOut : ILecteurAudio, IDisposable
                     // Le tampon a joué : on le remplit et on le rend aussitôt.
                     var donnees = Marshal.ReadIntPtr(entete);
                     Remplir(source, tampon, pcm, donnees);
-                    waveOutWrite(sortie, entete, taillePentete);
+                    waveOutWrite(sortie, entete, tailleEntete);
                 }
             }
         }
@@ -177,7 +177,7 @@ public sealed class LecteurWaveOut : ILecteurAudio, IDisposable
             foreach (var entete in entetes)
             {
                 if (entete == nint.Zero) continue;
-                waveOutUnprepareHeader(sortie, entete, taillePentete);
+                waveOutUnprepareHeader(sortie, entete, tailleEntete);
                 Marshal.FreeHGlobal(Marshal.ReadIntPtr(entete));
                 Marshal.FreeHGlobal(entete);
             }

@@ -21,10 +21,10 @@ public partial class LimiteSessionDialog : Window
         FermerButton.Click += OnFermer;
         ReconnecterButton.Click += OnReconnecter;
         Opened += Ouvert;
-        KeyDown += OffresPreview;
+        KeyDown += SurToucheEnfoncee;
     }
 
-    private void Ouvert(object? a, EventArgs b)
+    private void Ouvert(object? sender, EventArgs e)
     {
         CibleText.Text = string.IsNullOrEmpty(MachineId) ? "" : "Machine " + MainWindow.FormaterId(MachineId);
 
@@ -36,16 +36,16 @@ public partial class LimiteSessionDialog : Window
         ReconnecterButton.Focus();
     }
 
-    private void OffresPreview(object? a, KeyEventArgs e)
+    private void SurToucheEnfoncee(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape) Close(false);
     }
 
-    private void OnReconnecter(object? a, RoutedEventArgs b) => Close(true);
+    private void OnReconnecter(object? sender, RoutedEventArgs e) => Close(true);
 
-    private void OnFermer(object? a, RoutedEventArgs b) => Close(false);
+    private void OnFermer(object? sender, RoutedEventArgs e) => Close(false);
 
-    private async void OnOffres(object? a, RoutedEventArgs b)
+    private async void OnOffres(object? sender, RoutedEventArgs e)
     {
         try
         {

@@ -60,7 +60,7 @@ public sealed class RedirectionManette : IDisposable
 
     public void Activer(bool actif)
     {
-        Thread? a_joindre = null;
+        Thread? aJoindre = null;
         lock (_verrou)
         {
             if (actif == _actif) return;
@@ -71,13 +71,13 @@ public sealed class RedirectionManette : IDisposable
                 _fil.Start();
                 return;
             }
-            a_joindre = _fil;
+            aJoindre = _fil;
             _fil = null;
         }
 
-        if (a_joindre is null) return;
+        if (aJoindre is null) return;
         // Hors du verrou : le fil pourrait en avoir besoin à l'instant où on le coupe.
-        a_joindre.Join(TimeSpan.FromSeconds(1));
+        aJoindre.Join(TimeSpan.FromSeconds(1));
         Terminer();
     }
 

@@ -44,7 +44,7 @@ public sealed class RepondeurDecouverte : IDisposable
     {
         _identite = identite ?? throw new ArgumentNullException(nameof(identite));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _ecoute = ecoute ?? new IPEndPoint(IPAddress.Any, 26996);
+        _ecoute = ecoute ?? new IPEndPoint(IPAddress.Any, DecouverteLocale.Port);
     }
 
     // Port effectivement lié (0 tant que rien n'écoute).

@@ -20,7 +20,7 @@ public static class AutostartManager
 
     // Masques d'accès (winreg.h).
     private const uint KeyRead = 0x00020019;
-    private const uint KeySetDefine = 0x00020006;
+    private const uint KeyWrite = 0x00020006;
     private const uint RegSz = 1;
 
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -83,7 +83,7 @@ public static class AutostartManager
             throw new InvalidOperationException("Le chemin de l'exécutable courant est indisponible.");
         }
 
-        OuvrirCle(KeySetDefine, out nint cle);
+        OuvrirCle(KeyWrite, out nint cle);
         try
         {
             // Chemin entre guillemets (espaces), octets terminateur UTF-16 compris.
@@ -134,7 +134,7 @@ public static class AutostartManager
     {
         try
         {
-            OuvrirCle(KeySetDefine, out nint cle);
+            OuvrirCle(KeyWrite, out nint cle);
             try
             {
                 RegDeleteValueW(cle, NomValeur);

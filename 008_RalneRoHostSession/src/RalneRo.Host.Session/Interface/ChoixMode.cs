@@ -4,7 +4,7 @@ using RalneRo.Host.Session.Identity;
 namespace RalneRo.Host.Session.Interface;
 
 /// <summary>
-/// Mode de l'application (MPM-11) lu sur la ligne de commande : <c>--interface</c>,
+/// Mode de l'application lu sur la ligne de commande : <c>--interface</c>,
 /// <c>--agent</c>, <c>--interface-et-agent</c>. Sans l'un d'eux, le choix enregistré
 /// dans le dossier d'état (<see cref="NomFichier"/>, un de ces mots sans tirets)
 /// l'emporte ; sans choix, l'interface et l'agent tournent ensemble.

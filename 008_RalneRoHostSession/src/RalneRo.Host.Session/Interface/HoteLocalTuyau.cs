@@ -148,7 +148,7 @@ public sealed partial class HoteLocalTuyau : IHoteLocal, IDisposable
         return DemanderAsync(new MessageInterface
         {
             M = "declarerSessionsSortantes",
-            Nombre = Math.Min(nombre, 1000),
+            Nombre = Math.Min(nombre, MethodesInterface.SessionsSortantesMax),
         }, ct);
     }
 
@@ -236,7 +236,7 @@ public sealed partial class HoteLocalTuyau : IHoteLocal, IDisposable
         }
 
         using var ecrivain = new EcrivainLignes(tuyau);
-        var lecteur = new LecteurLignes(tuyau, 4 * 1024 * 1024);
+        var lecteur = new LecteurLignes(tuyau, ContratInterface.TailleMaxLigne);
 
         await ecrivain.EcrireAsync(new MessageInterface { T = "bonjour", VersionExe = VersionApplication.Courte }, ct);
 

@@ -133,7 +133,7 @@ public sealed class ServeurInterface : IDisposable
                 }
 
                 using var ecrivain = new EcrivainLignes(tuyau);
-                var lecteur = new LecteurLignes(tuyau, 4194304);
+                var lecteur = new LecteurLignes(tuyau, ContratInterface.TailleMaxLigne);
                 var notifications = new NotificationsClient(this, ecrivain);
                 if (!await PoigneeDeMainAsync(lecteur, ecrivain, notifications, fin.Token))
                     return;
@@ -201,8 +201,8 @@ public sealed class ServeurInterface : IDisposable
         if (premier?.T != "bonjour")
         {
             var motif = premier is null
-                ? $"version {version} du canal local, l'agent parle la version {1}"
-                : $"premier message « {premier.T} » au lieu de « {"bonjour"} »";
+                ? $"version {version} du canal local, l'agent parle la version {ContratInterface.Version}"
+                : $"premier message « {premier.T} » au lieu de « {TypesMessage.Bonjour} »";
             _journal.LogWarning("Canal de l'interface : client refusé ({Motif}).", motif);
             await ecrivain.EcrireAsync(new MessageInterface
             {
@@ -314,7 +314,7 @@ public sealed class ServeurInterface : IDisposable
                 await _hote.EcrireFichierEtatAsync(fichier, requete.Texte, ct);
                 return reponse;
             case "declarerSessionsSortantes":
-                if (requete.Nombre is not { } nombre || nombre < 0 || nombre > 1000)
+                if (requete.Nombre is not { } nombre || nombre < 0 || nombre > MethodesInterface.SessionsSortantesMax)
                     throw Argument("nombre");
                 await DeclarerSortantesAsync(client, nombre, ct);
                 return reponse;

@@ -147,7 +147,7 @@ public sealed class BibliothequeHote
             jeux = ordonnes;
 
             // Le catalogue est limité : les jeux au-delà ne sont pas annoncés.
-            const int max = 1000;
+            const int max = ProtocolLimits.MaxJeuxSalon;
             if (jeux.Count > max)
             {
                 _logger.LogWarning("Mode Salon : {Nombre} jeux trouvés, catalogue limité aux {Max} premiers.",
@@ -257,7 +257,7 @@ public sealed class BibliothequeHote
     private static uint CalculerVersion(IReadOnlyList<JeuInventorie> jeux,
         Dictionary<string, (JeuInventorie Jeu, uint Empreinte)> parId, string? enCours)
     {
-        uint valeur = 2166136261u;
+        uint valeur = Fnv.Depart;
         foreach (var jeu in jeux)
         {
             valeur = Fnv.Ajouter(valeur, jeu.Id);

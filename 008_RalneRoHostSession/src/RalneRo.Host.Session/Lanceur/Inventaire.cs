@@ -50,11 +50,11 @@ public static class Inventaire
         // Les caractères de contrôle C0 et DEL deviennent une espace ; les
         // caractères au-delà ne sont pas touchés, pour garder les titres
         // écrits dans d'autres alphabets.
-        var brut2 = brut.Trim();
-        var sb = new StringBuilder(brut2.Length);
-        for (var i = 0; i < brut2.Length; i++)
+        var texte = brut.Trim();
+        var sb = new StringBuilder(texte.Length);
+        for (var i = 0; i < texte.Length; i++)
         {
-            var c = brut2[i];
+            var c = texte[i];
             sb.Append(c < ' ' || c == '\u007F' ? ' ' : c);
         }
         var propre = sb.ToString().Trim();

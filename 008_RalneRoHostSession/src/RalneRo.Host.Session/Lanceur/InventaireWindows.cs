@@ -20,7 +20,7 @@ public static class InventaireWindows
         var steam = DossierSteam();
         var sources = new List<IInventaireJeux>
         {
-            // Titres que Steam lance sous un autre nom d'exécutable.
+            // Le bureau, et Steam Big Picture si Steam est présent.
             new SourceSpeciale(() => steam is not null && Directory.Exists(steam)),
         };
         if (steam is not null)

@@ -191,14 +191,14 @@ public sealed class JaquettesSteamEnLigne : ISourceJaquettesEnLigne
     internal static string Normaliser(string titre)
     {
         var decompose = titre.Normalize(NormalizationForm.FormD);
-        var c = new StringBuilder(decompose.Length);
+        var sortie = new StringBuilder(decompose.Length);
         foreach (var lettre in decompose)
         {
             if (char.IsLetterOrDigit(lettre) && CharUnicodeInfo.GetUnicodeCategory(lettre) != UnicodeCategory.NonSpacingMark)
             {
-                c.Append(char.ToLowerInvariant(lettre));
+                sortie.Append(char.ToLowerInvariant(lettre));
             }
         }
-        return c.ToString();
+        return sortie.ToString();
     }
 }

@@ -28,7 +28,7 @@ public sealed class ReductionJaquetteWindows : IReductionJaquette
             using var source = new MemoryStream(File.ReadAllBytes(chemin));
             using var image = Image.FromStream(source, useEmbeddedColorManagement: false, validateImageData: true);
             var recadrage = Recadrage(image.Width, image.Height);
-            using var jaquette = new Bitmap(300, 450, PixelFormat.Format24bppRgb);
+            using var jaquette = new Bitmap(Jaquettes.Largeur, Jaquettes.Hauteur, PixelFormat.Format24bppRgb);
             using (var graphique = Graphics.FromImage(jaquette))
             {
                 graphique.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -38,7 +38,7 @@ public sealed class ReductionJaquetteWindows : IReductionJaquette
                 attributs.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);
                 graphique.DrawImage(
                     image,
-                    new Rectangle(0, 0, 300, 450),
+                    new Rectangle(0, 0, Jaquettes.Largeur, Jaquettes.Hauteur),
                     recadrage.X,
                     recadrage.Y,
                     recadrage.Width,

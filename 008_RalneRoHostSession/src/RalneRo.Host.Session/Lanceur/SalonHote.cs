@@ -78,7 +78,7 @@ internal sealed class SalonHote : IDisposable
         _resolution = new ResolutionAssortie(() => Affichage(), logger, resolutionAssortie, modeChange);
     }
 
-    /// <summary>État courant de la résolution assortie (R11).</summary>
+    /// <summary>État courant de la résolution assortie.</summary>
     public bool ResolutionAssortieActive => _resolution.Actif;
 
     /// <summary>Résolution assortie du poste (tests).</summary>
@@ -93,7 +93,7 @@ internal sealed class SalonHote : IDisposable
     }
 
     /// <summary>
-    /// Bascule la résolution assortie (R11). L'appelant peut se brancher depuis
+    /// Bascule la résolution assortie. L'appelant peut se brancher depuis
     /// n'importe quel fil.
     /// </summary>
     /// <remarks>
@@ -107,7 +107,7 @@ internal sealed class SalonHote : IDisposable
     }
 
     /// <summary>
-    /// L'écran réclamé par un contrôleur (R14), transmis à la résolution
+    /// L'écran réclamé par un contrôleur, transmis à la résolution
     /// assortie pour ce visionneur.
     /// </summary>
     public void DefinirEcran(string viewerId, EcranControleur? ecran)
@@ -214,7 +214,7 @@ internal sealed class SalonHote : IDisposable
             _refusJournalises.Remove(viewerId);
         }
 
-        // Son départ est signalé à la résolution assortie (R11).
+        // Son départ est signalé à la résolution assortie.
         HorsBoucle(() => _resolution.ControleurParti(viewerId));
     }
 
@@ -241,7 +241,7 @@ internal sealed class SalonHote : IDisposable
     }
 
     /// <summary>
-    /// Oublie tous les contrôleurs quand plus aucun n'est branché (R13) et rend
+    /// Oublie tous les contrôleurs quand plus aucun n'est branché et rend
     /// la résolution assortie.
     /// </summary>
     public void FermerTout()
@@ -422,7 +422,7 @@ internal sealed class SalonHote : IDisposable
     }
 
     /// <summary>
-    /// L'annuaire des jaquettes a changé (R21) : les échecs des jaquettes en
+    /// L'annuaire des jaquettes a changé : les échecs des jaquettes en
     /// ligne sont oubliés.
     /// </summary>
     public void SourcesJaquettesChangees()
@@ -434,7 +434,7 @@ internal sealed class SalonHote : IDisposable
     }
 
     /// <summary>
-    /// Des jaquettes en ligne sont arrivées (R21) : la bibliothèque est
+    /// Des jaquettes en ligne sont arrivées : la bibliothèque est
     /// actualisée et l'état courant diffusé aux contrôleurs abonnés.
     /// </summary>
     private void SurJaquettesArrivees()
@@ -468,7 +468,7 @@ internal sealed class SalonHote : IDisposable
                 _bibliotheque?.DefinirEnCours(suivi.Jeu?.Id);
 
             // Le jeu ferme (ou plante) : la résolution assortie est rendue
-            // avant la diffusion (R11).
+            // avant la diffusion.
             if (changements.Any(c => c.Etat is EtatJeuSalon.Termine or EtatJeuSalon.Echec))
                 _resolution.Rendre("fin du jeu");
 

@@ -127,7 +127,7 @@ public sealed class SuiviJeu
         }
 
         var produits = new List<EtatJeu>();
-        var premierPlanTentePar = false;
+        var tenterPremierPlan = false;
         lock (_verrou)
         {
             if (!ReferenceEquals(_jeu, jeu)) return [];
@@ -177,10 +177,10 @@ public sealed class SuiviJeu
                 && _tentativesPremierPlan < TentativesPremierPlan)
             {
                 _tentativesPremierPlan++;
-                premierPlanTentePar = true;
+                tenterPremierPlan = true;
             }
         }
-        if (premierPlanTentePar && _processus.MettreAuPremierPlan(pids))
+        if (tenterPremierPlan && _processus.MettreAuPremierPlan(pids))
         {
             lock (_verrou) _premierPlanTente = true;
             _logger.LogInformation("Mode Salon : « {Titre} » passé au premier plan.", jeu.Titre);

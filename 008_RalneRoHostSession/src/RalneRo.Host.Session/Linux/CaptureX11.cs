@@ -102,13 +102,13 @@ internal sealed partial class CaptureX11 : IScreenCapturer, IDisposable
         if (_shm && PreparerShm(largeur, hauteur))
         {
             X11.DerniereErreur = 0;
-            if (X11.ShmGetImage(_dpy, _racine, _image, m.X, m.Y, ulong.MaxValue) == 0)
+            if (X11.ShmGetImage(_dpy, _racine, _image, m.X, m.Y, X11.AllPlanes) == 0)
                 throw new InvalidOperationException($"XShmGetImage refusé (erreur X {X11.DerniereErreur})");
             image = _image;
         }
         else
         {
-            image = X11.GetImage(_dpy, _racine, m.X, m.Y, (uint)largeur, (uint)hauteur, ulong.MaxValue, 2);
+            image = X11.GetImage(_dpy, _racine, m.X, m.Y, (uint)largeur, (uint)hauteur, X11.AllPlanes, X11.ZPixmap);
             if (image == 0)
                 throw new InvalidOperationException($"XGetImage refusé (erreur X {X11.DerniereErreur})");
             aRecuperer = true;
@@ -139,11 +139,11 @@ internal sealed partial class CaptureX11 : IScreenCapturer, IDisposable
     /// </summary>
     private static unsafe void Copier(nint image, int largeur, int hauteur, byte[] destination)
     {
-        if (Marshal.ReadInt32(image, 48) != 32)
+        if (Marshal.ReadInt32(image, X11.XImageBitsParPixel) != 32)
             throw new InvalidOperationException(
-                $"format d'écran non pris en charge ({Marshal.ReadInt32(image, 48)} bits par pixel, 32 attendus)");
-        var rangee = Marshal.ReadInt32(image, 44);
-        var source = (byte*)Marshal.ReadIntPtr(image, 16);
+                $"format d'écran non pris en charge ({Marshal.ReadInt32(image, X11.XImageBitsParPixel)} bits par pixel, 32 attendus)");
+        var rangee = Marshal.ReadInt32(image, X11.XImageOctetsParLigne);
+        var source = (byte*)Marshal.ReadIntPtr(image, X11.XImageData);
         var largeurCible = largeur * 4;
         fixed (byte* cible = destination)
         {
@@ -170,11 +170,11 @@ internal sealed partial class CaptureX11 : IScreenCapturer, IDisposable
         Marshal.StructureToPtr(new X11.SegmentShm(), _segment, false);
         var image = X11.ShmCreateImage(
             _dpy, X11.DefaultVisual(_dpy, _ecran), (uint)X11.DefaultDepth(_dpy, _ecran),
-            2, 0, _segment, (uint)largeur, (uint)hauteur);
+            X11.ZPixmap, 0, _segment, (uint)largeur, (uint)hauteur);
         if (image == 0) return AbandonnerShm("XShmCreateImage refusé");
-        var rangee = Marshal.ReadInt32(image, 44);
+        var rangee = Marshal.ReadInt32(image, X11.XImageOctetsParLigne);
         // IPC_PRIVATE, IPC_CREAT | 0600
-        var id = X11.ShmGet(0, (nuint)rangee * (nuint)hauteur, 0x380);
+        var id = X11.ShmGet(X11.IpcPrivate, (nuint)rangee * (nuint)hauteur, 0x380);
         if (id < 0)
         {
             Detruire(image);
@@ -184,24 +184,24 @@ internal sealed partial class CaptureX11 : IScreenCapturer, IDisposable
         if (adresse == new nint(-1))
         {
             // 0 = IPC_RMID
-            X11.ShmCtl(id, 0, 0);
+            X11.ShmCtl(id, X11.IpcRmid, 0);
             Detruire(image);
             return AbandonnerShm("shmat refusé");
         }
         Marshal.StructureToPtr(
             new X11.SegmentShm { Id = id, Adresse = adresse, LectureSeule = 0 }, _segment, false);
-        Marshal.WriteIntPtr(image, 16, adresse);
+        Marshal.WriteIntPtr(image, X11.XImageData, adresse);
         // Les erreurs sont asynchrones : XSync fait remonter un refus de XShmAttach.
         X11.DerniereErreur = 0;
         X11.ShmAttach(_dpy, _segment);
         X11.Sync(_dpy, 0);
         // La marque de suppression est posée quelle que soit l'issue : sinon le segment fuit
         // au prochain crash.
-        X11.ShmCtl(id, 0, 0);
+        X11.ShmCtl(id, X11.IpcRmid, 0);
         if (X11.DerniereErreur != 0)
         {
             X11.ShmDt(adresse);
-            Marshal.WriteIntPtr(image, 16, 0);
+            Marshal.WriteIntPtr(image, X11.XImageData, 0);
             Detruire(image);
             return AbandonnerShm($"XShmAttach refusé (erreur X {X11.DerniereErreur})");
         }
@@ -226,7 +226,7 @@ internal sealed partial class CaptureX11 : IScreenCapturer, IDisposable
             X11.ShmDetach(_dpy, _segment);
             X11.Sync(_dpy, 0);
             X11.ShmDt(Marshal.PtrToStructure<X11.SegmentShm>(_segment).Adresse);
-            Marshal.WriteIntPtr(_image, 16, 0);
+            Marshal.WriteIntPtr(_image, X11.XImageData, 0);
             Detruire(_image);
             _image = 0;
         }

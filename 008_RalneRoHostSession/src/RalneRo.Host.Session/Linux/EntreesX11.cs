@@ -75,7 +75,7 @@ internal sealed class EntreesX11 : IInputSimulator, IDisposable
 
     public void AppliquerBoutonSouris(MouseButtonButton bouton, bool enfonce)
     {
-        var bouton_x11 = bouton switch
+        var boutonX11 = bouton switch
         {
             MouseButtonButton.Right => 3u,
             MouseButtonButton.Middle => 2u,
@@ -85,9 +85,9 @@ internal sealed class EntreesX11 : IInputSimulator, IDisposable
         };
         lock (_verrou)
         {
-            X11.TestFakeButtonEvent(_dpy, bouton_x11, enfonce ? 1 : 0, 0);
+            X11.TestFakeButtonEvent(_dpy, boutonX11, enfonce ? 1 : 0, 0);
             if (Trace)
-                _logger.LogInformation("Entrées X11 : bouton {Bouton} {Etat}.", bouton_x11, enfonce ? "enfoncé" : "relâché");
+                _logger.LogInformation("Entrées X11 : bouton {Bouton} {Etat}.", boutonX11, enfonce ? "enfoncé" : "relâché");
             X11.Flush(_dpy);
             if (enfonce)
                 _boutons.Add(bouton);

@@ -58,7 +58,7 @@ internal sealed partial class PressePapiersX11 : IPressePapiersLocal
         _clipboard = Atome("CLIPBOARD");
         _targets = Atome("TARGETS");
         _utf8 = Atome("UTF8_STRING");
-        _string = (nuint)SelectionNotify;
+        _string = (nuint)31;
         _atom = (nuint)4;
         _text = Atome("TEXT");
         _uriList = Atome("text/uri-list");
@@ -205,12 +205,12 @@ internal sealed partial class PressePapiersX11 : IPressePapiersLocal
         var demandeur = (nuint)Marshal.ReadIntPtr(ev, 40);
         var selection = (nuint)Marshal.ReadIntPtr(ev, 48);
         var cible = (nuint)Marshal.ReadIntPtr(ev, 56);
-        var proprieete = (nuint)Marshal.ReadIntPtr(ev, 64);
+        var propriete = (nuint)Marshal.ReadIntPtr(ev, 64);
         var temps = (nuint)Marshal.ReadIntPtr(ev, 72);
-        if (proprieete == 0)
-            proprieete = cible; // client ancien : propriété absente = cible convenue
+        if (propriete == 0)
+            propriete = cible; // client ancien : propriété absente = cible convenue
 
-        var ok = selection == _clipboard && Servir(demandeur, cible, proprieete);
+        var ok = selection == _clipboard && Servir(demandeur, cible, propriete);
 
         var reponse = Marshal.AllocHGlobal(TailleEvenement);
         try
@@ -222,7 +222,7 @@ internal sealed partial class PressePapiersX11 : IPressePapiersLocal
             Marshal.WriteIntPtr(reponse, 32, (nint)demandeur);
             Marshal.WriteIntPtr(reponse, 40, (nint)selection);
             Marshal.WriteIntPtr(reponse, 48, (nint)cible);
-            Marshal.WriteIntPtr(reponse, 56, ok ? (nint)proprieete : nint.Zero); // échec = propriété None
+            Marshal.WriteIntPtr(reponse, 56, ok ? (nint)propriete : nint.Zero); // échec = propriété None
             Marshal.WriteIntPtr(reponse, 64, (nint)temps);
             XSendEvent(_dpy, demandeur, 0, 0, reponse);
             X11.Flush(_dpy);

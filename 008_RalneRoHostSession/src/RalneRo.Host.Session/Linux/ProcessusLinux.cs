@@ -61,9 +61,9 @@ internal sealed partial class ProcessusLinux : IProcessusJeux
     /// Unix en .exe (/home/…/EOSOverlay-Win64-Shipping.exe) ou un chemin Z:
     /// (Z:\…\AssaultCube.exe), ramené en forme Unix. Renvoie null sinon.
     /// </summary>
-    internal static string? ImageWindows(string lignePalNulle)
+    internal static string? ImageWindows(string ligneCommande)
     {
-        var exe = lignePalNulle.Split('\0', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
+        var exe = ligneCommande.Split('\0', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
         if (exe.Length > 3 && exe[0] is 'Z' or 'z' && exe[1] == ':' && exe[2] == '\\')
         {
             return exe[2..].Replace('\\', '/');

@@ -56,7 +56,7 @@ internal sealed class SourceEvdev : ISourceManettes
 
         public static unsafe ManetteEvdev? Ouvrir(string chemin)
         {
-            int fd = Natif.Ouvrir(chemin, 0x802); // O_RDWR | O_NONBLOCK
+            int fd = Natif.Ouvrir(chemin, Natif.ORdwr | Natif.ONonbloc); // O_RDWR | O_NONBLOCK
             if (fd < 0) return null;
             byte* type = stackalloc byte[96];
             byte* nom = stackalloc byte[128];
@@ -108,10 +108,10 @@ internal sealed class SourceEvdev : ISourceManettes
         private unsafe void Boucle()
         {
             byte* tampon = stackalloc byte[24];
-            Natif.PollFd psal = new() { Fd = _fd, Evenements = 1 };      // POLLIN
+            Natif.PollFd pollfd = new() { Fd = _fd, Evenements = 1 };      // POLLIN
             while (!_ferme)
             {
-                if (Natif.Poll(&psal, 1, 200) < 0 || (psal.Rendus & 24) != 0) // POLLERR | POLLHUP
+                if (Natif.Poll(&pollfd, 1, 200) < 0 || (pollfd.Rendus & 24) != 0) // POLLERR | POLLHUP
                 {
                     Perdue = true;
                     return;

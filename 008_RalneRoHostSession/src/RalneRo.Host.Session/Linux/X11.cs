@@ -139,7 +139,7 @@ internal static partial class X11
                         int taille = Marshal.SizeOf<InfoMoniteur>();
                         var moniteurs = new List<InfoMoniteur>();
                         for (int i = 0; i < nombre; i++) moniteurs.Add(Marshal.PtrToStructure<InfoMoniteur>(pointeur + i * taille));
-                        foreach (var m in moniteurs.Where(m => m.Largeur > 0 && m.Hauteur > 0).OrderBy(m => m.X).ThenBy(m => m.Y).Take(32))
+                        foreach (var m in moniteurs.Where(m => m.Largeur > 0 && m.Hauteur > 0).OrderBy(m => m.X).ThenBy(m => m.Y).Take(ProtocolLimits.MaxMonitors))
                             resultat.Add(new MonitorInfo(resultat.Count, m.X, m.Y, m.Largeur, m.Hauteur, m.Principal != 0, 0));
                     }
                     finally { RRFreeMonitors(pointeur); }

@@ -139,10 +139,10 @@ internal sealed class LiaisonAgent : WebSocket, IAgentLocal
 
                 // hello, bureau, écrans, RDP&nbsp;: tout ce que l'hôte avait déjà envoyé
                 // au relais est rejoué.
-                foreach (var session in new[] { _hello, _bureau, _ecrans, _rdpReduit })
+                foreach (var trame in new[] { _hello, _bureau, _ecrans, _rdpReduit })
                 {
-                    if (session == null) continue;
-                    await amont.SendAsync(session, WebSocketMessageType.Text, true,
+                    if (trame == null) continue;
+                    await amont.SendAsync(trame, WebSocketMessageType.Text, true,
                         _arret.Token).ConfigureAwait(false);
                 }
 
@@ -290,8 +290,8 @@ internal sealed class LiaisonAgent : WebSocket, IAgentLocal
         if (!VisePrefixeLocal(trame))
             return true;
         if (RoutingHeader.TrySplit(trame, out var vise, out var charge,
-                out var codec, out var sprd, out var fec, out var arq))
-            _local.EnvoyerBinaire(vise, charge, codec, sprd, fec, arq);
+                out var imageCle, out var audio, out var fiable, out var datagramme))
+            _local.EnvoyerBinaire(vise, charge, imageCle, audio, fiable, datagramme);
         return false;
     }
 
@@ -301,7 +301,7 @@ internal sealed class LiaisonAgent : WebSocket, IAgentLocal
     /// </summary>
     private static bool VisePrefixeLocal(ReadOnlySpan<byte> trame)
         => trame.Length > 6 &&
-           (trame[0] == 247 || trame[0] == 248) &&
+           (trame[0] == RoutingHeader.Marqueur || trame[0] == RoutingHeader.MarqueurV2) &&
            trame[1] >= 4 &&
            trame.Slice(2, 4).SequenceEqual("lan-"u8);
 

@@ -77,7 +77,7 @@ public sealed class ServeurLocal : IDisposable
     {
         _identite = identite ?? throw new ArgumentNullException(nameof(identite));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _ecoute = ecoute ?? new IPEndPoint(IPAddress.IPv6Any, 26997);
+        _ecoute = ecoute ?? new IPEndPoint(IPAddress.IPv6Any, AccesLocal.Port);
     }
 
     /// <summary>Port effectivement lié ; 0 tant que le serveur n'a pas réussi à s'exposer.</summary>

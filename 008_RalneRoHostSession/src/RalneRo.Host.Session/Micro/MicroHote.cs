@@ -335,7 +335,7 @@ public sealed class MicroHote : IDisposable
             {
                 sortie = null;
             }
-            else if (sortie == "Micro virtuel RalneRo (pour les applications)")
+            else if (sortie == MicroVirtuelPulse.Valeur)
             {
                 // Le micro virtuel est préparé à chaque flux, puis la voix y
                 // est jouée directement.
@@ -348,7 +348,7 @@ public sealed class MicroHote : IDisposable
                 }
                 else
                 {
-                    sortie = "ralnero_micro";
+                    sortie = MicroVirtuelPulse.Sortie;
                 }
             }
 

@@ -6,7 +6,7 @@ using System.IO.Pipes;
 public interface ISasProvider
 {
     /// <summary>Délègue l'appel à l'agent et renvoie le résultat obtenu.</summary>
-    Task<string> EnvoyerSasAsync(CancellationToken st);
+    Task<string> EnvoyerSasAsync(CancellationToken ct);
 }
 
 /// <summary>Conventions du tuyau de session au service, mutualisées entre client et serveur.</summary>

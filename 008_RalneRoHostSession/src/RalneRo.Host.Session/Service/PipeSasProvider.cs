@@ -12,9 +12,9 @@ public sealed class PipeSasProvider : ISasProvider
     /// <summary>Délai maximal d'échange avec le service.</summary>
     public static readonly TimeSpan Delai = TimeSpan.FromSeconds(3);
 
-    private const byte OCTET_SAS = 83;
-    private const byte ACCUS_OK = 65;
-    private const byte ACCUS_ECHEC = 69;
+    private const byte OCTET_SAS = SasIpc.Requete;
+    private const byte ACCUS_OK = SasIpc.Accord;
+    private const byte ACCUS_ECHEC = SasIpc.Refus;
 
     private readonly string _nomTuyau;
 
@@ -23,10 +23,10 @@ public sealed class PipeSasProvider : ISasProvider
         _nomTuyau = nomTuyau;
     }
 
-    public async Task<string?> EnvoyerSasAsync(CancellationToken st)
+    public async Task<string?> EnvoyerSasAsync(CancellationToken ct)
     {
         try {
-            using var delai = CancellationTokenSource.CreateLinkedTokenSource(st);
+            using var delai = CancellationTokenSource.CreateLinkedTokenSource(ct);
             delai.CancelAfter(Delai);
             using var tuyau = new NamedPipeClientStream(".", _nomTuyau, PipeDirection.InOut, PipeOptions.Asynchronous);
             await tuyau.ConnectAsync(delai.Token);
@@ -40,7 +40,7 @@ public sealed class PipeSasProvider : ISasProvider
                     ACCUS_ECHEC => "Le service RalneRo a refusé l'injection du SAS.",
                     _ => "Réponse inattendue du service RalneRo."
                 };
-        } catch (OperationCanceledException) when (st.IsCancellationRequested) {
+        } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
             throw;
         } catch (OperationCanceledException) {
             return "Le service RalneRo n'a pas répondu à temps pour le SAS.";

@@ -196,12 +196,12 @@ public sealed class NegociationCodec
         if (_enAttenteAnnonce.Count == 0)
             return;
         var maintenant = _horloge();
-        foreach (var (taggeId, depuis) in _enAttenteAnnonce.ToArray())
+        foreach (var (viewerId, depuis) in _enAttenteAnnonce.ToArray())
         {
             if (maintenant - depuis >= DelaiAnnonce)
             {
-                _enAttenteAnnonce.Remove(taggeId);
-                _decodeurs[taggeId] = DecodeursParDefaut;
+                _enAttenteAnnonce.Remove(viewerId);
+                _decodeurs[viewerId] = DecodeursParDefaut;
             }
         }
     }

@@ -1554,20 +1554,20 @@ public sealed class StreamingEngine : IDisposable
     private void TraiterBinaire(byte[] paquet)
     {
         _bureau.AccorderThread();
-        if (!_canaux.TraiterBinaire(paquet, out var message, out var viewerId, out var flux, out var numero)
+        if (!_canaux.TraiterBinaire(paquet, out var message, out var viewerId, out var flux, out var trous)
             || message is null)
             return;
 
         switch (message)
         {
             case TunnelEcouteMessage or TunnelOuvertureMessage or TunnelDonneesMessage or TunnelEtatMessage:
-                _tunnels.Recevoir(viewerId, message, flux, numero);
+                _tunnels.Recevoir(viewerId, message, flux, trous);
                 return;
             case ManetteMessage manette:
                 _manettes.Recevoir(viewerId, manette, flux);
                 return;
             case MicroMessage micro:
-                _micro.Recevoir(viewerId, micro, flux, numero);
+                _micro.Recevoir(viewerId, micro, flux, trous);
                 return;
             case PingMessage ping:
                 RepondrePing(viewerId, ping, flux);
@@ -1678,7 +1678,7 @@ public sealed class StreamingEngine : IDisposable
                 ICaptureAudio? capture = null;
                 try
                 {
-                    pompe = new PompeAudio(EmettreSon, 320000);
+                    pompe = new PompeAudio(EmettreSon, FormatAudio.DebitParDefaut);
                     capture = _options.FabriqueCaptureAudio?.Invoke() ?? CreerCaptureAudioParDefaut(_logger);
                     var cible = pompe;
                     capture.Demarrer(echantillons => cible.Ajouter(echantillons));
@@ -2209,7 +2209,7 @@ public sealed class StreamingEngine : IDisposable
             + "{Perdues}/{Total} images perdues, RTT {Rtt} ms.",
             accuse.AdaptationPct, accuse.DebitKbits, viewerId, rapport.ImagesPerdues,
             rapport.ImagesRecues + rapport.ImagesPerdues,
-            rapport.RttMs == 65535 ? "?" : (object)rapport.RttMs);
+            rapport.RttMs == RapportReceptionMessage.RttInconnu ? "?" : (object)rapport.RttMs);
         _ = EnvoyerTexteSafeAsync(accuse);
     }
 

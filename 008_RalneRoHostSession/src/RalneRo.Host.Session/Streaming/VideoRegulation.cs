@@ -134,7 +134,7 @@ public sealed class VideoRegulation
         {
             if (!AdaptationApplicableSansVerrou) { _facteurAdaptation = 1.0; return null; }
             _facteurAdaptation = Math.Clamp(facteur, 0.15, 1.0);
-            return BuildsAccuse();
+            return ConstruireAccuse();
         }
     }
 
@@ -145,7 +145,7 @@ public sealed class VideoRegulation
     {
         lock (_verrou)
         {
-            FpsConfig = Math.Clamp(fps, 4, PlafondFps);
+            FpsConfig = Math.Clamp(fps, PlancherFps, PlafondFps);
             QualiteConfig = Math.Clamp(qualite, PlancherQualite, 100);
             if (QualiteAuto) Qualite = Math.Min(Qualite, QualiteConfig);
             else Qualite = Math.Clamp(Qualite, 1, QualiteConfig);
@@ -167,7 +167,7 @@ public sealed class VideoRegulation
             _plafondEcran = plafond;
             var avant = Fps;
             Fps = FpsAuto ? FpsDepartAuto : FpsExpliciteBorne;
-            return Fps != avant ? BuildsAccuse() : null;
+            return Fps != avant ? ConstruireAccuse() : null;
         }
     }
 
@@ -203,10 +203,10 @@ public sealed class VideoRegulation
         ArgumentNullException.ThrowIfNull(reglage);
         lock (_verrou)
         {
-            if (reglage.Mode != 255 && FrameFormats.EstModeValide(reglage.Mode))
+            if (reglage.Mode != ProtocolLimits.Auto && FrameFormats.EstModeValide(reglage.Mode))
                 Mode = (ModeVideo)reglage.Mode;
 
-            if (reglage.Quality == 255)
+            if (reglage.Quality == ProtocolLimits.Auto)
             {
                 QualiteAuto = true;
                 Qualite = Math.Min(Qualite, QualiteConfig);
@@ -217,7 +217,7 @@ public sealed class VideoRegulation
                 Qualite = Math.Max(1, (int)reglage.Quality);
             }
 
-            if (reglage.Fps == 255)
+            if (reglage.Fps == ProtocolLimits.Auto)
             {
                 FpsAuto = true;
                 Fps = FpsDepartAuto;
@@ -231,7 +231,7 @@ public sealed class VideoRegulation
 
             DebitExpliciteBits = reglage.DebitBits;
 
-            if (reglage.Scale == 255)
+            if (reglage.Scale == ProtocolLimits.Auto)
             {
                 Scale = 100;
             }
@@ -243,7 +243,7 @@ public sealed class VideoRegulation
             // Le réglage manuel relance la convergence sur une base propre.
             _emaMs = 0;
             _emaKoParSeconde = 0;
-            return BuildsAccuse();
+            return ConstruireAccuse();
         }
     }
 
@@ -255,12 +255,12 @@ public sealed class VideoRegulation
             Codec = CodecsVideo.EstConnu(codec) ? codec : "jpeg";
             _emaMs = 0;
             _emaKoParSeconde = 0;
-            return BuildsAccuse();
+            return ConstruireAccuse();
         }
     }
 
     /// <summary>Accusé courant.</summary>
-    public VideoSettingsAckMessage AccuseCourant() { lock (_verrou) return BuildsAccuse(); }
+    public VideoSettingsAckMessage AccuseCourant() { lock (_verrou) return ConstruireAccuse(); }
 
     /// <summary>
     /// Retour d'une frame émise avec son coût d'encodage et la taille de sa charge utile.
@@ -297,10 +297,10 @@ public sealed class VideoRegulation
             if (depasseFrame || depasseFil)
             {
                 if (QualiteAuto && Qualite > PlancherQualite) Qualite = Math.Max(PlancherQualite, Qualite - 10);
-                else if (FpsAuto && Fps > 4) Fps = Math.Max(4, Fps - 2);
+                else if (FpsAuto && Fps > PlancherFps) Fps = Math.Max(PlancherFps, Fps - 2);
                 else return null;
                 _dernierAjustement = DateTime.UtcNow;
-                return BuildsAccuse();
+                return ConstruireAccuse();
             }
 
             // Relâche : l'encodage tient dans la moitié de la période et le débit mesuré
@@ -312,13 +312,13 @@ public sealed class VideoRegulation
                 {
                     Qualite = Math.Min(QualiteConfig, Qualite + 5);
                     _dernierAjustement = DateTime.UtcNow;
-                    return BuildsAccuse();
+                    return ConstruireAccuse();
                 }
                 if (FpsAuto && (!QualiteAuto || Qualite >= QualiteConfig) && Fps < FpsDepartAuto)
                 {
                     Fps = Math.Min(FpsDepartAuto, Fps + 2);
                     _dernierAjustement = DateTime.UtcNow;
-                    return BuildsAccuse();
+                    return ConstruireAccuse();
                 }
             }
             return null;
@@ -328,7 +328,7 @@ public sealed class VideoRegulation
     /// <summary>
     /// Construit toujours sous le verrou.
     /// </summary>
-    private VideoSettingsAckMessage BuildsAccuse() => new()
+    private VideoSettingsAckMessage ConstruireAccuse() => new()
     {
         Codec = Codec,
         Mode = FrameFormats.NomMode(Mode),
@@ -384,7 +384,7 @@ public sealed class VideoRegulation
     private volatile bool _imagesPressePapiersDisponibles;
 
     /// <summary>
-    /// Raccourcis système autorisés (Direct).
+    /// Connexion directe autorisée (Direct).
     /// </summary>
     public bool DirectAutorise { get => _directAutorise; set => _directAutorise = value; }
     private volatile bool _directAutorise;

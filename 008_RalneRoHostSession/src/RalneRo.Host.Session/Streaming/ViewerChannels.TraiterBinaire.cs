@@ -16,15 +16,15 @@ public sealed partial class ViewerChannels
     /// <param name="message">Message décodé.</param>
     /// <param name="viewerId">Viewer dont le canal a reconnu le paquet.</param>
     /// <param name="flux">Flux E2E de l'enveloppe.</param>
-    /// <param name="numero">Paquets perdus sur ce flux depuis le précédent reçu.</param>
+    /// <param name="trous">Paquets perdus sur ce flux depuis le précédent reçu.</param>
     /// <returns><see langword="false"/> quand aucun canal ne reconnaît le paquet,
     /// qu'il est rejoué ou que son contenu n'est pas un message connu.</returns>
-    public bool TraiterBinaire(ReadOnlySpan<byte> paquet, out DataMessage message, out string? viewerId, out FluxE2E flux, out int numero)
+    public bool TraiterBinaire(ReadOnlySpan<byte> paquet, out DataMessage message, out string? viewerId, out FluxE2E flux, out int trous)
     {
         message = null!;
         viewerId = null;
         flux = FluxE2E.Principal;
-        numero = 0;
+        trous = 0;
         if (paquet.Length < SecureChannel.SurcoutBytes) {
             return false;
         }
@@ -57,7 +57,7 @@ public sealed partial class ViewerChannels
 
             viewerId = entree.ViewerId;
             flux = fluxLu;
-            numero = perdues;
+            trous = perdues;
             if (!DataMessage.TryRead(clair, out DataMessage? lu)) {
                 _logger.LogDebug("Message binaire illisible de {Viewer} sur le flux {Flux}, ignoré.", viewerId ?? "(anonyme)", fluxLu);
                 return false;

@@ -10,7 +10,7 @@ using RalneRo.Protocol.E2E;
 namespace RalneRo.Host.Session.Streaming;
 
 /// <summary>
-/// Poignée de main E2E du host (M5), côté viewer : crée un handshake par mot de
+/// Poignée de main E2E du host, côté viewer : crée un handshake par mot de
 /// passe applicable, produit les ACK d'offre et attend les confirmations. Le canal
 /// défi‑réponse valide le mot de passe : handshakes non aboutis sous une minute sont
 /// expirés à la prochaine offre — ainsi qu'à la déconnexion du viewer correspondant ;

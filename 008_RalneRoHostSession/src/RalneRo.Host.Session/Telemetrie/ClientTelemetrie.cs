@@ -37,9 +37,9 @@ internal static class ClientTelemetrie
                 return (null, await MotifAsync(defi, ct));
             }
 
-            var du = await defi.Content.ReadFromJsonAsync<DefiTelemetrieReponse>(ct);
-            var clePublique = Convert.FromBase64String(du?.ClePublique ?? "");
-            if (du is null || clePublique.Length != 32)
+            var reponseDefi = await defi.Content.ReadFromJsonAsync<DefiTelemetrieReponse>(ct);
+            var clePublique = Convert.FromBase64String(reponseDefi?.ClePublique ?? "");
+            if (reponseDefi is null || clePublique.Length != 32)
             {
                 return (null, "défi illisible");
             }
@@ -48,7 +48,7 @@ internal static class ClientTelemetrie
             string preuve;
             try
             {
-                preuve = Convert.ToBase64String(PreuveTelemetrie.Calculer(partage, du.Defi, machineId));
+                preuve = Convert.ToBase64String(PreuveTelemetrie.Calculer(partage, reponseDefi.Defi, machineId));
             }
             finally
             {
@@ -56,7 +56,7 @@ internal static class ClientTelemetrie
             }
 
             using var inscription = await Http.PostAsJsonAsync(Adresse("/api/telemetrie/inscrire"),
-                new InscriptionTelemetrieRequete(machineId, nom, cleMachinePublique, du.Defi, preuve), ct);
+                new InscriptionTelemetrieRequete(machineId, nom, cleMachinePublique, reponseDefi.Defi, preuve), ct);
             if (!inscription.IsSuccessStatusCode)
             {
                 return (null, await MotifAsync(inscription, ct));

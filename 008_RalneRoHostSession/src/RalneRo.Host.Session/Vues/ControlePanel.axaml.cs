@@ -464,7 +464,7 @@ public partial class ControlePanel : UserControl
             return null;
         }
 
-        return AccesLocal.UrlServeur(poste.Adresse, 26997);
+        return AccesLocal.UrlServeur(poste.Adresse, AccesLocal.Port);
     }
 
     /// <summary>
@@ -517,11 +517,11 @@ public partial class ControlePanel : UserControl
     {
         var id = (idSaisi ?? "").Trim();
         string? relaisLocal = null;
-        if (AccesLocal.TryLireAdresse(id, out var ip))
+        if (AccesLocal.TryLireAdresse(id, out var urlLocale))
         {
             Info($"Recherche de RalneRo à l'adresse {id}…");
             using var joignable = new CancellationTokenSource(TimeSpan.FromSeconds(4));
-            var info = await _api.PosteLocalAsync(ip, joignable.Token);
+            var info = await _api.PosteLocalAsync(urlLocale, joignable.Token);
             if (info is null)
             {
                 Info($"Aucun RalneRo ne répond à l'adresse {id}. Vérifiez que le poste est allumé, "
@@ -534,7 +534,7 @@ public partial class ControlePanel : UserControl
             id = info.MachineId;
             // Un nom fourni prime sur celui annoncé par le poste.
             nom ??= string.IsNullOrWhiteSpace(info.Nom) ? null : info.Nom;
-            relaisLocal = ip;
+            relaisLocal = urlLocale;
         }
 
         if (!EstIdValide(id))

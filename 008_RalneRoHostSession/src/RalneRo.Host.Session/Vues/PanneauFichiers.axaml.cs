@@ -211,7 +211,7 @@ public partial class PanneauFichiers : UserControl
             if (liste.Tronquee)
             {
                 _dialogues?.Signaler(
-                    $"Dossier très volumineux : seuls les {50000:N0} premiers éléments sont affichés.",
+                    $"Dossier très volumineux : seuls les {OperationsFichiers.MaxEntreesListe:N0} premiers éléments sont affichés.",
                     alerte: false);
             }
             DossierChange?.Invoke();
@@ -372,15 +372,15 @@ public partial class PanneauFichiers : UserControl
     {
         var selection = Selection;
         var disponible = _disponible && _source is not null;
-        ((Control)BtnNouveauDossier).IsEnabled = disponible && !EstRacines;
-        ((Control)BtnRenommer).IsEnabled = disponible && selection.Count == 1 && !selection[0].EstRacine;
-        ((Control)BtnSupprimer).IsEnabled = disponible && selection.Count > 0 && selection.All(e => !e.EstRacine);
+        BtnNouveauDossier.IsEnabled = disponible && !EstRacines;
+        BtnRenommer.IsEnabled = disponible && selection.Count == 1 && !selection[0].EstRacine;
+        BtnSupprimer.IsEnabled = disponible && selection.Count > 0 && selection.All(e => !e.EstRacine);
         // Enabled et non IsVisible : le bouton reste en place, la mise en page
         // du volet ne bouge pas quand on passe par la racine.
-        ((Control)BtnPrecedent).IsEnabled = disponible && _precedents.Count > 0;
-        ((Control)BtnParent).IsEnabled = disponible && !EstRacines;
-        ((Control)BtnRacines).IsEnabled = _source is not null;
-        ((Control)BtnActualiser).IsEnabled = _source is not null;
+        BtnPrecedent.IsEnabled = disponible && _precedents.Count > 0;
+        BtnParent.IsEnabled = disponible && !EstRacines;
+        BtnRacines.IsEnabled = _source is not null;
+        BtnActualiser.IsEnabled = _source is not null;
         CheminBox.IsEnabled = disponible;
     }
 
@@ -596,10 +596,10 @@ public partial class PanneauFichiers : UserControl
         {
             return;
         }
-        if (e.ClickCount == 2 && ligne.DataContext is ElementFichierVue double_clic)
+        if (e.ClickCount == 2 && ligne.DataContext is ElementFichierVue element)
         {
             e.Handled = true;
-            await OuvrirAsync(double_clic);
+            await OuvrirAsync(element);
             return;
         }
 

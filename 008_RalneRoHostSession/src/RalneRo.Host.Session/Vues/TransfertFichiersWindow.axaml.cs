@@ -492,7 +492,7 @@ public partial class TransfertFichiersWindow : Window, IDialoguesFichiers
             if (bilan.Message is not null) Ligne.Detail.Text = bilan.Message;
             if (bilan.Avertissements.Count > 0)
                 ToolTip.SetTip(Ligne, string.Join(Environment.NewLine, bilan.Avertissements.Take(30)));
-            ((ContentControl)Ligne.BoutonAction).Content = "Retirer";
+            Ligne.BoutonAction.Content = "Retirer";
         }
 
         /// <summary>Durée lisible pour un reste estimé (« 3 min 20 s », « 2 h 15 min »).</summary>

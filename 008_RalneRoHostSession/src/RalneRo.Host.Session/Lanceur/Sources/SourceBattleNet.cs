@@ -110,10 +110,10 @@ public sealed partial class SourceBattleNet : IInventaireJeux
 
     private static bool EstEssai(string? nom, string uid)
     {
-        var trouve = nom?.Trim() ?? "";
-        return trouve.EndsWith("Test", StringComparison.OrdinalIgnoreCase)
-            || trouve.EndsWith("Beta", StringComparison.OrdinalIgnoreCase)
-            || trouve.Contains("PTR", StringComparison.Ordinal)
+        var titre = nom?.Trim() ?? "";
+        return titre.EndsWith("Test", StringComparison.OrdinalIgnoreCase)
+            || titre.EndsWith("Beta", StringComparison.OrdinalIgnoreCase)
+            || titre.Contains("PTR", StringComparison.Ordinal)
             || uid.EndsWith("_ptr", StringComparison.OrdinalIgnoreCase)
             // Beta d'un jeu, sauf hs_beta (licence de Hearthstone).
             || (uid.EndsWith("_beta", StringComparison.OrdinalIgnoreCase)

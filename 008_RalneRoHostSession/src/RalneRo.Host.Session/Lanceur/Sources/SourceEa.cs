@@ -104,8 +104,7 @@ public sealed partial class SourceEa : IInventaireJeux
     private static string Cle(string brut)
     {
         var sortie = new StringBuilder(brut.Length);
-        var valeur = brut.Trim();
-        foreach (var caractere in valeur) sortie.Append(caractere > ' ' && caractere < 127 ? caractere : '_');
+        foreach (var caractere in brut.Trim()) sortie.Append(caractere > ' ' && caractere < 127 ? caractere : '_');
         return sortie.ToString();
     }
     private static bool Vrai(string? texte) => string.Equals(texte, "true", StringComparison.OrdinalIgnoreCase) || texte == "1";

@@ -219,12 +219,11 @@ public sealed class SourceXbox : IInventaireJeux
         XmlElement? visuels = application is not null
             ? application.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == "VisualElements")
             : null;
-        ManifesteAppx appx = new(
+        return new ManifesteAppx(
             Attribut(identity, "Name"), Attribut(identity, "Publisher"),
             Attribut(application, "Id"),
             Enfant(racine, "Properties") is { } props && Enfant(props, "DisplayName") is { } display ? display.InnerText : null,
             Attribut(visuels, "DisplayName"));
-        return appx;
     }
 
     /// <summary>Charge un manifeste sans DTD ni résolution d’entités externes ; un document

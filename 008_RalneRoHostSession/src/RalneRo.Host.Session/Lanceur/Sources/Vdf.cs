@@ -16,8 +16,7 @@ public static class Vdf
     {
         ArgumentNullException.ThrowIfNull(texte);
         int position = 0;
-        var racine = LireNoeud(texte, ref position, racine: true);
-        return racine;
+        return LireNoeud(texte, ref position, racine: true);
     }
 
     private static Dictionary<string, object> LireNoeud(string texte, ref int position, bool racine)
