@@ -72,6 +72,14 @@ public sealed class ControleTests
             Assert.Equal("Entrée (simulée) : molette -120", await hote.Entrees.AttendreAsync("Entrée (simulée) : molette"));
             fenetre.KeyPress(Key.A, RawInputModifiers.None, PhysicalKey.A, "a");
             Assert.Equal("Entrée (simulée) : touche 0x41 pressée", await hote.Entrees.AttendreAsync("Entrée (simulée) : touche"));
+
+            // Ctrl+Alt+F tenue : la répétition automatique de F ne rebascule pas le plein écran.
+            const RawInputModifiers ctrlAlt = RawInputModifiers.Control | RawInputModifiers.Alt;
+            fenetre.KeyPress(Key.LeftCtrl, RawInputModifiers.Control, PhysicalKey.ControlLeft, null);
+            fenetre.KeyPress(Key.LeftAlt, ctrlAlt, PhysicalKey.AltLeft, null);
+            fenetre.KeyPress(Key.F, ctrlAlt, PhysicalKey.F, "f");
+            fenetre.KeyPress(Key.F, ctrlAlt, PhysicalKey.F, "f");
+            Assert.False(vue.Barre.IsVisible);
         }
         finally
         {

@@ -57,6 +57,9 @@ internal sealed class AiguillageClavierJeu
             return ActionToucheJeu.Transmettre;
         }
 
+        // Répétition automatique d'une touche déjà enfoncée, raccourcis compris.
+        if (!_enfoncees.Add(vk)) return ActionToucheJeu.Repetition;
+
         // Ctrl+Alt+P/F/M : raccourcis réservés au poste local.
         if (EstEnfoncee(0x11, 0xA2, 0xA3)      // Ctrl
             && EstEnfoncee(0x12, 0xA4, 0xA5))  // Alt
@@ -65,9 +68,6 @@ internal sealed class AiguillageClavierJeu
             if (vk == VkF) return ActionToucheJeu.BasculerPleinEcran;
             if (vk == VkM) return ActionToucheJeu.MenuSalon;
         }
-
-        // Répétition automatique d'une touche déjà enfoncée.
-        if (!_enfoncees.Add(vk)) return ActionToucheJeu.Repetition;
 
         // Touche déjà envoyée par la fenêtre il y a au plus 1500 ms : pas de second envoi.
         if (_parLaFenetre.Remove(vk, out var tic) && Horloge() - tic <= 1500)
